@@ -1,0 +1,17 @@
+namespace Integrator.HighLevel
+{
+    /// <summary>
+    /// Buttons the calibration wizard can report.
+    /// </summary>
+    public enum CalibratorButtons { NEXT, PREVIOUS, CANCEL, SKIP, FINISH, YES, NO }
+
+	/// <summary>
+	/// Whether a table cell holds a caption or a value.
+	/// </summary>
+	internal enum typeCell { CAPTION, VALUE }
+
+	/// <summary>
+	/// Raised when the user presses a calibration wizard button.
+	/// </summary>
+	public delegate void CalibratorButtonClick(object sender, CalibratorButtonClickArgs e);
+}
