@@ -353,7 +353,7 @@ namespace Integrator
         }
         #endregion
 
-        public static void WrongValueBox(TextBox sender, Boolean isRightValue)
+        public static void WrongValueBox(TextBox sender, Boolean isRightValue = false)
         {
             if (!isRightValue)
             {

@@ -5,6 +5,7 @@ using System.Windows.Shapes;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Spectr.Graph;
 
 namespace Spectr
 {
@@ -27,7 +28,7 @@ namespace Spectr
         public int numberOfAxisTagX = 10;  
         public int numberOfAxisTagY = 10;                                       //кол-во меток на осях x и y 
 
-        protected Axis axis;                            //оси 
+        protected Axis axis = new Axis();                            //оси 
 
         private bool isDragging = false;
         private bool isAxisUpdate = true;

@@ -33,6 +33,27 @@ namespace Integrator.HART
         TRIM_DAC_ZERO = 45,
         TRIM_DAC_GAIN = 46,
         READ_ADDIT_STATUS = 48,
+        SET_UPPER_RANGE_VALUE = 36,             // установка верхнего предела диапазона
+        // device-specific commands
+        CALIBRATE_ADDITIONAL_INPUT = 128,
+        CALIBRATION_OUTPUT_SCALING = 129,
+        CHANGE_OPER_MODE = 130,
+        CHANGE_POLL_ADDRESS = 131,
+        ENTRY_MODE_OF_CALIBRATION = 132,
+        ERR_PART1 = 133,
+        ERR_PART2 = 134,
+        FIXED_CURR_CONTROL = 135,
+        FORCED_MODE_DEVICE = 136,
+        MODE = 137,
+        READ_CURR = 138,
+        READ_STATUS = 139,
+        READ_TEMP_C_T = 140,
+        READ_UNIVERSAL_COMMAND = 141,
+        SET_CALIBRATION_TIME = 142,
+        WRITE_COEFF = 143,
+        WRITE_CURR = 144,
+        WRITE_PRESS = 145,
+        WRITE_PRESS_CURVE = 146,
         /// <summary>
         /// Marks the absence of a command; it is never a valid command number.
         /// </summary>

@@ -12,7 +12,6 @@ namespace Integrator.HART
     /// </summary>
     public class HARTComPort : SerialPort, ICOMport
     {
-        public delegate void SendEvent(object sender, EventsConversation e);
         public event SendEvent OnSendCommandEvent;
         public event SendEvent OnReceiveEvent;
         private receiver handler;

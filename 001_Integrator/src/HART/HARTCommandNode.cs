@@ -118,8 +118,9 @@ namespace Integrator.HART
         /// </summary>
         /// <param name="name">Name of uses node</param>
         /// <param name="inRequestFields">True to search in requestFields else search in response nodes</param>
+        /// <param name="throwExcept">True to throw instead of returning null when no node has that name</param>
         /// <returns>HARTNode with "name" name or null if not found</returns>
-        public HARTNode findNodeByName(string name, bool inRequestFields = false)
+        public HARTNode findNodeByName(string name, bool inRequestFields = false, bool throwExcept = false)
         {
             HARTNode[] haystack;
             // SETTING commands only have request nodes, so they are always searched there whatever
@@ -148,6 +149,8 @@ namespace Integrator.HART
                         return node;
             }
 
+            if (throwExcept)
+                throw new KeyNotFoundException(name);
             return null;
         }
 

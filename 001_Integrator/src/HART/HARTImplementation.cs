@@ -14,7 +14,6 @@ using System.Globalization;
 using Integrator.HighLevel;
 using Integrator.Interface;
 using Integrator.lowLevel;
-using Integrator.Resources.Controls;
 
 namespace Integrator.HART
 {

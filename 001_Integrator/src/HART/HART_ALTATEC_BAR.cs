@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
 using Integrator.HighLevel;
-using Integrator.HighLevel.RoutedCommandImplementation;
 using Integrator.lowLevel;
 using Integrator.Interface;
 using System.Windows.Threading;
@@ -12,7 +11,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Force.Crc32;
 using Integrator.HART.CalibrationALTATEC_BAR;
-using Integrator.HighLevel.Translator;
 using System.ComponentModel;
 
 namespace Integrator.HART

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Integrator.HighLevel;
-using Integrator.HighLevel.RoutedCommandImplementation;
 using Integrator.lowLevel;
 using Integrator.Interface;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System.IO.Ports;
 using System.Windows.Controls;
 using Integrator.HighLevel;
-using Integrator.HighLevel.RoutedCommandImplementation;
 using Integrator.lowLevel;
 using Integrator.Interface;
 

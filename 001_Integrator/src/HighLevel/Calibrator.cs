@@ -61,14 +61,14 @@ namespace Integrator.HighLevel
         /// Создает вью на основе грида. 
         /// </summary>
         /// <param name="i_buttons">Кнопки, которые будут находится на данном экране</param>
-        /// <param name="i_numOfRows">количество строк для текста, картинок, ввода данных. Кнопки это не касается</param>
-        /// <param name="i_numOfCols">количество колонок для текста, картинок, ввода данных. Кнопки это не касается</param>
+        /// <param name="MaxRow">количество строк для текста, картинок, ввода данных. Кнопки это не касается</param>
+        /// <param name="MaxColumn">количество колонок для текста, картинок, ввода данных. Кнопки это не касается</param>
 
-        public CalibratorViewGrid(CalibratorButtons[] i_buttons, Int32 i_numOfRows, Int32 i_numOfCols = 1, Button[] specialButtons = null)
+        public CalibratorViewGrid(CalibratorButtons[] i_buttons, Int32 MaxRow = 0, Int32 MaxColumn = 1, Button[] specialButtons = null)
         {
 
-            Int32 i_numOfColButtons = i_numOfCols;
-            for (Int32 i = 0; i < i_numOfRows; i++)
+            Int32 i_numOfColButtons = MaxColumn;
+            for (Int32 i = 0; i < MaxRow; i++)
             {
                 RowDefinition row = new RowDefinition() { Height = GridLength.Auto };
                 RowDefinitions.Add(row);
@@ -78,7 +78,7 @@ namespace Integrator.HighLevel
             RowDefinition row2 = new RowDefinition() { MaxHeight = 50 };
             RowDefinitions.Add(row2);
 
-            for (Int32 i = 0; i < i_numOfCols; i++)
+            for (Int32 i = 0; i < MaxColumn; i++)
             {
                 ColumnDefinition col = new ColumnDefinition() { Width = new GridLength(4, GridUnitType.Star) };
                 ColumnDefinitions.Add(col);
@@ -89,9 +89,9 @@ namespace Integrator.HighLevel
             buttonPanel = new StackPanel() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Right, MaxHeight = 100 };
             Grid.SetColumn(buttonPanel, 0);
             Grid.SetColumnSpan(buttonPanel, i_numOfColButtons);
-            // Row i_numOfRows + 2 is the last row; PrepareColumnsAndRows inserts rows at the front
+            // Row MaxRow + 2 is the last row; PrepareColumnsAndRows inserts rows at the front
             // so this row stays last.
-            Grid.SetRow(buttonPanel, i_numOfRows + 2);
+            Grid.SetRow(buttonPanel, MaxRow + 2);
             this.Children.Add(buttonPanel);
 
             this.Margin = new Thickness(10);
@@ -250,7 +250,7 @@ namespace Integrator.HighLevel
         /// <param name="labelText">текст лэйбла</param>
         /// <param name="row">строка</param>
         /// <param name="col">колонка</param>
-        public void AddTextBox(String name, String labelText, Int32 row, Int32 col, string defaultValue = null)
+        public void AddTextBox(String name, String labelText, Int32 row, Int32 col = 0, string defaultValue = null)
         {
             // The label sits at row and the box at row + 1, so callers leave a gap, as in rows 1,
             // 3, 5, 7, 9.
@@ -269,7 +269,7 @@ namespace Integrator.HighLevel
         /// <param name="text">текст</param>
         /// <param name="row">строка</param>
         /// <param name="col">колонка</param>
-        public void AddTextBlock(String text, Int32 row, Int32 col, String name = null)
+        public void AddTextBlock(String text, Int32 row, Int32 col = 0, String name = null)
         {
             PrepareColumnsAndRows(row, col);
             TextBlock textBlock = new TextBlock();

@@ -9,9 +9,4 @@ namespace Integrator.HighLevel
 	/// Whether a table cell holds a caption or a value.
 	/// </summary>
 	internal enum typeCell { CAPTION, VALUE }
-
-	/// <summary>
-	/// Raised when the user presses a calibration wizard button.
-	/// </summary>
-	public delegate void CalibratorButtonClick(object sender, CalibratorButtonClickArgs e);
 }

@@ -8,6 +8,7 @@ using Integrator.lowLevel;
 using System.IO;
 using System.Timers;
 using Microsoft.Office.Interop.Excel;
+using Range = Microsoft.Office.Interop.Excel.Range;
 using System.Windows.Threading;
 using System.IO.Ports;
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -16,17 +17,9 @@ using Microsoft.Win32;
 namespace Integrator.HighLevel
 {
     /// <summary>
-    /// Specifies which kind of operation will be conducted with registers.
+    /// Raised when a simulated device is added from saved constants.
     /// </summary>
-    public enum Mode
-    {
-        LOAD = 0,
-        SAVE,
-        SAVEHIDDEN,
-        LOADHIDDEN,
-        VERIFY,
-        SAVEFROMSIM
-    }
+    public delegate void addingSimulateDevice(object sender, lowLevel.SimulatedDevice dev);
 
     /// <summary>
     /// Class encapsulates all nessecary low level operations for save and load constants to or from file.

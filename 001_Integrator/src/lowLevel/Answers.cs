@@ -1,4 +1,3 @@
-using Integrator.Storage;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -204,8 +203,6 @@ namespace Integrator.lowLevel
                 preparedForUpdate = false;
             }
         }
-
-        public delegate object convertTo(int start, e_type_func reg);
 
         public object getInt_default(int start, e_type_func reg)
         {

@@ -232,7 +232,7 @@ namespace Integrator.lowLevel
         public override void EnterPasswd(IDataIndexator[] regs, object val)
         {
             byte[] valToWrite = new byte[4];
-            string passString = (getElementById(153) as Passwd<s_registr>).visualComponent.Password;
+            string passString = ((PasswordBox)(getElementById(153) as Passwd<s_registr>).visualComponent).Password;
             Encoding.ASCII.GetBytes(passString.ToString(), 0, passString.Length, valToWrite, 0);
             byte[] temp = { valToWrite[0], valToWrite[1] };
             valToWrite[0] = valToWrite[2];

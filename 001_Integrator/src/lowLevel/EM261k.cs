@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Runtime.Remoting.Messaging;
 using System.Windows;
 using System.Windows.Controls;
 using Integrator.HighLevel;

@@ -174,7 +174,7 @@ namespace Integrator.lowLevel
         private int GetDisplayString(s_registr[] regs, int num)
         {//читаем 4 байта, но записываем 2
             Byte[] bs = _answer.GetRegisterByte(regs[0].i_start, 2, regs[0].type);
-            int b = _answer.getInt32_default(regs[0].i_start * s_registr.bytesBerRegister, regs[0].type);
+            object b = _answer.getInt32_default(regs[0].i_start * s_registr.bytesBerRegister, regs[0].type);
             if (num < 0)
                 return 100;
             return bs[num];

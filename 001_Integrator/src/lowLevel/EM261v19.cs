@@ -96,7 +96,7 @@ namespace Integrator.lowLevel
             SetHandler.Add(140, ControlDensity);
             SetHandler.Add(141, SetByteOrder);
             SetHandler.Add(142, SetZeroConf);
-            numberReg = (EM261Reg)208;
+            numberReg = 208;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using Integrator.Interface;
-using Integrator.Other;
 using System.Windows;
 using Spectr.Graph;
 

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows;
 using System.Xml;
-using Xceed.Wpf.Toolkit.Core.Converters;
 
 namespace Integrator.lowLevel
 {

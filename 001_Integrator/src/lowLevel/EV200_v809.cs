@@ -1,5 +1,6 @@
 using Integrator.HighLevel;
 using Microsoft.Office.Interop.Excel;
+using Range = Microsoft.Office.Interop.Excel.Range;
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using Integrator.logical;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
@@ -222,7 +221,7 @@ namespace Integrator.lowLevel
                                 // left unchanged.
                                 tmpReg.i_start += (ushort)(tmpReg.i_quantity * tmpRow);
 
-                                range.Value2 = (double)table.updateHandler(tmpReg);
+                                range.Value2 = (double)table.updateHandler(new s_registr[] { tmpReg });
                                 // The name written is the column name followed by the frame index,
                                 // for example "T" and 0 give "T0".
                                 curRange.Value2 = table.colNames[k] + l;

@@ -16,7 +16,10 @@ namespace Integrator.lowLevel
         TESTING = 65,
         READFLAG = 1,
         WRITEFLAG = 5,
-        SETTINGHART = 69
+        SETTINGHART = 69,
+        PING = 200,
+        CONNECT = 201,
+        DISCONNECT = 202
     }
 
     /// <summary>
@@ -40,7 +43,8 @@ namespace Integrator.lowLevel
         BIT,
         UINT16,
         HEX,
-        INT24
+        INT24,
+        UTIME
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using HighLevel;
 using Integrator.HighLevel;
 using Integrator.Interface;
 using System;
@@ -98,7 +97,7 @@ namespace Integrator.lowLevel
         {
             FileStream fs1 = new FileStream(path, FileMode.Open, FileAccess.Read);
             BinaryFormatter bf1 = new BinaryFormatter();
-            var simulatedFrom = (ToSave)bf1.Deserialize(fs1, null);
+            var simulatedFrom = (ToSave)bf1.Deserialize(fs1);
             fs1.Close();
             Dictionary<int, byte> forBuild = new Dictionary<int, byte>();
 

@@ -1,7 +1,6 @@
 using Integrator.HighLevel;
 using Integrator.Interface;
 using Integrator.lowLevel;
-using Integrator.UnifiedLog;
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
