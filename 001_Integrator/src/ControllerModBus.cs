@@ -74,8 +74,8 @@ namespace Integrator
         static ControllerModBus()
         {
             //загружаем XML с известными картами
-            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(
-                Assembly.GetEntryAssembly().Location) + "\\Devices_card\\", "*.xml"))
+            foreach (string file in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(
+                Assembly.GetEntryAssembly().Location), "Devices_card"), "*.xml"))
             {
                 XmlDocument docXml = new XmlDocument();
                 docXml.Load(file);

@@ -35,7 +35,7 @@ namespace Integrator
         {
             xmlFile.XmlResolver = null;
             Assembly a = Assembly.GetEntryAssembly();
-            langFolderPath = Path.GetDirectoryName(a.Location) + "\\lang\\";
+            langFolderPath = Path.Combine(Path.GetDirectoryName(a.Location), "lang") + Path.DirectorySeparatorChar;
 
             // Files without a language attribute are skipped. Two files with the same attribute
             // make Dictionary.Add throw.

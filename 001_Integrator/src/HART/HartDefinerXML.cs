@@ -21,7 +21,7 @@ namespace Integrator.HART
         static HartDefinerXML()
         {
             AdditionalHartSpecs=new Dictionary<string, string>();
-            var entryPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\ext\\";
+            var entryPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ext");
             var files = Directory.GetFiles(entryPath, "HartExtension*.xml");
             foreach (var file in files)
             {
@@ -72,7 +72,7 @@ namespace Integrator.HART
 
         private string generateCommonPath()
         {
-            var fullPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\ext\\";
+            var fullPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ext") + Path.DirectorySeparatorChar;
             switch (revision)
             {
                 case 6: fullPath += "HartExtension6.xml"; break;

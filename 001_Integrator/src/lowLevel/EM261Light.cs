@@ -580,14 +580,14 @@ namespace Integrator.lowLevel
             DeleteHandlerUpdate(InquireProtocolReceived);
 
             Assembly assembly = Assembly.GetEntryAssembly();
-            string checkImitacionTemplateFileComplete = Path.GetDirectoryName(assembly.Location) + @"\diag\" + imitationCheckTemplate;
+            string checkImitacionTemplateFileComplete = Path.Combine(Path.GetDirectoryName(assembly.Location), "diag", imitationCheckTemplate);
             lastInquiredTestImitationFstVals = ParseImitationTestResult(first_reg);
             lastInquiredTestImitationScndVals = ParseImitationTestResult(scndReg);
             if (File.Exists(checkImitacionTemplateFileComplete))
             {
-                string copyTo = Path.GetDirectoryName(assembly.Location)
-                                + @"\reports\Протокол поверки_"  + deviceName + @" No" + number + @" " +
-                                DateTime.Now.ToString("dd-MM-yyyy") + ".xlsx";
+                string copyTo = Path.Combine(Path.GetDirectoryName(assembly.Location), "reports",
+                                @"Протокол поверки_"  + deviceName + @" No" + number + @" " +
+                                DateTime.Now.ToString("dd-MM-yyyy") + ".xlsx");
                 try
                 {
                     File.Copy(checkImitacionTemplateFileComplete, copyTo, overwrite: true);

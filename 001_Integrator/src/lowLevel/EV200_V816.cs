@@ -26,10 +26,10 @@ namespace Integrator.lowLevel
 			if (System.Windows.MessageBox.Show(text.GetText("ImitationNotify"), text.GetText("attention"), System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Cancel) 
 				return;
 			System.Reflection.Assembly executingAssembly = System.Reflection.Assembly.GetEntryAssembly();
-			imitationTemplateFile = Path.GetDirectoryName(executingAssembly.Location) + "\\diag\\" + imitationCheckTemplate + ".em3rp";
+			imitationTemplateFile = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), "diag", imitationCheckTemplate + ".em3rp");
 			// The report name includes the device name, serial and date, so a second run on the
 			// same day overwrites the earlier report.
-			imitationResultFile = Path.GetDirectoryName(executingAssembly.Location) + "\\reports\\Протокол имитационной поверки " + deviceName + " No" + jj + " " + DateTime.Now.ToString("dd-MM-yyyy");
+			imitationResultFile = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), "reports", "Протокол имитационной поверки " + deviceName + " No" + jj + " " + DateTime.Now.ToString("dd-MM-yyyy"));
 			imitationResultFile += ".xlsx";
 			// Without the template nothing happens and no message is shown.
 			if (File.Exists(imitationTemplateFile))
