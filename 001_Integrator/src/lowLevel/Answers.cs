@@ -156,17 +156,20 @@ namespace Integrator.lowLevel
                         byte[] flags = new byte[data.Length - 5];
                         Array.Copy(data, 3, flags, 0, data.Length - 5);
                         // BitArray takes bits least-significant first from each byte, so flag
-                        // index+8 is bit 0 of the second payload byte.
+                        // firstFlag+8 is bit 0 of the second payload byte.
                         BitArray array_byte = new BitArray(flags);
+                        // The request index is a byte offset (register number times two), while
+                        // flags are keyed by register number.
+                        int firstFlag = index / s_registr.bytesBerRegister;
                         for (int i = 0; i < array_byte.Length; i++)
                         {
-                            if (_flags.ContainsKey(index + i))
+                            if (_flags.ContainsKey(firstFlag + i))
                             {
-                                _flags[index + i] = array_byte[i];
+                                _flags[firstFlag + i] = array_byte[i];
                             }
                             else
                             {
-                                _flags.Add(index + i, array_byte[i]);
+                                _flags.Add(firstFlag + i, array_byte[i]);
                             }
                         }
                         break;

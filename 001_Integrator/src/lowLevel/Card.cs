@@ -499,7 +499,7 @@ namespace Integrator.lowLevel
         /// </summary>
         public virtual void GenerateComandsForSheet(object sender, RoutedEventArgs e)
         {
-            Sheet sheet = sender as Sheet ?? ElementOfVisual(sender) as Sheet;
+            Sheet sheet = sender as Sheet ?? getElementByVisualComponent(sender as Control) as Sheet;
             if (sheet == null)
             {
                 return;
@@ -511,7 +511,7 @@ namespace Integrator.lowLevel
 
         public virtual void GenerateCommandsForTable(object sender, RoutedEventArgs e)
         {
-            Table<s_registr> table = sender as Table<s_registr> ?? ElementOfVisual(sender) as Table<s_registr>;
+            Table<s_registr> table = sender as Table<s_registr> ?? getElementByVisualComponent(sender as Control) as Table<s_registr>;
             if (table == null)
             {
                 return;
@@ -519,11 +519,6 @@ namespace Integrator.lowLevel
             _outparcel.ClearCommandsQueue();
             GenerateReadCommands(table.po_registr, _outparcel);
             enabledSending = true;
-        }
-
-        private Element ElementOfVisual(object sender)
-        {
-            return getElementByVisualComponent(sender as Control);
         }
 
         /// <summary>
