@@ -40,6 +40,9 @@ namespace Integrator.lowLevel
 
         public EM261k_23()
         {
+            // The map of this version reaches the archive registers (holding 578-587, input 74-77).
+            numberOfHoldRegisters = 600;
+            numberOfInputRegisters = 80;
             registrMapper = new EM_261_23_Mapper();
         }
 

@@ -269,8 +269,8 @@ namespace Integrator.lowLevel
         /// </summary>
         private void initReceive(Object sender, EventArgs e)
         {
-            access = (int)this.getDefaultRegisterValue(passWdREg);
-            jj = (int)this.getDefaultRegisterValue(numberReg);
+            access = (int)(uint)this.getDefaultRegisterValue(passWdREg);
+            jj = (int)(uint)this.getDefaultRegisterValue(numberReg);
             this.UpdateRightPanelContent();
             AddHandlerUpdate(updateRightPanel);
             DeleteHandlerUpdate(initReceive);
@@ -281,7 +281,7 @@ namespace Integrator.lowLevel
         public virtual void updateRightPanel(Object sender, System.EventArgs e)
         {
             s_registr diogniseReg = diagStartReg;
-            int diogniseRegVal = (int)this.getDefaultRegisterValue(diogniseReg);
+            int diogniseRegVal = (int)(uint)this.getDefaultRegisterValue(diogniseReg);
             for (int i = 0; 
                 i < diogniseRegValue.Length; 
                 i++)
@@ -294,7 +294,7 @@ namespace Integrator.lowLevel
 
             // проверим, не пришел ли новый пароль от счетчика
             s_registr accessReg = passWdREg;
-            int newAccess = (int)this.getDefaultRegisterValue(accessReg);
+            int newAccess = (int)(uint)this.getDefaultRegisterValue(accessReg);
             access = newAccess;
             // The controls can only be touched on the UI thread, so the update goes through the
             // panel's dispatcher. The captured access and jj are read when the delegate runs, not
