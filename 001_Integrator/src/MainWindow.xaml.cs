@@ -409,6 +409,7 @@ namespace Integrator
                 // The relative name is resolved against the working directory. A failure shows the
                 // system error dialog and is logged as an alarm.
                 p.StartInfo.FileName = "help.chm";
+                p.StartInfo.UseShellExecute = true;
                 p.Start();
             }
             catch (Exception ex)

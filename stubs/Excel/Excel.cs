@@ -36,9 +36,9 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbook(string path)
         {
             this.path = path;
-            // Opened from a stream: the templates end in .em3r/.em3rp, not .xlsx.
-            using (FileStream stream = File.OpenRead(path))
-                book = new XLWorkbook(stream);
+            // Read from a copy in memory: the templates end in .em3r/.em3rp, not .xlsx, and the
+            // file is written again on Save.
+            book = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
         }
 
         public Sheets Worksheets => new Sheets(book);
