@@ -999,14 +999,20 @@ namespace Integrator.lowLevel
 
         #region Excel protocols
         /// <summary>
-        /// Diagnostic protocol of the device from diag\diagnose_&lt;class&gt;.em3r into reports\.
+        /// Diagnostic protocol of the device into reports\ from diag\diagnose_&lt;class&gt;.em3r,
+        /// the template of this class or of the nearest base class that has one.
         /// </summary>
         public void CreateDiogniseProtocol(s_registr[] regs, object value)
         {
             string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            CreateExcelProtocol(Path.Combine(dir, "diag", "diagnose_" + GetType().Name + ".em3r"),
-                Path.Combine(dir, "reports", deviceName + " No-" + jj + " " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".xlsx"),
-                0, 1, false);
+            Type type = GetType();
+            while (type.BaseType != typeof(Card) && !File.Exists(Path.Combine(dir, "diag", "diagnose_" + type.Name + ".em3r")))
+            {
+                type = type.BaseType;
+            }
+            CreateExcelProtocol(Path.Combine(dir, "diag", "diagnose_" + type.Name + ".em3r"),
+                Path.Combine(dir, "reports", deviceName + " No" + jj + " " + DateTime.Now.ToString("dd-MM-yyyy HH-mm") + ".xlsx"),
+                1000, 1, false);
         }
 
         /// <summary>
