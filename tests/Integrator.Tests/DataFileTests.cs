@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using Integrator;
+using Integrator.HART;
 using Integrator.lowLevel;
 using Xunit;
 
@@ -29,5 +32,24 @@ public class DataFileTests
         Assert.Equal(ids, generator.AnalyzeExcelTemplate().OrderBy(i => i));
         Assert.True(File.Exists(result));
         File.Delete(result);
+    }
+
+    static Dictionary<e_hartCmd, HARTCommandNode> Commands(XmlNode description)
+    {
+        return description["HartCommandFormat"].ChildNodes.Cast<XmlNode>().Select(HARTCommandNode.render).ToDictionary(c => c.cmd);
+    }
+
+    [Fact]
+    public void HartDescriptionsGiveTheCommandsOfTheCode()
+    {
+        foreach (int revision in new[] { 6, 7 })
+        {
+            var definer = new HartDefinerXML(revision, "3F20");
+            Assert.NotNull(Commands(definer.getCommonDescription())[e_hartCmd.READ_UNIQUE_ID].findNodeByName("preambuleCountms"));
+            var specific = Commands(definer.getSpecificDescription());
+            Assert.All(Enum.GetValues<e_hartCmd>().Where(c => (int)c >= 128 || c == e_hartCmd.SET_UPPER_RANGE_VALUE), c => Assert.Contains(c, specific.Keys));
+            Assert.NotNull(specific[e_hartCmd.FIXED_CURR_CONTROL].findNodeByName("mode", true));
+        }
+        Assert.NotNull(new HartDefinerXML(7, "3F10").getSpecificDescription());
     }
 }
