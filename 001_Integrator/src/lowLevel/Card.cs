@@ -301,7 +301,10 @@ namespace Integrator.lowLevel
         /// </summary>
         public virtual void InitCard(XmlNode devNode)
         {
-            modbusId = devNode.Attributes["MB_ID"] != null ? devNode.Attributes["MB_ID"].Value : null;
+            // A card made under an alias of its file (another version that shares the file) has
+            // that alias as its Modbus id.
+            modbusId = version != null && FindCardType(version) == null ? version
+                : devNode.Attributes["MB_ID"] != null ? devNode.Attributes["MB_ID"].Value : null;
             deviceName = devNode.Attributes["caption"] != null ? devNode.Attributes["caption"].Value : null;
             _answer = new Answers(numberOfHoldRegisters, numberOfInputRegisters);
             _outparcel = new Parcel(Singleton_COMport.GetInstance())
