@@ -884,13 +884,14 @@ namespace Integrator
                         s_registr swf;
                         int group_num = 0;
                         // With several register blocks, each column reads its own block at row
-                        // offset i. With one block, the two columns read alternating values.
+                        // offset i - 1 (row 0 holds the names). With one block, the two columns
+                        // read alternating values.
                         // Column 1 takes prev+1 and the rest take prev, where prev steps by 2 per
                         // row starting at -2.
                         if (T.po_registr.Length > 1)
                         {
                             swf = T.po_registr[j];
-                            group_num = i;
+                            group_num = i - 1;
                         }
                         else
                         {
@@ -1186,7 +1187,7 @@ namespace Integrator
             //вырезаем строку с id
             version = version.Length > 1 ?
                 version.Substring(
-                version.IndexOf(founded.modBusId)).TrimEnd('\x00') : founded.modBusId;
+                version.IndexOf(tmpStr)).TrimEnd('\x00') : founded.modBusId;
             // The list is bound to the UI and this handler runs on the port's receive thread, so
             // the add is sent to the dispatcher.
             view.grid_Content.Dispatcher.BeginInvoke(DispatcherPriority.Normal,

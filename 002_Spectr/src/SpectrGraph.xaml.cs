@@ -558,9 +558,9 @@ namespace Spectr
 
             double step_y = chart_height / max_y;           //вычисляем шаг координатной сетки для нахождения одного пиксела
 
-            // Seven samples at steps of a fifth of the range, so the last one lies one step past
-            // the high bound. For example, 0..100 samples x = 0, 20, ..., 120.
-            for (int i = 0; i <= 6; i++)
+            // Six samples at steps of a fifth of the range, up to the high bound. For example,
+            // 0..100 samples x = 0, 20, ..., 100.
+            for (int i = 0; i <= 5; i++)
             {
                 double x = Xmin + i * step;
                 // Flips the curve into canvas coordinates so that the value max_y maps to y = 0,

@@ -11,7 +11,7 @@ using Integrator.lowLevel;
 namespace Integrator.Ext
 {
     /// <summary>
-    /// Tab that scans short addresses 128 to 190 on the chosen port, identifies the first device
+    /// Tab that scans short addresses 128 to 191 on the chosen port, identifies the first device
     /// that answers and hands the session to a HARTImplementation built for it.
     /// </summary>
     class HartExtension : Integrator.lowLevel.IProtocolExtension, IDisposable
@@ -182,8 +182,8 @@ namespace Integrator.Ext
 
         private void sendFindCommands()
         {
-            // Queues one READ_UNIQUE_ID per address from 128 to 190; 191 itself is not sent.
-            for (var i = (byte)128; i < 191; i++)
+            // Queues one READ_UNIQUE_ID per address from 128 to 191.
+            for (var i = (byte)128; i <= 191; i++)
             {
                 
                 _shortAddress = i;

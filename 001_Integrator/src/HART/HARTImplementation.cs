@@ -1365,10 +1365,9 @@ namespace Integrator.HART
             Grid.SetColumn(txtBlock, 0); Grid.SetRow(txtBlock, 0);
             view.Children.Add(txtBlock);
             view.cancel += (obj, args) => {
-                // Cancel sets the fixed current to 0, but the FIXED_CURR frame is built without
-                // data.
-                commandNodes[e_hartCmd.FIXED_CURR].findNodeByName("fixedcurrent").value = 0;
-                outParcel.TransparentSendCommand(generateCommand(e_hartCmd.FIXED_CURR));
+                // Cancel sets the fixed current back to 0.
+                commandNodes[e_hartCmd.FIXED_CURR].findNodeByName("fixedcurrent").value = 0d;
+                outParcel.TransparentSendCommand(generateCommand(e_hartCmd.FIXED_CURR, commandNodes[e_hartCmd.FIXED_CURR].generateDataToSend()));
             };
             return view;
         }

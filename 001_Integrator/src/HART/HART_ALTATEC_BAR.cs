@@ -243,10 +243,9 @@ namespace Integrator.HART
 
         private void Wnd_Closing(object sender, CancelEventArgs e)
         {
-            isClosing = true;
-
             if (!isClosing)
             {
+                isClosing = true;
                 base.stopPlay();
 
                 MessageBox.Show("Software is closing, please wait...");

@@ -380,7 +380,8 @@ namespace Integrator.HighLevel
 
         public void SetContent(CalibratorViewGrid view)
         {
-            // Runs on the UI thread, so it is safe to call from a communication thread.
+            // Runs on the UI thread, so it is safe to call from a communication thread; the wizard
+            // is shown with its first view.
             this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 if (view == null)
@@ -405,6 +406,7 @@ namespace Integrator.HighLevel
                 gridContent.Content = view;
                 view.MaxHeight = this.Height;
                 this.UpdateLayout();
+                this.Show();
             }
             ));
 

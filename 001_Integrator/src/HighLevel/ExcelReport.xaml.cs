@@ -145,15 +145,15 @@ namespace Integrator.HighLevel
                     Table<s_registr> table = (Table<s_registr>)forWrite[i];
                     // The number of rows is the byte quantity divided by the bytes per register. A
                     // single-register table interleaves its two columns, so the count is halved.
-                    // Example: quantity 8 and 2 bytes per register give 4, halved to 2. With <=
-                    // the loop then runs 3 times.
+                    // Example: quantity 8 and 2 bytes per register give 4, halved to 2, and the
+                    // loop runs 2 times.
                     var count = table.po_registr[0].i_quantity / table.po_registr[0].getCountBytesForRegs();
                     if (table.po_registr.Length == 1)
                         count = count / 2;
                     int countTable = 0;
-                    // rowI starts at -2 and steps by 2. For a single-register table, column 0
-                    // reads offsets -2, 0, 2 and column 1 reads -1, 1, 3.
-                    for (int rowI = -2; countTable <= count; countTable++, rowI += 2)
+                    // rowI starts at 0 and steps by 2. For a single-register table, column 0
+                    // reads offsets 0, 2 and column 1 reads 1, 3.
+                    for (int rowI = 0; countTable < count; countTable++, rowI += 2)
                     {
                         for (int j = 0; j < table.count; j++)
                         {
@@ -164,7 +164,7 @@ namespace Integrator.HighLevel
                             if (table.po_registr.Length > 1)
                             {
                                 reg = table.po_registr[j];
-                                row = rowNum;
+                                row = countTable;
                             }
                             else
                             {

@@ -147,8 +147,8 @@ namespace Integrator.HighLevel
         }
         private void Window_Closing_1(object sender, CancelEventArgs e)
         {
-            // Full event writing is switched off when the window closes.
-            log.isAllEventsWrite = false;
+            // The CRC, switched off for typed sends, is switched back on.
+            this.port.IsAddCRC32 = true;
         }
 
 

@@ -523,7 +523,7 @@ namespace Integrator.HighLevel
             Singleton_COMport io = Singleton_COMport.GetInstance();
             parcel = new Parcel (io){maxLenforInquire = this.maxLengthofInqure,IntervalOfSleep=SendTimeout, higestRegister=Int32.MaxValue};
             parcel.maxAttemptToSend = 200;
-            oldHandlerPort = io.handler;
+            if (oldHandlerPort == null) oldHandlerPort = io.handler;
             parcel.SetReceiver(parceIt);
             io.OnSendCommandEvent += (port_OnSendCommandEvent);
             parcel.allSended += ((parc,e) =>

@@ -118,8 +118,8 @@ namespace Integrator.lowLevel
         { 
             // Register 1 holds the high part in units of 10^9 and register 0 the low part; for
             // example high 2 and low 5 give 2000000005.
-            ulong tmp = (ulong)(((long)(int)_answer.getInteger32(regs[1].i_start, regs[1].type)) * 1000000000L +
-                ((int)_answer.getInteger32(regs[0].i_start, regs[0].type)));
+            ulong tmp = (ulong)(((long)(int)_answer.getInteger32(regs[1].i_start * s_registr.bytesBerRegister, regs[1].type)) * 1000000000L +
+                ((int)_answer.getInteger32(regs[0].i_start * s_registr.bytesBerRegister, regs[0].type)));
 
             int point_pos = (int)getDefaultRegisterValue(findRegister(START_POINT, e_type_func.READHOLD));
             double result;

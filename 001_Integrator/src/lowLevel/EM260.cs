@@ -774,17 +774,5 @@ namespace Integrator.lowLevel
             }
             else throw new Exception("Неверное значение зависимости периода колбаний");
         }
-        /// <summary>
-        /// Flag registers are addressed in registers, so the start is scaled by bytesBerRegister to
-        /// get a byte offset before the base lookup.
-        /// </summary>
-        public override object getDefaultRegisterValue(s_registr reg)
-        {
-            if (reg.type == e_type_func.READFLAG)
-            {
-                reg.i_start = reg.i_start * s_registr.bytesBerRegister;
-            }
-            return base.getDefaultRegisterValue(reg);
-        }
     }
 }

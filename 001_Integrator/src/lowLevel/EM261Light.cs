@@ -927,8 +927,8 @@ namespace Integrator.lowLevel
             temp[1] = temp_bytes[2];
             temp_bytes[3] = temp_bytes[1];
             temp_bytes[2] = temp_bytes[0];
-            temp_bytes[1] = temp[1];
-            temp_bytes[0] = temp[0];
+            temp_bytes[1] = temp[0];
+            temp_bytes[0] = temp[1];
             
             return temp_bytes;
         }

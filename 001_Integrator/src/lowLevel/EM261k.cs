@@ -172,35 +172,34 @@ namespace Integrator.lowLevel
         }
 
         /// <summary>
-        /// This only ANDs the existing value with a mask, so it can clear bits 3..5 but never set
-        /// them. The result reaches the requested mode only if the needed bits were already set.
-        /// The upper bits are cleared in every case.
+        /// Clears bits 3..5 and then ORs in mode times 8, leaving all other bits as they are. For
+        /// an out-of-range mode, only bits 0..2 are kept.
         /// </summary>
         public void setFreqOutMode_Bit345(s_registr[] regs, Object value)
         {
-            uint val1 = (uint)getDefaultRegisterValue(regs);
+            uint val1 = (uint)getDefaultRegisterValue(regs) & ~(uint)0x38;
             switch ((int)(double)value)
             {
                 case 0:
-                    val1 &= (uint)0x07;
+                    val1 |= (uint)0;
                     break;
                 case 1:
-                    val1 &= (uint)0x0F;
+                    val1 |= (uint)8;
                     break;
                 case 2:
-                    val1 &= (uint)0x17;
+                    val1 |= (uint)16;
                     break;
                 case 3:
-                    val1 &= (uint)0x1F;
+                    val1 |= (uint)24;
                     break;
                 case 4:
-                    val1 &= (uint)0x27;
+                    val1 |= (uint)32;
                     break;
                 case 5:
-                    val1 &= (uint)0x2F;
+                    val1 |= (uint)40;
                     break;
                 case 6:
-                    val1 &= (uint)0x37;
+                    val1 |= (uint)48;
                     break;
                default: val1 &= (uint)0x07;
                     break;
@@ -218,9 +217,8 @@ namespace Integrator.lowLevel
         public void setSettingZero(s_registr[] reg, Object value)
         {
             uint val1 = (uint)getDefaultRegisterValue(reg);
-            // The value must be a boxed int. A boxed double here would throw on the cast. A value
-            // of 1 sets bit 31, and any other value clears it.
-            uint val2 = ((int)value) == 1 ? val1 | (1u << 31) : val1 & (uint)(0x7FFFFFFF);
+            // A value of 1 sets bit 31, and any other value clears it.
+            uint val2 = Convert.ToInt32(value) == 1 ? val1 | (1u << 31) : val1 & (uint)(0x7FFFFFFF);
             setValueForSingleRegister(reg, val2);
         }
 

@@ -48,17 +48,16 @@ namespace Integrator.lowLevel
 		// функция записи
 		public void setValue(s_registr[] regs, object value)
 		{
-			// Function 6 frame: the value is truncated to 16 bits, and both the address and the
-			// value are written with BitConverter, so their byte order is the machine's, which is
-			// little-endian on the usual x86 targets.
+			// Function 6 frame: the value is truncated to 16 bits; address and value are sent
+			// high byte first.
 			short val = (short)(double)value;
 			ArrayList sendMessage = new ArrayList();
 			byte directFunction = 6;
 			sendMessage.Add(directFunction);
-			byte[] address = BitConverter.GetBytes((Int16)regs[0].i_start);
+			byte[] address = { (byte)(regs[0].i_start >> 8), (byte)regs[0].i_start };
 			byte add1 = address[0];
 			sendMessage.AddRange(address);
-			sendMessage.AddRange(BitConverter.GetBytes(val));
+			sendMessage.AddRange(new[] { (byte)(val >> 8), (byte)val });
 			_outparcel.SendHighPriorityCommandToDevice((byte[])sendMessage.ToArray(typeof(byte)));
 		}
 

@@ -254,8 +254,9 @@ namespace Integrator.lowLevel
                         new Action(
                             delegate()
                             {
-                                // Access is passed into the loader, and here it always equals 6.
-                                SaveLoadConst load = new SaveLoadConst(Mode.LOADHIDDEN, access, 6)
+                                // The buffer covers every holding register; access (6 here) is
+                                // passed as the level.
+                                SaveLoadConst load = new SaveLoadConst(Mode.LOADHIDDEN, numberOfHoldRegisters * s_registr.bytesBerRegister, access)
                                 {
                                     Owner = App.Current.MainWindow,
                                     path = dlg.FileName
@@ -409,7 +410,7 @@ namespace Integrator.lowLevel
         }
         protected virtual double getQmax()//получаем Qmax
         {
-            return (double)getDefaultRegisterValue(findRegister(start_weight_impulse, e_type_func.READHOLD));
+            return (double)getDefaultRegisterValue(findRegister(start_Qmax, e_type_func.READHOLD));
         }
         CalibratorViewGrid getCalibratorStep4(List<FrameworkElement> args)
         {

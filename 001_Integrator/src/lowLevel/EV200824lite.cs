@@ -228,7 +228,7 @@ namespace Integrator.lowLevel
     public void setSqFilterDataNewLite(s_registr[] regs, object value)
     {
       int medium = (int)getDefaultRegisterValue(this.findRegister(START_REGISTER_MEDIUM, e_type_func.READHOLD));
-      double tempConst = (double)getDefaultRegisterValue(this.findRegister(886, e_type_func.READHOLD));
+      double tempConst = (double)getDefaultRegisterValue(this.findRegister(START_FMAX, e_type_func.READHOLD));
 
       int minFlowReg = 60;
       int maxFlowReg = 62;
@@ -247,7 +247,7 @@ namespace Integrator.lowLevel
       setValueForSingleRegister(this.findRegister(filt5Reg, e_type_func.READHOLD), 0f);
       setValueForSingleRegister(this.findRegister(qmaxReg, e_type_func.READHOLD), 70000f);
       setValueForSingleRegister(this.findRegister(filt6Reg, e_type_func.READHOLD), 0f);
-      // Writes one more than the value read from register 886.
+      // Writes one more than fmax (register START_FMAX).
       setValueForSingleRegister(this.findRegister(filt7Reg, e_type_func.READHOLD), tempConst + 1);
     }
 

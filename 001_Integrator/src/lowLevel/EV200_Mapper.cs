@@ -183,7 +183,7 @@ namespace Integrator.lowLevel
             // versions below stay.
             mapHold.Clear();
             mapHold.Add("EV200_V810", baseMap);
-            mapHold.Add("EV824lite", baseMap);
+            mapHold.Add("EV200824lite", baseMap);
         }
     }
 

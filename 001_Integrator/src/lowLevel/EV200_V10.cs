@@ -610,7 +610,7 @@ namespace Integrator.lowLevel
             int curr = (int)getDefaultRegisterValue(regs);
             // The new field is shifted into bits 12 and up. The value arrives boxed as a double.
             int val = ((int)(double)value) << 12;                       //сдвиг влево
-            int result = (curr & 2047) | val;             // очистка старших битых (1В7Ч)и сложение с операндом 
+            int result = (curr & ~(15 << 12)) | val;             // очистка старших битых (1В7Ч)и сложение с операндом 
                                                                                                                                      // отредактированного представления значения
             setValueForSingleRegister(regs, result);
         }

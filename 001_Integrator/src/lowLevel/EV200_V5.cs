@@ -175,11 +175,9 @@ namespace Integrator.lowLevel
 
 	public object getQminW(s_registr[] regs)
 	{
-	    // The divisions below are integer divisions, so the fraction is dropped. For example, 45 /
-	    // 4 gives 11.
-	    int temp = (int)getDefaultRegisterValue(regs);
+	    double temp = (int)getDefaultRegisterValue(regs);
 	    double res;
-	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.Fd25) | (vers == version_v5.GP10050))
+	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
 	    {
 		res = temp / 4;
 	    }
@@ -1121,7 +1119,7 @@ namespace Integrator.lowLevel
 	    Kw = fs * Qair * 1.1;// КРАТНОСТЬ Qmax!
 
 	    // A new gas divider from the target Qair with a 1.1 margin. It never goes below 17.
-	    double RfsDivider_gas = (2.94912e+07 / (4 * (2 + SclkDiv * Kw))) - 1;
+	    double RfsDivider_gas = (2.94912e+07 / (4 * (2 + SclkDiv) * Kw)) - 1;
 	    s_registr[] reg = { findRegister(START_RFSDIV_GAS, e_type_func.READINPUT) };
 	    if (RfsDivider_gas < 17)
 	    {

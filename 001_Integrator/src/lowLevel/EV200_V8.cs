@@ -1995,8 +1995,7 @@ namespace Integrator.lowLevel
         protected override void SetTemperatureForCalibrator(double temperature = 25)
         {
             var register = findRegister(start_temperature, e_type_func.READHOLD);
-            // The register is always set to 2, whatever temperature is passed in.
-            setValueForSingleRegister(new[] { register }, 2);
+            setValueForSingleRegister(new[] { register }, temperature);
             _outparcel.Enabled = true;
         }
 
@@ -2171,9 +2170,9 @@ namespace Integrator.lowLevel
                 var kt = (double)getDefaultRegisterValue(findRegister(startFreqVibro, e_type_func.READHOLD));
                 var f = (double)getDefaultRegisterValue(findRegister(start_fmax, e_type_func.READHOLD));
                 object swtchFlwO = getSwitchOffKConvert(new[] { findRegister(startSwitchOnOff, e_type_func.READHOLD) });
-                double kconvert = (bool)swtchFlwO ? (double)getDefaultRegisterValue(findRegister(startKConvert, e_type_func.READHOLD)) : 1;
-                // Frequency matching Qmax. kconvert applies only when the switch bit is set, the
-                // reverse of getCalcFlow.
+                double kconvert = (bool)swtchFlwO ? 1 : (double)getDefaultRegisterValue(findRegister(startKConvert, e_type_func.READHOLD));
+                // Frequency matching Qmax. kconvert applies only when the switch-off bit is clear,
+                // as in getCalcFlow.
                 var fTOF_maxLF = Qmax / (kf * km * kd * kt * kconvert); //Qmax
                 // The fourth line filter covers from 5% above the Qmax frequency up to fmax. The
                 // first covers from 0 to 5% below the Qmin frequency.

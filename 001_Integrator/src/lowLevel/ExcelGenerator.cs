@@ -189,21 +189,21 @@ namespace Integrator.lowLevel
                             countRowInFrame /= 2;
                         }
 
-                        // l runs through countRowInFrame inclusive, so countRowInFrame+1 frames
-                        // are written. h starts at -2 and steps by 2, so the single-register
-                        // offsets are 0/1, 2/3 and so on.
-                        for (int l = 0, h = -2; l <= countRowInFrame;
+                        // l runs up to countRowInFrame, so countRowInFrame frames are written. h
+                        // starts at 0 and steps by 2, so the single-register offsets are 0/1, 2/3
+                        // and so on.
+                        for (int l = 0, h = 0; l < countRowInFrame;
                              l++)
                         {
-                            range = excelSheet.Cells[rowNum, columnToWrite + 1];
-                            curRange = excelSheet.Cells[rowNum, columnToWrite];
                             for (int k = 0; k < table.count; k++)
                             {
+                                range = excelSheet.Cells[rowNum, columnToWrite + 1];
+                                curRange = excelSheet.Cells[rowNum, columnToWrite];
                                 s_registr tmpReg = table.po_registr.Length > 1 ? table.po_registr[k] : table.po_registr[0];
-                                int tmpRow = rowNum;
+                                int tmpRow = l;
                                 if (table.po_registr.Length > 1)
                                 {
-                                    tmpRow = rowNum;
+                                    tmpRow = l;
                                 }
                                 else if (k == 1)
                                 {

@@ -133,9 +133,9 @@ namespace Integrator.lowLevel
             SetHandlerName = (node.Attributes["sethandler"] != null)
                     ? node.Attributes["sethandler"].Value : null;
             // for labels
-            if (node.Attributes["colspan"] != null) int.Parse(node.Attributes["colspan"].Value);
+            if (node.Attributes["colspan"] != null) colspan = int.Parse(node.Attributes["colspan"].Value);
             // for labels
-            if (node.Attributes["rowspan"] != null) int.Parse(node.Attributes["rowspan"].Value);
+            if (node.Attributes["rowspan"] != null) rowspan = int.Parse(node.Attributes["rowspan"].Value);
             // зависимые, чтобы блокировать каждую часть
             if (node[node.Name + ".depends"] != null)
             {
@@ -372,7 +372,7 @@ namespace Integrator.lowLevel
             }
             if (this.pi_rowspan != 0)
             {
-                Grid.SetRowSpan(myCheckBox, this.pi_colspan);
+                Grid.SetRowSpan(myCheckBox, this.pi_rowspan);
             }
             Grid.SetRow(myCheckBox, this._row);
             Grid.SetColumn(myCheckBox, this.col);

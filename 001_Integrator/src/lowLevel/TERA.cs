@@ -30,10 +30,9 @@ namespace Integrator.lowLevel
         }
 
         /// <summary>
-        /// The sum is seeded with the current flow while the count starts at 0, so the first mean
-        /// is (seed + first reading) / 1.
+        /// The sum and the count both start at 0, so the first mean is the first reading.
         /// </summary>
-        public void calcAverageStart(s_registr[] regs,object value) { pointCount = 0; summFlow = (double)getDefaultRegisterValue(findRegister(0, e_type_func.READHOLD)); isCalculating = true; }
+        public void calcAverageStart(s_registr[] regs,object value) { pointCount = 0; summFlow = 0; isCalculating = true; }
         public object updatePointCount(s_registr[] regs) { if (isCalculating) return pointCount; return 0; }
 
         

@@ -313,6 +313,10 @@ namespace Integrator.lowLevel
       this._outparcel.ClearCommandsQueue();
       this._outparcel.ClearHighPriorityQueue();
       Card.GenerateReadCommands(regs.ToArray(), _outparcel);
+      // The first update after the reads is analysed once.
+      EventHandler once = null;
+      once = (s, a) => { DeleteHandlerUpdate(once); analyzeParamCalc(s, a); };
+      AddHandlerUpdate(once);
       this.enabledSending = true;
     }
 
@@ -489,7 +493,7 @@ namespace Integrator.lowLevel
       SimpleElement<s_registr> mult_heptanElem = (SimpleElement<s_registr>)this.getElementById(283);
       double heptan = (double)n_heptanElem.updateHandler(n_heptanElem.po_registr) + (double)i_heptanElem.updateHandler(i_heptanElem.po_registr) + (double)mult_heptanElem.updateHandler(mult_heptanElem.po_registr);
       summ += heptan;
-      if (butan > 0.5 || butan < 0)
+      if (heptan > 0.5 || heptan < 0)
       {
         errors.Add(txtManager.GetText("wrongValueButan") + txtManager.GetText("wrongDens"));
       }
