@@ -25,13 +25,19 @@ public class CardTests
 
     static byte[] Frame(params int[] bytes) { return bytes.Select(b => (byte)b).ToArray(); }
 
-    [Fact]
-    public void FactoryBuildsTheTreeOfASimulatedCard()
+    static Card LoadSimulated()
     {
         string path = Path.Combine(Path.GetTempPath(), "card_" + Guid.NewGuid() + ".xml");
         File.WriteAllText(path, Xml);
         Card card = Card.CardFactory("SimpleDev_sim", path);
         File.Delete(path);
+        return card;
+    }
+
+    [Fact]
+    public void FactoryBuildsTheTreeOfASimulatedCard()
+    {
+        Card card = LoadSimulated();
 
         Assert.IsType<SimpleDev>(card);
         Assert.Same(card, Card.getInstance());
@@ -144,10 +150,7 @@ public class CardTests
     [Fact]
     public void SimulatedCardShowsTheRecordedState()
     {
-        string path = Path.Combine(Path.GetTempPath(), "card_" + Guid.NewGuid() + ".xml");
-        File.WriteAllText(path, Xml);
-        Card card = Card.CardFactory("SimpleDev_sim", path);
-        File.Delete(path);
+        Card card = LoadSimulated();
         byte[] map3 = new byte[20000];
         map3[28] = 0x01; map3[29] = 0x2C;
         var state = new SimulatingState(map3, new byte[20000], new Dictionary<int, byte[]>());
