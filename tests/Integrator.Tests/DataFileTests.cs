@@ -25,6 +25,7 @@ public class DataFileTests
     [InlineData("testimitation_EM261Light.em3r", new[] { 683 })]
     [InlineData("testimitation_EM263.em3r", new[] { 683 })]
     [InlineData("testimitation_EV200_V816.em3rp", new[] { 212, 315 })]
+    [InlineData("diagnose_EV200_v809.em3r", new[] { 12, 212, 213, 250, 251, 500, 503, 506, 510 })]
     public void TemplatesNameTheElementsToExport(string template, int[] ids)
     {
         string result = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
