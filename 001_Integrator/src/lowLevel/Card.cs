@@ -98,9 +98,7 @@ namespace Integrator.lowLevel
         {
             try
             {
-                bool sim = className.EndsWith(SIM_SUFFIX);
-                string name = sim ? className.Substring(0, className.Length - SIM_SUFFIX.Length) : className;
-                Type type = FindCardType(name);
+                Type type = FindCardType(WithoutSimSuffix(className));
                 if (pathXml == null && type != null)
                 {
                     pathXml = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), CARDS_FOLDER,
@@ -138,14 +136,18 @@ namespace Integrator.lowLevel
         /// </summary>
         private static Card CreateCard(string className, XmlNode root)
         {
-            bool sim = className.EndsWith(SIM_SUFFIX);
-            string name = sim ? className.Substring(0, className.Length - SIM_SUFFIX.Length) : className;
+            string name = WithoutSimSuffix(className);
             Type type = FindCardType(name) ?? FindCardType(root.Attributes["className"].Value);
             Card card = (Card)Activator.CreateInstance(type, true);
-            card.isSim = sim;
+            card.isSim = name != className;
             card.version = name;
             instance = card;
             return card;
+        }
+
+        private static string WithoutSimSuffix(string className)
+        {
+            return className.EndsWith(SIM_SUFFIX) ? className.Substring(0, className.Length - SIM_SUFFIX.Length) : className;
         }
 
         private static Type FindCardType(string name)
