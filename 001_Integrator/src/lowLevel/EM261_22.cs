@@ -257,7 +257,7 @@ namespace Integrator.lowLevel
         /// <summary>
         /// index is 0 to 3 within the byte array returned for the register; a larger index throws.
         /// </summary>
-        int GetByteValue(s_registr reg, int index)
+        protected int GetByteValue(s_registr reg, int index)
         {
             return _answer.GetRegisterByte(reg.i_start, reg.i_quantity, reg.type)[index];
         }
@@ -265,7 +265,7 @@ namespace Integrator.lowLevel
         /// Read-modify-write: the other bytes keep their last read values, so a stale answer writes
         /// stale neighbours back.
         /// </summary>
-        byte[] SetByteValue(s_registr reg, int index, byte value) {
+        protected byte[] SetByteValue(s_registr reg, int index, byte value) {
             byte[] oldVal = _answer.GetRegisterByte(reg.i_start, reg.i_quantity, reg.type);
             oldVal[index] = value;
             // Passes the bytes through the BYTE conversion so they are in the order

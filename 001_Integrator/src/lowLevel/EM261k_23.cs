@@ -64,7 +64,7 @@ namespace Integrator.lowLevel
         /// </summary>
         protected object GetByteValue(s_registr[] regs, int index)
         {
-            return (int)_answer.GetRegisterByte(regs[0].i_start, regs[0].i_quantity, regs[0].type)[index];
+            return GetByteValue(regs[0], index);
         }
 
         /// <summary>
@@ -72,9 +72,7 @@ namespace Integrator.lowLevel
         /// </summary>
         protected void SetByteValue(s_registr[] regs, int index, byte value)
         {
-            byte[] bytes = _answer.GetRegisterByte(regs[0].i_start, regs[0].i_quantity, regs[0].type);
-            bytes[index] = value;
-            setByteValueForRegister(regs, ConvertToByteArray(e_type_val.BYTE, bytes));
+            setByteValueForRegister(regs, SetByteValue(regs[0], index, value));
         }
 
         /// <summary>
