@@ -1,8 +1,10 @@
 // Stand-in for the Excel COM interop (Microsoft.Office.Interop.Excel): Excel is a host program that
 // the program drives over COM, and its interop assembly is not served by any registry here. Only
 // the members that the program calls are here; workbooks are really read and written through
-// ClosedXML. Where Excel is installed, its real interop assembly takes this project's place.
+// ClosedXML. Excel shows a workbook once the application is made visible; here making it visible
+// saves every workbook still open through it to its file instead.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using ClosedXML.Excel;
 
@@ -10,7 +12,19 @@ namespace Microsoft.Office.Interop.Excel
 {
     public class Application
     {
-        public bool Visible { get; set; }
+        private bool visible;
+
+        public bool Visible
+        {
+            get { return visible; }
+            set
+            {
+                visible = value;
+                if (value)
+                    foreach (Workbook book in Workbooks.Opened.ToArray())
+                        book.Save();
+            }
+        }
 
         public Workbooks Workbooks { get; } = new Workbooks();
 
@@ -19,12 +33,16 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Workbooks
     {
+        internal readonly List<Workbook> Opened = new List<Workbook>();
+
         public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null,
             object Password = null, object WriteResPassword = null, object IgnoreReadOnlyRecommended = null,
             object Origin = null, object Delimiter = null, object Editable = null, object Notify = null,
             object Converter = null, object AddToMru = null, object Local = null, object CorruptLoad = null)
         {
-            return new Workbook(Filename);
+            Workbook book = new Workbook(Filename, this);
+            Opened.Add(book);
+            return book;
         }
     }
 
@@ -32,10 +50,12 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly string path;
         private readonly XLWorkbook book;
+        private readonly Workbooks owner;
 
-        internal Workbook(string path)
+        internal Workbook(string path, Workbooks owner)
         {
             this.path = path;
+            this.owner = owner;
             // Read from a copy in memory: the templates end in .em3r/.em3rp, not .xlsx, and the
             // file is written again on Save.
             book = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
@@ -45,14 +65,18 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Save()
         {
-            using (FileStream stream = File.Create(path))
-                book.SaveAs(stream);
+            // Saved through a fresh stream each time and only then written, so every save writes
+            // the whole workbook and a failed save leaves the file as it was.
+            MemoryStream stream = new MemoryStream();
+            book.SaveAs(stream);
+            File.WriteAllBytes(path, stream.ToArray());
         }
 
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
         {
             if (SaveChanges is bool save && save)
                 Save();
+            owner.Opened.Remove(this);
             book.Dispose();
         }
     }

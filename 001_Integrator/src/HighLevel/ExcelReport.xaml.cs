@@ -253,16 +253,16 @@ namespace Integrator.HighLevel
             if (excelApp!=null)
         	    {
         		foreach (Range cell in cellsToWrite)
-        			System.Runtime.InteropServices.Marshal.ReleaseComObject(cell);
-        		System.Runtime.InteropServices.Marshal.ReleaseComObject(excelSheet);
+        			if (System.Runtime.InteropServices.Marshal.IsComObject(cell)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cell);
+        		if (System.Runtime.InteropServices.Marshal.IsComObject(excelSheet)) System.Runtime.InteropServices.Marshal.ReleaseComObject(excelSheet);
         		excelSheet = null;
         		// The workbook is closed without saving. Every path that reaches here has already
         		// saved when a save was wanted.
         		excelBook.Close(false, Type.Missing, Type.Missing);
-        		System.Runtime.InteropServices.Marshal.ReleaseComObject(excelBook);
+        		if (System.Runtime.InteropServices.Marshal.IsComObject(excelBook)) System.Runtime.InteropServices.Marshal.ReleaseComObject(excelBook);
         		excelBook = null;
         		excelApp.Quit();
-        		System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+        		if (System.Runtime.InteropServices.Marshal.IsComObject(excelApp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
         		excelApp = null;
         	    }
             reportInstance = null;

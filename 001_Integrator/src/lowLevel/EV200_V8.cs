@@ -472,8 +472,7 @@ namespace Integrator.lowLevel
                 byte[] bytes = ConvertToByteArray(e_type_val.INT32, pswds[i]);
                 dict.Add(regs[i], bytes);
             }
-            // The serial number becomes the default file name. The dialog adds DefaultExt and
-            // ".txt" is appended again, so the saved file can end in ".txt.txt".
+            // The serial number becomes the default file name; the dialog adds DefaultExt.
             var serial = (int)getDefaultRegisterValue(findRegister(START_SERIALNUM, e_type_func.READHOLD));
             var sfdialog = new SaveFileDialog { DefaultExt = ".txt", FileName = serial.ToString(CultureInfo.InvariantCulture) };
             // ShowDialog returns a nullable bool; .Value is false on cancel, and then neither the
@@ -482,7 +481,7 @@ namespace Integrator.lowLevel
             {
                 // The passwords are saved to the file before the write command is queued, so they
                 // stay on record even if the device later rejects the write.
-                using (var outStream = new StreamWriter(sfdialog.FileName + ".txt"))
+                using (var outStream = new StreamWriter(sfdialog.FileName))
                 {
                     for (int i = 0; i < pswds.Length; i++)
                     {

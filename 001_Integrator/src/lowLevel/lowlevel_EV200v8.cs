@@ -495,7 +495,7 @@ namespace Integrator.lowLevel
       summ += heptan;
       if (heptan > 0.5 || heptan < 0)
       {
-        errors.Add(txtManager.GetText("wrongValueButan") + txtManager.GetText("wrongDens"));
+        errors.Add(txtManager.GetText("wrongValueHeptan") + txtManager.GetText("wrongDens"));
       }
 
       // All components together must total 0.999499..1. Example: fractions summing to 0.9994 fail
