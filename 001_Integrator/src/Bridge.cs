@@ -270,20 +270,21 @@ namespace Integrator
                 controllerModBus.SwitchOnNormalPlay();
             }
         }
-        public void changeTimeInterval(int timeInterval, string ComPortName=null, string BaudRate = null)
+        public void changeTimeInterval(int timeInterval, string ComPortName=null, string BaudRate = null, StopBits stopBits = StopBits.One, Parity parity = Parity.None)
         {
-            // The port is reconfigured only when both name and baud rate are given. It then always
-            // gets one stop bit and no parity, replacing what SearchDevices set.
+            // The port is reconfigured only when both name and baud rate are given, with the line
+            // settings chosen on the Connection tab.
             if(ComPortName!=null && BaudRate != null)
             {
-                Singleton_COMport.GetInstance().Setting(ComPortName, Int32.Parse(BaudRate), StopBits.One, Parity.None);
+                Singleton_COMport.GetInstance().Setting(ComPortName, Int32.Parse(BaudRate), stopBits, parity);
             }
             controllerModBus.TimeInterval = timeInterval;
         }
         public void closing()
         {
-            // Stops an active recording when the window closes.
+            // Stops an active recording and writes the settings when the window closes.
             if (controllerModBus.rec) controllerModBus.stopRec();
+            Config.GetInstance().Dispose();
         }
         /// <summary>
         /// Prefers a (MainWindow, IParcel) constructor and falls back to a parameterless one. With

@@ -33,7 +33,8 @@ namespace Integrator
         }
 
         /// <summary>
-        /// Changes reach disk only through Dispose or this finalizer.
+        /// Changes reach disk through Dispose, called when the main window closes, or this
+        /// finalizer.
         /// </summary>
         ~Config(){
             if (xmlDocument!=null)

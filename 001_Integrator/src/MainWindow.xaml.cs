@@ -548,7 +548,7 @@ namespace Integrator
             // config key.
             if ((isParse && (val > MIN_TIMEINTERVAL) && (val < MAX_TIMEINTERVAL)) || val == 99999)
             {
-                bridge.changeTimeInterval(val, Com_ComPort.Text, Com_BaudRate.Text);
+                bridge.changeTimeInterval(val, Com_ComPort.Text, Com_BaudRate.Text, Com_stopBit.SelectedIndex == 0 ? System.IO.Ports.StopBits.One : System.IO.Ports.StopBits.Two, (System.IO.Ports.Parity)Com_parityBit.SelectedIndex);
                 Config cfg = Config.GetInstance();
                 cfg.SaveConfigValue("interval", val.ToString());
                 WrongValueBox(sender as TextBox, true);

@@ -39,6 +39,8 @@ namespace Integrator.HighLevel
         public Log()
         {
             InitializeComponent();
+            port.OnSendCommandEvent += port_OnSendCommandEvent;
+            port.OnReceiveEvent += port_OnReceiveEvent;
         }
         /// <summary>
         /// Установка параметров порта
@@ -47,11 +49,9 @@ namespace Integrator.HighLevel
         /// <param name="bd">Скорость</param>
         public void setPortSettings(string portName, string bd)
         {
-            // The port is configured only when the name contains "COM", but the receive handler is
-            // subscribed on every call.
+            // The port is configured only when the name contains "COM".
             if (portName.IndexOf("COM") >= 0)
                 port.Setting(portName, int.Parse(bd), System.IO.Ports.StopBits.One, System.IO.Ports.Parity.None);
-            port.OnReceiveEvent += new SendEvent(port_OnReceiveEvent);
         }
 
         
@@ -149,6 +149,8 @@ namespace Integrator.HighLevel
         {
             // The CRC, switched off for typed sends, is switched back on.
             this.port.IsAddCRC32 = true;
+            port.OnSendCommandEvent -= port_OnSendCommandEvent;
+            port.OnReceiveEvent -= port_OnReceiveEvent;
         }
 
 

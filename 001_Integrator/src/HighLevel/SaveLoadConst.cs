@@ -845,8 +845,9 @@ namespace Integrator.HighLevel
         {
             _mode = Mode.VERIFY;
             ArrayList regsToInquire = new ArrayList();
-            if(_cardToDo==null)
-            Load();
+            // A file of another device is refused by Load, which logs why; verification ends here.
+            if(_cardToDo==null && !Load())
+            return;
             foreach (var item in _cardToDo)
             {
                 regsToInquire.AddRange(item._regs);

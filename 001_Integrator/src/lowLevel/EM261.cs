@@ -156,7 +156,7 @@ namespace Integrator.lowLevel
                         BorderThickness = new Thickness(0),
                         MinWidth = 20,
                         MinHeight = 20,
-
+                        Tag = i,
                     };
                     bb.Click += diogBut_Click;
                     Singleton_TextHandler STH = Singleton_TextHandler.GetInstance();
@@ -190,21 +190,20 @@ namespace Integrator.lowLevel
             for (int i = 0; i < gr.Children.Count; i++) //whant found current button of "i"
             {
 
-                // The match index i is the button's position among the grid children, not its bit
-                // number, so after skipped bits the text keys differ from the tooltip keys set at
-                // creation.
+                // The text keys take the bit number kept in the button's Tag, not its position
+                // among the grid children, so they match the tooltip keys set at creation.
                 if (sender.Equals(gr.Children[i]))
                 {
                     Singleton_TextHandler STH = Singleton_TextHandler.GetInstance();
                     TextBlock txb = new TextBlock
                     {
                         TextWrapping = TextWrapping.WrapWithOverflow,
-                        Text = STH.GetText("diogniseTipContentEM261" + i),
+                        Text = STH.GetText("diogniseTipContentEM261" + ((Button)sender).Tag),
                         Background = Brushes.White,
                         Margin = new Thickness(10),
                         Padding = new Thickness(5)
                     };
-                    string title = STH.GetText("diogniseToolTipEM261" + i);
+                    string title = STH.GetText("diogniseToolTipEM261" + ((Button)sender).Tag);
                     InformationWnd inform = new InformationWnd(title, txb, InformationWndType.INFO)
                     {
                         Title = title,

@@ -166,6 +166,7 @@ namespace Integrator.lowLevel
                     but.BorderThickness = new Thickness(0);
                     but.MinWidth = 20;
                     but.MinHeight = 20;
+                    but.Tag = i;
                     but.Click += new RoutedEventHandler(diogBut_Click);
                     Singleton_TextHandler text = Singleton_TextHandler.GetInstance();
                     // Tooltip text is looked up from the most specific model key to the most

@@ -146,8 +146,10 @@ namespace Integrator.lowLevel
         {
             SpectrGraph spectr_gr = (SpectrGraph)visualComponent;
             Point value = (Point)getAxisMaxValues();
-            // Unlike creation, this sets max_y even when it is 0, and max_x is not refreshed here.
-            spectr_gr.max_y = value.Y;
+            // As at creation, max_y is set only when a top is given, so otherwise the axis follows
+            // each frame's peak; max_x is not refreshed here.
+            if (value.Y > 0)
+                spectr_gr.max_y = value.Y;
 
         
             Card card = Card.getInstance();

@@ -324,7 +324,7 @@ namespace Integrator.lowLevel
                 {
                     Content = (sender as Card).version + " - " + Devices.active_addr.ToString(),
                     FontWeight = FontWeights.Bold,
-                    Style = (Style)Application.Current.Resources["Devicthisabthis"]
+                    Style = (Style)Application.Current.Resources["DeviceLabel"]
                 };
          // One row is added per caption and one per element, so the grid grows with every card.
          _wnd.grid_Content.RowDefinitions.Add(new RowDefinition());

@@ -305,7 +305,7 @@ namespace Integrator.lowLevel
             {
                 l.ToolTip = new TextBlock() { Text = this.toolTip, TextWrapping = TextWrapping.WrapWithOverflow, Width = 200 };
             }
-            l.Style = (Style)Application.Current.Resources["Devicthisabthis"];
+            l.Style = (Style)Application.Current.Resources["DeviceLabel"];
             if (this.pi_colspan > 1)
             {
                 Grid.SetColumnSpan(l, this.pi_colspan);

@@ -131,7 +131,8 @@ namespace Integrator.lowLevel
 
         public void Open()
         {
-            comport.Open();
+            if (!comport.IsOpen)
+                comport.Open();
         }
         public void Close()
         {
