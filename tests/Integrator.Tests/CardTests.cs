@@ -55,7 +55,7 @@ public class CardTests
     [Fact]
     public void ReadCommandsMergeAdjacentRangesAndSplitLongOnes()
     {
-        var parcel = new Parcel(new MemoryPort()) { maxLenforInquire = 10 };
+        var parcel = new Parcel(new MemoryPort()) { maxLenforInquire = 10, IntervalOfSleep = 1000000 };
         Card.GenerateReadCommands(new[] {
             new s_registr { i_start = 14, i_quantity = 1, type = e_type_func.READHOLD },
             new s_registr { i_start = 10, i_quantity = 2, type = e_type_func.READHOLD },

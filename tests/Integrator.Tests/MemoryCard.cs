@@ -3,6 +3,9 @@ using System.Linq;
 using System.Xml;
 using Integrator.lowLevel;
 
+// The program keeps its card, port and logs in singletons, so the tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// A device driver with no handlers of its own whose send queue talks to a MemoryPort; it starts
 /// polling as SimpleDev does. The protected members of Card that the tests drive are opened here.
