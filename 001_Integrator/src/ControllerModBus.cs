@@ -1490,8 +1490,10 @@ namespace Integrator
             #region Событие обработчики обычные
 
             wizard.Owner = Application.Current.MainWindow;
-            wizard.SetContent(card.getCalibratorStep(0, new CalibratorButtonClickArgs()));
+            SetCalibratorStep(0, new CalibratorButtonClickArgs());
             wizard.next += new CalibratorButtonClick(this.wizard_next);
+            // "No" goes on to the next step, as Next does.
+            wizard.no += new CalibratorButtonClick(this.wizard_next);
             wizard.Closing += new CancelEventHandler(this.wizard_Closing);
             #endregion
             #region Событие обработчики от карты
@@ -1513,15 +1515,15 @@ namespace Integrator
         private void wizard_skip(object sender, CalibratorButtonClickArgs e)
         {
             Calibrator wizard = Calibrator.GetInstance();
-            // Skip and the card's next-view event move two steps ahead, Next moves one, and repeat
-            // shows the same step again.
-            wizard.SetContent(card.getCalibratorStep(wizard.currentStep + 2, e));
+            // Skip moves two steps ahead and Next one; the card's next-view event moves on from the
+            // step that runs, and repeat shows the last screen again.
+            SetCalibratorStep(wizard.currentStep + 2, e);
         }
 
         private void card_repeatCalibratorStep(object sender, EventArgs e)
         {
             Calibrator wizard = Calibrator.GetInstance();
-            wizard.SetContent(card.getCalibratorStep(wizard.currentStep, new CalibratorButtonClickArgs()));
+            SetCalibratorStep(wizard.currentStep, new CalibratorButtonClickArgs());
         }
 
         private void wizard_finish(object sender, CalibratorButtonClickArgs e)
@@ -1535,8 +1537,7 @@ namespace Integrator
 
         private void card_nextCalibratorViewNew(object sender, EventArgs e)
         {
-            Calibrator wizard = Calibrator.GetInstance();
-            wizard.SetContent(card.getCalibratorStep(wizard.currentStep + 2, new CalibratorButtonClickArgs()));
+            SetCalibratorStep(calibratorStep + 1, new CalibratorButtonClickArgs());
         }
 
         /// <summary>
@@ -1546,6 +1547,9 @@ namespace Integrator
         /// <param name="e"></param>
         private void wizard_Closing(object sender, CancelEventArgs e)
         {
+            // The card's events are let go here, so the next wizard does not get them twice.
+            card.nextCalibratorView -= new EventHandler(this.card_nextCalibratorViewNew);
+            card.repeatCalibratorStep -= new EventHandler(this.card_repeatCalibratorStep);
             SwitchOnNormalPlay();
             card.CalibratorClose();
         }
@@ -1553,7 +1557,22 @@ namespace Integrator
         private void wizard_next(object sender, CalibratorButtonClickArgs e)
         {
             Calibrator wizard = Calibrator.GetInstance();
-            wizard.SetContent(card.getCalibratorStep(wizard.currentStep + 1, e));
+            SetCalibratorStep(wizard.currentStep + 1, e);
+        }
+
+        /// <summary>
+        /// The step that runs: a step whose screen comes later, from a reply or a dialog, gives no
+        /// view, and the wizard then shows the wait view with the number of the last screen.
+        /// </summary>
+        private int calibratorStep;
+
+        private void SetCalibratorStep(int stepNum, CalibratorButtonClickArgs e)
+        {
+            calibratorStep = stepNum;
+            CalibratorViewGrid view = card.getCalibratorStep(stepNum, e);
+            if (view != null)
+                calibratorStep = view.stepNo;
+            Calibrator.GetInstance().SetContent(view);
         }
         #endregion
         #endregion

@@ -91,6 +91,18 @@ public class DeviceJobTests
     }
 
     [Fact]
+    public void Ev205v5CalibratorTakesQmaxFromItsRegister()
+    {
+        byte[] map = new byte[200];
+        Driver.Put(map, 60, BitConverter.GetBytes(120f));
+        Driver.Put(map, 4, BitConverter.GetBytes((short)3600));
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(502, 60) + Driver.Edit(505, 4, "INT"), map);
+        typeof(EV200).GetField("start_Qmax", Driver.Any).SetValue(card, 60);
+        typeof(EV200).GetField("start_weight_impulse", Driver.Any).SetValue(card, 4);
+        Assert.Equal(120.0, Driver.Call(card, "calculateQmax"));
+    }
+
+    [Fact]
     public void SpectrumArchiveKeepsTheLastFramesNewestFirst()
     {
         var archive = new Spectr.Archive();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -52,6 +53,35 @@ static class Driver
     public static byte[][] Queue(Card card, string queue = "highPriorityCom")
     {
         return ((ArrayList)typeof(Parcel).GetField(queue, Any).GetValue(ParcelOf(card))).Cast<byte[]>().Select(f => f.Skip(1).ToArray()).ToArray();
+    }
+
+    /// <summary>
+    /// The update handlers that a driver's constructors register by element id
+    /// (UpdateHandler.Add(id, method) or UpdateHandler[id] = method), read from their IL, since
+    /// those constructors cannot run here. A subclass's registration wins over its base's.
+    /// </summary>
+    public static Dictionary<int, MethodInfo> UpdateHandlers(Type driver)
+    {
+        var handlers = new Dictionary<int, MethodInfo>();
+        for (Type type = driver; type != typeof(Card); type = type.BaseType)
+            foreach (ConstructorInfo ctor in type.GetConstructors(Any))
+            {
+                byte[] il = ctor.GetMethodBody().GetILAsByteArray();
+                for (int p = 3; p + 6 <= il.Length; p++)
+                {
+                    // ldarg.0, ldftn method; or ldarg.0, dup, ldvirtftn method; the id is loaded just before.
+                    int q = il[p] == 0xFE && il[p + 1] == 0x06 && il[p - 1] == 0x02 ? p - 1
+                        : il[p] == 0xFE && il[p + 1] == 0x07 && il[p - 1] == 0x25 && il[p - 2] == 0x02 ? p - 2 : -1;
+                    if (q < 0) continue;
+                    int id = q >= 5 && il[q - 5] == 0x20 ? BitConverter.ToInt32(il, q - 4)
+                        : il[q - 2] == 0x1F ? (sbyte)il[q - 1] : il[q - 1] >= 0x16 && il[q - 1] <= 0x1E ? il[q - 1] - 0x16 : -1;
+                    var method = type.Module.ResolveMethod(BitConverter.ToInt32(il, p + 2)) as MethodInfo;
+                    // Event handlers and screens there have window types in their signatures.
+                    try { if (id >= 0 && method != null && method.ReturnType == typeof(object) && method.GetParameters().Length == 1) handlers.TryAdd(id, method); }
+                    catch (System.IO.FileNotFoundException) { }
+                }
+            }
+        return handlers;
     }
 
     public static object Call(object target, string method, params object[] args)

@@ -451,6 +451,13 @@ namespace Integrator.HART
             Grid.SetColumn(receive_indicator, 2);
             Grid.SetRow(receive_indicator, 1);
             tabGrid.Children.Add(receive_indicator);
+
+            /*4-20 mA calibration*/
+            Button calibrateBtn = new Button() { Content = textHandler.GetText("hartcalibration"), Name = "callibrateBtn" };
+            calibrateBtn.Click += Calibrate_Click;
+            Grid.SetColumn(calibrateBtn, 0);
+            Grid.SetRow(calibrateBtn, 3);
+            tabGrid.Children.Add(calibrateBtn);
         }
 
 		/// <summary>
@@ -1267,6 +1274,8 @@ namespace Integrator.HART
         private void Calibrate_Click(object sender, RoutedEventArgs e)
         {
             Singleton_TextHandler text_hndl = Singleton_TextHandler.GetInstance();
+            // The button stays off until the wizard closes.
+            ((Button)sender).IsEnabled = false;
 
             CalibratorViewGrid view_one = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.NEXT });
             TextBlock txtBlock = new TextBlock();

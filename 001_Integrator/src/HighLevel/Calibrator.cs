@@ -42,7 +42,8 @@ namespace Integrator.HighLevel
     public class CalibratorViewGrid : Grid
     {
         /// <summary>
-        /// Never set in the shown code, so it stays 0 unless a caller assigns it.
+        /// The wizard step of this screen, set by the card that builds it. The shared wait view
+        /// takes the number of the screen it replaces.
         /// </summary>
         public Int32 stepNo;
         private StackPanel buttonPanel;
@@ -415,6 +416,7 @@ namespace Integrator.HighLevel
         private void View_no(object sender, CalibratorButtonClickArgs e)
         {
             if (no != null) no(sender, e);
+            waitView.stepNo = currentView.stepNo;
             currentView = waitView;
             gridContent.Content = waitView;
         }
@@ -422,6 +424,7 @@ namespace Integrator.HighLevel
         private void view_yes(object sender, CalibratorButtonClickArgs e)
         {
             if (yes != null) yes(sender, new CalibratorButtonClickArgs());
+            waitView.stepNo = currentView.stepNo;
             currentView = waitView;
             gridContent.Content = waitView;
         }
@@ -437,6 +440,7 @@ namespace Integrator.HighLevel
             if (currentView.nextView == null)
             {
                 if (skip != null) skip(this, new CalibratorButtonClickArgs());
+                waitView.stepNo = currentView.stepNo;
                 currentView = waitView;
                 gridContent.Content = waitView;
                 return;
@@ -468,6 +472,7 @@ namespace Integrator.HighLevel
                         DestroyCalibrator();
                 }
                 if (next != null) next(sender, e);
+                waitView.stepNo = currentView.stepNo;
                 currentView = waitView;
                 gridContent.Content = waitView;
                 return;

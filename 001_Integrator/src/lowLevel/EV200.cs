@@ -285,7 +285,9 @@ namespace Integrator.lowLevel
                                 }
                                 else
                                 {
+                                    // A file the device cannot take shows step 2 again.
                                     MessageBox.Show("Error, loadConsts.LoadHidden() is failed", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                                    RepeatCalibratorStep();
                                 }
                             }));
                 }
@@ -787,19 +789,18 @@ namespace Integrator.lowLevel
                 {
                     if ((oldTable[oldTablei].X > calibratorTable[calibratorTablei].X) || (oldTable[oldTablei].X == 0))
                     {
-                        // Between two old points, the new error is shifted by a line. Its slope is
-                        // the Y step divided by the current old X, and it starts at the previous
-                        // old Y.
+                        // Between two old points, the new error is shifted by the old correction
+                        // interpolated linearly between those two points.
                         if ((oldTable[oldTablei].X != 0) && (oldTablei != 0))
                         {
                             //нужно интерпритировать значения oldTable и применить поправку
                             //коэффициент наклона графика
-                            double k = (oldTable[oldTablei].Y - oldTable[oldTablei - 1].Y) / oldTable[oldTablei].X;
+                            double k = (oldTable[oldTablei].Y - oldTable[oldTablei - 1].Y) / (oldTable[oldTablei].X - oldTable[oldTablei - 1].X);
                             //стартовая точка графика
                             double startPoint = oldTable[oldTablei - 1].Y;
-                            double position = calibratorTable[calibratorTablei].X;
-                            // For example, with old Y values 0.1 and 0.3, old X 0.5 and new X
-                            // 0.25: k = 0.4, so the shift is 0.4*0.25+0.1 = 0.2.
+                            double position = calibratorTable[calibratorTablei].X - oldTable[oldTablei - 1].X;
+                            // For example, with old points (0.2, 0.1) and (0.6, 0.3) and new X 0.4:
+                            // k = 0.5, so the shift is 0.5*0.2+0.1 = 0.2.
                             double correctionValue = k * position + startPoint;
                             result[j] = calibratorTable[calibratorTablei];
                             result[j].Y += correctionValue;

@@ -617,7 +617,7 @@ namespace Integrator.lowLevel
 
 	protected override double getQmax()
 	{
-	    return (int)getDefaultRegisterValue(findRegister(start_weight_impulse, e_type_func.READHOLD));
+	    return (double)getDefaultRegisterValue(findRegister(start_Qmax, e_type_func.READHOLD));
 	}
 
 	protected override double getWeightImpulse()
