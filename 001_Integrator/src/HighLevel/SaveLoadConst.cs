@@ -845,9 +845,13 @@ namespace Integrator.HighLevel
         {
             _mode = Mode.VERIFY;
             ArrayList regsToInquire = new ArrayList();
-            // A file of another device is refused by Load, which logs why; verification ends here.
+            // A file of another device is refused by Load, which logs why; verification ends here
+            // and the window closes as soon as it is shown.
             if(_cardToDo==null && !Load())
-            return;
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Close));
+                return;
+            }
             foreach (var item in _cardToDo)
             {
                 regsToInquire.AddRange(item._regs);
