@@ -558,7 +558,7 @@ namespace Integrator
                 // Play is stopped while the modal log window is open and resumed once ShowDialog
                 // returns.
                 bridge.StopPlay();
-                log.setPortSettings(Com_ComPort.Text, Com_BaudRate.Text);
+                log.setPortSettings(Com_ComPort.Text, Com_BaudRate.Text, Com_stopBit.SelectedIndex == 0 ? System.IO.Ports.StopBits.One : System.IO.Ports.StopBits.Two, (System.IO.Ports.Parity)Com_parityBit.SelectedIndex);
                 log.ShowDialog();
                 bridge.ResumePlay();
             }
