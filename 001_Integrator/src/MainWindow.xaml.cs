@@ -536,6 +536,12 @@ namespace Integrator
         }
 
         /// <summary>
+        /// Line settings chosen on the Connection tab; the parity list is in the order of Parity.
+        /// </summary>
+        private System.IO.Ports.StopBits chosenStopBits => Com_stopBit.SelectedIndex == 0 ? System.IO.Ports.StopBits.One : System.IO.Ports.StopBits.Two;
+        private System.IO.Ports.Parity chosenParity => (System.IO.Ports.Parity)Com_parityBit.SelectedIndex;
+
+        /// <summary>
         /// Обработчик окончания редактирования значения интервала передачи запроса
         /// </summary>
         private void Tex_TimeInterval_LostFocus(object sender, RoutedEventArgs e)
@@ -548,7 +554,7 @@ namespace Integrator
             // config key.
             if ((isParse && (val > MIN_TIMEINTERVAL) && (val < MAX_TIMEINTERVAL)) || val == 99999)
             {
-                bridge.changeTimeInterval(val, Com_ComPort.Text, Com_BaudRate.Text, Com_stopBit.SelectedIndex == 0 ? System.IO.Ports.StopBits.One : System.IO.Ports.StopBits.Two, (System.IO.Ports.Parity)Com_parityBit.SelectedIndex);
+                bridge.changeTimeInterval(val, Com_ComPort.Text, Com_BaudRate.Text, chosenStopBits, chosenParity);
                 Config cfg = Config.GetInstance();
                 cfg.SaveConfigValue("interval", val.ToString());
                 WrongValueBox(sender as TextBox, true);
@@ -558,7 +564,7 @@ namespace Integrator
                 // Play is stopped while the modal log window is open and resumed once ShowDialog
                 // returns.
                 bridge.StopPlay();
-                log.setPortSettings(Com_ComPort.Text, Com_BaudRate.Text, Com_stopBit.SelectedIndex == 0 ? System.IO.Ports.StopBits.One : System.IO.Ports.StopBits.Two, (System.IO.Ports.Parity)Com_parityBit.SelectedIndex);
+                log.setPortSettings(Com_ComPort.Text, Com_BaudRate.Text, chosenStopBits, chosenParity);
                 log.ShowDialog();
                 bridge.ResumePlay();
             }

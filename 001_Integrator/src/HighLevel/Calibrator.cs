@@ -413,20 +413,26 @@ namespace Integrator.HighLevel
 
         }
 
-        private void View_no(object sender, CalibratorButtonClickArgs e)
+        /// <summary>
+        /// Shows the wait view in place of the current screen; it keeps that screen's step number.
+        /// </summary>
+        private void ShowWaitView()
         {
-            if (no != null) no(sender, e);
             waitView.stepNo = currentView.stepNo;
             currentView = waitView;
             gridContent.Content = waitView;
         }
 
+        private void View_no(object sender, CalibratorButtonClickArgs e)
+        {
+            if (no != null) no(sender, e);
+            ShowWaitView();
+        }
+
         private void view_yes(object sender, CalibratorButtonClickArgs e)
         {
             if (yes != null) yes(sender, new CalibratorButtonClickArgs());
-            waitView.stepNo = currentView.stepNo;
-            currentView = waitView;
-            gridContent.Content = waitView;
+            ShowWaitView();
         }
 
         private void view_finish(object sender, CalibratorButtonClickArgs e)
@@ -440,9 +446,7 @@ namespace Integrator.HighLevel
             if (currentView.nextView == null)
             {
                 if (skip != null) skip(this, new CalibratorButtonClickArgs());
-                waitView.stepNo = currentView.stepNo;
-                currentView = waitView;
-                gridContent.Content = waitView;
+                ShowWaitView();
                 return;
             }
             currentView = currentView.nextView;
@@ -472,9 +476,7 @@ namespace Integrator.HighLevel
                         DestroyCalibrator();
                 }
                 if (next != null) next(sender, e);
-                waitView.stepNo = currentView.stepNo;
-                currentView = waitView;
-                gridContent.Content = waitView;
+                ShowWaitView();
                 return;
             }
             currentView = currentView.nextView;
