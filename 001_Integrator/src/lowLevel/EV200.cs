@@ -70,9 +70,10 @@ namespace Integrator.lowLevel
         public override CalibratorViewGrid getCalibratorStep(int stepNum, CalibratorButtonClickArgs e)
         {
             // A step returns null when its screen is shown later from a callback or when it
-            // repeats itself, so stepNo is only set on a real screen.
+            // repeats itself, so stepNo is only set on a real screen. A screen that a step takes
+            // from an inner getCalibratorStep call (step 5 going back to step 2) keeps that number.
             CalibratorViewGrid res1 = steps[stepNum](e.data);
-            if (res1 != null)
+            if (res1 != null && res1.stepNo == 0)
             {
                 res1.stepNo = stepNum;
             }
