@@ -372,8 +372,10 @@ namespace Integrator
 
         private void TabItem_RequestBringIntoView_1(object sender, RequestBringIntoViewEventArgs e)
         {
-            // The top log shows events only while subscribed here. Removing it later with a new
-            // delegate works because delegates compare by target and method.
+            // The top log shows events only while subscribed here. Removing it with a new
+            // delegate works because delegates compare by target and method, so a repeated request
+            // leaves one subscription.
+            Singleton_Logs.GetInstance().newEvent -= new NewEvent(log_newEvent);
             Singleton_Logs.GetInstance().newEvent += new NewEvent(log_newEvent);
             isToolTabWasActive = true;
 

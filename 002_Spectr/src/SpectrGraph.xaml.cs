@@ -789,7 +789,7 @@ namespace Spectr
                 Point ls = new Point()
                 {
                     X = _curChart[i].X,
-                    Y = chart_height - Math.Abs(_curChart[i].Y)
+                    Y = chart_height - _curChart[i].Y
                 };
                 lineSegment1.Point = ls;
 
@@ -920,7 +920,8 @@ namespace Spectr
         }
         private void spectr_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            if (_mouse == MouseMode.ZOOM)
+            // A click that did not move the mouse drew no selection, and zooms nothing.
+            if (_mouse == MouseMode.ZOOM && mouseDrag.Data != null)
             {              
                 // Keeps the transform that was in place before this zoom. The reset button
                 // restores it.

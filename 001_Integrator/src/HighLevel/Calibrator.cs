@@ -90,8 +90,8 @@ namespace Integrator.HighLevel
             buttonPanel = new StackPanel() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Right, MaxHeight = 100 };
             Grid.SetColumn(buttonPanel, 0);
             Grid.SetColumnSpan(buttonPanel, i_numOfColButtons);
-            // Row MaxRow + 2 is the last row; PrepareColumnsAndRows inserts rows at the front
-            // so this row stays last.
+            // Row MaxRow + 2 lies past the last row, so the panel takes the last one;
+            // PrepareColumnsAndRows moves it back to the last row when it inserts rows.
             Grid.SetRow(buttonPanel, MaxRow + 2);
             this.Children.Add(buttonPanel);
 
@@ -236,6 +236,7 @@ namespace Integrator.HighLevel
             while (this.RowDefinitions.Count <= row + 2)
             {
                 this.RowDefinitions.Insert(0, new RowDefinition() { Height = GridLength.Auto });
+                Grid.SetRow(buttonPanel, this.RowDefinitions.Count - 1);
             }
             // New columns get default 1* width, unlike the 4* columns from the constructor.
             while (this.ColumnDefinitions.Count <= col)
@@ -371,11 +372,9 @@ namespace Integrator.HighLevel
 
         public void SetWaitView()
         {
-            // Only swaps the current view; gridContent keeps showing the old screen until the next
-            // view change.
             this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
-                    currentView = waitView;
+                    ShowWaitView();
                 }));
         }
 
@@ -395,8 +394,9 @@ namespace Integrator.HighLevel
                 view.skip += new CalibratorButtonClick(view_skip);
                 view.no += View_no;
                 view.yes += new CalibratorButtonClick(view_yes);
-                // Links back to the current view so Previous can return to it.
-                view.previousView = currentView;
+                // Links back to the current view so Previous can return to it; in place of the
+                // wait view, to the screen that the wait view replaced.
+                view.previousView = currentView == waitView ? waitView.previousView : currentView;
                 view.cancel += (object sender, CalibratorButtonClickArgs e) =>
                 {
                     DestroyCalibrator();
@@ -419,6 +419,7 @@ namespace Integrator.HighLevel
         private void ShowWaitView()
         {
             waitView.stepNo = currentView.stepNo;
+            if (currentView != waitView) waitView.previousView = currentView;
             currentView = waitView;
             gridContent.Content = waitView;
         }
