@@ -346,7 +346,8 @@ namespace Integrator.HighLevel
                 DestroyCalibrator();
             };
             InitializeComponent();
-
+            // A window closed by its own close button is not shown again: the next GetInstance builds a new one.
+            Closed += (object sender, EventArgs e) => { if (calibrator == this) calibrator = null; };
         }
 
         public static Calibrator GetInstance()
