@@ -68,6 +68,9 @@ namespace Integrator.lowLevel
                {
                    if (!value)
                    {
+                       // The no-response timer of this transfer is let go, so it no longer moves
+                       // polling on; the next StartTransfer makes a new one.
+                       if (timerDeviceNotRespond != null) timerDeviceNotRespond.Dispose();
                        // The port is closed before the cards are stopped, so no further exchange
                        // reaches the hardware.
                        Singleton_COMport.GetInstance().Close();
@@ -272,7 +275,8 @@ namespace Integrator.lowLevel
                 }
             }
             // Starts polling with the enumerator's current device, whether or not that device
-            // received a valid address.
+            // received a valid address; as in NextCard, its address becomes the active one first.
+            Devices.active_addr = enumerator.Current.address;
             devices[enumerator.Current].continuePlay();
             
         }
@@ -399,7 +403,9 @@ namespace Integrator.lowLevel
             devices = new Dictionary<Devices, Card>();
             foreach (XmlNode devNode in xmlroot.ChildNodes)
             {
-                // Each child node must have className and caption attributes, or this throws a
+                // Comments and other non-element nodes between the devices are skipped.
+                if (devNode.NodeType != XmlNodeType.Element) continue;
+                // Each device node must have className and caption attributes, or this throws a
                 // NullReferenceException.
                 Card c = Card.CardFactory(devNode.Attributes["className"].Value, devNode, false);
                 Devices device = new Devices(devNode.Attributes["caption"].Value, 0, null);
