@@ -148,6 +148,30 @@ public class CardTests
     }
 
     [Fact]
+    public void ListShowsItsItemOrTheNumberThatIsNotListed()
+    {
+        Card card = LoadSimulated();
+        var unit = (SimpleElement<s_registr>)card.getElementById(9);
+        byte[] map3 = new byte[20000];
+        map3[81] = 1;
+        card.SetDataSimulation(map3, new byte[20000], null);
+        Assert.Equal("l", unit.getVisualComponentContent());
+        map3[81] = 5;
+        card.SetDataSimulation(map3, new byte[20000], null);
+        Assert.Equal("5", unit.getVisualComponentContent());
+    }
+
+    [Fact]
+    public void FixedTypesSpanAsManyRegistersAsTheyAreParsedWith()
+    {
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<edit><edit.registers><reg start='0' type='3' type_val='INT'/><reg start='1' type='3' type_val='INT32'/>"
+            + "<reg start='3' type='3' type_val='FLOAT'/><reg start='5' type='3' type_val='FIXED'/><reg start='7' type='3' type_val='UINT32'/></edit.registers></edit>");
+        foreach (s_registr reg in s_registr.RenderRegisters(doc.DocumentElement))
+            Assert.Equal(reg.i_quantity, reg.getCountBytesForRegs());
+    }
+
+    [Fact]
     public void SimulatedCardShowsTheRecordedState()
     {
         Card card = LoadSimulated();

@@ -27,9 +27,9 @@ namespace Integrator.lowLevel
 
         public override object getVisualComponentContent()
         {
-            // Throws KeyNotFoundException when the device value is not a listed key.
+            // A device value that is not a listed key is given as the number itself.
             Int32 value = Convert.ToInt32(this.updateHandler(po_registr));
-            return items[value];
+            return items.ContainsKey(value) ? items[value] : value.ToString();
         }
 
         public Dictionary<int, string> pd_items
