@@ -59,7 +59,7 @@ namespace Integrator
             Byte[] data = e.data;
             String time = string.Format("{0:HH:mm:ss}", DateTime.Now.ToLongTimeString());
             String rec = texts.GetText("Received");
-            AddEvent(time + rec + BitConverter.ToString(data));
+            AddEvent(time + rec + BitConverter.ToString(data ?? new Byte[0]));
             if (e.data != null && e.data.Length > 2)
             {
                 if (data[1] == 132)

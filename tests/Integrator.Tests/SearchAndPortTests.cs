@@ -42,4 +42,15 @@ public class SearchAndPortTests
         object crc = typeof(Singleton_COMport).GetMethod("CRC16", Driver.Any).Invoke(Singleton_COMport.GetInstance(), new object[] { port.Sent[0], 0, 6 });
         Assert.Equal(new byte[] { 0x76, 0x87 }, crc);
     }
+
+    [Fact]
+    public void AReceiveWithoutDataIsLoggedAsAnEmptyAnswer()
+    {
+        var alarms = new List<string>();
+        NewEvent onAlarm = (s, e) => alarms.Add(e.info);
+        Singleton_Logs.GetInstance().newAlarmEvent += onAlarm;
+        try { Singleton_Logs.GetInstance().Analyse(null, new EventsConversation()); }
+        finally { Singleton_Logs.GetInstance().newAlarmEvent -= onAlarm; }
+        Assert.Contains(Singleton_TextHandler.GetInstance().GetText("EmptyAnswer"), Assert.Single(alarms));
+    }
 }
