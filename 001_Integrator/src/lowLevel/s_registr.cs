@@ -100,6 +100,7 @@ namespace Integrator.lowLevel
             switch (this.type_val)
             {
                 case e_type_val.INT32:
+                case e_type_val.UINT32:
                     return 2;
                 case e_type_val.INT:
                 case e_type_val.UINT16:
