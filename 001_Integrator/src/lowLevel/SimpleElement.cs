@@ -424,7 +424,7 @@ namespace Integrator.lowLevel
                     object output;
                     changed = Card.CheckRightValue((sender as TextBox).Text, typeof(double), out output);
                     // проверка корректного значения (данные от .MinValue до .MaxValue)
-                    changed = (!CheckMinMaxRange || (changed && (double)output <= this.MaxValue && (double)output >= this.MinValue)) ? true : false;
+                    changed = (changed && (!CheckMinMaxRange || ((double)output <= this.MaxValue && (double)output >= this.MinValue))) ? true : false;
                     MainWindow.WrongValueBox(sender as TextBox, changed);
                     if (changed)
                     {
