@@ -303,7 +303,7 @@ namespace Integrator
         public void connectDevice(int i)
         {
             // Any mode other than search or disconnected means a device is connected or simulated,
-            // so it is torn down first. A running plain search is only stopped.
+            // so it is torn down first. A running search, in either pass, is only stopped.
             if (! 
                 (_mode == ModelMode.DEVICESEARCH | 
                 _mode == ModelMode.DISCONNECTED |
@@ -311,7 +311,7 @@ namespace Integrator
             {
                 disconnectDevice();
             }
-            else if (_mode == ModelMode.DEVICESEARCH)
+            else if (_mode == ModelMode.DEVICESEARCH | _mode == ModelMode.EM270_SEARCH)
             {
                 EndSearch();
             }
