@@ -42,6 +42,21 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V8SettersWriteThePortCodeAndKeepTheOtherBits()
+    {
+        var map = new byte[4000];
+        Driver.Put(map, 100, 0x00, 0x16);
+        var card = Driver.Sim<EV200_v80>(Driver.Edit(901, 100, "INT"), map);
+        card.setExtSettingPort(Regs(card, 901), 4d);
+        card.setCorrectReinolds(Regs(card, 901), false);
+        card.setPlunging(Regs(card, 901), false);
+        byte[][] sent = Driver.Queue(card);
+        Assert.Equal(new byte[] { 6, 0, 100, 0, 3 }, sent[0]);
+        Assert.Equal(new byte[] { 6, 0, 100, 0x14, 0x00 }, sent[1]);
+        Assert.Equal(new byte[] { 6, 0, 100, 0x12, 0x00 }, sent[2]);
+    }
+
+    [Fact]
     public void EM270WritesFunctionSixHighByteFirst()
     {
         var card = Driver.Sim<EM270>("");

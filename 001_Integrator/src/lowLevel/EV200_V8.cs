@@ -1502,9 +1502,9 @@ namespace Integrator.lowLevel
         /// <param name="val"></param>
         public void setExtSettingPort(s_registr[] regs, object val)
         {
-            // Input is clamped to 4 and 3 is stored as 4, so 3 is never written.
+            // Input is clamped to 4, and combo item 4 is stored as device code 3.
             ushort buf = (double)val > 4 ? (ushort)4 : (ushort)(double)val;
-            buf = buf == 3 ? (ushort)4 : buf;
+            buf = buf == 4 ? (ushort)3 : buf;
             setValueForSingleRegister(regs, buf);
         }
 
@@ -1798,8 +1798,8 @@ namespace Integrator.lowLevel
             }
             else
             {
-                // Turning off keeps only bits 0-8, so any bits above bit 9 are cleared as well.
-                new_value = (ushort)(value & 0x1FF);
+                // Turning off clears only bit 9.
+                new_value = (ushort)(value & ~0x200);
             }
             setValueForSingleRegister(regs, new_value);
         }

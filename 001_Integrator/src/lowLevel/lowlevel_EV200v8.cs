@@ -189,8 +189,8 @@ namespace Integrator.lowLevel
     public void setPlunging(s_registr[] regs, object val)
     {
       int reg = (int)getDefaultRegisterValue(regs);
-      // Clearing masks with 0xBFF, which also zeroes every bit above bit 11, not just bit 10.
-      reg = ((bool)val ? reg | 0x400 : reg & 0xBFF);
+      // Clearing resets only bit 10.
+      reg = ((bool)val ? reg | 0x400 : reg & ~0x400);
       setValueForSingleRegister(regs, reg);
     }
 
