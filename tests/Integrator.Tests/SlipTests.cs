@@ -57,6 +57,17 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V8PipeAreaTakesTheSizeAndThePoint()
+    {
+        var card = Driver.Sim<EV200_V8>("");
+        card.setPlaceOfMeasuringPOint(null, 1d);
+        card.SetFactDU(null, 250d);
+        Assert.Equal(0.921 * 0.84 * 1.65 * 39.0625, (double)card.GetS(null), 3);
+        card.setPlaceOfMeasuringPOint(null, 0d);
+        Assert.Equal(0.921 * 1.42 * 39.0625, (double)card.GetS(null), 3);
+    }
+
+    [Fact]
     public void EM270WritesFunctionSixHighByteFirst()
     {
         var card = Driver.Sim<EM270>("");

@@ -1080,8 +1080,7 @@ namespace Integrator.lowLevel
         public void setPlaceOfMeasuringPOint(s_registr[] regs, object val)
         {
             var value = (int)((double)val);
-            // Kv is changed only when a pipe size is already set; Kn is always updated so a later
-            // size entry uses the chosen point.
+            // Kn and Kv are always updated so a later size entry uses the chosen point.
             if (factDU != 0)
             {
                 Kn = value == 1 ? 1.65f : 1.42f;
@@ -1090,14 +1089,15 @@ namespace Integrator.lowLevel
                 return;
             }
             Kn = value == 1 ? 1.65f : 1.42f;
+            Kv = value == 1 ? 0.84f : 1f;
         }
 
         private void calcAndUpdSheetForDip()
         {
             var Kd = switchK3forDU(factDU);
-            // factDU / START_KF is integer division by 40, so sizes are cut to whole steps.
-            // Example: 250 / 40 = 6, giving S = 0.921 * 0.84 * 1.42 * 36 ≈ 39.5.
-            S = Kd * 0.84f * Kn * ((factDU / START_KF) * (factDU / START_KF));
+            // Example: size 250 at point 0 (Kv 1, Kn 1.42): (250 / 40)² = 39.0625, giving
+            // S = 0.921 * 1 * 1.42 * 39.0625 ≈ 51.1.
+            S = Kd * Kv * Kn * ((factDU / 40f) * (factDU / 40f));
         }
 
         private float switchK3forDU(int factDU)
