@@ -2140,10 +2140,13 @@ namespace Integrator.lowLevel
                     DispatcherPriority.Normal,
                     new Action(() =>
                     {
-                        // Max throws if no sample arrived during the window. The filter threshold
-                        // is set to 20% above the peak amplitude.
-                        var maxAmpl = freqAmpl_filterMaster.Values.Max();
-                        setValueForSingleRegister(findRegister(startFileterAmplitude, e_type_func.READHOLD), maxAmpl * 1.2);
+                        // The filter threshold is set to 20% above the peak amplitude; if no
+                        // sample arrived during the window it is left as it is.
+                        if (freqAmpl_filterMaster.Count > 0)
+                        {
+                            var maxAmpl = freqAmpl_filterMaster.Values.Max();
+                            setValueForSingleRegister(findRegister(startFileterAmplitude, e_type_func.READHOLD), maxAmpl * 1.2);
+                        }
                         var viewGrid = new HighLevel.CalibratorViewGrid(
                             new[] { HighLevel.CalibratorButtons.FINISH },
                             MaxColumn: 1, MaxRow: 1);
