@@ -33,7 +33,7 @@ namespace Integrator.lowLevel
     {
       start_freq = 5;
       lineFilterFstFrom = 42;
-      lineFilterLstTo = 48;
+      lineFilterFstTo = 48;
       lineFilterLstFrom = 46;
       lineFilterLstTo = 52;
       startFileterAmplitude = 17;
