@@ -761,7 +761,7 @@ namespace Integrator.lowLevel
             int j = 0;
             int oldTablei = 0;
             int calibratorTablei = 0;
-            for (; j < result.Length; j++)
+            for (; j < result.Length && (oldTablei < oldTable.Length || calibratorTablei < calibratorTable.Length); j++)
             {
                 // Once the old points are used up, the remaining new points fill the slots in
                 // order.
