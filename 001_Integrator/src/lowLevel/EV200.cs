@@ -334,13 +334,18 @@ namespace Integrator.lowLevel
             port.SetHandler(_answer.parceIt);
             enabledSending = true;
             Singleton_TextHandler texts = Singleton_TextHandler.GetInstance();
-            // Without access 6 the user is asked to switch off the jumper, and the replies go to
-            // ParsePassWD until access is parsed.
+            // Without access 6 the user is asked to switch off the jumper; the first reply goes to
+            // ParsePassWD, then the port handler goes back to the answer parser.
             if (access != 6)
             {
                 MessageBox.Show(texts.GetText("SwitchOffJumperText"), texts.GetText("SwitchOffJumper"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 InquireInitData();
-                port.SetHandler(ParsePassWD);
+                port.SetHandler(delegate(byte[] data)
+                {
+                    ParsePassWD(data);
+                    port.SetHandler(_answer.parceIt);
+                    _answer.parceIt(data);
+                });
             }
             CalibratorButtons[] buttons = new CalibratorButtons[3] { CalibratorButtons.NEXT, CalibratorButtons.PREVIOUS, CalibratorButtons.CANCEL };
             CalibratorViewGrid res = new CalibratorViewGrid(buttons, 5, 1);
