@@ -1080,8 +1080,7 @@ namespace Integrator.lowLevel
         public void setPlaceOfMeasuringPOint(s_registr[] regs, object val)
         {
             var value = (int)((double)val);
-            // Kv is changed only when a pipe size is already set; Kn is always updated so a later
-            // size entry uses the chosen point.
+            // Kn and Kv are always updated so a later size entry uses the chosen point.
             if (factDU != 0)
             {
                 Kn = value == 1 ? 1.65f : 1.42f;
@@ -1090,14 +1089,15 @@ namespace Integrator.lowLevel
                 return;
             }
             Kn = value == 1 ? 1.65f : 1.42f;
+            Kv = value == 1 ? 0.84f : 1f;
         }
 
         private void calcAndUpdSheetForDip()
         {
             var Kd = switchK3forDU(factDU);
-            // factDU / START_KF is integer division by 40, so sizes are cut to whole steps.
-            // Example: 250 / 40 = 6, giving S = 0.921 * 0.84 * 1.42 * 36 ≈ 39.5.
-            S = Kd * 0.84f * Kn * ((factDU / START_KF) * (factDU / START_KF));
+            // Example: size 250 at point 0 (Kv 1, Kn 1.42): (250 / 40)² = 39.0625, giving
+            // S = 0.921 * 1 * 1.42 * 39.0625 ≈ 51.1.
+            S = Kd * Kv * Kn * ((factDU / 40f) * (factDU / 40f));
         }
 
         private float switchK3forDU(int factDU)
@@ -1502,9 +1502,9 @@ namespace Integrator.lowLevel
         /// <param name="val"></param>
         public void setExtSettingPort(s_registr[] regs, object val)
         {
-            // Input is clamped to 4 and 3 is stored as 4, so 3 is never written.
+            // Input is clamped to 4, and combo item 4 is stored as device code 3.
             ushort buf = (double)val > 4 ? (ushort)4 : (ushort)(double)val;
-            buf = buf == 3 ? (ushort)4 : buf;
+            buf = buf == 4 ? (ushort)3 : buf;
             setValueForSingleRegister(regs, buf);
         }
 
@@ -1798,8 +1798,8 @@ namespace Integrator.lowLevel
             }
             else
             {
-                // Turning off keeps only bits 0-8, so any bits above bit 9 are cleared as well.
-                new_value = (ushort)(value & 0x1FF);
+                // Turning off clears only bit 9.
+                new_value = (ushort)(value & ~0x200);
             }
             setValueForSingleRegister(regs, new_value);
         }
@@ -2140,10 +2140,13 @@ namespace Integrator.lowLevel
                     DispatcherPriority.Normal,
                     new Action(() =>
                     {
-                        // Max throws if no sample arrived during the window. The filter threshold
-                        // is set to 20% above the peak amplitude.
-                        var maxAmpl = freqAmpl_filterMaster.Values.Max();
-                        setValueForSingleRegister(findRegister(startFileterAmplitude, e_type_func.READHOLD), maxAmpl * 1.2);
+                        // The filter threshold is set to 20% above the peak amplitude; if no
+                        // sample arrived during the window it is left as it is.
+                        if (freqAmpl_filterMaster.Count > 0)
+                        {
+                            var maxAmpl = freqAmpl_filterMaster.Values.Max();
+                            setValueForSingleRegister(findRegister(startFileterAmplitude, e_type_func.READHOLD), maxAmpl * 1.2);
+                        }
                         var viewGrid = new HighLevel.CalibratorViewGrid(
                             new[] { HighLevel.CalibratorButtons.FINISH },
                             MaxColumn: 1, MaxRow: 1);
