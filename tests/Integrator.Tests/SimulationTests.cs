@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Integrator.HighLevel;
 using Integrator.lowLevel;
@@ -15,9 +16,8 @@ public class SimulationTests
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
         using (var stream = File.Create(path)) new BinaryFormatter().Serialize(stream, saved);
-        SimulatedDevice device = SimulatedDevice.SimulatedDeviceLoadFromFile(path);
-        File.Delete(path);
-        return device;
+        try { return SimulatedDevice.SimulatedDeviceLoadFromFile(path); }
+        finally { File.Delete(path); }
     }
 
     [Fact]
@@ -61,6 +61,13 @@ public class SimulationTests
         fromConstants = Load(constants, ".em3c");
         Assert.Equal("EV200_V8_sim", fromConstants.className);
         Assert.Equal(10, fromConstants.curState.map03.Length);
+    }
+
+    [Fact]
+    public void FilesNamingOtherTypesAreRefused()
+    {
+        Assert.Throws<SerializationException>(() => Load(new List<string> { "a" }, ".em3s"));
+        Assert.Throws<SerializationException>(() => Load(new List<string> { "a" }, ".em3c"));
     }
 
     /// <summary>

@@ -731,7 +731,7 @@ namespace Integrator.HighLevel
         public bool Load()
         {
             FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = new BinaryFormatter { Binder = new SavedFileBinder() };
             ToSave loadedRegs = (ToSave)bf.Deserialize(fs);
             bool canOpen = false;
             if(loadedRegs.DeviceName==null)

@@ -3,6 +3,7 @@ using Integrator.Interface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 
@@ -68,6 +69,34 @@ namespace Integrator.lowLevel
         }
     }
 
+    /// <summary>
+    /// Lets BinaryFormatter build only the types that simulation (.em3s) and constants (.em3c)
+    /// files hold; a file that names any other type is refused with a SerializationException.
+    /// </summary>
+    public class SavedFileBinder : SerializationBinder
+    {
+        private static readonly Type[] savedTypes =
+        {
+            typeof(SimulatedDevice), typeof(SimulatingDeviceMode), typeof(SimulatingState), typeof(List<SimulatingState>),
+            typeof(Dictionary<int, byte[]>), typeof(KeyValuePair<int, byte[]>), EqualityComparer<int>.Default.GetType(),
+            typeof(ToSave), typeof(SaveRegs), typeof(s_registr), typeof(e_type_func), typeof(e_type_val)
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            // The program's own types are looked up in this assembly, whatever version the file
+            // names, and the framework's types in the core library; no other assembly is loaded.
+            var own = typeof(SavedFileBinder).Assembly;
+            Type type = Type.GetType(typeName + ", " + assemblyName,
+                name => name.Name == own.GetName().Name ? own
+                    : name.Name == "mscorlib" || name.Name == typeof(object).Assembly.GetName().Name ? typeof(object).Assembly : null,
+                null, false);
+            if (Array.IndexOf(savedTypes, type) < 0)
+                throw new SerializationException(typeName);
+            return type;
+        }
+    }
+
 
     [Serializable]
     public class SimulatedDevice : Devices
@@ -96,7 +125,7 @@ namespace Integrator.lowLevel
         private static SimulatedDevice readFromConstsFile(string path)
         {
             FileStream fs1 = new FileStream(path, FileMode.Open, FileAccess.Read);
-            BinaryFormatter bf1 = new BinaryFormatter();
+            BinaryFormatter bf1 = new BinaryFormatter { Binder = new SavedFileBinder() };
             var simulatedFrom = (ToSave)bf1.Deserialize(fs1);
             fs1.Close();
             Dictionary<int, byte> forBuild = new Dictionary<int, byte>();
@@ -158,7 +187,7 @@ namespace Integrator.lowLevel
         private static SimulatedDevice readFromSimFile(string path)
         {
             FileStream fs = new FileStream(path, FileMode.Open);
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = new BinaryFormatter { Binder = new SavedFileBinder() };
             SimulatedDevice readElement = (SimulatedDevice)bf.Deserialize(fs);
             readElement._path = path;
             var s = path.Split('\\');
