@@ -244,7 +244,7 @@ namespace Integrator.HighLevel
             Array ar;
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
                 ar = _elements.Keys.ToArray();
-            else if (_mode == Mode.LOAD)
+            else if (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN)
                 ar = _cardToDo;
             else
                 return;
@@ -252,7 +252,7 @@ namespace Integrator.HighLevel
             List<string> liUsedGF = new List<string>();
             for (int i = 0; i < ar.Length; i++)
             {
-                String caption = (_mode == Mode.LOAD) ? _cardToDo[i].ps_caption : _elements.Keys.ToArray()[i].ps_caption;
+                String caption = (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN) ? _cardToDo[i].ps_caption : _elements.Keys.ToArray()[i].ps_caption;
 
                 if (i % COLUMSOFCHECKBOX == 0)
                 {
@@ -636,7 +636,7 @@ namespace Integrator.HighLevel
             Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(delegate
                 {
-                    _done = true;
+                    _done = result;
                     DestroyWnd();
                 }));
         }
@@ -669,10 +669,11 @@ namespace Integrator.HighLevel
         /// <param name="in_path">Full path to file</param>
         public static bool SaveToFile(object toSave, String in_path)
         {
-            FileStream fs = new FileStream(in_path, FileMode.Create);
+            FileStream fs = null;
             Singleton_Logs log = Singleton_Logs.GetInstance();
             try
             {
+                fs = new FileStream(in_path, FileMode.Create);
                 // serializing a object to the file
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Serialize(fs, toSave);
@@ -767,7 +768,7 @@ namespace Integrator.HighLevel
             {
                 SaveRegs[] ar = (SaveRegs[])loadedRegs.regs;
                 _cardToDo = PrepareToLoad(ar);
-                if (_mode == Mode.LOAD)
+                if (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN)
                 {
                     v_Note.Text = loadedRegs.DeviceName + ": " + loadedRegs.Note;
                     CreateCheckBoxes();
