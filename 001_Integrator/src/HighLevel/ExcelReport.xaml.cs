@@ -60,6 +60,9 @@ namespace Integrator.HighLevel
         /// </summary>
         private void writeReportData()
         {
+            // A pass posted before the window was closed finds the workbook released and ends here.
+            if (excelBook == null)
+                return;
             try
             {
                 if (periodicalyCheckBox.IsChecked.Value)
@@ -250,6 +253,13 @@ namespace Integrator.HighLevel
             // This is unsubscribed so that a late controller event cannot write to the released
             // sheet.
             controller.excelReportPrepared -= model_excelReportPrepared;
+            // A periodic report still running when the window closes is saved and its timers are
+            // released, so the rows written since the last periodic save are kept and no later
+            // tick reaches the released workbook.
+            if (timerPeriodical != null && timerPeriodical.Enabled)
+                excelBook.Save();
+            timerPeriodical?.Dispose();
+            timerPeriodicalSave?.Dispose();
             if (excelApp!=null)
         	    {
         		foreach (Range cell in cellsToWrite)
@@ -257,7 +267,7 @@ namespace Integrator.HighLevel
         		if (System.Runtime.InteropServices.Marshal.IsComObject(excelSheet)) System.Runtime.InteropServices.Marshal.ReleaseComObject(excelSheet);
         		excelSheet = null;
         		// The workbook is closed without saving. Every path that reaches here has already
-        		// saved when a save was wanted.
+        		// saved when a save was wanted, a running periodic report just above.
         		excelBook.Close(false, Type.Missing, Type.Missing);
         		if (System.Runtime.InteropServices.Marshal.IsComObject(excelBook)) System.Runtime.InteropServices.Marshal.ReleaseComObject(excelBook);
         		excelBook = null;
