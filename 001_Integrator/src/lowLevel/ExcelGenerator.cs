@@ -307,6 +307,13 @@ namespace Integrator.lowLevel
             }
             timerPeriodicalSave?.Dispose();
             timerPeriodical?.Dispose();
+            // A workbook still hidden was never shown by EndExport, so nobody will close it: it is
+            // closed here and Excel quits, leaving no hidden Excel process behind.
+            if (excelApp != null && !excelApp.Visible)
+            {
+                excelBook.Close(false, Type.Missing, Type.Missing);
+                excelApp.Quit();
+            }
         }
 
         /// <summary>
