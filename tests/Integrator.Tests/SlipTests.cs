@@ -91,6 +91,14 @@ public class SlipTests
     }
 
     [Fact]
+    public void EM260HartProtectionWritesTheTickedValue()
+    {
+        var card = Driver.Sim<EM260>(Driver.Edit(109, 203, "INT"), new byte[4000]);
+        card.setProtectHart(Regs(card, 109), true);
+        Assert.Equal(new byte[] { 6, 0, 203, 0, 1 }, Driver.Queue(card)[0]);
+    }
+
+    [Fact]
     public void TeraMeanStartsFromTheFirstSample()
     {
         var map = new byte[4000];

@@ -742,7 +742,7 @@ namespace Integrator.lowLevel
         }
         public void setProtectHart(s_registr[] regs, object value)
         {
-            int val = (int)getDefaultRegisterValue(regs);
+            int val = (bool)value ? 1 : 0;
             setValueForSingleRegister(regs, val);
         }
 
