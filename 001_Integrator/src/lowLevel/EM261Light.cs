@@ -595,6 +595,7 @@ namespace Integrator.lowLevel
                 catch (Exception)
                 {
                     MessageBox.Show("Файл занят другим процессом, пожалуйста закройте сформировавшийся протокол и повторите процедуру занова");
+                    continuePlay();
                     return;
                 }
 
@@ -617,6 +618,7 @@ namespace Integrator.lowLevel
                 }
                 excelApp.Visible = true;
             }
+            continuePlay();
         }
 
         private void fillCells()
