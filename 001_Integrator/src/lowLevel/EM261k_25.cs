@@ -57,7 +57,7 @@ namespace Integrator.lowLevel
         /// </summary>
         private uint stringNumInPreparedArchive;
         /// <summary>
-        /// Set once the first line has been read, so that a later "ready" status with the counter
+        /// Set once the line count has been read, so that a later "ready" status with the counter
         /// at zero reads the next line instead of the line count again.
         /// </summary>
         private bool isReadyForReadArchives;
@@ -419,6 +419,7 @@ namespace Integrator.lowLevel
             {
                 _answer.parceIt(data);
                 stringNumInPreparedArchive = (uint)getDefaultRegisterValue(stringNumToRead);
+                isReadyForReadArchives = true;
                 _outparcel.ClearCommandsQueue();
                 s_registr stringData = new s_registr() { i_start = 2000, i_quantity = 110, 
                     type_val = e_type_val.UINT32, type = e_type_func.READINPUT };
