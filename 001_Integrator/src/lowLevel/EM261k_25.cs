@@ -434,7 +434,7 @@ namespace Integrator.lowLevel
                 _outparcel.ClearCommandsQueue();
                 if ((fileStream == null || !fileStream.CanWrite))
                 {
-                    fileStream = File.OpenWrite(fileArchPath);
+                    fileStream = File.Create(fileArchPath);
                 }
                 archWnd.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
