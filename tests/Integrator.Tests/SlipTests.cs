@@ -63,6 +63,17 @@ public class SlipTests
     }
 
     [Fact]
+    public void EM261v19ZeroSettingCheckReadsTheSignedWord()
+    {
+        var card = Driver.Sim<EM261v19>("");
+        Driver.Call(card, "SetTransformReadFunction", 0u);
+        var map = new byte[4000];
+        Driver.Put(map, 0, BitConverter.GetBytes(512));
+        card.SetDataSimulation(null, map, null);
+        Driver.Call(card, "checkProccess", null, EventArgs.Empty);
+    }
+
+    [Fact]
     public void EV200824LiteSqFilterAndConstantsMap()
     {
         var map = new byte[4000];

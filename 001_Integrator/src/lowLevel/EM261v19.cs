@@ -129,7 +129,7 @@ namespace Integrator.lowLevel
             };
             // Set order codes: 0 = as received, 1 = word swap, 2 = byte swap in each word, 3 =
             // full reverse. Any other value falls back to as received.
-            uint KMOval = (uint)getDefaultRegisterValue(KMO);
+            uint KMOval = (uint)(int)getDefaultRegisterValue(KMO);
             if ((KMOval & 512u) != 512)
             {
                 Singleton_Logs.GetInstance().AddAlarmEvent("Процедура установки нуля не запустилась");
