@@ -155,6 +155,7 @@ namespace Integrator.lowLevel
                     but.BorderThickness = new Thickness(0);
                     but.MinWidth = 20;
                     but.MinHeight = 20;
+                    but.Tag = i;
                     but.Click += diogBut_Click;
 
                     Singleton_TextHandler lh = Singleton_TextHandler.GetInstance();
@@ -184,8 +185,8 @@ namespace Integrator.lowLevel
         }
 
         /// <summary>
-        /// Finds the clicked button by its position among the grid children and opens an info
-        /// window for it.
+        /// Finds the clicked button among the grid children and opens an info window with the
+        /// texts of the bit kept in its Tag.
         /// </summary>
         private void diogBut_Click(object sender, RoutedEventArgs e)
         {
@@ -198,12 +199,12 @@ namespace Integrator.lowLevel
                     TextBlock informBlock = new TextBlock()
                     {
                         TextWrapping = TextWrapping.WrapWithOverflow,
-                        Text = lh.GetText("diogniseTipContentEV201" + i.ToString()),
+                        Text = lh.GetText("diogniseTipContentEV201" + (sender as Button).Tag),
                         Background = Brushes.White,
                         Margin = new Thickness(10),
                         Padding = new Thickness(5)
                     };
-                    string winTitle = lh.GetText("diogniseToolTipEV201" + i.ToString());
+                    string winTitle = lh.GetText("diogniseToolTipEV201" + (sender as Button).Tag);
                     new InformationWnd(winTitle, informBlock, InformationWndType.INFO)
                     {
                         Title = winTitle,
