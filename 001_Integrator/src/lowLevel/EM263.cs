@@ -36,10 +36,9 @@ namespace Integrator.lowLevel
                     {
                         ((Sheet)getElementById(504)).isHidden = true;
                     }
-                    // This adds another update handler every time the outer one runs, so
-                    // AdditInitRecieved is registered again on each update.
-                    AddHandlerUpdate(new EventHandler(AdditInitRecieved));
                 }));	
+            // AdditInitRecieved runs on the next update and then removes itself.
+            AddHandlerUpdate(new EventHandler(AdditInitRecieved));
         }
         /// <summary>
         /// Fmax comes from input register 106 and must unbox as double, or the cast throws.
