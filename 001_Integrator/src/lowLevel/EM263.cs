@@ -150,15 +150,14 @@ namespace Integrator.lowLevel
             grid.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             for (int i = 0; i < diogniseRegValue.Length; i++)
             {
-                // A new row starts at every index divisible by 4, even a skipped one. Columns come
-                // only from kept indices up to 4 (0,1,3), so buttons placed at column i%4 = 2 fall
-                // outside the defined columns.
+                // A new row starts at every index divisible by 4, even a skipped one, and the four
+                // columns that i%4 needs come from indices 0..3, kept or not.
+                if (i % 4 == 0)
+                    grid.RowDefinitions.Add(new RowDefinition());
+                if (i < 4)
+                    grid.ColumnDefinitions.Add(new ColumnDefinition());
                 if (i != 15 && i != 18 && i != 2 && i != 6 && i != 4 && i != 8 && i != 16 && i != 22 && i != 21 && (i == 28 || i == 29 || i == 30 || i < 25))
                 {
-                    if (i % 4 == 0)
-                        grid.RowDefinitions.Add(new RowDefinition());
-                    if (i <= 4)
-                        grid.ColumnDefinitions.Add(new ColumnDefinition());
                     Button but = new Button();
                     but.Background = null;
                     but.BorderBrush = null;
