@@ -89,6 +89,17 @@ public class SlipTests
     }
 
     [Fact]
+    public void EM261v19ZeroSettingCheckReadsTheSignedWord()
+    {
+        var card = Driver.Sim<EM261v19>("");
+        Driver.Call(card, "SetTransformReadFunction", 0u);
+        var map = new byte[4000];
+        Driver.Put(map, 0, BitConverter.GetBytes(512));
+        card.SetDataSimulation(null, map, null);
+        Driver.Call(card, "checkProccess", null, EventArgs.Empty);
+    }
+
+    [Fact]
     public void EV200824LiteSqFilterAndConstantsMap()
     {
         var map = new byte[4000];
@@ -114,6 +125,14 @@ public class SlipTests
         var flag = (SimpleElement<s_registr>)card.getElementById(901);
         Assert.Equal(true, flag.updateHandler(flag.po_registr));
         Assert.Equal(true, flag.updateHandler(flag.po_registr));
+    }
+
+    [Fact]
+    public void EM260HartProtectionWritesTheTickedValue()
+    {
+        var card = Driver.Sim<EM260>(Driver.Edit(109, 203, "INT"), new byte[4000]);
+        card.setProtectHart(Regs(card, 109), true);
+        Assert.Equal(new byte[] { 6, 0, 203, 0, 1 }, Driver.Queue(card)[0]);
     }
 
     [Fact]
