@@ -9,7 +9,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 {
     /// <summary>
     /// Multi-point pressure curve: 5 temperatures × 5 pressures. At each temperature the pressure
-    /// is stepped up through P0..P4 and back down through P3..P1, giving 9 readings, and a
+    /// is stepped up through P0..P4 and back down through P3..P1, giving 8 readings, and a
     /// 25-coefficient polynomial is solved and written to the device.
     /// </summary>
     internal class PressureCalibration : AbstractCalibration
@@ -20,11 +20,11 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         private List<double> temperature = new List<double>();
         private List<double> pressure = new List<double>();
         /// <summary>
-        /// Rows are temperature steps 0..4. Columns hold the 9 readings in visiting order: indexes
-        /// 0..4 for P0..P4 and 5..8 for P3..P1.
+        /// Rows are temperature steps 0..4. Columns hold the 8 readings in visiting order: indexes
+        /// 0..4 for P0..P4 and 5..7 for P3..P1.
         /// </summary>
-        private double[,] ADCCodes = new double[5, 9];
-        private double[,] temp2Codes = new double[5, 9];
+        private double[,] ADCCodes = new double[5, 8];
+        private double[,] temp2Codes = new double[5, 8];
         /// <summary>
         /// Set when a reading is requested so that the next AllSentReceivedHandler call stores the
         /// reading instead of only advancing the view.
@@ -63,7 +63,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             calibratorViews.Add(RELead2);
 
             // View order must match the indexing in AllSentReceivedHandler: one temperature-hold
-            // view followed by 9 pressure views per temperature.
+            // view followed by 8 pressure views per temperature.
             for (int h = 0; h < 5; h++)
             {
                 CalibratorViewGrid tempHoldView = new CalibratorViewGrid(new CalibratorButtons[]
@@ -142,9 +142,11 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                     // only float precision.
                     ADCCodes[tempIndex, pressureIndex] = (float)readCurr.findNodeByName("code", false).value;
                     temp2Codes[tempIndex, pressureIndex] = (float)readCurr.findNodeByName("code2", false).value;
-                    // Nine readings per temperature, at column indexes 0..8, then the next
+                    // Each request gives one reading; the temperature hold view only moves on.
+                    collectData = false;
+                    // Eight readings per temperature, at column indexes 0..7, then the next
                     // temperature starts.
-                    if (pressureIndex == 8)
+                    if (pressureIndex == 7)
                     {
                         tempIndex++;
                         pressureIndex = 0;
@@ -154,24 +156,25 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                         pressureIndex++;
                     }
                 }
-                // Reached only right after the 45th reading; the temperature index then equals 5,
+                // Reached only right after the 40th reading; the temperature index then equals 5,
                 // so no further readings are stored.
                 if (tempIndex == 5 && pressureIndex == 0)
                 {
                     for (int i = 0; i < temperature.Count; i++)
                     {
-                        // For 5 pressures j runs 0..2 and pairs column j with column 4-j. Column 4
-                        // is the single P4 reading, but column 4-j is also an ascending reading,
-                        // so the descending columns 5..8 are not used.
-                        for (int j = 0; j < pressure.Count - 2; j++)
+                        // For 5 pressures j runs 1..3 and pairs the ascending column j with the
+                        // descending column 8-j of the same pressure; P0 and P4 are read once.
+                        for (int j = 1; j < pressure.Count - 1; j++)
                         {
                             //Высчитывается среднее между симметричными точками амплитуды. Если у нас 5 точек, значит кодом с шагом +2, -2
-                            double average = (ADCCodes[i, j] + ADCCodes[i, pressure.Count - 1 - j]) / 2;
+                            double average = (ADCCodes[i, j] + ADCCodes[i, 2 * (pressure.Count - 1) - j]) / 2;
                             NMatrix[i, j] = average;
-                            double temp2Codes_Aver = (temp2Codes[i, j] + temp2Codes[i, pressure.Count - 1 - j]) / 2;
+                            double temp2Codes_Aver = (temp2Codes[i, j] + temp2Codes[i, 2 * (pressure.Count - 1) - j]) / 2;
                             TMatrix[i, j] = temp2Codes_Aver;
                         }
                         //Оставшиеся 2 кода с шагом 1, 0 (в нашем случае)
+                        NMatrix[i, 0] = ADCCodes[i, 0];
+                        TMatrix[i, 0] = temp2Codes[i, 0];
                         NMatrix[i, pressure.Count - 1] = (ADCCodes[i, 4]);
                         TMatrix[i, pressure.Count - 1] = temp2Codes[i, 4];
                     }
