@@ -10,13 +10,13 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
     class TemperatureSecondCalibration : AbstractCalibration
     {
         /// <summary>
-        /// Raw device codes read after each hold step; the first five build the curve and the fit
-        /// runs when the fifth arrives.
+        /// Raw device codes: the first is read before the first hold, each later one right after a
+        /// hold's Next; the fit runs when the sixth arrives and takes codes 1..5.
         /// </summary>
         List<double> temperatures = new List<double>();
         /// <summary>
-        /// Reference temperatures typed in on the second screen, in the order T0..T4; only entries
-        /// that parse are kept.
+        /// Reference temperatures typed in on the second screen, in the order T0..T4; a box that
+        /// does not parse shows the screen again.
         /// </summary>
         List<double> inputTemper = new List<double>();
         public TemperatureSecondCalibration(MainWindow wnd, Interface.IParcel parcel, Dictionary<e_hartCmd, HARTCommandNode> cmdNodes, byte[] address)
@@ -38,8 +38,8 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             view2.next += View2_next;
             this.calibratorViews.Add(view2);
 
-            // Six hold screens are added, but the fit and the wizard's close happen on the fifth
-            // Next, so the sixth is not reached.
+            // Six hold screens are added: the code of each held temperature arrives with the next
+            // screen, so the sixth screen's Next brings the code of T4, the fit and the close.
             for (int i = 0; i <6; i++)
             {
                 CalibratorViewGrid viewI = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 1, 1);
@@ -62,8 +62,8 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 
         private  void View2_next(object sender, CalibratorButtonClickArgs e)
         {
-            // A box that fails to parse is skipped, so inputTemper can hold fewer than five values
-            // and later entries shift down a slot.
+            // A box that fails to parse shows this screen again, so inputTemper holds T0..T4 in order.
+            this.inputTemper.Clear();
             for (int i = 0; i < 5; i++)
             {
                 double temp;
@@ -72,9 +72,14 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 if (double.TryParse((e.getElementByName("temp" + i) as TextBox).Text, out temp))
                 {
                     this.inputTemper.Add(temp);
-                    // Add throws if "temp"+i is already in inputValues, for example when this
-                    // screen's Next handler runs a second time.
-                    this.inputValues.Add("temp" + i, temp.ToString());
+                    this.inputValues["temp" + i] = temp.ToString();
+                }
+                else
+                {
+                    MainWindow.WrongValueBox(e.getElementByName("temp" + i) as TextBox, false);
+                    currentStep--;
+                    AllSentReceivedHandler(null, null);
+                    return;
                 }
             }
             HARTCommandNode node = commandNodes[e_hartCmd.CALIBRATE_ADDITIONAL_INPUT];
@@ -87,30 +92,31 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         private  void ViewTemp_next(object sender, CalibratorButtonClickArgs e)
         {
             HARTCommandNode node = commandNodes[e_hartCmd.CALIBRATE_ADDITIONAL_INPUT];
-            // The code read here is the answer to the request sent by the previous step; the cast
-            // to float drops precision before the fit.
+            // The code read here is the answer to the request sent by the previous step, that is
+            // the code of the temperature held on the previous screen; the cast to float drops
+            // precision before the fit.
             temperatures.Add((float)node.findNodeByName("code").value);
             node.findNodeByName("mode").byteValue = new byte[] { 0x06 };
             // Each step requests the next code, so reading and requesting are always one step
             // apart.
             outparcel.TransparentSendCommand(HARTImplementation.generateCommand(node.cmd, Address, node.generateDataToSend()));
 
-            // Only the first four points enter the 4x4 system; the fifth code and T4 are collected
-            // but left out of the fit.
-            if (temperatures.Count == 5)
+            // The first code was read before the first hold; codes 1..5 belong to T0..T4.
+            if (temperatures.Count == 6)
             {
-                // Each row is [c^3, c^2, c, 1] for raw code c; solving gives a, b, c, d with
+                // Each point gives a row [c^3, c^2, c, 1] for raw code c; the least-squares
+                // solution of these five rows gives a, b, c, d with
                 // a*code^3 + b*code^2 + c*code + d = reference temperature. For code 2 the row is
-                // 8, 4, 2, 1.
-                Double[,] matrix = new Double[,] { 
-                { Math.Pow(temperatures[0], 3), Math.Pow(temperatures[0], 2), Math.Pow(temperatures[0], 1), Math.Pow(temperatures[0], 0) },
-                { Math.Pow(temperatures[1], 3), Math.Pow(temperatures[1], 2), Math.Pow(temperatures[1], 1), Math.Pow(temperatures[1], 0) },
-                { Math.Pow(temperatures[2], 3), Math.Pow(temperatures[2], 2), Math.Pow(temperatures[2], 1), Math.Pow(temperatures[2], 0) },
-                { Math.Pow(temperatures[3], 3), Math.Pow(temperatures[3], 2), Math.Pow(temperatures[3], 1), Math.Pow(temperatures[3], 0) },                
-                };
-                // Throws ArgumentOutOfRangeException if fewer than four temperatures parsed; this
-                // happens before the try block, so calibration mode is not left.
-                Double[] vector = new Double[] { inputTemper[0], inputTemper[1], inputTemper[2], inputTemper[3] };
+                // 8, 4, 2, 1. The 4x4 system holds the sums of the rows' products.
+                Double[,] matrix = new Double[4, 4];
+                Double[] vector = new Double[4];
+                for (int k = 0; k < 5; k++)
+                    for (int r = 0; r < 4; r++)
+                    {
+                        vector[r] += Math.Pow(temperatures[k + 1], 3 - r) * inputTemper[k];
+                        for (int c = 0; c < 4; c++)
+                            matrix[r, c] += Math.Pow(temperatures[k + 1], 6 - r - c);
+                    }
                 try
                 {
                     Gauss.LinearSystem systemG = new Gauss.LinearSystem(matrix, vector);
