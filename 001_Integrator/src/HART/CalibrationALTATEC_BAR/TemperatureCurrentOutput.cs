@@ -294,6 +294,11 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 node3.findNodeByName("mode", false).byteValue = new byte[] { 1 };
            
                 outparcel.TransparentSendCommand(HARTImplementation.generateCommand(e_hartCmd.READ_TEMP_C_T, Address, node3.generateDataToSend()));
+
+                HARTCommandNode f_currShort = commandNodes[e_hartCmd.FIXED_CURR];
+                // The output goes back to 4 mA for the next temperature point.
+                f_currShort.findNodeByName("fixedcurrent", false).value = (double)4;
+                outparcel.TransparentSendCommand(HARTImplementation.generateCommand(e_hartCmd.FIXED_CURR, Address, f_currShort.generateDataToSend()));
             }
             else
             {
