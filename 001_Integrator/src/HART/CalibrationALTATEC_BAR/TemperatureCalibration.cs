@@ -93,7 +93,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         {
             if (currentStep == 1)
             {
-                inputValues.Add("currentTemp", commandNodes[e_hartCmd.READ_TEMP_C_T].findNodeByName("code", false).value.ToString()+"°С");
+                inputValues["currentTemp"] = commandNodes[e_hartCmd.READ_TEMP_C_T].findNodeByName("code", false).value.ToString()+"°С";
                 //Change mode to calibration and wait 4 seconds
                 HARTCommandNode node = commandNodes[e_hartCmd.MODE];
                 node.findNodeByName("mode", false).byteValue = new byte[] { 3 };
@@ -135,10 +135,10 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                             byte[] command = HARTImplementation.generateCommand(e_hartCmd.READ_TEMP_C_T, Address, node.generateDataToSend());
                             outparcel.TransparentSendCommand(command);
 
-                            inquiredValue.Add(currentStep, new Dictionary<string, HARTNode>());
+                            inquiredValue[currentStep] = new Dictionary<string, HARTNode>();
                             inquiredValue[currentStep].Add("currentTemp", node.findNodeByName("code", false));
 
-                            afterInquiredValueText.Add(currentStep, new Dictionary<string, string>());
+                            afterInquiredValueText[currentStep] = new Dictionary<string, string>();
                             // The static text set at step 1 is removed so only the value read from
                             // the device is shown.
                             if (!afterInquiredValueText[currentStep].ContainsKey("currentTemp"))
