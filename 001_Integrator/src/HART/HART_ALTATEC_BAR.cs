@@ -82,7 +82,8 @@ namespace Integrator.HART
 
         private object GetDampValue(HARTNode[] regs)
         {
-            double dampValue = (float)regs[0].value;
+            // The float from the device is rounded so that 0.1 matches its case below.
+            double dampValue = Math.Round((float)regs[0].value, 1);
 
             switch (dampValue)
             {
