@@ -330,6 +330,9 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         private void View3_next(object sender, CalibratorButtonClickArgs e)
         {
             SaveInputValues(e, "press", pressure, 0);
+            // A wrong value has shown this screen again; control mode waits for all five.
+            if (pressure.Count < 5)
+                return;
             HARTCommandNode fixCurrNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
             var fixCurrNodeValueNode = fixCurrNode.findNodeByName("mode", false);
             // Mode 2 is the value the later reset to 0 undoes.
@@ -344,7 +347,9 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             // Temperatures must be above -273, which is close to absolute zero; pressures are only
             // checked to be numbers.
             SaveInputValues(e, "temp", temperature, -273);
-            AllSentReceivedHandler(null, null);
+            // A wrong value has shown this screen again; the wizard goes on with all five.
+            if (temperature.Count == 5)
+                AllSentReceivedHandler(null, null);
         }
         /// <summary>
         /// The storage list is cleared before reading, so on an error it holds only the valid
