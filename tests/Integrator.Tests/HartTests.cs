@@ -62,6 +62,14 @@ public class HartTests
         Assert.Equal(new byte[] { 6, 0x3F, 0x80, 0, 0 }, command.generateDataToSend());
     }
 
+    [Fact]
+    public void TagIsWrittenWithTheCommandOfTheDescriptions()
+    {
+        var doc = new XmlDocument();
+        doc.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "ext", "HartExtension6.xml"));
+        Assert.Equal(doc.SelectSingleNode("//editSTR/set[@node='tag']/@cmd").Value, ((int)e_hartCmd.WRITE_TAG).ToString());
+    }
+
     /// <summary>
     /// The pressure curve through 5 x 5 points (temperature code, pressure code) read at the 5
     /// pressures P = N: the 25 coefficients are those of P = N.

@@ -1,8 +1,7 @@
 namespace Integrator.HART
 {
     /// <summary>
-    /// Values are HART command numbers sent on the wire, so they must not be renumbered. WRITE_TAG
-    /// and TRIM_DAC_GAIN share the value 46, so converting 46 back to a name is ambiguous.
+    /// Values are HART command numbers sent on the wire, so they must not be renumbered.
     /// </summary>
     public enum e_hartCmd
     {
@@ -16,7 +15,7 @@ namespace Integrator.HART
         READ_MESSAGE = 12,                      // чтение сообщения из блока EEPROM
         WRITE_MESSAGE = 17,                     // запись сообщения в блок EEPROM
         READ_TAG = 13,                          // чтение метки
-        WRITE_TAG = 46,                         // запись метки
+        WRITE_TAG = 18,                         // запись метки
         READ_DEVICE_INFO = 15,                  // чтение информации об устройстве
         READ_PRIM_VAR_TRANSDUCER = 14,          // чтение параметров преобразователя основной переменной
         WRITE_VAR= 79,                          // записать переменную   

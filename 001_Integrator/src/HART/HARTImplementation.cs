@@ -1448,9 +1448,9 @@ namespace Integrator.HART
             {
                 if ((double)value != 20d)
                 {
-                    HARTCommandNode node = commandNodes[e_hartCmd.WRITE_TAG];
+                    HARTCommandNode node = commandNodes[e_hartCmd.TRIM_DAC_GAIN];
                     node.findNodeByName("trimmaxcurrent").value = (double)value;
-                    outParcel.TransparentSendCommand(generateCommand(node.cmd, commandNodes[e_hartCmd.WRITE_TAG].generateDataToSend()));
+                    outParcel.TransparentSendCommand(generateCommand(node.cmd, commandNodes[e_hartCmd.TRIM_DAC_GAIN].generateDataToSend()));
                     allSentAndReceived += step4Received;
                 }
                 else
