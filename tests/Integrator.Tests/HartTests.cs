@@ -28,6 +28,8 @@ public class HartTests
             (e_type_val.ENUM, 1, 3.0, new byte[] { 3 }, 3),
             (e_type_val.PACKED, 3, "abcd", new byte[] { 0x04, 0x20, 0xC4 }, "ABCD"),
             (e_type_val.LATIN, 4, "ab", new byte[] { 0x61, 0x62, 0, 0 }, "ab"),
+            (e_type_val.PACKED, 6, "abcdefghij", null, "ABCDEFGH"),
+            (e_type_val.LATIN, 2, "abc", new byte[] { 0x61, 0x62 }, "ab"),
             (e_type_val.DATE, 3, "2015-12-25", new byte[] { 25, 12, 115 }, new DateTime(2015, 12, 25).ToShortDateString()),
             (e_type_val.TIME, 3, "13:45:30", null, "13:45:30"),
         };

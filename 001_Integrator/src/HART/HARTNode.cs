@@ -272,8 +272,8 @@ namespace Integrator.HART
                     break;
                 case e_type_val.LATIN:
                     char[] u = ((String)value).ToCharArray();
-                    data.AddRange(u.Select(i => (byte)i));
-                    // Text is padded with NULs up to quantity, but longer text is not cut.
+                    data.AddRange(u.Select(i => (byte)i).Take(quantity));
+                    // Text is padded with NULs up to quantity, and longer text is cut to it.
                     if (data.Count < quantity)
                         while (data.Count < quantity)
                             data.Add((byte)0);
@@ -294,10 +294,10 @@ namespace Integrator.HART
         /// <returns>sequence of bytes with packed ascii coding</returns>
         private static byte[] PackAscii(string toBePacked, int totalWidth)
         {
-            // Left-padding with spaces keeps the text right-aligned; the length must be a multiple
-            // of 4 or the loop reads past the end.
+            // Left-padding with spaces keeps the text right-aligned, and longer text is cut to the
+            // width; the width must be a multiple of 4 or the loop reads past the end.
             byte[] ARR = ASCIIEncoding.ASCII
-                                      .GetBytes(toBePacked.PadLeft(totalWidth, ' '));
+                                      .GetBytes(toBePacked.PadLeft(totalWidth, ' ').Substring(0, totalWidth));
             List<byte> data = new List<byte>();
             int j = 0;
             for(int i = 0; i < ARR.Length; i+=4)
