@@ -491,10 +491,9 @@ namespace Integrator.HART
                 bool isExist = false;
                 foreach (var cmd in cmds)
                 {
-                    // Duplicates are detected by set comparison: a frame counts as already present
-                    // when all its bytes occur in an earlier one. This can merge frames that
-                    // differ only in byte order or repetition.
-                    if (!cmd.Except(command).Any())
+                    // A frame counts as already present when an earlier one has the same bytes in
+                    // the same order.
+                    if (cmd.SequenceEqual(command))
                     {
                         isExist = true;
                         break;
