@@ -789,7 +789,8 @@ namespace Integrator.HART
 		{
             SimpleElement<HARTNode> elem = (SimpleElement<HARTNode>)getElementByVisualComponent(sender as Control);
 			TextBox view = sender as TextBox;
-            Sheet currSheet = (Sheet)getElementByVisualComponent((UIElement)(Wnd.MainTree.SelectedItem));
+            UIElement selectedItem = (UIElement)(Wnd.MainTree.SelectedItem);
+            Sheet currSheet = selectedItem != null ? (Sheet)getElementByVisualComponent(selectedItem) : getStartSheet();
             MyButton<HARTNode>[] btnsInSheet = getChildrenForId<MyButton<HARTNode>>(currSheet.pi_id);
 
             if (elem.po_registr.Length > 0 && (view.Text != elem.updateHandler(elem.po_registr).ToString()))
