@@ -100,7 +100,7 @@ namespace Integrator.HART
                 else if (branch.Attributes["refcmd"] != null)
                 {
                     int cmdThird = int.Parse(branch.Attributes["refcmd"].Value);
-                    HARTNode mainNode = HARTImplementation.FindHartNode(cmd, branch.Attributes["name"].Value, false);
+                    HARTNode mainNode = HARTImplementation.FindHartNode(cmd, branch.Attributes["name"].Value, true);
                     HARTNode node = HARTImplementation.FindHartNode((e_hartCmd)cmdThird, branch.Attributes["node"].Value, false);
                     refDict.Add(mainNode, node);
                 }
@@ -122,7 +122,7 @@ namespace Integrator.HART
             else
             {
                 cmd = po_registr[1].cmd;
-                SetRequestData.Add(HARTImplementation.FindHartNode(cmd, nodeName, false), inData);
+                SetRequestData.Add(HARTImplementation.FindHartNode(cmd, nodeName, true), inData);
             }
         }
 

@@ -115,7 +115,7 @@ namespace Integrator.HART
 
                 HARTNode accNode = HARTImplementation.FindHartNode(reqCmd,
                                                                    dep.Attributes["name"].Value,
-                                                                       false);
+                                                                       true);
 
                 if (dep.Attributes["data"] != null)
                 {
@@ -151,11 +151,11 @@ namespace Integrator.HART
 
             if (acceptor.Name == "read")
             {
-                ReadRequestData.Add(HARTImplementation.FindHartNode(cmd, depName, false), data);
+                ReadRequestData.Add(HARTImplementation.FindHartNode(cmd, depName, true), data);
                 return;
             }
 
-            SetRequestData.Add(HARTImplementation.FindHartNode(cmd, depName, false), data);
+            SetRequestData.Add(HARTImplementation.FindHartNode(po_registr[1].cmd, depName, true), data);
 
         }
 
