@@ -72,6 +72,15 @@ public class HartTests
         Assert.Equal(doc.SelectSingleNode("//editSTR/set[@node='tag']/@cmd").Value, ((int)e_hartCmd.WRITE_TAG).ToString());
     }
 
+    [Fact]
+    public void ElementsPassOverCommentsAmongTheirChildren()
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml("<list id='1' caption='l'><!-- c --><list.items/></list>");
+        foreach (Type type in new[] { typeof(HartListElement), typeof(HARTElement) })
+            ((IHARTElement)RuntimeHelpers.GetUninitializedObject(type)).RenderDependences(doc.DocumentElement);
+    }
+
     /// <summary>
     /// The pressure curve through 5 x 5 points (temperature code, pressure code) read at the 5
     /// pressures P = N: the 25 coefficients are those of P = N.

@@ -70,7 +70,7 @@ namespace Integrator.HART
             // children list further dependencies.
             foreach (XmlNode branch in elNode.ChildNodes)
             {
-                if (branch.Attributes["request"] != null)
+                if (branch.Attributes?["request"] != null)
                 {
                     renderSingleDep(branch);
                 }

@@ -91,7 +91,7 @@ namespace Integrator.HART
         {
             foreach (XmlNode node in elNode.ChildNodes)
             {
-                if (node.Attributes["request"] != null)
+                if (node.Attributes?["request"] != null)
                 {
                     renderSingleDep(node);
                 }
