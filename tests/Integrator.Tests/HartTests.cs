@@ -62,6 +62,9 @@ public class HartTests
         command.findNodeByName("mode").byteValue = new byte[] { 6 };
         command.findNodeByName("set", true).value = 1.0;
         Assert.Equal(new byte[] { 6, 0x3F, 0x80, 0, 0 }, command.generateDataToSend());
+
+        doc.LoadXml("<c cmd='13'><node type_val='INT' quantity='1' name='a'/></c>");
+        Assert.NotNull(HARTCommandNode.render(doc.DocumentElement).findNodeByName("a"));
     }
 
     [Fact]

@@ -210,9 +210,9 @@ namespace Integrator.HART
             res.name = xmlNode.Attributes["name"] != null ? xmlNode.Attributes["name"].Value : "";
 
 
-            // Commands without type_cmd, or with an unlisted type, get neither array and stay
-            // null.
-            if (type == e_typeCmd.ONCE_READING || type == e_typeCmd.PERIODICALY_READ)
+            // Commands without type_cmd are read once, like their typeCmd says; commands with an
+            // unlisted type get neither array and stay null.
+            if (res.typeCmd == e_typeCmd.ONCE_READING || type == e_typeCmd.PERIODICALY_READ)
             {
                 res._responseNodes = renderNodes(xmlNode, res.cmd);
             }
