@@ -44,8 +44,7 @@ namespace Integrator.HART
             try
             {
                 docCommon = new XmlDocument { XmlResolver = null };
-                // Any load failure is swallowed, leaving docCommon or docSpec null;
-                // getCommonDescription then throws on a null docCommon.
+                // A load failure is logged, and the documents not loaded stay empty or null.
                 docCommon.Load(generateCommonPath());
                 if (AdditionalHartSpecs.ContainsKey(deviceId))
                 {
@@ -55,6 +54,7 @@ namespace Integrator.HART
             }
             catch (Exception e)
             {
+                Singleton_Logs.GetInstance().AddAlarmEvent(e.Message);
             }
         }
         public XmlNode getCommonDescription()
