@@ -28,6 +28,8 @@ public class HartTests
             (e_type_val.ENUM, 1, 3.0, new byte[] { 3 }, 3),
             (e_type_val.PACKED, 3, "abcd", new byte[] { 0x04, 0x20, 0xC4 }, "ABCD"),
             (e_type_val.LATIN, 4, "ab", new byte[] { 0x61, 0x62, 0, 0 }, "ab"),
+            (e_type_val.PACKED, 6, "abcdefghij", null, "ABCDEFGH"),
+            (e_type_val.LATIN, 2, "abc", new byte[] { 0x61, 0x62 }, "ab"),
             (e_type_val.DATE, 3, "2015-12-25", new byte[] { 25, 12, 115 }, new DateTime(2015, 12, 25).ToShortDateString()),
             (e_type_val.TIME, 3, "13:45:30", null, "13:45:30"),
         };
@@ -60,6 +62,26 @@ public class HartTests
         command.findNodeByName("mode").byteValue = new byte[] { 6 };
         command.findNodeByName("set", true).value = 1.0;
         Assert.Equal(new byte[] { 6, 0x3F, 0x80, 0, 0 }, command.generateDataToSend());
+
+        doc.LoadXml("<c cmd='13'><node type_val='INT' quantity='1' name='a'/></c>");
+        Assert.NotNull(HARTCommandNode.render(doc.DocumentElement).findNodeByName("a"));
+    }
+
+    [Fact]
+    public void TagIsWrittenWithTheCommandOfTheDescriptions()
+    {
+        var doc = new XmlDocument();
+        doc.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "ext", "HartExtension6.xml"));
+        Assert.Equal(doc.SelectSingleNode("//editSTR/set[@node='tag']/@cmd").Value, ((int)e_hartCmd.WRITE_TAG).ToString());
+    }
+
+    [Fact]
+    public void ElementsPassOverCommentsAmongTheirChildren()
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml("<list id='1' caption='l'><!-- c --><list.items/></list>");
+        foreach (Type type in new[] { typeof(HartListElement), typeof(HARTElement) })
+            ((IHARTElement)RuntimeHelpers.GetUninitializedObject(type)).RenderDependences(doc.DocumentElement);
     }
 
     /// <summary>

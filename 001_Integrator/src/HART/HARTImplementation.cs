@@ -491,10 +491,9 @@ namespace Integrator.HART
                 bool isExist = false;
                 foreach (var cmd in cmds)
                 {
-                    // Duplicates are detected by set comparison: a frame counts as already present
-                    // when all its bytes occur in an earlier one. This can merge frames that
-                    // differ only in byte order or repetition.
-                    if (!cmd.Except(command).Any())
+                    // A frame counts as already present when an earlier one has the same bytes in
+                    // the same order.
+                    if (cmd.SequenceEqual(command))
                     {
                         isExist = true;
                         break;
@@ -790,7 +789,8 @@ namespace Integrator.HART
 		{
             SimpleElement<HARTNode> elem = (SimpleElement<HARTNode>)getElementByVisualComponent(sender as Control);
 			TextBox view = sender as TextBox;
-            Sheet currSheet = (Sheet)getElementByVisualComponent((UIElement)(Wnd.MainTree.SelectedItem));
+            UIElement selectedItem = (UIElement)(Wnd.MainTree.SelectedItem);
+            Sheet currSheet = selectedItem != null ? (Sheet)getElementByVisualComponent(selectedItem) : getStartSheet();
             MyButton<HARTNode>[] btnsInSheet = getChildrenForId<MyButton<HARTNode>>(currSheet.pi_id);
 
             if (elem.po_registr.Length > 0 && (view.Text != elem.updateHandler(elem.po_registr).ToString()))
@@ -1448,9 +1448,9 @@ namespace Integrator.HART
             {
                 if ((double)value != 20d)
                 {
-                    HARTCommandNode node = commandNodes[e_hartCmd.WRITE_TAG];
+                    HARTCommandNode node = commandNodes[e_hartCmd.TRIM_DAC_GAIN];
                     node.findNodeByName("trimmaxcurrent").value = (double)value;
-                    outParcel.TransparentSendCommand(generateCommand(node.cmd, commandNodes[e_hartCmd.WRITE_TAG].generateDataToSend()));
+                    outParcel.TransparentSendCommand(generateCommand(node.cmd, commandNodes[e_hartCmd.TRIM_DAC_GAIN].generateDataToSend()));
                     allSentAndReceived += step4Received;
                 }
                 else
