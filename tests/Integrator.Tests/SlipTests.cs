@@ -133,6 +133,20 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5FindsThe80100Variant()
+    {
+        var map = new byte[4000];
+        Driver.Put(map, 60, BitConverter.GetBytes(240f));
+        Driver.Put(map, 56, 6, 0);
+        Driver.Put(map, 57, BitConverter.GetBytes((short)9212));
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 60) + Driver.Edit(902, 56, "INT") + Driver.Edit(903, 57, "INT") + Driver.Edit(904, 58, "INT"), map);
+        typeof(EV200).GetField("start_Qmax", Driver.Any).SetValue(card, 60);
+        typeof(EV200_V5).GetField("RfsDivider", Driver.Any).SetValue(card, new double[2]);
+        Driver.Call(card, "getFmax", true);
+        Assert.Equal("80/100 ГП", card.getVers(null));
+    }
+
+    [Fact]
     public void CompleteExcelExportWritesTheTableFromItsFirstRegister()
     {
         var map = new byte[4000];

@@ -323,7 +323,7 @@ namespace Integrator.lowLevel
 	{
 	    if (isSim)
 	    {
-		findRegister(start_Qmax, e_type_func.READHOLD);
+		Qmax = (double)getDefaultRegisterValue(findRegister(start_Qmax, e_type_func.READHOLD));
 		RfsDivider[0] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_LIQUID, e_type_func.READHOLD));
 		RfsDivider[1] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_GAS, e_type_func.READHOLD));
 		SclkDiv = (int)getDefaultRegisterValue(findRegister(START_SCLKDIV, e_type_func.READHOLD));
@@ -407,7 +407,7 @@ namespace Integrator.lowLevel
 	    {
 		vers = version_v5.Fd5020;
 	    }
-	    else if ((fs == 100.032562683165) && (Qmax == 240))
+	    else if ((fs == Math.Round(100.032562683165)) && (Qmax == 240))
 	    {
 		vers = version_v5.GP80100;
 	    }
