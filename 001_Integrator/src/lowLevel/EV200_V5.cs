@@ -1011,7 +1011,7 @@ namespace Integrator.lowLevel
 
 	    for (int i = 0; i < 20; i++)
 	    {
-		Int16 k_corr = (Int16)(tableToRec[i].X * 327.68);
+		Int16 k_corr = (Int16)(tableToRec[i].X * 327.68 * 100);
 		arr_correction.AddRange(ConvertToByteArray(e_type_val.INT, k_corr));
 		Int16 k_perc = (Int16)(tableToRec[i].Y * 327.68);
 		arr_percentage.AddRange(ConvertToByteArray(e_type_val.INT, k_perc));
