@@ -147,6 +147,17 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5AveragesTheCurrentFlow()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 84, "FLOAT", 4));
+        var input = new byte[4000];
+        Driver.Put(input, 84, BitConverter.GetBytes(12.5f));
+        Driver.AnswersOf(card).setSimulationState(new byte[4000], input, null);
+        Driver.Call(card, "averageFlowCalc", null, EventArgs.Empty);
+        Assert.Equal(12.5, card.getAverageFlow(null));
+    }
+
+    [Fact]
     public void CompleteExcelExportWritesTheTableFromItsFirstRegister()
     {
         var map = new byte[4000];

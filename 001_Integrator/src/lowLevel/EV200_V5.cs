@@ -592,7 +592,7 @@ namespace Integrator.lowLevel
 	    // unsubscribes itself and both counters reset. The last sum is therefore not kept after
 	    // the run ends.
 	    currentPointCor++;
-	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READHOLD));
+	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
 	    summFlow += q;
 	    if (currentPointCor == numPointsCor)
 	    {
