@@ -158,6 +158,14 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5CorrectionCoefficientKeepsItsPrecision()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 14, "INT"), new byte[4000]);
+        card.setTableVal(Regs(card, 901), 0.1);
+        Assert.Equal(new byte[] { 6, 0, 14, 0x0C, 0xCC }, Driver.Queue(card).Single());
+    }
+
+    [Fact]
     public void CompleteExcelExportWritesTheTableFromItsFirstRegister()
     {
         var map = new byte[4000];

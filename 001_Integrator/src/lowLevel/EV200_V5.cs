@@ -944,12 +944,12 @@ namespace Integrator.lowLevel
 	{
 	    // Mirror of getTableVal: scale by 327.68, multiply coefficient registers by 100, then swap
 	    // the bytes back to high-first order.
-	    UInt16 val = (UInt16)(((double)value) * 327.68);
+	    double val = ((double)value) * 327.68;
 	    if (regs[0].i_start < START_PERCENT_CORR_TABLE)
 	    {
-		val = (UInt16)(val * 100);
+		val = val * 100;
 	    }
-	    byte[] res = BitConverter.GetBytes(val);
+	    byte[] res = BitConverter.GetBytes((UInt16)val);
 	    byte temp = res[0];
 	    res[0] = res[1];
 	    res[1] = temp;
