@@ -166,6 +166,16 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5PulseWeightReadsBackAsWritten()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 4, "INT"), new byte[4000]);
+        FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
+        vers.SetValue(card, Enum.Parse(vers.FieldType, "Fd25"));
+        card.setC(Regs(card, 901), 1.0);
+        Assert.Equal(new byte[] { 6, 0, 4, 0, 225 }, Driver.Queue(card).Single());
+    }
+
+    [Fact]
     public void CompleteExcelExportWritesTheTableFromItsFirstRegister()
     {
         var map = new byte[4000];

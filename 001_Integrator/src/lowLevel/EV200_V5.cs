@@ -609,9 +609,9 @@ namespace Integrator.lowLevel
 
 	public void setC(s_registr[] regs, object value)
 	{
-	    // Pulse weight is stored multiplied by 3600 and truncated to ushort. For example, 1.0 is
-	    // stored as 3600.
-	    ushort setVal = (ushort)(((double)value) * 3.6 * 1000);
+	    // Pulse weight is stored multiplied by 3600, divided by the variant factor of
+	    // getWeightImpulse and truncated to ushort. For example, 1.0 is stored as 3600 by std.
+	    ushort setVal = (ushort)(((double)value) * 3.6 * 1000 / ((vers == version_v5.std) ? 1 : (vers == version_v5.Fd200) ? 8 : 16));
 	    setValueForSingleRegister(regs, setVal);
 	}
 
