@@ -133,6 +133,17 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5QminOf8020IsScaledLikeFlow()
+    {
+        var map = new byte[4000];
+        Driver.Put(map, 100, 45, 0);
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 100, "INT"), map);
+        FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
+        vers.SetValue(card, Enum.Parse(vers.FieldType, "Fd8020"));
+        Assert.Equal(5.625, card.getQminW(Regs(card, 901)));
+    }
+
+    [Fact]
     public void EV200V5FindsThe80100Variant()
     {
         var map = new byte[4000];

@@ -185,7 +185,7 @@ namespace Integrator.lowLevel
 	    {
 		res = temp / 2;
 	    }
-	    else if(vers == version_v5.GP5020)
+	    else if((vers == version_v5.GP5020) | (vers == version_v5.Fd8020) | (vers == version_v5.Fd5020))
 	    {
 		res = temp / 8;
 	    }
