@@ -208,8 +208,8 @@ namespace Integrator.lowLevel
 	    _intervalOfSleepStandart = _outparcel.IntervalOfSleep;
 	    _outparcel.IntervalOfSleep = 2000;
 
-	    double qMaxLiquid = (double)getDefaultRegisterValue(findRegister(START_QMAX_M, e_type_func.READHOLD));
-	    double qMaxGas = (double)getDefaultRegisterValue(findRegister(START_QMAX_W, e_type_func.READHOLD));
+	    double qMaxMedium2 = (double)getDefaultRegisterValue(findRegister(START_QMAX_M, e_type_func.READHOLD));
+	    double qMaxWater = (double)getDefaultRegisterValue(findRegister(START_QMAX_W, e_type_func.READHOLD));
 	    UInt16 medium = (UInt16)(double)value;
 	    int DU = (int)getDU(null);
 
@@ -233,14 +233,14 @@ namespace Integrator.lowLevel
 	    }
 
 	    ushort numberOut = 0;
-	    // Medium 2 takes its output from the liquid row only when the liquid Qmax is more than
-	    // twice the gas Qmax. For example, 500 against 200 picks the liquid row, while 400 against
-	    // 200 picks the gas row.
-	    if ((medium == 2) && (qMaxLiquid > qMaxGas * 2))
+	    // Medium 2 takes its output from the gas row only when its own Qmax is more than twice
+	    // the water Qmax. For example, 500 against 200 picks the gas row, while 400 against 200
+	    // picks the liquid row.
+	    if ((medium == 2) && (qMaxMedium2 > qMaxWater * 2))
 	    {
 		numberOut = outPutsForMediums[1, row];
 	    }
-	    else if ((medium == 2) && (qMaxLiquid <= qMaxGas * 2))
+	    else if ((medium == 2) && (qMaxMedium2 <= qMaxWater * 2))
 	    {
 		numberOut = outPutsForMediums[0, row];
 	    }
