@@ -164,6 +164,7 @@ public class SlipTests
         var input = new byte[4000];
         Driver.Put(input, 84, BitConverter.GetBytes(12.5f));
         Driver.AnswersOf(card).setSimulationState(new byte[4000], input, null);
+        typeof(EV200_V5).GetField("numPointsCor", Driver.Any).SetValue(card, 1);
         Driver.Call(card, "averageFlowCalc", null, EventArgs.Empty);
         Assert.Equal(12.5, card.getAverageFlow(null));
     }

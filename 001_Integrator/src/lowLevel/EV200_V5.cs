@@ -583,22 +583,21 @@ namespace Integrator.lowLevel
 	public void setButton_cor(s_registr[] regs, object value)
 	{
 	    isAverageCalc = true;
+	    currentPointCor = 0;
+	    summFlow = 0;
 	    _answer.update += averageFlowCalc;
 	}
 
 	void averageFlowCalc(object sender, EventArgs e)
 	{
 	    // One sample is added per device answer. After numPointsCor samples, the handler
-	    // unsubscribes itself and both counters reset. The last sum is therefore not kept after
-	    // the run ends.
+	    // unsubscribes itself and the average stays shown until the next run resets both counters.
 	    currentPointCor++;
 	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
 	    summFlow += q;
 	    if (currentPointCor == numPointsCor)
 	    {
 		_answer.update -= averageFlowCalc;
-		currentPointCor = 0;
-		summFlow = 0;
 	    }
 	}
 
