@@ -158,6 +158,16 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5ShowsTheLiquidFsItWrote()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 57, "INT"), new byte[4000]);
+        typeof(Card).GetField("isSim", Driver.Any).SetValue(card, false);
+        typeof(EV200_V5).GetField("RfsDivider", Driver.Any).SetValue(card, new double[2]);
+        card.setFmaxW(Regs(card, 901), 204800.0);
+        Assert.Equal(204800.0, card.getFmaxW(null));
+    }
+
+    [Fact]
     public void EV200V5AveragesTheCurrentFlow()
     {
         var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 84, "FLOAT", 4));
