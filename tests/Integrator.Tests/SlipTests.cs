@@ -133,7 +133,7 @@ public class SlipTests
     }
 
     [Fact]
-    public void EV200V5QminOf8020IsScaledLikeFlow()
+    public void EV200V5QminAndQ20mAOf8020AreScaledLikeFlow()
     {
         var map = new byte[4000];
         Driver.Put(map, 100, 45, 0);
@@ -141,6 +141,7 @@ public class SlipTests
         FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
         vers.SetValue(card, Enum.Parse(vers.FieldType, "Fd8020"));
         Assert.Equal(5.625, card.getQminW(Regs(card, 901)));
+        Assert.Equal(5.625, card.getQ20mA(Regs(card, 901)));
     }
 
     [Fact]
