@@ -178,6 +178,72 @@ public class SlipTests
     }
 
     [Fact]
+    public void EV200V5QminAndQ20mAOf8020AreScaledLikeFlow()
+    {
+        var map = new byte[4000];
+        Driver.Put(map, 100, 45, 0);
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 100, "INT"), map);
+        FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
+        vers.SetValue(card, Enum.Parse(vers.FieldType, "Fd8020"));
+        Assert.Equal(5.625, card.getQminW(Regs(card, 901)));
+        Assert.Equal(5.625, card.getQ20mA(Regs(card, 901)));
+    }
+
+    [Fact]
+    public void EV200V5FindsThe80100Variant()
+    {
+        var map = new byte[4000];
+        Driver.Put(map, 60, BitConverter.GetBytes(240f));
+        Driver.Put(map, 56, 6, 0);
+        Driver.Put(map, 57, BitConverter.GetBytes((short)9212));
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 60) + Driver.Edit(902, 56, "INT") + Driver.Edit(903, 57, "INT") + Driver.Edit(904, 58, "INT"), map);
+        typeof(EV200).GetField("start_Qmax", Driver.Any).SetValue(card, 60);
+        typeof(EV200_V5).GetField("RfsDivider", Driver.Any).SetValue(card, new double[2]);
+        Driver.Call(card, "getFmax", true);
+        Assert.Equal("80/100 ГП", card.getVers(null));
+    }
+
+    [Fact]
+    public void EV200V5ShowsTheLiquidFsItWrote()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 57, "INT"), new byte[4000]);
+        typeof(Card).GetField("isSim", Driver.Any).SetValue(card, false);
+        typeof(EV200_V5).GetField("RfsDivider", Driver.Any).SetValue(card, new double[2]);
+        card.setFmaxW(Regs(card, 901), 204800.0);
+        Assert.Equal(204800.0, card.getFmaxW(null));
+    }
+
+    [Fact]
+    public void EV200V5AveragesTheCurrentFlow()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 84, "FLOAT", 4));
+        var input = new byte[4000];
+        Driver.Put(input, 84, BitConverter.GetBytes(12.5f));
+        Driver.AnswersOf(card).setSimulationState(new byte[4000], input, null);
+        typeof(EV200_V5).GetField("numPointsCor", Driver.Any).SetValue(card, 1);
+        Driver.Call(card, "averageFlowCalc", null, EventArgs.Empty);
+        Assert.Equal(12.5, card.getAverageFlow(null));
+    }
+
+    [Fact]
+    public void EV200V5CorrectionCoefficientKeepsItsPrecision()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 14, "INT"), new byte[4000]);
+        card.setTableVal(Regs(card, 901), 0.1);
+        Assert.Equal(new byte[] { 6, 0, 14, 0x0C, 0xCC }, Driver.Queue(card).Single());
+    }
+
+    [Fact]
+    public void EV200V5PulseWeightReadsBackAsWritten()
+    {
+        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 4, "INT"), new byte[4000]);
+        FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
+        vers.SetValue(card, Enum.Parse(vers.FieldType, "Fd25"));
+        card.setC(Regs(card, 901), 1.0);
+        Assert.Equal(new byte[] { 6, 0, 4, 0, 225 }, Driver.Queue(card).Single());
+    }
+
+    [Fact]
     public void CompleteExcelExportWritesTheTableFromItsFirstRegister()
     {
         var map = new byte[4000];

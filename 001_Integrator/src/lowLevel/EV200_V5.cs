@@ -185,7 +185,7 @@ namespace Integrator.lowLevel
 	    {
 		res = temp / 2;
 	    }
-	    else if(vers == version_v5.GP5020)
+	    else if((vers == version_v5.GP5020) | (vers == version_v5.Fd8020) | (vers == version_v5.Fd5020))
 	    {
 		res = temp / 8;
 	    }
@@ -208,8 +208,8 @@ namespace Integrator.lowLevel
 	    _intervalOfSleepStandart = _outparcel.IntervalOfSleep;
 	    _outparcel.IntervalOfSleep = 2000;
 
-	    double qMaxLiquid = (double)getDefaultRegisterValue(findRegister(START_QMAX_M, e_type_func.READHOLD));
-	    double qMaxGas = (double)getDefaultRegisterValue(findRegister(START_QMAX_W, e_type_func.READHOLD));
+	    double qMaxMedium2 = (double)getDefaultRegisterValue(findRegister(START_QMAX_M, e_type_func.READHOLD));
+	    double qMaxWater = (double)getDefaultRegisterValue(findRegister(START_QMAX_W, e_type_func.READHOLD));
 	    UInt16 medium = (UInt16)(double)value;
 	    int DU = (int)getDU(null);
 
@@ -233,14 +233,14 @@ namespace Integrator.lowLevel
 	    }
 
 	    ushort numberOut = 0;
-	    // Medium 2 takes its output from the liquid row only when the liquid Qmax is more than
-	    // twice the gas Qmax. For example, 500 against 200 picks the liquid row, while 400 against
-	    // 200 picks the gas row.
-	    if ((medium == 2) && (qMaxLiquid > qMaxGas * 2))
+	    // Medium 2 takes its output from the gas row only when its own Qmax is more than twice
+	    // the water Qmax. For example, 500 against 200 picks the gas row, while 400 against 200
+	    // picks the liquid row.
+	    if ((medium == 2) && (qMaxMedium2 > qMaxWater * 2))
 	    {
 		numberOut = outPutsForMediums[1, row];
 	    }
-	    else if ((medium == 2) && (qMaxLiquid <= qMaxGas * 2))
+	    else if ((medium == 2) && (qMaxMedium2 <= qMaxWater * 2))
 	    {
 		numberOut = outPutsForMediums[0, row];
 	    }
@@ -288,7 +288,7 @@ namespace Integrator.lowLevel
 	    // Inverse of getFmax for the liquid divider: divider = 29491200 / (4 * (2 + SclkDiv) * Fs)
 	    // - 1. For example, with SclkDiv 0 and Fs 204800 this gives 17.
 	    double res = 2.94912e+07 / (2 * (2 + SclkDiv) * 2 * ((double)value)) - 1;
-	    setValueForSingleRegister(regs, res);
+	    setRfsDivider(regs, res);
 	}
 
 	public object getFmaxS(s_registr[] regs)
@@ -323,7 +323,7 @@ namespace Integrator.lowLevel
 	{
 	    if (isSim)
 	    {
-		findRegister(start_Qmax, e_type_func.READHOLD);
+		Qmax = (double)getDefaultRegisterValue(findRegister(start_Qmax, e_type_func.READHOLD));
 		RfsDivider[0] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_LIQUID, e_type_func.READHOLD));
 		RfsDivider[1] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_GAS, e_type_func.READHOLD));
 		SclkDiv = (int)getDefaultRegisterValue(findRegister(START_SCLKDIV, e_type_func.READHOLD));
@@ -407,7 +407,7 @@ namespace Integrator.lowLevel
 	    {
 		vers = version_v5.Fd5020;
 	    }
-	    else if ((fs == 100.032562683165) && (Qmax == 240))
+	    else if ((fs == Math.Round(100.032562683165)) && (Qmax == 240))
 	    {
 		vers = version_v5.GP80100;
 	    }
@@ -583,22 +583,21 @@ namespace Integrator.lowLevel
 	public void setButton_cor(s_registr[] regs, object value)
 	{
 	    isAverageCalc = true;
+	    currentPointCor = 0;
+	    summFlow = 0;
 	    _answer.update += averageFlowCalc;
 	}
 
 	void averageFlowCalc(object sender, EventArgs e)
 	{
 	    // One sample is added per device answer. After numPointsCor samples, the handler
-	    // unsubscribes itself and both counters reset. The last sum is therefore not kept after
-	    // the run ends.
+	    // unsubscribes itself and the average stays shown until the next run resets both counters.
 	    currentPointCor++;
-	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READHOLD));
+	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
 	    summFlow += q;
 	    if (currentPointCor == numPointsCor)
 	    {
 		_answer.update -= averageFlowCalc;
-		currentPointCor = 0;
-		summFlow = 0;
 	    }
 	}
 
@@ -609,9 +608,9 @@ namespace Integrator.lowLevel
 
 	public void setC(s_registr[] regs, object value)
 	{
-	    // Pulse weight is stored multiplied by 3600 and truncated to ushort. For example, 1.0 is
-	    // stored as 3600.
-	    ushort setVal = (ushort)(((double)value) * 3.6 * 1000);
+	    // Pulse weight is stored multiplied by 3600, divided by the variant factor of
+	    // getWeightImpulse and truncated to ushort. For example, 1.0 is stored as 3600 by std.
+	    ushort setVal = (ushort)(((double)value) * 3.6 * 1000 / ((vers == version_v5.std) ? 1 : (vers == version_v5.Fd200) ? 8 : 16));
 	    setValueForSingleRegister(regs, setVal);
 	}
 
@@ -715,14 +714,18 @@ namespace Integrator.lowLevel
 	public object getQ20mA(s_registr[] regs)
 	{
 	    double res = (int)getDefaultRegisterValue(regs);
-	    // Variant value 0 gets divided by 4, and the Fd50 and GP80100 variants by 2.
-	    if ((int)vers == 0)
+	    // Variant divisors as for flow: 4, 2 or 8. std and Fd200 keep the raw value.
+	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
 	    {
 		res = res / 4;
 	    }
 	    else if ((vers == version_v5.Fd50) || (vers == version_v5.GP80100))
 	    {
 		res = res / 2;
+	    }
+	    else if ((vers == version_v5.GP5020) | (vers == version_v5.Fd8020) | (vers == version_v5.Fd5020))
+	    {
+		res = res / 8;
 	    }
 	    return res;
 	}
@@ -944,12 +947,12 @@ namespace Integrator.lowLevel
 	{
 	    // Mirror of getTableVal: scale by 327.68, multiply coefficient registers by 100, then swap
 	    // the bytes back to high-first order.
-	    UInt16 val = (UInt16)(((double)value) * 327.68);
+	    double val = ((double)value) * 327.68;
 	    if (regs[0].i_start < START_PERCENT_CORR_TABLE)
 	    {
-		val = (UInt16)(val * 100);
+		val = val * 100;
 	    }
-	    byte[] res = BitConverter.GetBytes(val);
+	    byte[] res = BitConverter.GetBytes((UInt16)val);
 	    byte temp = res[0];
 	    res[0] = res[1];
 	    res[1] = temp;
@@ -1011,7 +1014,7 @@ namespace Integrator.lowLevel
 
 	    for (int i = 0; i < 20; i++)
 	    {
-		Int16 k_corr = (Int16)(tableToRec[i].X * 327.68);
+		Int16 k_corr = (Int16)(tableToRec[i].X * 327.68 * 100);
 		arr_correction.AddRange(ConvertToByteArray(e_type_val.INT, k_corr));
 		Int16 k_perc = (Int16)(tableToRec[i].Y * 327.68);
 		arr_percentage.AddRange(ConvertToByteArray(e_type_val.INT, k_perc));
