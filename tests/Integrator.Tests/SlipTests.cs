@@ -167,7 +167,7 @@ public class SlipTests
     }
 
     [Fact]
-    public void EV200V5QminKeepsTheFraction()
+    public void EV200V5QminAndQ20mAAreScaledPerVariant()
     {
         var map = new byte[4000];
         Driver.Put(map, 100, 45, 0);
@@ -175,15 +175,6 @@ public class SlipTests
         FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
         vers.SetValue(card, Enum.Parse(vers.FieldType, "GP10025"));
         Assert.Equal(11.25, card.getQminW(Regs(card, 901)));
-    }
-
-    [Fact]
-    public void EV200V5QminAndQ20mAOf8020AreScaledLikeFlow()
-    {
-        var map = new byte[4000];
-        Driver.Put(map, 100, 45, 0);
-        var card = Driver.Sim<EV200_V5>(Driver.Edit(901, 100, "INT"), map);
-        FieldInfo vers = typeof(EV200_V5).GetField("vers", Driver.Any);
         vers.SetValue(card, Enum.Parse(vers.FieldType, "Fd8020"));
         Assert.Equal(5.625, card.getQminW(Regs(card, 901)));
         Assert.Equal(5.625, card.getQ20mA(Regs(card, 901)));
