@@ -713,21 +713,9 @@ namespace Integrator.lowLevel
 
 	public object getQ20mA(s_registr[] regs)
 	{
-	    double res = (int)getDefaultRegisterValue(regs);
-	    // Variant divisors as for flow: 4, 2 or 8. std and Fd200 keep the raw value.
-	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
-	    {
-		res = res / 4;
-	    }
-	    else if ((vers == version_v5.Fd50) || (vers == version_v5.GP80100))
-	    {
-		res = res / 2;
-	    }
-	    else if ((vers == version_v5.GP5020) | (vers == version_v5.Fd8020) | (vers == version_v5.Fd5020))
-	    {
-		res = res / 8;
-	    }
-	    return res;
+	    // Scaled per variant like the flow, as the minimum flow is: 4, 2 or 8; std and Fd200 keep
+	    // the raw value.
+	    return getQminW(regs);
 	}
 
 	public object getCurrOut(s_registr[] regs)
