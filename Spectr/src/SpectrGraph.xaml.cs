@@ -599,15 +599,15 @@ namespace Spectr
 
         private double CalculateXForMaxY(double a, double b, double c)
         {
-            var determinant = (b * b) - (4 * a * c);
+            var discriminant = (b * b) - (4 * a * c);
             // A negative discriminant is clamped to zero, so the single vertex root is returned
             // instead of NaN. Otherwise the larger root is returned.
-            if (determinant < 0)
+            if (discriminant < 0)
             {
-                determinant = 0;
+                discriminant = 0;
             }
 
-            double d = Math.Sqrt(determinant);
+            double d = Math.Sqrt(discriminant);
             double x1 = (-b + d) / (2.0 * a);
             double x2 = (-b - d) / (2.0 * a);
 
