@@ -854,33 +854,33 @@ namespace Spectr
                 {
                     // Takes the first segment at or right of the cursor. First throws if no point
                     // lies between m_x and the data maximum.
-                    var line = lineList.First(Line => (Line as LineSegment).Point.X >= m_x && (Line as LineSegment).Point.X <= _curChart.max_x) as LineSegment;
+                    var line = lineList.First(segment => (segment as LineSegment).Point.X >= m_x && (segment as LineSegment).Point.X <= _curChart.max_x) as LineSegment;
                     double multi = max_y / chart_height;
-                    double left0 = max_x / _curChart.max_x;
+                    double axis_scale_x = max_x / _curChart.max_x;
 
-                    Point temp = new Point(m_x, line.Point.Y);
+                    Point cursorPoint = new Point(m_x, line.Point.Y);
                    
                     // The x value is rescaled from data extent to axis extent, and y is converted
                     // back from canvas coordinates to axis units.
-                    v_coordinates.Text = String.Format("{0:F2}", (left0 * temp.X)) + " " + unitX + "/ "
-                        + String.Format("{0:F2}", (max_y - multi * temp.Y)) + " " + unitY;
+                    v_coordinates.Text = String.Format("{0:F2}", (axis_scale_x * cursorPoint.X)) + " " + unitX + "/ "
+                        + String.Format("{0:F2}", (max_y - multi * cursorPoint.Y)) + " " + unitY;
                     if (_isCursorPointEnabled)
                     {
-                        EllipseGeometry temp_area;
+                        EllipseGeometry cursorDot;
                         if (cursor_point_chart.Data == null)
                         {
                             // The first dot uses the unscaled radius. Later moves rescale the
                             // radius so the dot keeps its on-screen size under the Viewbox
                             // stretch.
-                            temp_area = new EllipseGeometry(temp, THICKNESS_OF_POINT, THICKNESS_OF_POINT);
-                            cursor_point_chart.Data = temp_area;
+                            cursorDot = new EllipseGeometry(cursorPoint, THICKNESS_OF_POINT, THICKNESS_OF_POINT);
+                            cursor_point_chart.Data = cursorDot;
                         }
                         else
                         {
-                            temp_area = (EllipseGeometry)cursor_point_chart.Data;
-                            temp_area.RadiusX = THICKNESS_OF_POINT * multi_x;                   //radius_x
-                            temp_area.RadiusY = THICKNESS_OF_POINT * multi_y;
-                            temp_area.Center = temp;
+                            cursorDot = (EllipseGeometry)cursor_point_chart.Data;
+                            cursorDot.RadiusX = THICKNESS_OF_POINT * multi_x;                   //radius_x
+                            cursorDot.RadiusY = THICKNESS_OF_POINT * multi_y;
+                            cursorDot.Center = cursorPoint;
                         }
                     }
                 }
@@ -900,8 +900,7 @@ namespace Spectr
                         return;
                     }
 
-                    RectangleGeometry temp_area = new RectangleGeometry(move_area);
-                    mouseDrag.Data = temp_area;
+                    mouseDrag.Data = new RectangleGeometry(move_area);
 
                 }
             }
