@@ -437,8 +437,7 @@ namespace Spectr
                 // e.g. Y = 50 with a peak of 80 gives 40. The caller's array elements are
                 // overwritten.
                 in_filters[i].Height = _curChart.max_y * in_filters[i].BottomLeft.Y / 100;
-                RectangleGeometry q = new RectangleGeometry(in_filters[i]);
-                _filter.Children.Add(q);
+                _filter.Children.Add(new RectangleGeometry(in_filters[i]));
             }
             line_filter.Data = _filter;       //построение линейного фильтра
         }
@@ -475,8 +474,7 @@ namespace Spectr
                 }
                 for (int i = 0; i < Points.Count; i++)
                 {
-                    LineSegment q = new LineSegment(Points[i], true);
-                    aPathFigure.Segments.Add(q);
+                    aPathFigure.Segments.Add(new LineSegment(Points[i], true));
                 }
 
                 PathFigureCollection aPathFigureCollection = new PathFigureCollection();
