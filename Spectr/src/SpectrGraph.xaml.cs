@@ -782,25 +782,25 @@ namespace Spectr
 
             for (int i = 0; i < _curChart.Length; i++)
             {
-                LineSegment lineSegment1 = new LineSegment();
+                LineSegment segment = new LineSegment();
 
-                Point ls = new Point()
+                Point point = new Point()
                 {
                     X = _curChart[i].X,
                     Y = chart_height - _curChart[i].Y
                 };
-                lineSegment1.Point = ls;
+                segment.Point = point;
 
-                aPathSegmentCollection.Add(lineSegment1);
+                aPathSegmentCollection.Add(segment);
             }
             if (fill_flag)
             {
                 // Closing through the bottom-right corner lets the fill reach the baseline under
                 // the curve.
-                LineSegment lineSegment2 = new LineSegment();
-                lineSegment2.Point = new Point(chart_width, chart_height);//нижний правый угол
+                LineSegment cornerSegment = new LineSegment();
+                cornerSegment.Point = new Point(chart_width, chart_height);//нижний правый угол
 
-                aPathSegmentCollection.Add(lineSegment2);
+                aPathSegmentCollection.Add(cornerSegment);
                 aPathFigure.IsFilled = true;
                 aPathFigure.IsClosed = true;
             }
