@@ -360,7 +360,7 @@ namespace Spectr
             // selection box, line filter, then the cross overlay on top.
             spectr.MouseMove += spectr_MouseMove;
             this.SizeChanged += MyControl_SizeChanged;
-            v_but_zoomN.Click += v_zoombut_Click;
+            v_but_zoomN.Click += v_but_zoomN_Click;
             v_but_zoom.Click += v_but_zoomIn_Click;
             spectr.MouseDown += spectr_MouseDown;
             spectr.MouseUp += spectr_MouseUp;
@@ -819,7 +819,7 @@ namespace Spectr
         #endregion
 
         #region 
-        private void v_zoombut_Click(object sender, RoutedEventArgs e)
+        private void v_but_zoomN_Click(object sender, RoutedEventArgs e)
         {
             spectr.RenderTransform = zoomout;
             scaleX = 1;
