@@ -72,12 +72,12 @@ namespace Integrator.lowLevel
             // A step returns null when its screen is shown later from a callback or when it
             // repeats itself, so stepNo is only set on a real screen. A screen that a step takes
             // from an inner getCalibratorStep call (step 5 going back to step 2) keeps that number.
-            CalibratorViewGrid res1 = steps[stepNum](e.data);
-            if (res1 != null && res1.stepNo == 0)
+            CalibratorViewGrid view = steps[stepNum](e.data);
+            if (view != null && view.stepNo == 0)
             {
-                res1.stepNo = stepNum;
+                view.stepNo = stepNum;
             }
-            return res1;
+            return view;
         }
         CalibratorViewGrid getCalibratorStep0(List<FrameworkElement> args)
         {
@@ -367,8 +367,8 @@ namespace Integrator.lowLevel
             // The test flow is the larger of the impulse weight and 70 % of Qmax. For example,
             // with Qmax 100 and weight 0, Fmax is 70.
             double W = getWeightImpulse();
-            var W2 = calculateQmax() * 0.7;
-            double Fmax = (W < W2) ? W2 : W;
+            var qmaxShare = calculateQmax() * 0.7;
+            double Fmax = (W < qmaxShare) ? qmaxShare : W;
             setQmax.Text = Fmax.ToString("F2");
             Grid.SetColumn(setQmax, 1);
             Grid.SetRow(setQmax, 1);
@@ -524,17 +524,17 @@ namespace Integrator.lowLevel
 
         CalibratorViewGrid getCalibratorStep5(List<FrameworkElement> args)
         {
-            bool boolValue;
-            int sizeM;
-            // If parsing fails, sizeM stays 0. The later range check then sends the user to the
+            bool isNumber;
+            int countPoints;
+            // If parsing fails, countPoints stays 0. The later range check then sends the user to the
             // WrongValue message.
-            boolValue = int.TryParse(((TextBox)args[0]).Text,out sizeM);
+            isNumber = int.TryParse(((TextBox)args[0]).Text,out countPoints);
 
             int numFreePoints = getNumFreePointsCorrectionTable();
             Singleton_TextHandler texts = Singleton_TextHandler.GetInstance();
             // When more points are requested than there are free slots, the user may zero the
             // table and read it again. Refusing returns to the step 2 screen.
-            if (sizeM > numFreePoints)
+            if (countPoints > numFreePoints)
             {
                 if (MessageBox.Show(texts.GetText("notFreePoints"),
                         texts.GetText("notFreePointsCaption"),
@@ -556,14 +556,14 @@ namespace Integrator.lowLevel
             }
             // Between 1 and 10 points are allowed, which matches the 10-point table read from the
             // device.
-            if (boolValue && sizeM <= 10 && sizeM > 0)
+            if (isNumber && countPoints <= 10 && countPoints > 0)
             {
                 CalibratorButtons[] buttons = new CalibratorButtons[2] { CalibratorButtons.NEXT, CalibratorButtons.PREVIOUS };
-                // Column 0 holds the labels and columns 1 to sizeM hold the points. Row 1 is flow
+                // Column 0 holds the labels and columns 1 to countPoints hold the points. Row 1 is flow
                 // and row 2 is error.
-                CalibratorViewGrid res = new CalibratorViewGrid(buttons, 3, sizeM + 1);
+                CalibratorViewGrid res = new CalibratorViewGrid(buttons, 3, countPoints + 1);
                 res._header = texts.GetText("head_AmmountPoints");
-                for (int i = 1; i <= sizeM; i++)
+                for (int i = 1; i <= countPoints; i++)
                 {
                     TextBlock numPoint = new TextBlock()
                     {
@@ -628,9 +628,9 @@ namespace Integrator.lowLevel
             // Four bytes are written per table register and all of them are zero. Zero X and Y is
             // what marks a slot as free.
             byte[] zeros = new byte[ammount_registers_correction_table * 4];
-            for (int tempI = 0; tempI < ammount_registers_correction_table * 4; tempI++)
+            for (int i = 0; i < ammount_registers_correction_table * 4; i++)
             {
-                zeros[tempI] = 0;
+                zeros[i] = 0;
             }
             defCommandsOut.Add(reg_Table, zeros);
             Card.GenerateWriteMultiPlyRegistersCommands(defCommandsOut, _outparcel);
@@ -963,9 +963,9 @@ namespace Integrator.lowLevel
         {
             // When fewer values arrive than the first register's quantity, a single (0,0) point is
             // returned.
-            int[] lol = _answer.getSpectr(regs);
+            int[] spectrum = _answer.getSpectr(regs);
             int length = regs[0].i_quantity;
-            if (lol.Length < length)
+            if (spectrum.Length < length)
             {
                 return new Point[1] { new Point(0, 0) };
             }
@@ -977,7 +977,7 @@ namespace Integrator.lowLevel
                 Point[] retVal = new Point[length];
                 for (int j = 0; j < length; j++)
                 {
-                    retVal[j] = new Point(deltax * j, lol[j]);
+                    retVal[j] = new Point(deltax * j, spectrum[j]);
                 }
                 return retVal;
             }
