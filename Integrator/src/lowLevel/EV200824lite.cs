@@ -55,7 +55,7 @@ namespace Integrator.lowLevel
       start_temperature = TEMPERATURE_REGISTER;
       start_fmax = START_FMAX;
       startPointNum = START_COUNTPOINTS;
-      start_serial_num = 2;
+      start_serial_num = START_SERIALNUM;
 
       SetHandler[91] = calculateSqFilterNewLite;
       SetHandler[92] = setSqFilterDataNewLite;
@@ -228,7 +228,7 @@ namespace Integrator.lowLevel
     public void setSqFilterDataNewLite(s_registr[] regs, object value)
     {
       int medium = (int)getDefaultRegisterValue(this.findRegister(START_REGISTER_MEDIUM, e_type_func.READHOLD));
-      double tempConst = (double)getDefaultRegisterValue(this.findRegister(START_FMAX, e_type_func.READHOLD));
+      double fmax = (double)getDefaultRegisterValue(this.findRegister(START_FMAX, e_type_func.READHOLD));
 
       int minFlowReg = 60;
       int maxFlowReg = 62;
@@ -248,7 +248,7 @@ namespace Integrator.lowLevel
       setValueForSingleRegister(this.findRegister(qmaxReg, e_type_func.READHOLD), 70000f);
       setValueForSingleRegister(this.findRegister(filt6Reg, e_type_func.READHOLD), 0f);
       // Writes one more than fmax (register START_FMAX).
-      setValueForSingleRegister(this.findRegister(filt7Reg, e_type_func.READHOLD), tempConst + 1);
+      setValueForSingleRegister(this.findRegister(filt7Reg, e_type_func.READHOLD), fmax + 1);
     }
 
     protected override void createSqFileters(Graph graph)
@@ -284,14 +284,14 @@ namespace Integrator.lowLevel
 
     protected override s_registr getImitationReg()
     {
-      s_registr reg1 = new s_registr();
+      s_registr reg = new s_registr();
       // Holding register 156, two words read as INT.
-      reg1.i_start = 156;
-      reg1.i_quantity = 2;
-      reg1.type = e_type_func.READHOLD;
-      reg1.type_val = e_type_val.INT;
+      reg.i_start = 156;
+      reg.i_quantity = 2;
+      reg.type = e_type_func.READHOLD;
+      reg.type_val = e_type_val.INT;
 
-      return reg1;
+      return reg;
     }
 
     public override object getTableValue(s_registr[] reg)
