@@ -347,15 +347,15 @@ namespace Integrator.lowLevel
             {
                 if (item.GetType() == typeof(Grid))
                 {
-                    Grid temp = item as Grid;
-                    for (int i = 0; i < temp.Children.Count; i++)
+                    Grid grid = item as Grid;
+                    for (int i = 0; i < grid.Children.Count; i++)
                     {//Цвет диогностических индикаторов
                         System.Windows.Media.Brush diogColor;
                         if (diogniseRegValue[i])
                             diogColor = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("ReceiveRed");
                         else
                             diogColor = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("SendGreen");
-                        ((temp.Children[i] as System.Windows.Controls.Button).Content as System.Windows.Shapes.Ellipse).Fill = diogColor;
+                        ((grid.Children[i] as System.Windows.Controls.Button).Content as System.Windows.Shapes.Ellipse).Fill = diogColor;
                     }
                 }
             }
@@ -459,9 +459,9 @@ namespace Integrator.lowLevel
             // packed back into an int. All other bits are kept.
             var BitArr = new System.Collections.BitArray(BitConverter.GetBytes((int)getDefaultRegisterValue(regs)));
             BitArr[10] = (bool)value;
-            int[] arrr = new int[1];
-            BitArr.CopyTo(arrr, 0);
-            setValueForSingleRegister(regs, arrr[0]);
+            int[] packed = new int[1];
+            BitArr.CopyTo(packed, 0);
+            setValueForSingleRegister(regs, packed[0]);
         }
 
         /// <summary>
@@ -474,13 +474,13 @@ namespace Integrator.lowLevel
             var res = (value >> 6) & (0x3 + 0xC);
             switch (res) 
             {
-                case 0: return (int)0;
-                case 3: return (int)1;
-                case 5: return (int)2;
-                case 7: return (int)3;
-                case 9: return (int)4;
-                case 11: return (int)5;
-                default: return (int)0;
+                case 0: return 0;
+                case 3: return 1;
+                case 5: return 2;
+                case 7: return 3;
+                case 9: return 4;
+                case 11: return 5;
+                default: return 0;
             }
         }
 
@@ -494,9 +494,9 @@ namespace Integrator.lowLevel
             value &= 0xFC3F;
             // The value arrives boxed as a double, so it is unboxed as double before truncation.
             // Counts outside 0 to 5 write nothing.
-            int s_number = (int)(double)val;
+            int count = (int)(double)val;
             int valBits;
-            switch (s_number) 
+            switch (count) 
             { 
                 case 0: valBits = 0 << 6; break;
                 case 1: valBits = (0x3) << 6; break;
@@ -526,8 +526,8 @@ namespace Integrator.lowLevel
         /// </summary>
         public override double getMinAmplitudeGraph()
         {
-            var on = getDefaultRegisterValue(findRegister(016, e_type_func.READHOLD));
-            return (int)on;
+            var minAmplitude = getDefaultRegisterValue(findRegister(016, e_type_func.READHOLD));
+            return (int)minAmplitude;
         }
 
         /// <summary>
@@ -536,10 +536,10 @@ namespace Integrator.lowLevel
         /// </summary>
         public override double getMinFlowForGraph()
         {
-            var numOfPoints = getDefaultRegisterValue(findRegister(036, e_type_func.READHOLD));//минимальный вес
+            var minWeight = getDefaultRegisterValue(findRegister(036, e_type_func.READHOLD));//минимальный вес
             var koeff = getDefaultRegisterValue(findRegister(start_kf, e_type_func.READHOLD));//кф
             var freq = getDefaultRegisterValue(findRegister(048, e_type_func.READHOLD));
-            return (double)numOfPoints / (double)koeff / (double)freq;
+            return (double)minWeight / (double)koeff / (double)freq;
         }
 
         /// <summary>
@@ -858,10 +858,10 @@ namespace Integrator.lowLevel
             // The spectrum holds real and imaginary parts, so 1024 raw values give 512 plotted
             // points. Fewer than 512 values yield a single point at the origin.
             int[] result = _answer.getSpectr(regs);
-            s_registr[] dep2 = regs[0].depends["fmax"];
-            double maxFreq = (double)getDefaultRegisterValue(dep2);
+            s_registr[] fmaxRegs = regs[0].depends["fmax"];
+            double maxFreq = (double)getDefaultRegisterValue(fmaxRegs);
 
-            s_registr[] dep3 = regs[0].depends["num_points"];
+            s_registr[] numPointsRegs = regs[0].depends["num_points"];
 
             int numPoints = 1024;//так как действительная и мнимая часть 
             //очень  странный случай
@@ -869,12 +869,12 @@ namespace Integrator.lowLevel
                 return new System.Windows.Point[] { new System.Windows.Point(0, 0) };
 
             //разреешение оси X = полоска пропускания / количество отсчётов 
-            double Devine = maxFreq * 2 / numPoints;
+            double stepX = maxFreq * 2 / numPoints;
             System.Windows.Point[] points = new System.Windows.Point[numPoints / 2];
 
             for (int i = 0; i < numPoints / 2; i++)
             {
-                points[i].X = Devine * i;
+                points[i].X = stepX * i;
                 points[i].Y = result[i];
             }
 
@@ -891,9 +891,9 @@ namespace Integrator.lowLevel
             access = (int)getDefaultRegisterValue(new s_registr { i_start = passWdReg, type = e_type_func.READINPUT, type_val = e_type_val.INT });
             for (int i = 0; i < diogniseRegValue.Length; i++)
             {
-                var temp = answer >> i;
-                var temp1 = temp & 1;
-                diogniseRegValue[i] = temp1 == 1 ? true : false;
+                var shifted = answer >> i;
+                var bit = shifted & 1;
+                diogniseRegValue[i] = bit == 1 ? true : false;
             }
 
             // BeginInvoke queues the visual update on the panel's dispatcher thread, because WPF
@@ -921,21 +921,21 @@ namespace Integrator.lowLevel
                           }
                           if (RightPanel.Children[i] is Grid)
                           {
-                              Grid temp = RightPanel.Children[i] as Grid;
-                              int num = 0;
+                              Grid grid = RightPanel.Children[i] as Grid;
+                              int buttonIndex = 0;
                               for (int j = 0; j < diogniseRegValue.Length; j++)
                               {
                                   // Stops when the grid holds fewer buttons than there are flags,
                                   // so indexing never goes out of range.
-                                  if (num == temp.Children.Count)//чтобы не выйти за пределы scount
+                                  if (buttonIndex == grid.Children.Count)//чтобы не выйти за пределы scount
                                       break;
                                   System.Windows.Media.Brush diogColor;
                                   if (diogniseRegValue[j])
                                       diogColor = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("ReceiveRed");
                                   else
                                       diogColor = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("SendGreen");
-                                  ((temp.Children[num] as System.Windows.Controls.Button).Content as System.Windows.Shapes.Ellipse).Fill = diogColor;
-                                  num++;
+                                  ((grid.Children[buttonIndex] as System.Windows.Controls.Button).Content as System.Windows.Shapes.Ellipse).Fill = diogColor;
+                                  buttonIndex++;
                               }
                           }
                       }
