@@ -48,8 +48,8 @@ namespace Integrator.lowLevel
 
 			// Range checking is switched back on for every composition field first, so only medium
 			// 8 leaves it off.
-			Element[] uvflowElems = GetChildrenForContainerId(269);
-			foreach(Element el in uvflowElems)
+			Element[] compositionElems = GetChildrenForContainerId(269);
+			foreach(Element el in compositionElems)
 			{
 				(el as SimpleElement<s_registr>).CheckMinMaxRange = true;
 			}
@@ -69,7 +69,7 @@ namespace Integrator.lowLevel
 						270, 271, 272, 273, 274, 275, 276, 277,
 						278, 279, 280, 281, 287, 285, 288, 307
 					};
-					foreach (Element el in uvflowElems)
+					foreach (Element el in compositionElems)
 					{
 						(el as SimpleElement<s_registr>).CheckMinMaxRange = false;
 					}
@@ -97,11 +97,11 @@ namespace Integrator.lowLevel
 		protected override void analyzeParamCalc(object sender, EventArgs e)
 		{
 			ListElement<s_registr> media = (ListElement<s_registr>)getElementById(80);
-			int res = (int)media.updateHandler(media.po_registr);
+			int medium = (int)media.updateHandler(media.po_registr);
 			string[] errors;
 			// Each medium code selects its own check; an unknown code logs nothing at all, neither
 			// errors nor the all-right message.
-			switch (res)
+			switch (medium)
 			{
 				case 7:
 					errors = CheckGasParam();
@@ -225,17 +225,17 @@ namespace Integrator.lowLevel
 				summ += res;
 			}
 			// бутан
-			SimpleElement<s_registr> prop = (SimpleElement<s_registr>)getElementById(275);
+			SimpleElement<s_registr> butane = (SimpleElement<s_registr>)getElementById(275);
 			SimpleElement<s_registr> isobutane = (SimpleElement<s_registr>)getElementById(276);
 			// These group sums read the values shown on screen, not the register values read
 			// above, so unsaved edits are taken into account.
-			double butan = (double)prop.getVisualComponentContent() + (double)isobutane.getVisualComponentContent();
+			double butan = (double)butane.getVisualComponentContent() + (double)isobutane.getVisualComponentContent();
 			if (butan < 0 | butan > 1.5) errors.Add(text.GetText("wrongValueButan"));
 
 			// пентан
-			SimpleElement<s_registr> kan = (SimpleElement<s_registr>)getElementById(277);
-			SimpleElement<s_registr> izokan = (SimpleElement<s_registr>)getElementById(278);
-			double petan = (double)kan.getVisualComponentContent() + (double)izokan.getVisualComponentContent();
+			SimpleElement<s_registr> pentane = (SimpleElement<s_registr>)getElementById(277);
+			SimpleElement<s_registr> isopentane = (SimpleElement<s_registr>)getElementById(278);
+			double petan = (double)pentane.getVisualComponentContent() + (double)isopentane.getVisualComponentContent();
 			if (petan < 0 | petan > 0.5) errors.Add(text.GetText("wrongValuePetan"));
 
 			// высшие гомологи
