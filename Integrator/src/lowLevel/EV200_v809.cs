@@ -33,11 +33,11 @@ namespace Integrator.lowLevel
         public virtual object getDate(s_registr[] regs)
         {
             // Register order is day, month, year offset; a year register of 124 gives "d/m/2024".
-            int i = (int)getDefaultRegisterValue(regs[0]);
-            int j = (int)getDefaultRegisterValue(regs[1]);
-            int k = (int)getDefaultRegisterValue(regs[2]);
+            int day = (int)getDefaultRegisterValue(regs[0]);
+            int month = (int)getDefaultRegisterValue(regs[1]);
+            int yearOffset = (int)getDefaultRegisterValue(regs[2]);
 
-            return i.ToString() + "/" + j.ToString() + "/" + (k + 1900).ToString();
+            return day.ToString() + "/" + month.ToString() + "/" + (yearOffset + 1900).ToString();
         }
         public virtual void setDate(s_registr[] regs, object value)
         {
@@ -130,20 +130,20 @@ namespace Integrator.lowLevel
         public object getHeatEnergy(s_registr[] regs)
         {
             // The first register holds the fraction in thousandths and the second the whole part:
-            // val1 = 250 and val2 = 12 give "12.25".
-            double val1 = (double)getDefaultRegisterValue(regs[0]);
-            int val2 = (int)getDefaultRegisterValue(regs[1]);
-            return ((double)val2 + (val1 / 1000)).ToString();
+            // thousandths = 250 and whole = 12 give "12.25".
+            double thousandths = (double)getDefaultRegisterValue(regs[0]);
+            int whole = (int)getDefaultRegisterValue(regs[1]);
+            return (whole + (thousandths / 1000)).ToString();
         }
 
         public override void configAnalog2(s_registr[] regs, object val)
         {
             // The UI mode numbers 6 and 7 map to device codes 7 and 9; the other values pass
             // through unchanged.
-            double objConfig = (double)val;
-            if (objConfig == 6) objConfig = 7;
-            else if (objConfig == 7) objConfig = 9;
-            base.configAnalog2(regs, objConfig);
+            double mode = (double)val;
+            if (mode == 6) mode = 7;
+            else if (mode == 7) mode = 9;
+            base.configAnalog2(regs, mode);
         }
         public override object getConfigAnalog2(s_registr[] regs)
         {
@@ -156,10 +156,10 @@ namespace Integrator.lowLevel
 
         public override void configAnalog3(s_registr[] regs, object val)
         {
-            double objConfig = (double)val;
-            if (objConfig == 6) objConfig = 7;
-            else if (objConfig == 7) objConfig = 9;
-            base.configAnalog3(regs, objConfig);
+            double mode = (double)val;
+            if (mode == 6) mode = 7;
+            else if (mode == 7) mode = 9;
+            base.configAnalog3(regs, mode);
         }
         public override object getConfigAnalog3(s_registr[] regs)
         {
@@ -171,10 +171,10 @@ namespace Integrator.lowLevel
 
         public override void configAnalog4(s_registr[] regs, object val)
         {
-            double objConfig = (double)val;
-            if (objConfig == 6) objConfig = 7;
-            else if (objConfig == 7) objConfig = 9;
-            base.configAnalog4(regs, objConfig);
+            double mode = (double)val;
+            if (mode == 6) mode = 7;
+            else if (mode == 7) mode = 9;
+            base.configAnalog4(regs, mode);
         }
         public override object getConfigAnalog4(s_registr[] regs)
         {
