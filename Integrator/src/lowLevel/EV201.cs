@@ -65,12 +65,12 @@ namespace Integrator.lowLevel
             // Byte offset is the register number times bytesBerRegister; regs must hold at least
             // one element.
             byte[] valBytes = _answer.getRawBytes(regs[0].i_start * s_registr.bytesBerRegister, 4, e_type_func.READINPUT);
-            byte[] tmp = new byte[2] { valBytes[0], valBytes[1] };
+            byte[] firstWord = new byte[2] { valBytes[0], valBytes[1] };
             valBytes[0] = valBytes[2];
             valBytes[1] = valBytes[3];
 
-            valBytes[2] = tmp[0];
-            valBytes[3] = tmp[1];
+            valBytes[2] = firstWord[0];
+            valBytes[3] = firstWord[1];
 
             string res = BitConverter.ToString(valBytes).Replace("-", string.Empty);
             res = "0x" + res;
@@ -163,14 +163,14 @@ namespace Integrator.lowLevel
                     // position in the grid.
                     but.ToolTip = lh.GetText("diogniseToolTipEV201" + i.ToString());
 
-                    Ellipse e = new Ellipse()
+                    Ellipse lamp = new Ellipse()
                     {
                         Fill = (SolidColorBrush)Application.Current.FindResource("IndicatorGrey"),
                         Width = 10,
                         Height = 10
                     };
 
-                    but.Content = e;
+                    but.Content = lamp;
 
                     Grid.SetColumn(but, diogniseIndicators.ColumnDefinitions.Count - 1);
                     Grid.SetRow(but, diogniseIndicators.RowDefinitions.Count - 1);
@@ -273,8 +273,8 @@ namespace Integrator.lowLevel
             {
                 // Example: a diagnostic word of 0x105 sets bits 0, 2 and 8, which lights all three
                 // lamps red.
-                uint res = (diognizeValue >> i) & 1;
-                diogniseRegValue[i] = res == 1 ? true : false;
+                uint bit = (diognizeValue >> i) & 1;
+                diogniseRegValue[i] = bit == 1 ? true : false;
             }
             
             RightPanel.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -290,16 +290,16 @@ namespace Integrator.lowLevel
                             // in the same order the buttons were added.
                             if (k == 0 | k == 2 | k == 8)
                             {
-                                Brush ind;
+                                Brush lampColor;
                                 if (diogniseRegValue[k])
                                 {
-                                    ind = (SolidColorBrush)Application.Current.FindResource("ReceiveRed");
+                                    lampColor = (SolidColorBrush)Application.Current.FindResource("ReceiveRed");
                                 }
                                 else
                                 {
-                                    ind = (SolidColorBrush)Application.Current.FindResource("SendGreen");
+                                    lampColor = (SolidColorBrush)Application.Current.FindResource("SendGreen");
                                 }
-                                ((grd.Children[gcount] as Button).Content as Ellipse).Fill = ind;
+                                ((grd.Children[gcount] as Button).Content as Ellipse).Fill = lampColor;
                                 gcount++;
                             }
                         }//for (int k = 0, gcount = 0; k < diogniseRegValue.Length; k++)
