@@ -97,10 +97,10 @@ namespace Integrator.lowLevel
                 // Tooltip keys are numbered by indicator index, so the text resources must contain
                 // one key per index.
                 b.ToolTip = text.GetText("diogniseToolTipEV200_11" + (i).ToString());
-                Ellipse de = new Ellipse() { Fill = App.Current.FindResource("IndicatorGrey") as System.Windows.Media.Brush, Width = 10, Height = 10 };
-                b.Content = de;
-                int k = i % 4;
-                Grid.SetColumn(b, k);
+                Ellipse lamp = new Ellipse() { Fill = App.Current.FindResource("IndicatorGrey") as System.Windows.Media.Brush, Width = 10, Height = 10 };
+                b.Content = lamp;
+                int column = i % 4;
+                Grid.SetColumn(b, column);
                 Grid.SetRow(b, in_grid.RowDefinitions.Count - 1);
                 in_grid.Children.Add(b);
             }
@@ -109,12 +109,12 @@ namespace Integrator.lowLevel
 
         private void diogBut_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            Grid tmpgr = (sender as Button).Parent as Grid;
+            Grid parent = (sender as Button).Parent as Grid;
             // The child index equals the indicator index only while this grid holds nothing but
             // the indicator buttons, added in order.
-            for (int i = 0; i < tmpgr.Children.Count; ++i)
+            for (int i = 0; i < parent.Children.Count; ++i)
             {
-                if (sender.Equals(tmpgr.Children[i]))
+                if (sender.Equals(parent.Children[i]))
                 {
                     Singleton_TextHandler text = Singleton_TextHandler.GetInstance();
                     TextBlock tb = new TextBlock()
