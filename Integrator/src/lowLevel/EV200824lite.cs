@@ -230,8 +230,8 @@ namespace Integrator.lowLevel
       int medium = (int)getDefaultRegisterValue(this.findRegister(START_REGISTER_MEDIUM, e_type_func.READHOLD));
       double fmax = (double)getDefaultRegisterValue(this.findRegister(START_FMAX, e_type_func.READHOLD));
 
-      int minFlowReg = 60;
-      int maxFlowReg = 62;
+      int sqFilterBReg = 60;
+      int sqFilterKReg = 62;
       int filt3Reg = 64;
       int filt4Reg = 70;
       int filt5Reg = 68;
@@ -239,9 +239,9 @@ namespace Integrator.lowLevel
       int filt6Reg = 72;
       int filt7Reg = 74;
 
-      // The intercept goes to register 60 and the slope to 62, despite the min/max flow names.
-      setValueForSingleRegister(this.findRegister(minFlowReg, e_type_func.READHOLD), bSqFilter);
-      setValueForSingleRegister(this.findRegister(maxFlowReg, e_type_func.READHOLD), kSqFilter);
+      // The intercept goes to register 60 and the slope to 62.
+      setValueForSingleRegister(this.findRegister(sqFilterBReg, e_type_func.READHOLD), bSqFilter);
+      setValueForSingleRegister(this.findRegister(sqFilterKReg, e_type_func.READHOLD), kSqFilter);
       setValueForSingleRegister(this.findRegister(filt3Reg, e_type_func.READHOLD), 0f);
       setValueForSingleRegister(this.findRegister(filt4Reg, e_type_func.READHOLD), 0f);
       setValueForSingleRegister(this.findRegister(filt5Reg, e_type_func.READHOLD), 0f);
