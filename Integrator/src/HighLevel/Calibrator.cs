@@ -76,8 +76,7 @@ namespace Integrator.HighLevel
             }
             RowDefinitions.Add(new RowDefinition());
 
-            RowDefinition row2 = new RowDefinition() { MaxHeight = 50 };
-            RowDefinitions.Add(row2);
+            RowDefinitions.Add(new RowDefinition() { MaxHeight = 50 });
 
             for (Int32 i = 0; i < MaxColumn; i++)
             {
@@ -85,8 +84,7 @@ namespace Integrator.HighLevel
                 ColumnDefinitions.Add(col);
             }
 
-            ColumnDefinition col2 = new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) };
-            ColumnDefinitions.Add(col2);
+            ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
             buttonPanel = new StackPanel() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Right, MaxHeight = 100 };
             Grid.SetColumn(buttonPanel, 0);
             Grid.SetColumnSpan(buttonPanel, i_numOfColButtons);
@@ -334,12 +332,12 @@ namespace Integrator.HighLevel
         /// </summary>
         private Calibrator()
         {
-            CalibratorButtons[] b1 = new CalibratorButtons[] { CalibratorButtons.CANCEL };
+            CalibratorButtons[] waitButtons = new CalibratorButtons[] { CalibratorButtons.CANCEL };
             Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
             TextBlock wait = new TextBlock() { Text = textHandler.GetText("PleaseWait") };
             Grid.SetColumn(wait, 0);
             Grid.SetRow(wait, 0);
-            waitView = new CalibratorViewGrid(b1, 2, 1);
+            waitView = new CalibratorViewGrid(waitButtons, 2, 1);
             waitView.Children.Add(wait);
             waitView.cancel += (object sender, CalibratorButtonClickArgs e) =>
             {
@@ -457,10 +455,10 @@ namespace Integrator.HighLevel
 
         private void view_previous(object sender, CalibratorButtonClickArgs e)
         {
-            CalibratorViewGrid temp = this.currentView;
-            currentView = temp.previousView;
+            CalibratorViewGrid leftView = this.currentView;
+            currentView = leftView.previousView;
             // Keeps the forward link so Next returns to the view just left.
-            currentView.nextView = temp;
+            currentView.nextView = leftView;
             gridContent.Content = currentView;
         }
 
