@@ -229,10 +229,10 @@ namespace Integrator.HighLevel
             io.SetHandler(oldHandlerPort);
             io.OnSendCommandEvent -= port_OnSendCommandEvent;
             Singleton_TextHandler handler = Singleton_TextHandler.GetInstance();
-            string str = _mode == Mode.LOAD ? "Load" : "Save";
+            string operation = _mode == Mode.LOAD ? "Load" : "Save";
             string result = _done ? "Succesfully" : "UnSuccesfully";
             if(_alarmEvent!=null)
-                _alarmEvent(handler.GetText(str + result), _done);
+                _alarmEvent(handler.GetText(operation + result), _done);
             Close();
         }
 
@@ -241,16 +241,16 @@ namespace Integrator.HighLevel
         /// </summary>
         private void CreateCheckBoxes()
         {
-            Array ar;
+            Array entries;
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
-                ar = _elements.Keys.ToArray();
+                entries = _elements.Keys.ToArray();
             else if (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN)
-                ar = _cardToDo;
+                entries = _cardToDo;
             else
                 return;
             /*добавляем поставщиков(управляющие чекбоксы), чтобы не было дребезга*/
-            List<string> liUsedGF = new List<string>();
-            for (int i = 0; i < ar.Length; i++)
+            List<string> usedGroups = new List<string>();
+            for (int i = 0; i < entries.Length; i++)
             {
                 String caption = (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN) ? _cardToDo[i].ps_caption : _elements.Keys.ToArray()[i].ps_caption;
 
@@ -271,8 +271,8 @@ namespace Integrator.HighLevel
                 bool isChecked = true;
                 if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
                 {
-                    SimpleElement<s_registr> simple = (ar as SimpleElement<s_registr>[])[i];
-                    if (simple.elementGroup != null && !liUsedGF.Contains(simple.elementGroup))
+                    SimpleElement<s_registr> simple = (entries as SimpleElement<s_registr>[])[i];
+                    if (simple.elementGroup != null && !usedGroups.Contains(simple.elementGroup))
                     {
                         CheckBox grouped_Ch_cb = new CheckBox
                         {
@@ -285,7 +285,7 @@ namespace Integrator.HighLevel
                         };
                         grouped_Ch_cb.Click += CheckBox_Click_1;
                         groups_checkboxes.Children.Add(grouped_Ch_cb);
-                        liUsedGF.Add(simple.elementGroup);
+                        usedGroups.Add(simple.elementGroup);
                     }
                     _elements[simple] = ch_cb;
                 }
@@ -414,14 +414,14 @@ namespace Integrator.HighLevel
         {
             // create a new array
             var outByte = new byte[in_quantity * 2];
-            int cnti = in_start*2;
-            int cntj = 0;
-            while (cnti < in_start * 2 + in_quantity * 2)
+            int srcIndex = in_start*2;
+            int dstIndex = 0;
+            while (srcIndex < in_start * 2 + in_quantity * 2)
             {
                 // get pool
-                outByte[cntj] = cardHold[cnti];
-                cnti++;
-                cntj++;
+                outByte[dstIndex] = cardHold[srcIndex];
+                srcIndex++;
+                dstIndex++;
             }
             return outByte;
         }
@@ -578,7 +578,7 @@ namespace Integrator.HighLevel
         private void prepareToSave(int count)
         {
             _cardToDo = new SaveRegs[count];
-            ArrayList tempList = new ArrayList();
+            ArrayList regsToRead = new ArrayList();
             for (int i = 0, j = 0; i < v_content.Children.Count; i++)
             {
                 if (v_content.Children[i].GetType() == typeof (CheckBox))
@@ -591,7 +591,7 @@ namespace Integrator.HighLevel
                         {
                             _cardToDo[j] = new SaveRegs {ps_caption = caption, _regs = element.po_registr};
                             for (int k = 0; k < _cardToDo[j]._regs.Length; k++)
-                                tempList.Add(_cardToDo[j]._regs[k]);
+                                regsToRead.Add(_cardToDo[j]._regs[k]);
                             j++;
                         }
                     }
@@ -602,7 +602,7 @@ namespace Integrator.HighLevel
                 ConfigureParcel();
 
 
-                Card.GenerateReadCommands((s_registr[])tempList.ToArray(typeof(s_registr)), parcel);
+                Card.GenerateReadCommands((s_registr[])regsToRead.ToArray(typeof(s_registr)), parcel);
                 this.bar.Maximum = parcel.Count;
                 parcel.Enabled = true;
 
