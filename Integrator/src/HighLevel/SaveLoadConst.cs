@@ -413,10 +413,10 @@ namespace Integrator.HighLevel
         private byte[] getPool(int in_start, int in_quantity)
         {
             // create a new array
-            var outByte = new byte[in_quantity * 2];
-            int srcIndex = in_start*2;
+            var outByte = new byte[in_quantity * BYTESPERREGISTER];
+            int srcIndex = in_start*BYTESPERREGISTER;
             int dstIndex = 0;
-            while (srcIndex < in_start * 2 + in_quantity * 2)
+            while (srcIndex < in_start * BYTESPERREGISTER + in_quantity * BYTESPERREGISTER)
             {
                 // get pool
                 outByte[dstIndex] = cardHold[srcIndex];
@@ -434,7 +434,7 @@ namespace Integrator.HighLevel
         {
             if (!inited) return;
             Singleton_TextHandler handler = Singleton_TextHandler.GetInstance();
-            if (data[1] == 0x03 | data[1] == 4)//чтение
+            if (data[1] == (byte)e_type_func.READHOLD | data[1] == (byte)e_type_func.READINPUT)//чтение
             {
                 /*Если размер не будет соответствовать, то он выпадет, если прервать запись в конфигурационный файл во время сохранения*/
                 if (index + data.Length - 5 > cardHold.Length)
@@ -458,7 +458,7 @@ namespace Integrator.HighLevel
                     bar.Value += 1;
                 }));
             }
-            else if (data[1] == 0x10 | data[1] == 0x06)//запись
+            else if (data[1] == (byte)e_type_func.WRITEMULTI | data[1] == (byte)e_type_func.WRITESINGLE)//запись
             {
                 if (allSent)
                 {
@@ -476,7 +476,7 @@ namespace Integrator.HighLevel
                     bar.Value += 1;
                 }));
             }
-            else if(data[1]==1)
+            else if(data[1]==(byte)e_type_func.READFLAG)
             {
                 /*чтение 1 регистра - для счетчиков устанволенных*/
                 if (allSent)
@@ -766,8 +766,7 @@ namespace Integrator.HighLevel
             }
             if (canOpen)
             {
-                SaveRegs[] ar = (SaveRegs[])loadedRegs.regs;
-                _cardToDo = PrepareToLoad(ar);
+                _cardToDo = PrepareToLoad(loadedRegs.regs);
                 if (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN)
                 {
                     v_Note.Text = loadedRegs.DeviceName + ": " + loadedRegs.Note;
