@@ -97,7 +97,7 @@ namespace Integrator.HighLevel
                         fillCells();
                     excelBook.Save();
                     done = true;
-                    destroyWmd();
+                    destroyWnd();
                 }
                 // canSave is set every 60 s by the save timer. The save itself happens here, on
                 // the UI thread, at the next write.
@@ -111,7 +111,7 @@ namespace Integrator.HighLevel
             {
                 Singleton_Logs.GetInstance().AddAlarmEvent(e.Message + ": " + e.Source + " " + e.StackTrace);
                 excelBook.Save();
-                destroyWmd();
+                destroyWnd();
             }
         }
         /// <summary>
@@ -134,18 +134,18 @@ namespace Integrator.HighLevel
         /// </summary>
         private int WriteContainer(int rowNum, int columnToWrite, int id)
         {
-            Element[] forWrite = controller.GetChildForContainerIdFromCard(id);
-            for (int i = 0; i < forWrite.Length; i++)
+            Element[] children = controller.GetChildForContainerIdFromCard(id);
+            for (int i = 0; i < children.Length; i++)
             {
                 Range
-                       forWriteInCell = excelSheet.Cells[rowNum, columnToWrite],
-                       forValueInCell = excelSheet.Cells[rowNum, columnToWrite + 1];
+                       captionCell = excelSheet.Cells[rowNum, columnToWrite],
+                       valueCell = excelSheet.Cells[rowNum, columnToWrite + 1];
                 // Graphs take no row.
-                if (forWrite[i] is Graph)
+                if (children[i] is Graph)
                     continue;
-                else if (forWrite[i] is Table<s_registr>)
+                else if (children[i] is Table<s_registr>)
                 {
-                    Table<s_registr> table = (Table<s_registr>)forWrite[i];
+                    Table<s_registr> table = (Table<s_registr>)children[i];
                     // The number of rows is the byte quantity divided by the bytes per register. A
                     // single-register table interleaves its two columns, so the count is halved.
                     // Example: quantity 8 and 2 bytes per register give 4, halved to 2, and the
@@ -160,8 +160,8 @@ namespace Integrator.HighLevel
                     {
                         for (int j = 0; j < table.count; j++)
                         {
-                            forValueInCell = excelSheet.Cells[rowNum, columnToWrite + 1];
-                            forWriteInCell = excelSheet.Cells[rowNum, columnToWrite];
+                            valueCell = excelSheet.Cells[rowNum, columnToWrite + 1];
+                            captionCell = excelSheet.Cells[rowNum, columnToWrite];
                             s_registr reg;
                             int row;
                             if (table.po_registr.Length > 1)
@@ -182,20 +182,20 @@ namespace Integrator.HighLevel
                             reg.i_quantity = reg.getCountBytesForRegs();
                             // The register start is moved by one register width per row offset.
                             reg.i_start += (reg.i_quantity * row);
-                            forValueInCell.Value2 = (double)table.updateHandler(new s_registr[] { reg });
+                            valueCell.Value2 = (double)table.updateHandler(new s_registr[] { reg });
                             // The label is the column name followed by the row index, for example
                             // "name0", "name1".
-                            forWriteInCell.Value2 = table.colNames[j] + countTable;
+                            captionCell.Value2 = table.colNames[j] + countTable;
                             rowNum++;
                         }
                     }
                     continue;
                 }
-                else if (forWrite[i] is SimpleElement<s_registr>)
+                else if (children[i] is SimpleElement<s_registr>)
                 {
-                    SimpleElement<s_registr> smpl = (SimpleElement<s_registr>)forWrite[i];
-                    forWriteInCell.Value2 = smpl.ps_caption;
-                    forValueInCell.Value2 = controller.getValueForElementById(smpl.pi_id);
+                    SimpleElement<s_registr> smpl = (SimpleElement<s_registr>)children[i];
+                    captionCell.Value2 = smpl.ps_caption;
+                    valueCell.Value2 = controller.getValueForElementById(smpl.pi_id);
                     rowNum++;
                     continue;
                 }
@@ -203,9 +203,9 @@ namespace Integrator.HighLevel
                 {
                     // A container row gets "'" as its value, and its children start on the next
                     // row.
-                    forValueInCell.Value2 = "'";
-                    forWriteInCell.Value2 = forWrite[i].ps_caption;
-                    rowNum = WriteContainer(rowNum + 1, columnToWrite, forWrite[i].pi_id);
+                    valueCell.Value2 = "'";
+                    captionCell.Value2 = children[i].ps_caption;
+                    rowNum = WriteContainer(rowNum + 1, columnToWrite, children[i].pi_id);
                 }
             }
             return rowNum;
@@ -244,7 +244,7 @@ namespace Integrator.HighLevel
         /// <summary>
         /// Releases Excel and ends this window. After it runs, getInstance builds a new instance.
         /// </summary>
-        private void destroyWmd()
+        private void destroyWnd()
         {
             // Collecting and finalizing first frees the COM wrappers that are still held by
             // temporary Range objects, so Excel can quit.
@@ -403,7 +403,7 @@ namespace Integrator.HighLevel
             // null means the template copy failed, and the window then shuts down.
             if (fileToExport == null)
         	{
-                destroyWmd();
+                destroyWnd();
                 return;
         	}
         	excelApp = new Microsoft.Office.Interop.Excel.Application();
@@ -504,7 +504,7 @@ namespace Integrator.HighLevel
         	}
         		controller.SwitchOffCard();
         		done = true;
-        		destroyWmd();
+        		destroyWnd();
         }
         /// <summary>
         /// Collects every "$&lt;id&gt;" cell on the sheet. A row ends after maxEmptyCount
@@ -513,19 +513,19 @@ namespace Integrator.HighLevel
         /// </summary>
         ArrayList ProceedExcelSheet(Worksheet sh, int maxEmptyCount = MAX_EMPTY_ROWS)
         {
-            int emptyWorkSheet = 0;
+            int emptyRows = 0;
             int i = 1;
             ids = new ArrayList();
-            while (emptyWorkSheet < maxEmptyCount)
+            while (emptyRows < maxEmptyCount)
             {
                 bool fullEmpty = true;
                 int j = 1;
-                for (int emptyItemRange = 0; emptyItemRange < maxEmptyCount; j++)
+                for (int emptyCells = 0; emptyCells < maxEmptyCount; j++)
                 {
                     if (sh.Cells[i, j].Value2 != null)
                     {
-                        emptyWorkSheet = 0;
-                        emptyItemRange = 0;
+                        emptyRows = 0;
+                        emptyCells = 0;
                         fullEmpty = false;
                         string val = sh.Cells[i, j].Value2.ToString();
                         if (val[0] == '$')
@@ -539,10 +539,10 @@ namespace Integrator.HighLevel
                             }
                         }
                     }
-                    else emptyItemRange++;
+                    else emptyCells++;
                 }
                 if (fullEmpty)
-                    emptyWorkSheet++;
+                    emptyRows++;
                 i++;
             }
             return ids;
@@ -582,7 +582,7 @@ namespace Integrator.HighLevel
 
         private void window_Closed(object sender, EventArgs e)
         {
-            destroyWmd();
+            destroyWnd();
         }
 
 
