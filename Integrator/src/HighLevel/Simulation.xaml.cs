@@ -140,12 +140,12 @@ namespace Integrator.HighLevel
                 }
                 else
                 {
-                    TreeViewItem currentdevice = (TreeViewItem)v_simulatedDevices.Items[i];
+                    TreeViewItem groupNode = (TreeViewItem)v_simulatedDevices.Items[i];
                     // Group nodes are matched by their Name, which holds the class name; the
                     // header text is for display only.
-                    if (currentdevice.Name == simulatedDevice.className)
+                    if (groupNode.Name == simulatedDevice.className)
                     {
-                        currentdevice.Items.Add(myTreeItem);
+                        groupNode.Items.Add(myTreeItem);
                         return;
                     }
                 }
@@ -171,13 +171,13 @@ namespace Integrator.HighLevel
         private void Button_Delete(object sender, RoutedEventArgs e)
         {
             //Тот девайс что удаляем
-            for (int nowTreeView = 0; nowTreeView < v_simulatedDevices.Items.Count; nowTreeView++)
+            for (int groupIndex = 0; groupIndex < v_simulatedDevices.Items.Count; groupIndex++)
             {
                 bool exitWithBreak = false;
-                TreeViewItem nowDevice = (TreeViewItem)v_simulatedDevices.Items[nowTreeView];
-                for (int i = 0; i < nowDevice.Items.Count; i++)
+                TreeViewItem groupNode = (TreeViewItem)v_simulatedDevices.Items[groupIndex];
+                for (int i = 0; i < groupNode.Items.Count; i++)
                 {
-                    MyTreeItem item = (MyTreeItem)nowDevice.Items[i];
+                    MyTreeItem item = (MyTreeItem)groupNode.Items[i];
                     if (item.IsSelected)
                     {
                         // если подключили, то надо его отличить (СТИРАЕМ)
@@ -187,7 +187,7 @@ namespace Integrator.HighLevel
                         }
 
                         this.activeDevs.Remove(item.dev);
-                        nowDevice.Items.Remove(item);
+                        groupNode.Items.Remove(item);
 
                         exitWithBreak = true;
                         break;
@@ -195,9 +195,9 @@ namespace Integrator.HighLevel
                 }
                 // A group left with no devices is removed at once; the next group then moves to
                 // this index and is skipped in this pass.
-                if (nowDevice.Items.Count == 0)
+                if (groupNode.Items.Count == 0)
                 {
-                    v_simulatedDevices.Items.Remove(nowDevice);
+                    v_simulatedDevices.Items.Remove(groupNode);
                 }
 
                 if (exitWithBreak)
