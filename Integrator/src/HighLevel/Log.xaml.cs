@@ -46,12 +46,12 @@ namespace Integrator.HighLevel
         /// Установка параметров порта
         /// </summary>
         /// <param name="portName">Номер порта</param>
-        /// <param name="bd">Скорость</param>
-        public void setPortSettings(string portName, string bd, System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None)
+        /// <param name="baudRate">Скорость</param>
+        public void setPortSettings(string portName, string baudRate, System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None)
         {
             // The port is configured only when the name contains "COM".
             if (portName.IndexOf("COM") >= 0)
-                port.Setting(portName, int.Parse(bd), stopBits, parity);
+                port.Setting(portName, int.Parse(baudRate), stopBits, parity);
         }
 
         
