@@ -18,8 +18,8 @@ namespace Integrator.HighLevel
             
             // The "Lang" provider exists only after InitializeComponent, so its source is set
             // here, from the text handler's full path.
-            Singleton_TextHandler getTextHandler = Singleton_TextHandler.GetInstance();
-            ((XmlDataProvider)this.Resources["Lang"]).Source = new Uri(getTextHandler.GetFullPath());
+            Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
+            ((XmlDataProvider)this.Resources["Lang"]).Source = new Uri(textHandler.GetFullPath());
 
             this.v_caption.Text = textInfo;
             this.v_content.Content = content;
