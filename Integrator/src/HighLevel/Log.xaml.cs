@@ -110,18 +110,18 @@ namespace Integrator.HighLevel
             }));
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void ClearButton_Click(object sender, RoutedEventArgs e)
         {
             this.v_Log.Document.Blocks.Clear();
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void StopButton_Click(object sender, RoutedEventArgs e)
         {
             // Stop only detaches the event log; port traffic keeps being written.
             this.playing = false;
             log.newEvent -= newEvent;
         }
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void StartButton_Click(object sender, RoutedEventArgs e)
         {
             this.playing = true;
             // Each press adds one more subscription, and Stop removes one per press.
