@@ -347,7 +347,7 @@ namespace Integrator.HighLevel
 
         #region Actions
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
             {
@@ -396,7 +396,7 @@ namespace Integrator.HighLevel
             }
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
@@ -717,11 +717,11 @@ namespace Integrator.HighLevel
         }
 
         /// <summary>
-        /// This method was written for eventUpdater. Does the same as a Button_Click_1.
+        /// This method was written for eventUpdater. Does the same as a OkButton_Click.
         /// </summary>
         public void saveHidden()
         {
-            Button_Click_1(this, new RoutedEventArgs());
+            OkButton_Click(this, new RoutedEventArgs());
         }
 
 
@@ -831,11 +831,11 @@ namespace Integrator.HighLevel
         }
 
         /// <summary>
-        /// This method was written for eventUpdater. Does the same as a Button_Click_1.
+        /// This method was written for eventUpdater. Does the same as a OkButton_Click.
         /// </summary>
         public void LoadHidden()
         {
-            Button_Click_1(this, new RoutedEventArgs());
+            OkButton_Click(this, new RoutedEventArgs());
         }
 
         /// <summary>
