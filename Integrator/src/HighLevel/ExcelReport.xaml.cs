@@ -284,7 +284,7 @@ namespace Integrator.HighLevel
         ArrayList ids;
 
         
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void TemplateButton_Click(object sender, RoutedEventArgs e)
         {
             Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
             // Задание расширения имени файла по умолчанию 
@@ -330,7 +330,7 @@ namespace Integrator.HighLevel
         List<Range> cellsToWrite = new List<Range>();
         private string _templatePath = "";
         private string _saveTo = "";
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void SaveToButton_Click(object sender, RoutedEventArgs e)
         {
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
             // Задание расширения имени файла по умолчанию 
@@ -359,7 +359,7 @@ namespace Integrator.HighLevel
         /// save timer is fixed at 60000 ms. An invalid interval stops here, before any control is
         /// locked.
         /// </summary>
-        private void Button_Click_3(object sender, RoutedEventArgs e)//ok
+        private void OkButton_Click(object sender, RoutedEventArgs e)//ok
         {
             if (periodicalyCheckBox.IsChecked.Value)
             {
@@ -488,7 +488,7 @@ namespace Integrator.HighLevel
         private System.Timers.Timer timerPeriodicalSave;
         private bool isCompleteExport = false;
         
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
         	// A running periodic report is saved before its timers are stopped and detached, so no
         	// tick can reach the released workbook.
