@@ -211,7 +211,7 @@ namespace Integrator.HighLevel
 
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
