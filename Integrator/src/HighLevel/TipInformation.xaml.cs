@@ -28,7 +28,7 @@ namespace Integrator.HighLevel
             this.v_contentPanel.Children.Add(el);
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             this.Visibility = Visibility.Hidden;
             this.Dispose?.Invoke(this, new EventArgs());
