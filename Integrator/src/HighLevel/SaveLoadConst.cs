@@ -189,8 +189,8 @@ namespace Integrator.HighLevel
             access = i_access;
             quantityOfReceiveArray = i_lengthOfHoldByteArray;
 
-            Singleton_Logs wrongEv = Singleton_Logs.GetInstance();
-            wrongCommand += wrongEv.ReceivedErrorFromDevice;
+            Singleton_Logs log = Singleton_Logs.GetInstance();
+            wrongCommand += log.ReceivedErrorFromDevice;
 
             InitializeComponent();
 
@@ -322,15 +322,15 @@ namespace Integrator.HighLevel
         private void CheckBox_Click_1(object sender, RoutedEventArgs e)
         {
             bool isChecked = (sender as CheckBox).IsChecked.Value;
-            bool chisAll = sender == ch_all;
+            bool allClicked = sender == ch_all;
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
             {
                 foreach (var item in _elements)
                 {
                     if (item.Key.pi_id == 114)//Запрет сброса констант
-                        chisAll = false;
+                        allClicked = false;
                     bool group_clicked = (sender as CheckBox).Content.ToString() == item.Key.elementGroup;
-                    item.Value.IsChecked = chisAll|group_clicked ? isChecked : item.Value.IsChecked;
+                    item.Value.IsChecked = allClicked|group_clicked ? isChecked : item.Value.IsChecked;
                 }
             }
             else
