@@ -225,8 +225,7 @@ namespace Integrator.HighLevel
                     Range itemInTable = cellsToWrite[i];
                     int id = 0;
                     parseReg(itemInTable.Value2, out id);
-                    object value = controller.getValueForElementById(id);
-                    itemInTable.Value2 = value;
+                    itemInTable.Value2 = controller.getValueForElementById(id);
                     // A timestamp goes only to the right of the last placeholder cell, and only
                     // when a periodic timer exists.
                     if (timerPeriodical!=null && i == cellsToWrite.Count - 1)
