@@ -46,12 +46,12 @@ namespace Integrator.HighLevel
         /// Установка параметров порта
         /// </summary>
         /// <param name="portName">Номер порта</param>
-        /// <param name="bd">Скорость</param>
-        public void setPortSettings(string portName, string bd, System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None)
+        /// <param name="baudRate">Скорость</param>
+        public void setPortSettings(string portName, string baudRate, System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None)
         {
             // The port is configured only when the name contains "COM".
             if (portName.IndexOf("COM") >= 0)
-                port.Setting(portName, int.Parse(bd), stopBits, parity);
+                port.Setting(portName, int.Parse(baudRate), stopBits, parity);
         }
 
         
@@ -110,18 +110,18 @@ namespace Integrator.HighLevel
             }));
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void ClearButton_Click(object sender, RoutedEventArgs e)
         {
             this.v_Log.Document.Blocks.Clear();
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void StopButton_Click(object sender, RoutedEventArgs e)
         {
             // Stop only detaches the event log; port traffic keeps being written.
             this.playing = false;
             log.newEvent -= newEvent;
         }
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void StartButton_Click(object sender, RoutedEventArgs e)
         {
             this.playing = true;
             // Each press adds one more subscription, and Stop removes one per press.

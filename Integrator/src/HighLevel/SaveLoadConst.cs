@@ -189,8 +189,8 @@ namespace Integrator.HighLevel
             access = i_access;
             quantityOfReceiveArray = i_lengthOfHoldByteArray;
 
-            Singleton_Logs wrongEv = Singleton_Logs.GetInstance();
-            wrongCommand += wrongEv.ReceivedErrorFromDevice;
+            Singleton_Logs log = Singleton_Logs.GetInstance();
+            wrongCommand += log.ReceivedErrorFromDevice;
 
             InitializeComponent();
 
@@ -229,10 +229,10 @@ namespace Integrator.HighLevel
             io.SetHandler(oldHandlerPort);
             io.OnSendCommandEvent -= port_OnSendCommandEvent;
             Singleton_TextHandler handler = Singleton_TextHandler.GetInstance();
-            string str = _mode == Mode.LOAD ? "Load" : "Save";
+            string operation = _mode == Mode.LOAD ? "Load" : "Save";
             string result = _done ? "Succesfully" : "UnSuccesfully";
             if(_alarmEvent!=null)
-                _alarmEvent(handler.GetText(str + result), _done);
+                _alarmEvent(handler.GetText(operation + result), _done);
             Close();
         }
 
@@ -241,16 +241,16 @@ namespace Integrator.HighLevel
         /// </summary>
         private void CreateCheckBoxes()
         {
-            Array ar;
+            Array entries;
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
-                ar = _elements.Keys.ToArray();
+                entries = _elements.Keys.ToArray();
             else if (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN)
-                ar = _cardToDo;
+                entries = _cardToDo;
             else
                 return;
             /*добавляем поставщиков(управляющие чекбоксы), чтобы не было дребезга*/
-            List<string> liUsedGF = new List<string>();
-            for (int i = 0; i < ar.Length; i++)
+            List<string> usedGroups = new List<string>();
+            for (int i = 0; i < entries.Length; i++)
             {
                 String caption = (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN) ? _cardToDo[i].ps_caption : _elements.Keys.ToArray()[i].ps_caption;
 
@@ -271,8 +271,8 @@ namespace Integrator.HighLevel
                 bool isChecked = true;
                 if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
                 {
-                    SimpleElement<s_registr> simple = (ar as SimpleElement<s_registr>[])[i];
-                    if (simple.elementGroup != null && !liUsedGF.Contains(simple.elementGroup))
+                    SimpleElement<s_registr> simple = (entries as SimpleElement<s_registr>[])[i];
+                    if (simple.elementGroup != null && !usedGroups.Contains(simple.elementGroup))
                     {
                         CheckBox grouped_Ch_cb = new CheckBox
                         {
@@ -285,7 +285,7 @@ namespace Integrator.HighLevel
                         };
                         grouped_Ch_cb.Click += CheckBox_Click_1;
                         groups_checkboxes.Children.Add(grouped_Ch_cb);
-                        liUsedGF.Add(simple.elementGroup);
+                        usedGroups.Add(simple.elementGroup);
                     }
                     _elements[simple] = ch_cb;
                 }
@@ -322,15 +322,15 @@ namespace Integrator.HighLevel
         private void CheckBox_Click_1(object sender, RoutedEventArgs e)
         {
             bool isChecked = (sender as CheckBox).IsChecked.Value;
-            bool chisAll = sender == ch_all;
+            bool allClicked = sender == ch_all;
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
             {
                 foreach (var item in _elements)
                 {
                     if (item.Key.pi_id == 114)//Запрет сброса констант
-                        chisAll = false;
+                        allClicked = false;
                     bool group_clicked = (sender as CheckBox).Content.ToString() == item.Key.elementGroup;
-                    item.Value.IsChecked = chisAll|group_clicked ? isChecked : item.Value.IsChecked;
+                    item.Value.IsChecked = allClicked|group_clicked ? isChecked : item.Value.IsChecked;
                 }
             }
             else
@@ -347,7 +347,7 @@ namespace Integrator.HighLevel
 
         #region Actions
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             if (_mode == Mode.SAVE | _mode == Mode.SAVEHIDDEN|_mode == Mode.SAVEFROMSIM)
             {
@@ -396,7 +396,7 @@ namespace Integrator.HighLevel
             }
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
@@ -413,15 +413,15 @@ namespace Integrator.HighLevel
         private byte[] getPool(int in_start, int in_quantity)
         {
             // create a new array
-            var outByte = new byte[in_quantity * 2];
-            int cnti = in_start*2;
-            int cntj = 0;
-            while (cnti < in_start * 2 + in_quantity * 2)
+            var outByte = new byte[in_quantity * BYTESPERREGISTER];
+            int srcIndex = in_start*BYTESPERREGISTER;
+            int dstIndex = 0;
+            while (srcIndex < in_start * BYTESPERREGISTER + in_quantity * BYTESPERREGISTER)
             {
                 // get pool
-                outByte[cntj] = cardHold[cnti];
-                cnti++;
-                cntj++;
+                outByte[dstIndex] = cardHold[srcIndex];
+                srcIndex++;
+                dstIndex++;
             }
             return outByte;
         }
@@ -434,7 +434,7 @@ namespace Integrator.HighLevel
         {
             if (!inited) return;
             Singleton_TextHandler handler = Singleton_TextHandler.GetInstance();
-            if (data[1] == 0x03 | data[1] == 4)//чтение
+            if (data[1] == (byte)e_type_func.READHOLD | data[1] == (byte)e_type_func.READINPUT)//чтение
             {
                 /*Если размер не будет соответствовать, то он выпадет, если прервать запись в конфигурационный файл во время сохранения*/
                 if (index + data.Length - 5 > cardHold.Length)
@@ -458,7 +458,7 @@ namespace Integrator.HighLevel
                     bar.Value += 1;
                 }));
             }
-            else if (data[1] == 0x10 | data[1] == 0x06)//запись
+            else if (data[1] == (byte)e_type_func.WRITEMULTI | data[1] == (byte)e_type_func.WRITESINGLE)//запись
             {
                 if (allSent)
                 {
@@ -476,7 +476,7 @@ namespace Integrator.HighLevel
                     bar.Value += 1;
                 }));
             }
-            else if(data[1]==1)
+            else if(data[1]==(byte)e_type_func.READFLAG)
             {
                 /*чтение 1 регистра - для счетчиков устанволенных*/
                 if (allSent)
@@ -578,7 +578,7 @@ namespace Integrator.HighLevel
         private void prepareToSave(int count)
         {
             _cardToDo = new SaveRegs[count];
-            ArrayList tempList = new ArrayList();
+            ArrayList regsToRead = new ArrayList();
             for (int i = 0, j = 0; i < v_content.Children.Count; i++)
             {
                 if (v_content.Children[i].GetType() == typeof (CheckBox))
@@ -591,7 +591,7 @@ namespace Integrator.HighLevel
                         {
                             _cardToDo[j] = new SaveRegs {ps_caption = caption, _regs = element.po_registr};
                             for (int k = 0; k < _cardToDo[j]._regs.Length; k++)
-                                tempList.Add(_cardToDo[j]._regs[k]);
+                                regsToRead.Add(_cardToDo[j]._regs[k]);
                             j++;
                         }
                     }
@@ -602,7 +602,7 @@ namespace Integrator.HighLevel
                 ConfigureParcel();
 
 
-                Card.GenerateReadCommands((s_registr[])tempList.ToArray(typeof(s_registr)), parcel);
+                Card.GenerateReadCommands((s_registr[])regsToRead.ToArray(typeof(s_registr)), parcel);
                 this.bar.Maximum = parcel.Count;
                 parcel.Enabled = true;
 
@@ -717,11 +717,11 @@ namespace Integrator.HighLevel
         }
 
         /// <summary>
-        /// This method was written for eventUpdater. Does the same as a Button_Click_1.
+        /// This method was written for eventUpdater. Does the same as a OkButton_Click.
         /// </summary>
         public void saveHidden()
         {
-            Button_Click_1(this, new RoutedEventArgs());
+            OkButton_Click(this, new RoutedEventArgs());
         }
 
 
@@ -766,8 +766,7 @@ namespace Integrator.HighLevel
             }
             if (canOpen)
             {
-                SaveRegs[] ar = (SaveRegs[])loadedRegs.regs;
-                _cardToDo = PrepareToLoad(ar);
+                _cardToDo = PrepareToLoad(loadedRegs.regs);
                 if (_mode == Mode.LOAD | _mode == Mode.LOADHIDDEN)
                 {
                     v_Note.Text = loadedRegs.DeviceName + ": " + loadedRegs.Note;
@@ -832,11 +831,11 @@ namespace Integrator.HighLevel
         }
 
         /// <summary>
-        /// This method was written for eventUpdater. Does the same as a Button_Click_1.
+        /// This method was written for eventUpdater. Does the same as a OkButton_Click.
         /// </summary>
         public void LoadHidden()
         {
-            Button_Click_1(this, new RoutedEventArgs());
+            OkButton_Click(this, new RoutedEventArgs());
         }
 
         /// <summary>
