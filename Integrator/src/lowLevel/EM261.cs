@@ -23,7 +23,7 @@ namespace Integrator.lowLevel
         private const int MAXINQUIRE = 100;//count in inquires
         #region registrs
         //регистры для холдинга
-        protected int fd;
+        protected int diagReg;
         protected int number;
 
         //регистры для чтения и записи
@@ -228,7 +228,7 @@ namespace Integrator.lowLevel
                 _outparcel.higestRegister = HIGESTSTARTREG;
 
                 GenerateReadCommands(new s_registr[] {
-                    new s_registr { i_quantity = 2, i_start = fd, type = e_type_func.READINPUT, type_val = e_type_val.INT32 },//read DIAG 0-2 byte
+                    new s_registr { i_quantity = 2, i_start = diagReg, type = e_type_func.READINPUT, type_val = e_type_val.INT32 },//read DIAG 0-2 byte
                     new s_registr { i_quantity = 2, i_start = passStartReg, type = e_type_func.READINPUT, type_val = e_type_val.INT32 },//read pass
                     new s_registr { i_quantity = 2, i_start = numberReg, type = e_type_func.READHOLD, type_val = e_type_val.INT32 },}//read serial num
                 ,_outparcel);
@@ -408,7 +408,7 @@ namespace Integrator.lowLevel
 
         public virtual void updateRightPanel(object sender, EventArgs e)
         {
-            s_registr tmp = new s_registr { i_start = fd, type = e_type_func.READINPUT, type_val = e_type_val.UINT32, i_quantity = 2 };
+            s_registr tmp = new s_registr { i_start = diagReg, type = e_type_func.READINPUT, type_val = e_type_val.UINT32, i_quantity = 2 };
             uint Reg = (uint)getDefaultRegisterValue(tmp);
             for (int i = 0; i < diogniseRegValue.Length; i++)
             {
@@ -475,7 +475,7 @@ namespace Integrator.lowLevel
         {
             base.GenerateComandsForSheet(sender, e);
             Card.GenerateReadCommands(new s_registr[] {
-                new s_registr { i_quantity = 2, i_start = fd, type = e_type_func.READINPUT, type_val = e_type_val.INT32 },        //READ DIAG 0
+                new s_registr { i_quantity = 2, i_start = diagReg, type = e_type_func.READINPUT, type_val = e_type_val.INT32 },        //READ DIAG 0
               new s_registr { i_quantity = 2, i_start = passStartReg, type = e_type_func.READINPUT, type_val = e_type_val.INT32 }}, _outparcel);          //read pass
         }
 
@@ -504,7 +504,7 @@ namespace Integrator.lowLevel
         public EM261Fst()
         {
             passStartReg = 306;
-            fd = DIAG_START_REG;
+            diagReg = DIAG_START_REG;
         }
 
         public override bool enabledSending
@@ -558,7 +558,7 @@ namespace Integrator.lowLevel
                 // address.
                 s_registr newReg = s_registr.Copy(reg);
                 // Input registers are addressed relative to DIAG_START_REG to match the shifted
-                // reply index; with fd = 0x012C the diagnostic word lands at offset 0 and
+                // reply index; with diagReg = 0x012C the diagnostic word lands at offset 0 and
                 // passStartReg 306 at offset 6.
                 newReg.i_start -= DIAG_START_REG;
                 return base.getDefaultRegisterValue(newReg);

@@ -368,7 +368,7 @@ namespace Integrator.lowLevel
         {
             s_registr readDiognRegister = new s_registr()
             {
-                i_start = fd,
+                i_start = diagReg,
                 type = e_type_func.READINPUT,
                 type_val = e_type_val.UINT32
             };

@@ -77,7 +77,7 @@ namespace Integrator.lowLevel
         public override void updateRightPanel(object sender, EventArgs e)
         {
             s_registr reg = new s_registr();
-            reg.i_start = fd;
+            reg.i_start = diagReg;
             reg.type = e_type_func.READINPUT;
             reg.type_val = e_type_val.UINT32;
             reg.i_quantity = 2;
