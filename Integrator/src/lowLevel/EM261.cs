@@ -242,12 +242,12 @@ namespace Integrator.lowLevel
 
         public void initReceive(object sender, EventArgs e)
         {
-            s_registr tmp = new s_registr { i_quantity = 2, i_start = passStartReg, type = e_type_func.READINPUT, type_val = e_type_val.UINT32 };
+            s_registr accessReg = new s_registr { i_quantity = 2, i_start = passStartReg, type = e_type_func.READINPUT, type_val = e_type_val.UINT32 };
             // Read as UINT32 then cast, so values above int.MaxValue become negative rather than
             // throwing.
-            access = (int)(uint)getDefaultRegisterValue(tmp);//warning
-            s_registr tmp1 = new s_registr { i_quantity = 2, i_start = numberReg, type = e_type_func.READHOLD, type_val = e_type_val.UINT32 };
-            number = (int)(uint)getDefaultRegisterValue(tmp1);//warning
+            access = (int)(uint)getDefaultRegisterValue(accessReg);//warning
+            s_registr serialNumberReg = new s_registr { i_quantity = 2, i_start = numberReg, type = e_type_func.READHOLD, type_val = e_type_val.UINT32 };
+            number = (int)(uint)getDefaultRegisterValue(serialNumberReg);//warning
             UpdateRightPanelContent();
             AddHandlerUpdate(updateRightPanel);
             // initReceive runs once: after the first reply it hands updates to updateRightPanel
@@ -310,18 +310,18 @@ namespace Integrator.lowLevel
         public void setTestControl_0(s_registr[] regs, object value)
         {
             uint gettedValue = (uint)getDefaultRegisterValue(regs);
-            uint z = 0x0E;
+            uint mask = 0x0E;
             // 0x0E clears bit 0 while keeping bits 1..3; bits above 3 are dropped.
-            gettedValue = ((bool)value) ? gettedValue | 1 : gettedValue & z;
+            gettedValue = ((bool)value) ? gettedValue | 1 : gettedValue & mask;
             setValueForSingleRegister(regs, gettedValue);
         }
 
         public void setTestControl_3(s_registr[] regs, object value)
         {
             uint gettedValue = (uint)getDefaultRegisterValue(regs);
-            uint z = 0x07;
+            uint mask = 0x07;
             // 0x07 clears bit 3 while keeping bits 0..2; bits above 3 are dropped.
-            gettedValue = ((bool)value) ? gettedValue | 8u : gettedValue & z;
+            gettedValue = ((bool)value) ? gettedValue | 8u : gettedValue & mask;
             setValueForSingleRegister(regs, gettedValue);
         }
 
@@ -338,12 +338,12 @@ namespace Integrator.lowLevel
 
         public void setFreqOutMode_0(s_registr[] regs, object value)
         {
-            uint tmp = (uint)getDefaultRegisterValue(regs);
+            uint regValue = (uint)getDefaultRegisterValue(regs);
             // The incoming value must be a boxed double; only exactly 1 sets the bit, any other
             // number clears it.
-            bool flag = (double)value == 1;
-            int z = SetBit((int)tmp, flag, 0);
-            setValueForSingleRegister(regs, z);
+            bool isOn = (double)value == 1;
+            int newValue = SetBit((int)regValue, isOn, 0);
+            setValueForSingleRegister(regs, newValue);
         }
 
         public object getFreqOutMode_1(s_registr[] regs)
@@ -353,10 +353,10 @@ namespace Integrator.lowLevel
 
         public void setFreqOutMode_1(s_registr[] regs, object value)
         {
-            uint tmp = (uint)getDefaultRegisterValue(regs);
-            bool flag = (double)value == 1;//warning
-            int z = SetBit((int)tmp, flag, 1);
-            setValueForSingleRegister(regs, z);
+            uint regValue = (uint)getDefaultRegisterValue(regs);
+            bool isOn = (double)value == 1;//warning
+            int newValue = SetBit((int)regValue, isOn, 1);
+            setValueForSingleRegister(regs, newValue);
         }
 
         public object getFreqOutMode_2(s_registr[] regs)
@@ -366,10 +366,10 @@ namespace Integrator.lowLevel
 
         public void setFreqOutMode_2(s_registr[] regs, object value)
         {
-            uint tmp = (uint)getDefaultRegisterValue(regs);
-            bool flag = (double)value == 1;//warning
-            int z = SetBit((int)tmp, flag, 2);
-            setValueForSingleRegister(regs, z);
+            uint regValue = (uint)getDefaultRegisterValue(regs);
+            bool isOn = (double)value == 1;//warning
+            int newValue = SetBit((int)regValue, isOn, 2);
+            setValueForSingleRegister(regs, newValue);
         }
 
         public object getIpValue(s_registr[] regs)
@@ -389,8 +389,8 @@ namespace Integrator.lowLevel
             {
                 // Octets are packed in the same swapped order getIpValue reads, so a value written
                 // here reads back unchanged.
-                byte[] Value = new byte[] { byte.Parse(s[2]), byte.Parse(s[3]), byte.Parse(s[0]), byte.Parse(s[1]) };//0 & 2 ; 1 & 3 are rever
-                setByteValueForRegister(regs, Value);
+                byte[] octets = new byte[] { byte.Parse(s[2]), byte.Parse(s[3]), byte.Parse(s[0]), byte.Parse(s[1]) };//0 & 2 ; 1 & 3 are rever
+                setByteValueForRegister(regs, octets);
             }
             catch (Exception)
             {
@@ -400,27 +400,25 @@ namespace Integrator.lowLevel
 
         public object getInt32(int start, e_type_func reg)
         {
-            byte[] tmp = _answer.getRawBytes(start, 4, reg);
+            byte[] bytes = _answer.getRawBytes(start, 4, reg);
             // The 32-bit value is built from two 16-bit registers with the second register as the
             // high word: bytes {0x00,0x01,0x00,0x02} give 0x00020001.
-            return (UInt32)(tmp[2] << 8 | tmp[3]) << 16 | (UInt32)(tmp[0] << 8 | tmp[1]);
+            return (UInt32)(bytes[2] << 8 | bytes[3]) << 16 | (UInt32)(bytes[0] << 8 | bytes[1]);
         }
 
         public virtual void updateRightPanel(object sender, EventArgs e)
         {
-            s_registr tmp = new s_registr { i_start = diagReg, type = e_type_func.READINPUT, type_val = e_type_val.UINT32, i_quantity = 2 };
-            uint Reg = (uint)getDefaultRegisterValue(tmp);
+            s_registr reg = new s_registr { i_start = diagReg, type = e_type_func.READINPUT, type_val = e_type_val.UINT32, i_quantity = 2 };
+            uint diagValue = (uint)getDefaultRegisterValue(reg);
             for (int i = 0; i < diogniseRegValue.Length; i++)
             {
-                uint tst = (Reg >> i) & 1u;
-                diogniseRegValue[i] = tst == 1;
+                uint bit = (diagValue >> i) & 1u;
+                diogniseRegValue[i] = bit == 1;
             }
 
-            tmp.i_start = passStartReg;
-            int tmp_Access = (int)getDefaultRegisterValue(findRegister(passStartReg, e_type_func.READINPUT));
+            reg.i_start = passStartReg;
+            access = (int)getDefaultRegisterValue(findRegister(passStartReg, e_type_func.READINPUT));
 
-
-            access = tmp_Access;
 
             //				managment of colors of indicators
             RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(delegate
