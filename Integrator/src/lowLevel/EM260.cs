@@ -123,11 +123,11 @@ namespace Integrator.lowLevel
 
         public override StackPanel CreateRightPanelContent()
         {
-            Label num = new Label() { FontSize = 18, Name = "Number" };
+            Label numberLabel = new Label() { FontSize = 18, Name = "Number" };
             Singleton_TextHandler sth = Singleton_TextHandler.GetInstance();
-            num.Content = sth.GetText("Number");
-            num.HorizontalAlignment = HorizontalAlignment.Center;
-            RightPanel.Children.Add(num);
+            numberLabel.Content = sth.GetText("Number");
+            numberLabel.HorizontalAlignment = HorizontalAlignment.Center;
+            RightPanel.Children.Add(numberLabel);
 
 
             timerValue = new TextBlock() { FontSize = 18, TextAlignment = TextAlignment.Center };
@@ -243,12 +243,12 @@ namespace Integrator.lowLevel
             double kf = (double)getDefaultRegisterValue(findRegister(START_Kf, e_type_func.READHOLD));
             double zeroPoint = (double)getDefaultRegisterValue(findRegister(START_ZERO_POINT, e_type_func.READHOLD));
             object t;
-            object qmassunit;
-            if (getDependValue(14, out t) && getDependValue(START_QMASS_UNIT, out qmassunit))
+            object tempCoeff;
+            if (getDependValue(14, out t) && getDependValue(START_QMASS_UNIT, out tempCoeff))
             {
-                double temp = ((double)t);
-                double qmUnit = (double)qmassunit;
-                return (qm * 1000 + kf * zeroPoint) / (kf * (1 - qmUnit * temp / 10000));
+                double temperature = ((double)t);
+                double flowTempCoeff = (double)tempCoeff;
+                return (qm * 1000 + kf * zeroPoint) / (kf * (1 - flowTempCoeff * temperature / 10000));
             }
             else throw new Exception("Неверное значение зависимости сдвига");
         }
@@ -307,8 +307,8 @@ namespace Integrator.lowLevel
         {
             double zeroPoint = (double)getDefaultRegisterValue(findRegister(START_ZERO_POINT, e_type_func.READHOLD));
             double kf = (double)getDefaultRegisterValue(findRegister(START_Kf, e_type_func.READHOLD));
-            double negative = ((double)value / kf) / 3.6 + zeroPoint;
-            setValueForSingleRegister(regs, negative);
+            double mass = ((double)value / kf) / 3.6 + zeroPoint;
+            setValueForSingleRegister(regs, mass);
         }
         /// <summary>
         /// Example: mass 3, zeroPoint 1, kf 2 gives (3-1)*3.6*2 = 14.4. Both methods read Kf and
@@ -444,7 +444,7 @@ namespace Integrator.lowLevel
             {
                 // Only a 7-byte reply whose second byte is 04 carries the order byte at index 4.
                 // Any other reply falls back to order 0.
-                if ((data.Length == 7) && (data[1] == 04))    // reading a response of the holding register
+                if ((data.Length == 7) && (data[1] == (byte)e_type_func.READINPUT))    // reading a response of the holding register
                 {
                     byteorder = data[4];
                 }
@@ -636,7 +636,7 @@ namespace Integrator.lowLevel
 
             int reg_result;
             // The value arrives as a double. Exactly 1 sets the bit, and anything else clears it.
-            if ((double)value == (int)1)
+            if ((double)value == 1)
             {
                 reg_result = val | 0x02;
 
@@ -667,7 +667,7 @@ namespace Integrator.lowLevel
             int val = (int)getDefaultRegisterValue(regs);
 
             int reg_result;
-            if ((double)value == (int)1)
+            if ((double)value == 1)
             {
                 reg_result = val | 0x04;
 
@@ -701,7 +701,7 @@ namespace Integrator.lowLevel
             int val = (int)getDefaultRegisterValue(regs);
 
             int reg_result;
-            if ((double)value == (int)1)
+            if ((double)value == 1)
             {
                 reg_result = val | 0x01;
 
@@ -764,12 +764,12 @@ namespace Integrator.lowLevel
         public object getPeriodFromFreq(s_registr[] regs)
         {
             double freq = (double)getDefaultRegisterValue(regs);
-            object k;
-            object flowFactor;
-            if (getDependValue(14, out k) && getDependValue(23, out flowFactor))
+            object temperature;
+            object densityTempCoeff;
+            if (getDependValue(14, out temperature) && getDependValue(23, out densityTempCoeff))
             {
-                double t = (double)k;
-                double m = (double)flowFactor;
+                double t = (double)temperature;
+                double m = (double)densityTempCoeff;
                 return 1000000 / freq * Math.Sqrt(1 - m * t / 10000);
             }
             else throw new Exception("Неверное значение зависимости периода колбаний");
