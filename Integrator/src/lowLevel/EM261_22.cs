@@ -31,11 +31,11 @@ namespace Integrator.lowLevel
             SetHandler.Add((int)em261Nums.req_304, new SetValue<s_registr>(SetPreambulCount));
 
             UpdateHandler.Add((int)em261Nums.req_331, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_331, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_331, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_347, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_347, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_347, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_364, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_364, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_364, new SetValue<s_registr>(SetFirstByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_332, new Update<s_registr>(GetSecondByteValue));
             SetHandler.Add((int)em261Nums.req_332, new SetValue<s_registr>(SetSecondByteValue));
@@ -45,11 +45,11 @@ namespace Integrator.lowLevel
             SetHandler.Add((int)em261Nums.req_365, new SetValue<s_registr>(SetSecondByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_333, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_333, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_333, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_349, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_349, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_349, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_366, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_366, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_366, new SetValue<s_registr>(SetFirstByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_334, new Update<s_registr>(GetSecondByteValue));
             SetHandler.Add((int)em261Nums.req_334, new SetValue<s_registr>(SetSecondByteValue));
@@ -97,11 +97,11 @@ namespace Integrator.lowLevel
             SetHandler.Add((int)em261Nums.req_368, new SetValue<s_registr>(SetFourthByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_338, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_338, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_338, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_355, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_355, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_355, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_372, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_372, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_372, new SetValue<s_registr>(SetFirstByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_339, new Update<s_registr>(GetSecondByteValue));
             SetHandler.Add((int)em261Nums.req_339, new SetValue<s_registr>(SetSecondByteValue));
@@ -125,11 +125,11 @@ namespace Integrator.lowLevel
             SetHandler.Add((int)em261Nums.req_375, new SetValue<s_registr>(SetFourthByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_342, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_342, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_342, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_359, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_359, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_359, new SetValue<s_registr>(SetFirstByteValue));
             UpdateHandler.Add((int)em261Nums.req_376, new Update<s_registr>(GetFirstByteValue));
-            SetHandler.Add((int)em261Nums.req_376, new SetValue<s_registr>(SetFirstByteCount));
+            SetHandler.Add((int)em261Nums.req_376, new SetValue<s_registr>(SetFirstByteValue));
 
             UpdateHandler.Add((int)em261Nums.req_343, new Update<s_registr>(GetSecondByteValue));
             SetHandler.Add((int)em261Nums.req_343, new SetValue<s_registr>(SetSecondByteValue));
@@ -280,7 +280,7 @@ namespace Integrator.lowLevel
         object GetSecondByteValue(s_registr[] regs) {
             return GetByteValue(regs[0], 1);
         }
-        void SetFirstByteCount(s_registr[] regs, object value) {
+        void SetFirstByteValue(s_registr[] regs, object value) {
             byte[] buff = SetByteValue(regs[0], 0, (byte)(double)value);
             setByteValueForRegister(regs, buff);
         }
