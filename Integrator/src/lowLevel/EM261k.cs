@@ -99,10 +99,10 @@ namespace Integrator.lowLevel
 
         public void setFstBit(s_registr[] regs, Object value)
         {
-            int va = ((int)getDefaultRegisterValue(regs));
-            bool v = ((double)value == 1) ? true : false;
-            int val = SetBit(va, v, 0);
-            setValueForSingleRegister(regs, val);
+            int regValue = ((int)getDefaultRegisterValue(regs));
+            bool isOn = ((double)value == 1) ? true : false;
+            int newValue = SetBit(regValue, isOn, 0);
+            setValueForSingleRegister(regs, newValue);
 
         }
         public Object getScndBit(s_registr[] regs)
@@ -113,10 +113,10 @@ namespace Integrator.lowLevel
 
         public void setScndBit(s_registr[] regs, Object value)
         {
-            int va = ((int)getDefaultRegisterValue(regs));
-            bool v = ((double)value == 1) ? true : false;
-            int val = SetBit(va, v, 1);
-            setValueForSingleRegister(regs, val);
+            int regValue = ((int)getDefaultRegisterValue(regs));
+            bool isOn = ((double)value == 1) ? true : false;
+            int newValue = SetBit(regValue, isOn, 1);
+            setValueForSingleRegister(regs, newValue);
 
         }
         public Object getThirdBit(s_registr[] regs)
@@ -128,10 +128,10 @@ namespace Integrator.lowLevel
 
         public void setThirdBit(s_registr[] regs, Object value)
         {
-            int va = ((int)getDefaultRegisterValue(regs));
-            bool v = ((double)value == 1) ? true : false;
-            int val = SetBit(va, v, 2);
-            setValueForSingleRegister(regs, val);
+            int regValue = ((int)getDefaultRegisterValue(regs));
+            bool isOn = ((double)value == 1) ? true : false;
+            int newValue = SetBit(regValue, isOn, 2);
+            setValueForSingleRegister(regs, newValue);
 
         }
 
@@ -150,8 +150,8 @@ namespace Integrator.lowLevel
         /// </summary>
         public Object getFreqOutMode_Bit345(s_registr[] regs)
         {
-            uint val1 = (((uint)getDefaultRegisterValue(regs) & 0x38));
-            switch (val1)
+            uint modeBits = (((uint)getDefaultRegisterValue(regs) & 0x38));
+            switch (modeBits)
             {
                 case 0:
                     return (uint)0;
@@ -177,34 +177,34 @@ namespace Integrator.lowLevel
         /// </summary>
         public void setFreqOutMode_Bit345(s_registr[] regs, Object value)
         {
-            uint val1 = (uint)getDefaultRegisterValue(regs) & ~(uint)0x38;
+            uint regValue = (uint)getDefaultRegisterValue(regs) & ~(uint)0x38;
             switch ((int)(double)value)
             {
                 case 0:
-                    val1 |= (uint)0;
+                    regValue |= 0;
                     break;
                 case 1:
-                    val1 |= (uint)8;
+                    regValue |= 8;
                     break;
                 case 2:
-                    val1 |= (uint)16;
+                    regValue |= 16;
                     break;
                 case 3:
-                    val1 |= (uint)24;
+                    regValue |= 24;
                     break;
                 case 4:
-                    val1 |= (uint)32;
+                    regValue |= 32;
                     break;
                 case 5:
-                    val1 |= (uint)40;
+                    regValue |= 40;
                     break;
                 case 6:
-                    val1 |= (uint)48;
+                    regValue |= 48;
                     break;
-               default: val1 &= (uint)0x07;
+               default: regValue &= 0x07;
                     break;
             }
-            setValueForSingleRegister(regs, val1);
+            setValueForSingleRegister(regs, regValue);
         }
         #endregion
         #region управление приборами
@@ -216,10 +216,10 @@ namespace Integrator.lowLevel
 
         public void setSettingZero(s_registr[] reg, Object value)
         {
-            uint val1 = (uint)getDefaultRegisterValue(reg);
+            uint regValue = (uint)getDefaultRegisterValue(reg);
             // A value of 1 sets bit 31, and any other value clears it.
-            uint val2 = Convert.ToInt32(value) == 1 ? val1 | (1u << 31) : val1 & (uint)(0x7FFFFFFF);
-            setValueForSingleRegister(reg, val2);
+            uint newValue = Convert.ToInt32(value) == 1 ? regValue | (1u << 31) : regValue & (uint)(0x7FFFFFFF);
+            setValueForSingleRegister(reg, newValue);
         }
 
         public void resetHardware(s_registr[] regs,Object value)
