@@ -108,8 +108,8 @@ namespace Integrator.lowLevel
             // with val 7 gives 0xA7. A val above 15 also sets bits in the high nibble.
             SetHandler.Add(265, (regs, val) =>
             {
-                int a = GetDisplayString(regs, 3) & 0xF0;
-                SetStringByte(regs, 3, (int)((double)val) | a);
+                int highNibble = GetDisplayString(regs, 3) & 0xF0;
+                SetStringByte(regs, 3, (int)((double)val) | highNibble);
             });
 
             UpdateHandler.Add(273, (regs) => GetDisplayString(regs, 0));
@@ -122,8 +122,8 @@ namespace Integrator.lowLevel
             SetHandler.Add(272, (regs, val) => SetStringByte(regs, 1, val));
             SetHandler.Add(270, (regs, val) =>
             {
-                int a = GetDisplayString(regs, 3) & 0xF0;
-                SetStringByte(regs, 3, (int)((double)val) | a);
+                int highNibble = GetDisplayString(regs, 3) & 0xF0;
+                SetStringByte(regs, 3, (int)((double)val) | highNibble);
             });
         }
 
@@ -232,8 +232,8 @@ namespace Integrator.lowLevel
         /// </summary>
         public Object getFreqOutMode_Bit345(s_registr[] regs)
         {
-            uint val1 = (((uint)getDefaultRegisterValue(regs) & 0x38));
-            switch (val1)
+            uint modeBits = (((uint)getDefaultRegisterValue(regs) & 0x38));
+            switch (modeBits)
             {
                 case 0:
                     return (uint)0;
@@ -261,41 +261,41 @@ namespace Integrator.lowLevel
         /// </summary>
         public void setFreqOutMode_Bit345(s_registr[] regs, Object value)
         {
-            uint val1 = (uint)getDefaultRegisterValue(regs);
-            val1 = (uint)SetBit(val1, false, 3);
-            val1 = (uint)SetBit(val1, false, 4);
-            val1 = (uint)SetBit(val1, false, 5);
+            uint regValue = (uint)getDefaultRegisterValue(regs);
+            regValue = SetBit(regValue, false, 3);
+            regValue = SetBit(regValue, false, 4);
+            regValue = SetBit(regValue, false, 5);
             // The value arrives boxed as a double. Any other boxed type makes this cast throw.
             switch ((int)(double)value)
             {
                 case 0:
-                    val1 |= (uint)0;
+                    regValue |= 0;
                     break;
                 case 1:
-                    val1 |= (uint)8;
+                    regValue |= 8;
                     break;
                 case 2:
-                    val1 |= (uint)16;
+                    regValue |= 16;
                     break;
                 case 3:
-                    val1 |= (uint)24;
+                    regValue |= 24;
                     break;
                 case 4:
-                    val1 |= (uint)32;
+                    regValue |= 32;
                     break;
                 case 5:
-                    val1 |= (uint)40;
+                    regValue |= 40;
                     break;
                 case 6:
-                    val1 |= (uint)48;
+                    regValue |= 48;
                     break;
                 case 7:
-                    val1 |= (uint)56;
+                    regValue |= 56;
                     break;
-                default: val1 &= (uint)0x07;
+                default: regValue &= 0x07;
                     break;
             }
-            setValueForSingleRegister(regs, val1);
+            setValueForSingleRegister(regs, regValue);
         }
         /// <summary>
         /// Добавляем индикаторы состояния ЭМППРХ
@@ -393,11 +393,11 @@ namespace Integrator.lowLevel
                 {
                     for (int j = 0; j < RightPanel.Children.Count; j++)
                     {
-                        object cc = RightPanel.Children[j];
+                        object child = RightPanel.Children[j];
                         if ((RightPanel.Children[j] is Label) && (RightPanel.Children[j] as Label).Name == "passwd")
                         {
                             var th = Singleton_TextHandler.GetInstance();
-                            (cc as Label).Content = th.GetText("Password") + access;
+                            (child as Label).Content = th.GetText("Password") + access;
                         }
                         else
                             if (RightPanel.Children[j].GetType() == typeof(Label) && (RightPanel.Children[j] as Label).Name == "Number")
