@@ -129,9 +129,9 @@ namespace Integrator.lowLevel
         }
         private void setUnitFreqOutput(s_registr[] regs, object value)
         {
-            int val = ((int)(double)value) << 3;
-            int val2 = ((int)getDefaultRegisterValue(regs)) & 7;
-            int newVal = val + val2;
+            int unitBits = ((int)(double)value) << 3;
+            int lowBits = ((int)getDefaultRegisterValue(regs)) & 7;
+            int newVal = unitBits + lowBits;
             setValueForSingleRegister(regs, newVal);
         }
 
@@ -149,13 +149,13 @@ namespace Integrator.lowLevel
         }
         private object calcUrms(s_registr[] regs)
         {
-            object tempVal;
-            getDependValue(55, out tempVal);
-            double dFval = (double)tempVal;
+            object gainValue;
+            getDependValue(55, out gainValue);
+            double gain = (double)gainValue;
 
-            object k;
-            getDependValue(67, out k);
-            double Urms = (double)k / dFval;
+            object signal;
+            getDependValue(67, out signal);
+            double Urms = (double)signal / gain;
             return Urms;
         }
 
@@ -307,8 +307,8 @@ namespace Integrator.lowLevel
 
         private void TestSeeFstBtn_Click(object sender, RoutedEventArgs e)
         {
-            s_registr scndReg = new s_registr() { i_start = 7000, i_quantity = 60, type = e_type_func.READINPUT, type_val = e_type_val.UINT32 };
-            InquireTestResultScndWnd(scndReg);
+            s_registr fstReg = new s_registr() { i_start = 7000, i_quantity = 60, type = e_type_func.READINPUT, type_val = e_type_val.UINT32 };
+            InquireTestResultScndWnd(fstReg);
         }
 
         private void InquireTestResultScndWnd(s_registr reg)
@@ -337,18 +337,15 @@ namespace Integrator.lowLevel
                 {
                     case e_type_val.FLOAT:
                         {
-                            float tmp_float = BitConverter.ToSingle(raw_bytes, 0);
-                            return (double)tmp_float;
+                            return (double)BitConverter.ToSingle(raw_bytes, 0);
                         }
                     case e_type_val.INT32:
                         {
-                            int tmp_int = BitConverter.ToInt32(raw_bytes, 0);
-                            return (int)tmp_int;
+                            return BitConverter.ToInt32(raw_bytes, 0);
                         }
                     case e_type_val.UINT32:
                         {
-                            UInt32 tmp_uint = BitConverter.ToUInt32(raw_bytes, 0);
-                            return tmp_uint;
+                            return BitConverter.ToUInt32(raw_bytes, 0);
                         }
                     case e_type_val.BIT:
                         {
@@ -548,7 +545,7 @@ namespace Integrator.lowLevel
         {
             s_registr reg_status = new s_registr() {i_start =342,i_quantity=2,type = e_type_func.READHOLD,type_val = e_type_val.UINT32 };
             UInt32 regVal = (UInt32)this.getDefaultRegisterValue(reg_status);
-            UInt32 newVal =(UInt32)SetBit(regVal, true, 1);
+            UInt32 newVal =SetBit(regVal, true, 1);
             s_registr deviceDate = new s_registr() { i_start = 334, i_quantity = 2, type = e_type_func.READHOLD, type_val = e_type_val.UINT32 };
             DateTime tmpTime;
             if (DateTime.TryParse((string)this.GetDate(new s_registr[] { deviceDate }), out tmpTime))
@@ -631,8 +628,8 @@ namespace Integrator.lowLevel
                     Microsoft.Office.Interop.Excel.Range range = cellsToWrite[i];
                     int elementId;
                     dynamic parseResult = this.parseReg(range.Value2, out elementId);
-                    dynamic tmp = this.getElementById(elementId);
-                    object value = (tmp as SimpleElement<s_registr>).getVisualComponentContent();
+                    dynamic element = this.getElementById(elementId);
+                    object value = (element as SimpleElement<s_registr>).getVisualComponentContent();
                     range.Value2 = value;
                 }
             }
@@ -661,16 +658,16 @@ namespace Integrator.lowLevel
             {
                 bool isEmptyRow = true;
                 int columnCounter = 1;
-                int numOfTestToProceed = 0;
+                int emptyCellCount = 0;
 
 
-                while (numOfTestToProceed < maxEmptyCount)
+                while (emptyCellCount < maxEmptyCount)
                 {
 
                     if ((sh.Cells[startRow, columnCounter].Value2 != null) && (sh.Cells[startRow, columnCounter].Value2.ToString().Length > 0))
                     {
                         emptyCount = 0;
-                        numOfTestToProceed = 0;
+                        emptyCellCount = 0;
                         isEmptyRow = false;
                         string strValue = sh.Cells[startRow, columnCounter].Value2.ToString();
                         if (strValue[0] == '$')
@@ -707,7 +704,7 @@ namespace Integrator.lowLevel
                         }
                     }
                     else
-                        numOfTestToProceed++;
+                        emptyCellCount++;
                     columnCounter++;
                     
                 }
@@ -782,7 +779,7 @@ namespace Integrator.lowLevel
             byte[] day_month_year = _answer.getRawBytes(reg.i_start * s_registr.bytesBerRegister, reg.i_quantity * s_registr.bytesBerRegister, reg.type);
             try
             {
-                DateTime tmpDateFst = new DateTime(2000+day_month_year[3], (int) day_month_year[2], (int) day_month_year[1]);
+                DateTime tmpDateFst = new DateTime(2000+day_month_year[3], day_month_year[2], day_month_year[1]);
                 fstDateStr = tmpDateFst.ToShortDateString();
             }
             catch (Exception)
@@ -908,8 +905,8 @@ namespace Integrator.lowLevel
 
         protected void AdditInitRecieved(object sender, EventArgs e)
         {
-            int start = (int)this.getDefaultRegisterValue(this.findRegister(startByteOrder, e_type_func.READHOLD));
-            SetTransformBytesFunction(start);
+            int byteOrder = (int)this.getDefaultRegisterValue(this.findRegister(startByteOrder, e_type_func.READHOLD));
+            SetTransformBytesFunction(byteOrder);
             DeleteHandlerUpdate(AdditInitRecieved);
             s_registr passReg = new s_registr() { i_quantity = 2, i_start = passStartReg, type = e_type_func.READINPUT, type_val = e_type_val.INT };
             access = (int)getDefaultRegisterValue(passReg);
