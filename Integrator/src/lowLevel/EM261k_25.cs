@@ -376,13 +376,13 @@ namespace Integrator.lowLevel
             s_registr[] stringNumToRead = new s_registr[]{ new s_registr() { i_start = 76,
                 i_quantity = 2, type_val = e_type_val.UINT32, type = e_type_func.READINPUT }};
             // data[1] is the Modbus function code; 4 is Read Input Registers.
-            if (data[1] == 4 && inquiredRegisterNum == archStatusReg.i_start)
+            if (data[1] == (byte)e_type_func.READINPUT && inquiredRegisterNum == archStatusReg.i_start)
             {
                 _answer.parceIt(data);
                 s_registr[] statusReg = new s_registr[] { new s_registr() { i_start = inquiredRegisterNum,
                     i_quantity = 2, type_val = e_type_val.UINT32, type = e_type_func.READINPUT } };
-                uint res = (uint)getDefaultRegisterValue(statusReg);
-                BitArray statusesArr = new BitArray(BitConverter.GetBytes(res));
+                uint status = (uint)getDefaultRegisterValue(statusReg);
+                BitArray statusesArr = new BitArray(BitConverter.GetBytes(status));
                 string errors = analyzeStatusForErrors(statusesArr);
                 if (errors != null)
                 {
@@ -415,7 +415,7 @@ namespace Integrator.lowLevel
                     return;
                 }
             }
-            else if (data[1] == 4 && inquiredRegisterNum == stringNumToRead[0].i_start)
+            else if (data[1] == (byte)e_type_func.READINPUT && inquiredRegisterNum == stringNumToRead[0].i_start)
             {
                 _answer.parceIt(data);
                 stringNumInPreparedArchive = (uint)getDefaultRegisterValue(stringNumToRead);
@@ -429,7 +429,7 @@ namespace Integrator.lowLevel
                     archWnd.vBar.Maximum = stringNumInPreparedArchive;
                 }));
             }
-            else if (data[1] == 4 && inquiredRegisterNum == 2000)
+            else if (data[1] == (byte)e_type_func.READINPUT && inquiredRegisterNum == 2000)
             {
                 _outparcel.ClearCommandsQueue();
                 if ((fileStream == null || !fileStream.CanWrite))
