@@ -93,8 +93,7 @@ namespace Integrator.lowLevel
 
             reg.i_start = passStartReg;
             // The password shown on the panel is the value of register passStartReg.
-            int value = (int)getDefaultRegisterValue(findRegister(passStartReg, e_type_func.READINPUT));
-            access = value;
+            access = (int)getDefaultRegisterValue(findRegister(passStartReg, e_type_func.READINPUT));
             // Panel controls may only be touched on their dispatcher thread, so the UI update is
             // queued there.
             RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(
@@ -129,12 +128,12 @@ namespace Integrator.lowLevel
                                 {
                                     if (j == indGrid.Children.Count)
                                         break;
-                                    Brush value1;
+                                    Brush brush;
                                     if (diogniseRegValue[k])
-                                        value1 = ((Brush)Application.Current.FindResource("ReceiveRed"));
+                                        brush = ((Brush)Application.Current.FindResource("ReceiveRed"));
                                     else
-                                        value1 = ((Brush)Application.Current.FindResource("SendGreen"));
-                                    ((Ellipse)((Button)indGrid.Children[j]).Content).Fill = value1;
+                                        brush = ((Brush)Application.Current.FindResource("SendGreen"));
+                                    ((Ellipse)((Button)indGrid.Children[j]).Content).Fill = brush;
                                     j++;
                                 }
                             }
