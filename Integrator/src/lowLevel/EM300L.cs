@@ -124,10 +124,10 @@ namespace Integrator.lowLevel
         
         public object GetStringValue(s_registr[] regs)
         {
-            int tmpVal = (int) this.getDefaultRegisterValue(regs);
+            int regValue = (int) this.getDefaultRegisterValue(regs);
             // The value is shown as uppercase hex with no prefix or padding. Example: 255 becomes
             // "FF".
-            return tmpVal.ToString("X");
+            return regValue.ToString("X");
         }
         
         public void SetStringValue(s_registr[] regs, object value)
@@ -294,8 +294,7 @@ namespace Integrator.lowLevel
 
             // проверим, не пришел ли новый пароль от счетчика
             s_registr accessReg = passWdREg;
-            int newAccess = (int)(uint)this.getDefaultRegisterValue(accessReg);
-            access = newAccess;
+            access = (int)(uint)this.getDefaultRegisterValue(accessReg);
             // The controls can only be touched on the UI thread, so the update goes through the
             // panel's dispatcher. The captured access and jj are read when the delegate runs, not
             // when it is queued.
