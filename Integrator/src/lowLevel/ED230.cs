@@ -118,7 +118,7 @@ namespace Integrator.lowLevel
         { 
             // Register 1 holds the high part in units of 10^9 and register 0 the low part; for
             // example high 2 and low 5 give 2000000005.
-            ulong tmp = (ulong)(((long)(int)_answer.getInteger32(regs[1].i_start * s_registr.bytesBerRegister, regs[1].type)) * 1000000000L +
+            ulong volume = (ulong)(((long)(int)_answer.getInteger32(regs[1].i_start * s_registr.bytesBerRegister, regs[1].type)) * 1000000000L +
                 ((int)_answer.getInteger32(regs[0].i_start * s_registr.bytesBerRegister, regs[0].type)));
 
             int point_pos = (int)getDefaultRegisterValue(findRegister(START_POINT, e_type_func.READHOLD));
@@ -129,16 +129,16 @@ namespace Integrator.lowLevel
             switch (point_pos)
             {
                 case 0:
-                    result = tmp / 1000.0;
+                    result = volume / 1000.0;
                     break;
                 case 1:
-                    result = tmp / 10000.0;
+                    result = volume / 10000.0;
                     break;
                 case 2:
-                    result = tmp / 100000.0;
+                    result = volume / 100000.0;
                     break;
                 default:
-                    result = tmp / 100000.0;
+                    result = volume / 100000.0;
                     break;
             };
 
@@ -171,7 +171,7 @@ namespace Integrator.lowLevel
             int point_pos = (int)getDefaultRegisterValue(findRegister(START_POINT, e_type_func.READHOLD));
 
             // For example a raw 12345 with point 2 gives 123.45.
-            return  value / Math.Pow((double)10,(double)point_pos);
+            return  value / Math.Pow(10,point_pos);
             
         }
 
@@ -237,7 +237,7 @@ namespace Integrator.lowLevel
         public object getInt16_1(int start , e_type_func reg)
         {
             var bytes = _answer.getRawBytes(start, 2, reg);
-            return (int)(bytes[1] << 8 | bytes[0]);
+            return bytes[1] << 8 | bytes[0];
         }
 
         public object getIntegerOrder(s_registr[] regs)
