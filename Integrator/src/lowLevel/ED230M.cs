@@ -63,8 +63,7 @@ namespace Integrator.lowLevel
         public void setBaudRate(s_registr[] regs, object value)
         {
             // Inverse of getBaudRate: multiplies by ten before writing.
-            double tmp = ((double)value) * 10;
-            setValueForSingleRegister(regs, tmp);
+            setValueForSingleRegister(regs, ((double)value) * 10);
         }
 
         public override void InitCard(XmlNode devNode)
