@@ -45,7 +45,7 @@ namespace Integrator.lowLevel
             if (isCalculating)
             {
                 this.pointCount++;
-                double val = (double)getDefaultRegisterValue(findRegister(0, e_type_func.READHOLD));
+                double val = (double)getDefaultRegisterValue(findRegister(START_FLOW_REG, e_type_func.READHOLD));
                 this.summFlow += val;
                 return (summFlow / pointCount);
             }
