@@ -328,24 +328,24 @@ namespace Integrator.lowLevel
         /// </summary>
         public object getWater(s_registr[] regs)
         {
-            s_registr reg1 = findRegister(START_DENSITY_OIL, e_type_func.READHOLD);
-            double oil = (double)getDefaultRegisterValue(reg1);
-            s_registr reg2 = findRegister(START_DENSITY_WATER, e_type_func.READHOLD);
-            double water = (double)getDefaultRegisterValue(reg2);
-            s_registr reg3 = findRegister(START_DENSITY, e_type_func.READHOLD);
-            return (((double)getDefaultRegisterValue(reg3)) - oil) / (water - oil);
+            s_registr oilReg = findRegister(START_DENSITY_OIL, e_type_func.READHOLD);
+            double oil = (double)getDefaultRegisterValue(oilReg);
+            s_registr waterReg = findRegister(START_DENSITY_WATER, e_type_func.READHOLD);
+            double water = (double)getDefaultRegisterValue(waterReg);
+            s_registr densityReg = findRegister(START_DENSITY, e_type_func.READHOLD);
+            return (((double)getDefaultRegisterValue(densityReg)) - oil) / (water - oil);
         }
         public object getFlowOil(s_registr[] regs)
         {
             double percWater = (double)getWater(null);
-            s_registr reg3 = findRegister(START_QM, e_type_func.READHOLD);
-            return ((double)getDefaultRegisterValue(reg3)) * (1 - percWater);
+            s_registr qmReg = findRegister(START_QM, e_type_func.READHOLD);
+            return ((double)getDefaultRegisterValue(qmReg)) * (1 - percWater);
         }
         public object getFlowWater(s_registr[] regs)
         {
             double percWater = (double)getWater(null);
-            s_registr reg3 = findRegister(START_QM, e_type_func.READHOLD);
-            return ((double)getDefaultRegisterValue(reg3)) * percWater;
+            s_registr qmReg = findRegister(START_QM, e_type_func.READHOLD);
+            return ((double)getDefaultRegisterValue(qmReg)) * percWater;
         }
 
         /// <summary>
@@ -716,8 +716,7 @@ namespace Integrator.lowLevel
         public object getImitation(s_registr[] regs)
         {
             int val = (int)getDefaultRegisterValue(regs);
-            bool r = (val & 0x10) == 0x10 ? true : false;
-            return r;
+            return (val & 0x10) == 0x10 ? true : false;
         }
         public void setImitation(s_registr[] regs, object value)
         {
