@@ -111,14 +111,13 @@ namespace Integrator.lowLevel
         }
         private void SetSystemDisplay4string(s_registr[] regs, object value)
         {
-            int val = ((int)GetByte(regs)) & 0x80 | ((int)value);
+            int val = GetByte(regs) & 0x80 | ((int)value);
             SetByte(regs, val);
         }
 
         private object GetSystemDisplay4string(s_registr[] regs)
         {
-            int val =((int)GetByte(regs)) & 0x7F;
-            return val;
+            return GetByte(regs) & 0x7F;
         }
 
         private object GetSoftwareVer(s_registr[] regs)
