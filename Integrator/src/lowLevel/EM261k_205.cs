@@ -157,27 +157,27 @@ namespace Integrator.lowLevel
         }
 
         /// <summary>
-        /// Read-modify-write of one byte. num must be 0..3 or the index throws. Convert.ToByte
+        /// Read-modify-write of one byte. byteIndex must be 0..3 or the index throws. Convert.ToByte
         /// throws for values outside 0..255.
         /// </summary>
-        private void SetStringByte(s_registr[] regs, int num, Object val)
+        private void SetStringByte(s_registr[] regs, int byteIndex, Object val)
         {
             Byte b = Convert.ToByte(val);
             Byte[] res = _answer.GetRegisterByte(regs[0].i_start, 2, regs[0].type);
-            res[num] = b;
+            res[byteIndex] = b;
             setValueForSingleRegister(regs, BitConverter.ToInt32(res, 0));
         }
 
         /// <summary>
-        /// A negative num returns 100 as a sentinel value instead of a byte.
+        /// A negative byteIndex returns 100 as a sentinel value instead of a byte.
         /// </summary>
-        private int GetDisplayString(s_registr[] regs, int num)
+        private int GetDisplayString(s_registr[] regs, int byteIndex)
         {//читаем 4 байта, но записываем 2
             Byte[] bs = _answer.GetRegisterByte(regs[0].i_start, 2, regs[0].type);
             object b = _answer.getInt32_default(regs[0].i_start * s_registr.bytesBerRegister, regs[0].type);
-            if (num < 0)
+            if (byteIndex < 0)
                 return 100;
-            return bs[num];
+            return bs[byteIndex];
         }
 
         /// <summary>
@@ -382,9 +382,9 @@ namespace Integrator.lowLevel
 
             }
             readDiognRegister.i_start = passStartReg;
-            uint passReg=(uint)getDefaultRegisterValue(readDiognRegister);
+            uint passValue=(uint)getDefaultRegisterValue(readDiognRegister);
             
-            access = (int)passReg;
+            access = (int)passValue;
             // The register reads run on the caller's thread. Only the UI updates are sent to the
             // dispatcher.
             RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
