@@ -77,7 +77,7 @@ namespace Integrator.lowLevel
         public override void updateRightPanel(object sender, EventArgs e)
         {
             s_registr reg = new s_registr();
-            reg.i_start = fd;
+            reg.i_start = diagReg;
             reg.type = e_type_func.READINPUT;
             reg.type_val = e_type_val.UINT32;
             reg.i_quantity = 2;
@@ -93,8 +93,7 @@ namespace Integrator.lowLevel
 
             reg.i_start = passStartReg;
             // The password shown on the panel is the value of register passStartReg.
-            int value = (int)getDefaultRegisterValue(findRegister(passStartReg, e_type_func.READINPUT));
-            access = value;
+            access = (int)getDefaultRegisterValue(findRegister(passStartReg, e_type_func.READINPUT));
             // Panel controls may only be touched on their dispatcher thread, so the UI update is
             // queued there.
             RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(
@@ -129,12 +128,12 @@ namespace Integrator.lowLevel
                                 {
                                     if (j == indGrid.Children.Count)
                                         break;
-                                    Brush value1;
+                                    Brush brush;
                                     if (diogniseRegValue[k])
-                                        value1 = ((Brush)Application.Current.FindResource("ReceiveRed"));
+                                        brush = ((Brush)Application.Current.FindResource("ReceiveRed"));
                                     else
-                                        value1 = ((Brush)Application.Current.FindResource("SendGreen"));
-                                    ((Ellipse)((Button)indGrid.Children[j]).Content).Fill = value1;
+                                        brush = ((Brush)Application.Current.FindResource("SendGreen"));
+                                    ((Ellipse)((Button)indGrid.Children[j]).Content).Fill = brush;
                                     j++;
                                 }
                             }
