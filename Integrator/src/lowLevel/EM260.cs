@@ -234,8 +234,8 @@ namespace Integrator.lowLevel
         }
 
         /// <summary>
-        /// Needs dependency 14 and the flow unit. If either is missing it throws instead of
-        /// returning a partial value. qm is scaled by 1000 before the zero-point term is added.
+        /// Needs dependency 14 (temperature) and 17 (flow temperature coefficient). If either is
+        /// missing it throws instead of returning a partial value. qm is scaled by 1000 before the zero-point term is added.
         /// </summary>
         public object getShift(s_registr[] regs)
         {
