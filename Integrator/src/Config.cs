@@ -89,12 +89,12 @@ namespace Integrator
         {
             if (xmlDocument.DocumentElement[groupName]!=null)
             {
-                string[] tmp = new string[xmlDocument.DocumentElement[groupName].ChildNodes.Count];
-                for (int i = 0; i < tmp.Length; i++)
+                string[] values = new string[xmlDocument.DocumentElement[groupName].ChildNodes.Count];
+                for (int i = 0; i < values.Length; i++)
                 {
-                    tmp[i] = xmlDocument.DocumentElement[groupName].ChildNodes[i].InnerText;
+                    values[i] = xmlDocument.DocumentElement[groupName].ChildNodes[i].InnerText;
                 }
-                return tmp;
+                return values;
             }
             else return null;
         }
