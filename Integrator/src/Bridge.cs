@@ -77,19 +77,19 @@ namespace Integrator
         {
             Singleton_COMport COMport = Singleton_COMport.GetInstance();
             // 0 gives one stop bit. Any other value gives two.
-            StopBits temp_StopBits = stopBits == 0? StopBits.One: StopBits.Two ;
-            Parity temp_Parity=Parity.None;
+            StopBits portStopBits = stopBits == 0? StopBits.One: StopBits.Two ;
+            Parity portParity=Parity.None;
             // Codes outside 0..4 leave parity at None.
             switch (parity)
             {
-                case 0: temp_Parity = Parity.None; break;
-                case 1: temp_Parity = Parity.Odd; break;
-                case 2: temp_Parity = Parity.Even; break;
-                case 3: temp_Parity = Parity.Mark; break;
-                case 4: temp_Parity = Parity.Space; break;
+                case 0: portParity = Parity.None; break;
+                case 1: portParity = Parity.Odd; break;
+                case 2: portParity = Parity.Even; break;
+                case 3: portParity = Parity.Mark; break;
+                case 4: portParity = Parity.Space; break;
             }
             // Int32.Parse throws when BaudRate is not a whole number.
-            COMport.Setting(ComPortName, Int32.Parse(BaudRate), temp_StopBits, temp_Parity);
+            COMport.Setting(ComPortName, Int32.Parse(BaudRate), portStopBits, portParity);
             controllerModBus.userAddress = userAddr;
             
            
@@ -126,8 +126,8 @@ namespace Integrator
             // In simulation the save dialog is given the simulated register map.
             if (controllerModBus._mode == ModelMode.SIMULATION)
             {
-                SimulatingState simulatedMap03 = controllerModBus.getSimulationStateFromCard();
-                saveW.setBytesArray(simulatedMap03.map03);
+                SimulatingState simulatedState = controllerModBus.getSimulationStateFromCard();
+                saveW.setBytesArray(simulatedState.map03);
             }
             saveW.ShowDialog();
             var textHandler = Singleton_TextHandler.GetInstance();
