@@ -619,14 +619,14 @@ namespace Integrator
                            CreateTreeElements(this.card.getElementById(0), this.view.MainTree);
                            Sheet startSheet = (Sheet)this.card.getStartSheet();
 
-                           Sheet tempSheet = startSheet;
+                           Sheet sheet = startSheet;
                            // Every tree node from the start sheet up to the device root is
                            // expanded so that the start sheet is visible. This assumes each sheet
                            // on the path has a TreeViewItem.
-                           while (tempSheet.pi_id != DEVICEID)
+                           while (sheet.pi_id != DEVICEID)
                            {
-                               ((tempSheet.visualComponent as TreeViewItem) as TreeViewItem).IsExpanded = true;
-                               tempSheet = (Sheet)this.card.getElementById(tempSheet.pi_parent_id);
+                               ((sheet.visualComponent as TreeViewItem) as TreeViewItem).IsExpanded = true;
+                               sheet = (Sheet)this.card.getElementById(sheet.pi_parent_id);
                            }
 
                            CreateElementsForSheetId(startSheet.visualComponent, new RoutedEventArgs());
@@ -853,16 +853,16 @@ namespace Integrator
             view.grid_Content.RowDefinitions.Add(rdHeader);
             //row 0 means names
 
-            Table<s_registr> T = (Table<s_registr>)card.getElementByVisualComponent(sender as TreeViewItem);
-            // The first two of T.count columns are always present. Only the ones beyond those are
-            // added as value columns; for example, T.count 5 adds 3 columns.
-            int columnValues = T.count > 2 ? T.count - 2 : 0;
+            Table<s_registr> table = (Table<s_registr>)card.getElementByVisualComponent(sender as TreeViewItem);
+            // The first two of table.count columns are always present. Only the ones beyond those are
+            // added as value columns; for example, table.count 5 adds 3 columns.
+            int columnValues = table.count > 2 ? table.count - 2 : 0;
             this.CreateGridCols(columnValues);
             
             // The row count is the register quantity divided by the size of one value. A single
             // register block holds two values per row, so its count is halved.
-            int rows = T.po_registr[0].i_quantity / T.po_registr[0].getCountBytesForRegs();
-            if (T.po_registr.Length  == 1) {
+            int rows = table.po_registr[0].i_quantity / table.po_registr[0].getCountBytesForRegs();
+            if (table.po_registr.Length  == 1) {
                 rows = rows / 2;
             }
             for (int i = 0, prev = -2; i <= rows; i++)
@@ -872,39 +872,39 @@ namespace Integrator
                     Height = GridLength.Auto
                 };
                 view.grid_Content.RowDefinitions.Add(rdSettings);
-                for (int j = 0; j < T.count; j++)
+                for (int j = 0; j < table.count; j++)
                 {
                     if (i == 0)
                     {
                         //это заголовок таблицы, выводим справа или колонку или столбец
-                        view.grid_Content.Children.Add(getNameElement(j, T.colNames[j]));
+                        view.grid_Content.Children.Add(getNameElement(j, table.colNames[j]));
                     }
                     else
                     {
-                        s_registr swf;
+                        s_registr cellReg;
                         int group_num = 0;
                         // With several register blocks, each column reads its own block at row
                         // offset i - 1 (row 0 holds the names). With one block, the two columns
                         // read alternating values.
                         // Column 1 takes prev+1 and the rest take prev, where prev steps by 2 per
                         // row starting at -2.
-                        if (T.po_registr.Length > 1)
+                        if (table.po_registr.Length > 1)
                         {
-                            swf = T.po_registr[j];
+                            cellReg = table.po_registr[j];
                             group_num = i - 1;
                         }
                         else
                         {
-                            swf = T.po_registr[0];
+                            cellReg = table.po_registr[0];
                             group_num = j==1? prev+1: prev;
                         }
                         // A copy is changed so that the shared register description is never
                         // shifted. Each box covers exactly one value at i_start plus its size
                         // times the group index.
-                        swf = s_registr.Copy(swf);
-                        swf.i_quantity = swf.getCountBytesForRegs();
-                        swf.i_start += swf.i_quantity*group_num;
-                        TableTextBox txt = this.createTableBox(swf, j, i);
+                        cellReg = s_registr.Copy(cellReg);
+                        cellReg.i_quantity = cellReg.getCountBytesForRegs();
+                        cellReg.i_start += cellReg.i_quantity*group_num;
+                        TableTextBox txt = this.createTableBox(cellReg, j, i);
                         txt.KeyDown += new KeyEventHandler(box_KeyDown);
                         view.grid_Content.Children.Add(txt);
                     }
@@ -913,7 +913,7 @@ namespace Integrator
             }
             RowDefinition rdEnd = new RowDefinition();
             view.grid_Content.RowDefinitions.Add(rdEnd);
-            if (T.count == 2)
+            if (table.count == 2)
             {
                 CreateSplitter();
             }
@@ -1116,7 +1116,7 @@ namespace Integrator
             bool isOk = false;
             Devices founded = null;
             string version = "";
-             string tmpStr = "";
+             string matchedAlias = "";
             // Two reply patterns are taken for the older mass device: bytes 2..4 equal to 06 A0
             // FF, or bytes 2..3 equal to 01 8C with function byte 145. Either one maps to the
             // "MASS" prototype without any text matching.
@@ -1155,12 +1155,12 @@ namespace Integrator
                 {
                     if (version.IndexOf(alias) >= 0)
                     {
-                        if (tmpStr.Length < alias.Length)
+                        if (matchedAlias.Length < alias.Length)
                         {
                             founded = proto_avaibleDiscription[alias].
                                 copyPrototype(addr);
                             isOk = true;
-                            tmpStr = alias;
+                            matchedAlias = alias;
                         }
                     }
                 }
@@ -1187,7 +1187,7 @@ namespace Integrator
             //вырезаем строку с id
             version = version.Length > 1 ?
                 version.Substring(
-                version.IndexOf(tmpStr)).TrimEnd('\x00') : founded.modBusId;
+                version.IndexOf(matchedAlias)).TrimEnd('\x00') : founded.modBusId;
             // The list is bound to the UI and this handler runs on the port's receive thread, so
             // the add is sent to the dispatcher.
             view.grid_Content.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
@@ -1422,8 +1422,8 @@ namespace Integrator
         {
             if (dev.modBusId != null)
             {
-                Devices edited = proto_avaibleDiscription[dev.modBusId];
-                arr_devices.Add(dev, Card.getPicture(edited.className, TypeDevicePicture.DEVICE_BUTTON), dev.modBusId);
+                Devices prototype = proto_avaibleDiscription[dev.modBusId];
+                arr_devices.Add(dev, Card.getPicture(prototype.className, TypeDevicePicture.DEVICE_BUTTON), dev.modBusId);
             }
             else
             {
@@ -1485,8 +1485,8 @@ namespace Integrator
             #region Wizard обработчики
             Calibrator wizard = Calibrator.GetInstance();
             Calibrator.countOfSteps = card.GetCountCalibratorSteps();
-            string str = (arr_devices[DeviceList.activeDevice] as Devices).className;
-            wizard.devicePicture.Source = Card.getPicture(str, TypeDevicePicture.CALIBRATOR);
+            string deviceClassName = (arr_devices[DeviceList.activeDevice] as Devices).className;
+            wizard.devicePicture.Source = Card.getPicture(deviceClassName, TypeDevicePicture.CALIBRATOR);
             #region Событие обработчики обычные
 
             wizard.Owner = Application.Current.MainWindow;
@@ -1731,7 +1731,7 @@ namespace Integrator
 
         public void exportGraphValues(int id)
         {
-            SimulatedDevice senssim = (SimulatedDevice)this.arr_devices[DeviceList.activeDevice];
+            SimulatedDevice simDevice = (SimulatedDevice)this.arr_devices[DeviceList.activeDevice];
             string userPath = System.AppDomain.CurrentDomain.BaseDirectory;
             if (!Directory.Exists(userPath))
             {
@@ -1741,23 +1741,23 @@ namespace Integrator
             // Each recorded state is applied in turn and the graph element is read back. Its X
             // values are written as one line and its Y values as the next, each value led by ";"
             // with 3 decimals.
-            for (int it_rec = 0; it_rec < senssim.countofRecs; it_rec++)
+            for (int it_rec = 0; it_rec < simDevice.countofRecs; it_rec++)
             {
-                SimulatingState newState = senssim.GetStateNum(it_rec);
+                SimulatingState newState = simDevice.GetStateNum(it_rec);
                 card.SetDataSimulation(newState.map03, newState.map04, newState.graphs);
-                Point[] upd = (Point[])this.getValueForElementById(id);
-                StringBuilder sb_fir = new StringBuilder();
-                StringBuilder sb_sec = new StringBuilder();
-                foreach (Point pt in upd)
+                Point[] points = (Point[])this.getValueForElementById(id);
+                StringBuilder xLine = new StringBuilder();
+                StringBuilder yLine = new StringBuilder();
+                foreach (Point pt in points)
                 {
-                    sb_fir.Append(";" + pt.X.ToString("F3"));
-                    sb_sec.Append(";" + pt.Y.ToString("F3"));
+                    xLine.Append(";" + pt.X.ToString("F3"));
+                    yLine.Append(";" + pt.Y.ToString("F3"));
                 }
-                sw.WriteLine(sb_fir);
+                sw.WriteLine(xLine);
                 // The Y line gets an extra line break, so each record pair is followed by a blank
                 // line.
-                sb_sec.AppendLine();
-                sw.WriteLine(sb_sec);
+                yLine.AppendLine();
+                sw.WriteLine(yLine);
             }
 
             sw.Close();
