@@ -625,7 +625,7 @@ namespace Integrator
                            // on the path has a TreeViewItem.
                            while (sheet.pi_id != DEVICEID)
                            {
-                               ((sheet.visualComponent as TreeViewItem) as TreeViewItem).IsExpanded = true;
+                               (sheet.visualComponent as TreeViewItem).IsExpanded = true;
                                sheet = (Sheet)this.card.getElementById(sheet.pi_parent_id);
                            }
 
@@ -1031,7 +1031,7 @@ namespace Integrator
                                            }
                                            //если в дереве выбрали пункт не тот как курсор(например поставили на взаимодействующий элемент из другого листа)
                                            //то автоматом выставить элемент в дереве на актуальное положение
-                                           TreeViewItem myItem = (((Sheet)activeElement).visualComponent as TreeViewItem) as TreeViewItem;
+                                           TreeViewItem myItem = ((Sheet)activeElement).visualComponent as TreeViewItem;
                                            // The tree selection is moved back to the sheet being
                                            // shown when another item was selected.
                                            if (myItem != null && myItem.IsSelected == false)
@@ -1216,7 +1216,7 @@ namespace Integrator
                 b[0] = userAddress >=0 ? (byte)userAddress : Devices.countForSearch;
                 // Function code 17 is sent with no data, so the request is only the address and
                 // the function byte.
-                b[1] = 17;
+                b[1] = (byte)e_type_func.READID;
                 port.Send(b);
                 view.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                     new Action(
@@ -1240,7 +1240,7 @@ namespace Integrator
             // current search address.
             byte[] b = {
                     Devices.countForSearch,
-                    0x04,
+                    (byte)e_type_func.READINPUT,
                     0x10,
                     0x10,
                     0x00,
