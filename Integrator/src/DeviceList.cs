@@ -62,14 +62,14 @@ namespace Integrator
             AddEvent(time + rec + BitConverter.ToString(data ?? new Byte[0]));
             if (e.data != null && e.data.Length > 2)
             {
-                if (data[1] == 132)
+                if (data[1] == (byte)e_type_func.WRONGQUERY)
                 {
                     String error = texts.GetText("WrongCommandForDev");
                     AddEvent(error);
                     return;
                 }
                 // Code 8 returns without further logging.
-                if (data[1] == 8)
+                if (data[1] == (byte)e_type_func.DIOGNISE)
                 {
                     return;
                 }
@@ -79,7 +79,7 @@ namespace Integrator
                     String paswdEnter = texts.GetText("PasswdEntered");
                     AddEvent(time + paswdEnter);
                 }
-                if (data[1] == 65)
+                if (data[1] == (byte)e_type_func.TESTING)
                 {
                     String diagDone = texts.GetText("DiognosticHaveDone"); //"Выполнена диагностика
                     AddEvent(time + diagDone);
@@ -102,7 +102,7 @@ namespace Integrator
             {
                 // The argument is already a string, so the HH:mm:ss pattern has no effect. The
                 // culture's long time text is used as is.
-                String _date = string.Format("{0:HH:mm:ss}", DateTime.Now.ToLongTimeString()) + " " + _event;
+                String _line = string.Format("{0:HH:mm:ss}", DateTime.Now.ToLongTimeString()) + " " + _event;
                 // At 20 entries the oldest 10 are dropped, e.g. 20 becomes 10, then 11 after this
                 // add. The list stores the bare text, while subscribers get it with the time.
                 if (_events.Count >= MAXCAPACITY) _events.RemoveRange(0, 10);
@@ -110,10 +110,10 @@ namespace Integrator
                 if (newEvent != null)
                 {
                     NewEventArgs args = new NewEventArgs();
-                    args.info = _date;
+                    args.info = _line;
                     newEvent(this, args);
                 }
-                writeToFile(_date);
+                writeToFile(_line);
             }
         }
 
@@ -127,13 +127,13 @@ namespace Integrator
         /// </summary>
         public void AddAlarmEvent(String _alarm)
         {
-            String _data = string.Format("{0:HH:mm:ss}", DateTime.Now.ToLongTimeString()) + " " + _alarm + "\n";
+            String _line = string.Format("{0:HH:mm:ss}", DateTime.Now.ToLongTimeString()) + " " + _alarm + "\n";
             if (alarm.Count >= MAXCAPACITY) alarm.RemoveRange(0, 10);
-            alarm.Add(_data);
+            alarm.Add(_line);
             if (newAlarmEvent != null)
             {
                 NewEventArgs args = new NewEventArgs();
-                args.info = _data;
+                args.info = _line;
                 newAlarmEvent(this, args);
             }
             writeToFile(_alarm);
