@@ -19,7 +19,7 @@ namespace Integrator
     {
         public Devices point;
         public String path = "";
-        public BitmapImage img_path;
+        public BitmapImage image;
         public string version;
         public Byte address;
         public string versId;
@@ -187,11 +187,11 @@ namespace Integrator
         /// The item is stored before the event fires. A handler must be subscribed, because the
         /// event is raised without a null check. The value must be a Devices.
         /// </summary>
-        public new void Add(Object value, BitmapImage img_path=null, string versId =null)
+        public new void Add(Object value, BitmapImage image=null, string versId =null)
         {
             base.Add(value);
             EventsDeviceFounded args = new EventsDeviceFounded();
-            args.img_path = img_path;
+            args.image = image;
             // Only the exact SimulatedDevice type gets a file path. Other devices keep the default
             // empty path.
             if(value.GetType()== typeof(SimulatedDevice))

@@ -171,7 +171,7 @@ namespace Integrator
             // what the index in Connect_Click refers to.
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() =>
             {
-                DeviceButton button = new DeviceButton(e.version, e.address, e.point, e.path, e.img_path, e.versId);
+                DeviceButton button = new DeviceButton(e.version, e.address, e.point, e.path, e.image, e.versId);
                 button.Click += new RoutedEventHandler(Connect_Click);
                 list_FoundedDevices.Children.Add(button);
             }

@@ -22,7 +22,7 @@ namespace Integrator
         string _deviceName;
         string _version;
         string _path;  // only for device with sim ves
-        BitmapImage _pathImage;
+        BitmapImage _image;
         byte _address;
         string _typeOfDevice;
         bool isSim;
@@ -70,7 +70,7 @@ namespace Integrator
             _typeOfDevice = in_point.typeDev;
             // The shown version text comes from versId, not from the version argument.
             _version = versId;
-            _pathImage = img;
+            _image = img;
             // Only simulated devices keep a path; otherwise the address row is shown.
             if (isSim)
                 _path = in_path;
@@ -99,7 +99,7 @@ namespace Integrator
 
             Image img = new Image
             {
-                Source = _pathImage,
+                Source = _image,
                 MaxWidth = 60,
                 Margin = new Thickness(5, 0, 10, 5)
             };
