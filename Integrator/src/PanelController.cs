@@ -150,11 +150,11 @@ namespace Integrator
             else
             {
                 #region --ad--
-                Type cl = typeof(Card);
+                Type cardType = typeof(Card);
                 ComboBox combo = new ComboBox();
 
-                foreach (var item in Assembly.GetAssembly(cl).GetTypes()
-                .Where(type => type.IsSubclassOf(cl)))
+                foreach (var item in Assembly.GetAssembly(cardType).GetTypes()
+                .Where(type => type.IsSubclassOf(cardType)))
                 {
                     ComboBoxItem comboItem = new ComboBoxItem();
                 }
@@ -173,11 +173,11 @@ namespace Integrator
             {
                 // The byte is printed in decimal (0 to 255) after the localized "Address" label,
                 // e.g. address 10 gives the label followed by "10".
-                TextBlock adDev = new TextBlock() { Text =  txt.GetText("Address") + address.ToString() };
-                Grid.SetColumn(adDev, 1);
-                Grid.SetColumnSpan(adDev, 2);
-                Grid.SetRow(adDev, 2);
-                grid.Children.Add(adDev);
+                TextBlock addressText = new TextBlock() { Text =  txt.GetText("Address") + address.ToString() };
+                Grid.SetColumn(addressText, 1);
+                Grid.SetColumnSpan(addressText, 2);
+                Grid.SetRow(addressText, 2);
+                grid.Children.Add(addressText);
             }
 
             result = grid;
