@@ -34,25 +34,25 @@ namespace Integrator
         private Singleton_TextHandler()
         {
             xmlFile.XmlResolver = null;
-            Assembly a = Assembly.GetEntryAssembly();
-            langFolderPath = Path.Combine(Path.GetDirectoryName(a.Location), "lang") + Path.DirectorySeparatorChar;
+            Assembly entryAssembly = Assembly.GetEntryAssembly();
+            langFolderPath = Path.Combine(Path.GetDirectoryName(entryAssembly.Location), "lang") + Path.DirectorySeparatorChar;
 
             // Files without a language attribute are skipped. Two files with the same attribute
             // make Dictionary.Add throw.
             string[] dictionaries = Directory.GetFiles(langFolderPath, "*.xml", SearchOption.TopDirectoryOnly);
-            XmlDocument tmpDocument = new XmlDocument();
-            tmpDocument.XmlResolver = null;
+            XmlDocument langDocument = new XmlDocument();
+            langDocument.XmlResolver = null;
             foreach (var item in dictionaries)
             {
-                tmpDocument.Load(item);
-                XmlNode root = tmpDocument.DocumentElement;
+                langDocument.Load(item);
+                XmlNode root = langDocument.DocumentElement;
                 if (root.Attributes["language"]!=null )
                 {
                     string nameLang = root.Attributes["language"].Value;
                     _allPossibleLangs.Add(nameLang, item);
                 }
             }
-            tmpDocument = null;
+            langDocument = null;
             // Defaults to ru-RU and falls back to en-US when that file cannot be loaded.
             _lang = "ru-RU";
             try
