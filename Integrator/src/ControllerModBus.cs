@@ -572,7 +572,7 @@ namespace Integrator
                             new RoutedEventHandler(this.card.GenerateComandsForSheet);
                         }
 
-                        if (parent.pi_id == 0)
+                        if (parent.pi_id == DEVICEID)
                         {
                             //если основной лист, то с выделением , иначе без выделения жирностью
                             txtbl_view_item.FontWeight = FontWeight.FromOpenTypeWeight(900);
@@ -584,7 +584,7 @@ namespace Integrator
                         view_item.Selected += 
                             new RoutedEventHandler(
                             (object o, RoutedEventArgs e) => { this.isActive = true; });
-                        if (parent.pi_id == 0)
+                        if (parent.pi_id == DEVICEID)
                         {
                             txtbl_view_item.FontWeight = FontWeight.FromOpenTypeWeight(900);
                         }
@@ -616,7 +616,7 @@ namespace Integrator
                        {
                            //создаем дерево
                            this.view.MainTree.Items.Clear();
-                           CreateTreeElements(this.card.getElementById(0), this.view.MainTree);
+                           CreateTreeElements(this.card.getElementById(DEVICEID), this.view.MainTree);
                            Sheet startSheet = (Sheet)this.card.getStartSheet();
 
                            Sheet sheet = startSheet;
