@@ -270,7 +270,7 @@ namespace Integrator
                                 prepareSheet = view.MainTree.SelectedItem != null ? 
                                     (Sheet)card.getElementByVisualComponent(
                                     (Control)view.MainTree.SelectedItem) : 
-                                    (Sheet)card.getStartSheet();
+                                    card.getStartSheet();
                             }
                             card.GenerateComandsForSheet(prepareSheet, new RoutedEventArgs());
                             // The tree is locked while recording. stopRec unlocks it.
@@ -617,7 +617,7 @@ namespace Integrator
                            //создаем дерево
                            this.view.MainTree.Items.Clear();
                            CreateTreeElements(this.card.getElementById(DEVICEID), this.view.MainTree);
-                           Sheet startSheet = (Sheet)this.card.getStartSheet();
+                           Sheet startSheet = this.card.getStartSheet();
 
                            Sheet sheet = startSheet;
                            // Every tree node from the start sheet up to the device root is
@@ -1349,7 +1349,7 @@ namespace Integrator
         public void SwitchOnNormalPlay()
         {
             this.card.AddHandlerUpdate(new EventHandler(UpdateValues));
-            Sheet startSheet = (Sheet)this.card.getStartSheet();
+            Sheet startSheet = this.card.getStartSheet();
             this.card.GenerateComandsForSheet(startSheet, new RoutedEventArgs());
         }
 
