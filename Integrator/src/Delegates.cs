@@ -14,5 +14,5 @@ namespace Integrator
     /// <summary>
     /// Handler signature for a state change that carries a numeric value alongside the sender.
     /// </summary>
-    public delegate void changeState(object sender, double e);
+    public delegate void changeState(object sender, double newValue);
 }
