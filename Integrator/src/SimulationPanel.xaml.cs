@@ -137,11 +137,11 @@ namespace Integrator
         /// none, a single placeholder maps to a null sheet and the list is disabled until
         /// clearState re-enables it.
         /// </summary>
-        public void addSheetItems(Integrator.lowLevel.Sheet[] shs)
+        public void addSheetItems(Integrator.lowLevel.Sheet[] sheets)
         {
-            if ((shs != null)&&(shs.Length!=0))
+            if ((sheets != null)&&(sheets.Length!=0))
             {
-                sheetArr = shs;
+                sheetArr = sheets;
                 foreach (Integrator.lowLevel.Sheet sheet in sheetArr)
                 {
                     System.Windows.Controls.ComboBoxItem item = new System.Windows.Controls.ComboBoxItem();
