@@ -22,7 +22,7 @@ namespace Integrator
         string _deviceName;
         string _version;
         string _path;  // only for device with sim ves
-        BitmapImage _pathImage;
+        BitmapImage _image;
         byte _address;
         string _typeOfDevice;
         bool isSim;
@@ -70,7 +70,7 @@ namespace Integrator
             _typeOfDevice = in_point.typeDev;
             // The shown version text comes from versId, not from the version argument.
             _version = versId;
-            _pathImage = img;
+            _image = img;
             // Only simulated devices keep a path; otherwise the address row is shown.
             if (isSim)
                 _path = in_path;
@@ -99,7 +99,7 @@ namespace Integrator
 
             Image img = new Image
             {
-                Source = _pathImage,
+                Source = _image,
                 MaxWidth = 60,
                 Margin = new Thickness(5, 0, 10, 5)
             };
@@ -150,11 +150,11 @@ namespace Integrator
             else
             {
                 #region --ad--
-                Type cl = typeof(Card);
+                Type cardType = typeof(Card);
                 ComboBox combo = new ComboBox();
 
-                foreach (var item in Assembly.GetAssembly(cl).GetTypes()
-                .Where(type => type.IsSubclassOf(cl)))
+                foreach (var item in Assembly.GetAssembly(cardType).GetTypes()
+                .Where(type => type.IsSubclassOf(cardType)))
                 {
                     ComboBoxItem comboItem = new ComboBoxItem();
                 }
@@ -173,11 +173,11 @@ namespace Integrator
             {
                 // The byte is printed in decimal (0 to 255) after the localized "Address" label,
                 // e.g. address 10 gives the label followed by "10".
-                TextBlock adDev = new TextBlock() { Text =  txt.GetText("Address") + address.ToString() };
-                Grid.SetColumn(adDev, 1);
-                Grid.SetColumnSpan(adDev, 2);
-                Grid.SetRow(adDev, 2);
-                grid.Children.Add(adDev);
+                TextBlock addressText = new TextBlock() { Text =  txt.GetText("Address") + address.ToString() };
+                Grid.SetColumn(addressText, 1);
+                Grid.SetColumnSpan(addressText, 2);
+                Grid.SetRow(addressText, 2);
+                grid.Children.Add(addressText);
             }
 
             result = grid;
