@@ -254,7 +254,7 @@ namespace Integrator
 
 
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void LogButton_Click(object sender, RoutedEventArgs e)
         {
             HighLevel.Log log = new HighLevel.Log();
             log.Owner = Application.Current.MainWindow;
@@ -306,7 +306,7 @@ namespace Integrator
             v_mainGrid.UpdateLayout();
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void PlayButton_Click(object sender, RoutedEventArgs e)
         {
             // Play and Pause enable each other and disable themselves, so only one of them is
             // clickable at a time.
@@ -315,7 +315,7 @@ namespace Integrator
             (sender as Button).IsEnabled = false;
         }
 
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void PauseButton_Click(object sender, RoutedEventArgs e)
         {
             b_play.IsEnabled = true;
             bridge.StopPlay();
@@ -370,7 +370,7 @@ namespace Integrator
             bridge.closing();
         }
 
-        private void TabItem_RequestBringIntoView_1(object sender, RequestBringIntoViewEventArgs e)
+        private void ToolTab_RequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
         {
             // The top log shows events only while subscribed here. Removing it with a new
             // delegate works because delegates compare by target and method, so a repeated request
@@ -390,7 +390,7 @@ namespace Integrator
     ));
         }
 
-        private void TabControl_SelectionChanged_1(object sender, SelectionChangedEventArgs e)
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged is a routed event. Selection changes in combo boxes inside the tabs
             // also reach this handler.
@@ -402,7 +402,7 @@ namespace Integrator
             }
         }
 
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void HelpButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -469,7 +469,7 @@ namespace Integrator
             bridge.SimulatingWindowOpen(files);
         }
 
-        private void CheckBox_Checked_1(object sender, RoutedEventArgs e)
+        private void ShowIdsCheckBox_Click(object sender, RoutedEventArgs e)
         {
             isIdsShowing = (sender as CheckBox).IsChecked.Value;
         }

@@ -25,7 +25,7 @@ namespace Integrator.HighLevel
             this.v_content.Content = content;
         }
 
-        private void Button_Close_1(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }

@@ -145,7 +145,7 @@ namespace Integrator.HighLevel
             this.parcel.SendCommandToDevice(command);
             this.parcel.Enabled = true;
         }
-        private void Window_Closing_1(object sender, CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             // The CRC, switched off for typed sends, is switched back on.
             this.port.IsAddCRC32 = true;

@@ -283,7 +283,7 @@ namespace Integrator.HighLevel
                             IsChecked = true,
                             Content = simple.elementGroup
                         };
-                        grouped_Ch_cb.Click += CheckBox_Click_1;
+                        grouped_Ch_cb.Click += GroupCheckBox_Click;
                         groups_checkboxes.Children.Add(grouped_Ch_cb);
                         usedGroups.Add(simple.elementGroup);
                     }
@@ -319,7 +319,7 @@ namespace Integrator.HighLevel
             }
         }
 
-        private void CheckBox_Click_1(object sender, RoutedEventArgs e)
+        private void GroupCheckBox_Click(object sender, RoutedEventArgs e)
         {
             bool isChecked = (sender as CheckBox).IsChecked.Value;
             bool allClicked = sender == ch_all;

@@ -215,7 +215,7 @@ namespace Integrator.HighLevel
         {
             this.Close();
         }
-        private void Window_Closed_1(object sender, EventArgs e)
+        private void Window_Closed(object sender, EventArgs e)
         {
             // Saves the current file list so the constructor can reload it next time the window
             // opens.
