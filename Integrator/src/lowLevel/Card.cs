@@ -59,7 +59,7 @@ namespace Integrator.lowLevel
         /// <summary>
         /// уровень доступа и серийный номер прибора
         /// </summary>
-        protected int access, jj;
+        protected int access, serialNumber;
         protected string modbusId, deviceName;
         public string version;
         protected YesButtonCalibrator yesButClickCalibrator;
@@ -1016,7 +1016,7 @@ namespace Integrator.lowLevel
                 type = type.BaseType;
             }
             CreateExcelProtocol(Path.Combine(dir, "diag", "diagnose_" + type.Name + ".em3r"),
-                Path.Combine(dir, "reports", deviceName + " No" + jj + " " + DateTime.Now.ToString("dd-MM-yyyy HH-mm") + ".xlsx"),
+                Path.Combine(dir, "reports", deviceName + " No" + serialNumber + " " + DateTime.Now.ToString("dd-MM-yyyy HH-mm") + ".xlsx"),
                 1000, 1, false);
         }
 

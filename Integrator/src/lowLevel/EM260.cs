@@ -148,7 +148,7 @@ namespace Integrator.lowLevel
                 for (int i = 0; i < RightPanel.Children.Count - 1; i++)
                 {
                     if (RightPanel.Children[i].GetType() == typeof(Label) && (RightPanel.Children[i] as Label).Name == "Number")
-                        (RightPanel.Children[i] as Label).Content = sth.GetText("Number") + jj;
+                        (RightPanel.Children[i] as Label).Content = sth.GetText("Number") + serialNumber;
                 }
             }));
         }

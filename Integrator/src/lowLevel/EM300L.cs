@@ -270,7 +270,7 @@ namespace Integrator.lowLevel
         private void initReceive(Object sender, EventArgs e)
         {
             access = (int)(uint)this.getDefaultRegisterValue(passWdREg);
-            jj = (int)(uint)this.getDefaultRegisterValue(numberReg);
+            serialNumber = (int)(uint)this.getDefaultRegisterValue(numberReg);
             this.UpdateRightPanelContent();
             AddHandlerUpdate(updateRightPanel);
             DeleteHandlerUpdate(initReceive);
@@ -297,7 +297,7 @@ namespace Integrator.lowLevel
             int newAccess = (int)(uint)this.getDefaultRegisterValue(accessReg);
             access = newAccess;
             // The controls can only be touched on the UI thread, so the update goes through the
-            // panel's dispatcher. The captured access and jj are read when the delegate runs, not
+            // panel's dispatcher. The captured access and serialNumber are read when the delegate runs, not
             // when it is queued.
             this.RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
@@ -318,7 +318,7 @@ namespace Integrator.lowLevel
                     if ((RightPanel.Children[i].GetType() == typeof(Label)) && ((RightPanel.Children[i] as Label).Name == "Number"))
                     {
                         Singleton_TextHandler text = Singleton_TextHandler.GetInstance();
-                        (RightPanel.Children[i] as Label).Content = text.GetText("Number") + jj;
+                        (RightPanel.Children[i] as Label).Content = text.GetText("Number") + serialNumber;
                     }
 
                     if (RightPanel.Children[i] is Grid)

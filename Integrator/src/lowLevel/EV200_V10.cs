@@ -887,7 +887,7 @@ namespace Integrator.lowLevel
             // diogniseRegValue[i] for the first 19 bits.
             var diogStatus = new s_registr { i_start = diagStartReg, type = e_type_func.READINPUT, type_val = e_type_val.UINT32 };
             uint answer = (uint)(int)getDefaultRegisterValue(diogStatus);
-            jj = (int)getDefaultRegisterValue(new s_registr { i_start = numberReg, type = e_type_func.READHOLD, type_val = e_type_val.INT });
+            serialNumber = (int)getDefaultRegisterValue(new s_registr { i_start = numberReg, type = e_type_func.READHOLD, type_val = e_type_val.INT });
             access = (int)getDefaultRegisterValue(new s_registr { i_start = passWdReg, type = e_type_func.READINPUT, type_val = e_type_val.INT });
             for (int i = 0; i < diogniseRegValue.Length; i++)
             {
@@ -917,7 +917,7 @@ namespace Integrator.lowLevel
                           if (RightPanel.Children[i].GetType() == typeof(Label) && (RightPanel.Children[i] as Label).Name == "Number")
                           {
                               Integrator.Singleton_TextHandler TextHandler = Integrator.Singleton_TextHandler.GetInstance();
-                              (RightPanel.Children[i] as Label).Content = TextHandler.GetText("Number") + jj.ToString();
+                              (RightPanel.Children[i] as Label).Content = TextHandler.GetText("Number") + serialNumber.ToString();
                           }
                           if (RightPanel.Children[i] is Grid)
                           {

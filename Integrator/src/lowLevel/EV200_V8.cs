@@ -610,7 +610,7 @@ namespace Integrator.lowLevel
                                      && (RightPanel.Children[i] as Label).Name == "Number")
                             {
                                 (RightPanel.Children[i] as Label).Content = text.GetText("Number")
-                                                                            + jj;
+                                                                            + serialNumber;
                             }
                         }
                     }));
@@ -971,11 +971,11 @@ namespace Integrator.lowLevel
                             type_val = e_type_val.INT,
                             type = e_type_func.READHOLD
                         };
-            jj = (int)getDefaultRegisterValue(param);
+            serialNumber = (int)getDefaultRegisterValue(param);
             // The counter grows only while the serial reads as 0 and resets on any other value,
             // including a negative one.
-            attemptInquireCount = jj == 0 ? ++attemptInquireCount : 0;
-            if (jj <= 0)
+            attemptInquireCount = serialNumber == 0 ? ++attemptInquireCount : 0;
+            if (serialNumber <= 0)
             {
                 return false;
             }

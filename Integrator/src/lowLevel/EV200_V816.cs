@@ -29,7 +29,7 @@ namespace Integrator.lowLevel
 			imitationTemplateFile = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), "diag", imitationCheckTemplate + ".em3rp");
 			// The report name includes the device name, serial and date, so a second run on the
 			// same day overwrites the earlier report.
-			imitationResultFile = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), "reports", "Протокол имитационной поверки " + deviceName + " No" + jj + " " + DateTime.Now.ToString("dd-MM-yyyy"));
+			imitationResultFile = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), "reports", "Протокол имитационной поверки " + deviceName + " No" + serialNumber + " " + DateTime.Now.ToString("dd-MM-yyyy"));
 			imitationResultFile += ".xlsx";
 			// Without the template nothing happens and no message is shown.
 			if (File.Exists(imitationTemplateFile))
