@@ -22,8 +22,8 @@ namespace Integrator.lowLevel
         /// </summary>
         public bool isHidden = false;
 
-        protected string ex;
-        public string ToolTip { get { return ex; } }
+        protected string toolTipText;
+        public string ToolTip { get { return toolTipText; } }
 
         public Element() { }
         public Element(int i_id, int i_parent, string i_caption, string i_view)
@@ -88,7 +88,7 @@ namespace Integrator.lowLevel
             if (node.Attributes["isStart"] != null)
             {
                 bool isStartReval;
-                if (bool.TryParse((string)node.Attributes["isStart"].Value, out isStartReval))
+                if (bool.TryParse(node.Attributes["isStart"].Value, out isStartReval))
                 {
                     isStart = isStartReval;
                 }
@@ -128,7 +128,7 @@ namespace Integrator.lowLevel
                 bool isStartReval;
                 // An isStart value that is not true or false leaves isStart false instead of
                 // throwing.
-                if (bool.TryParse((string)node.Attributes["isStart"].Value, out isStartReval))
+                if (bool.TryParse(node.Attributes["isStart"].Value, out isStartReval))
                 {
                     dsheet.isStart = isStartReval;
                 }
@@ -139,7 +139,7 @@ namespace Integrator.lowLevel
                 dsheet.isHidden = true;
             }
 
-            dsheet.ex = (node.Attributes["tooltip"] != null) ? node.Attributes["tooltip"].Value : null;
+            dsheet.toolTipText = (node.Attributes["tooltip"] != null) ? node.Attributes["tooltip"].Value : null;
 
             // Only the first letter is made upper case, for example "settings" becomes "Settings";
             // an empty caption stays empty.
