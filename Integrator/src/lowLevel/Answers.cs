@@ -99,15 +99,15 @@ namespace Integrator.lowLevel
             }
             // A reply whose index falls inside a registered graph range goes only to the graph
             // buffer; the switch below is skipped for it.
-            Int32 GraphScale = FindIndexGrpaph();
-            if (GraphScale >= 0)
+            Int32 graphKey = FindIndexGrpaph();
+            if (graphKey >= 0)
             {
-                graphParse(data, GraphScale);
+                graphParse(data, graphKey);
             }
             Singleton_Logs log = Singleton_Logs.GetInstance();
             Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
 
-            if (GraphScale < 0)
+            if (graphKey < 0)
             {
                 switch ((e_type_func)data[1])
                 {
@@ -226,22 +226,22 @@ namespace Integrator.lowLevel
         public object getfloat_default(int i_start, e_type_func reg)
         {
             double result;
-            byte[] tmp = new byte[4];
+            byte[] bytes = new byte[4];
             if (reg == e_type_func.READHOLD)
             {
-                tmp[0] = _map03[i_start + 1];
-                tmp[1] = _map03[i_start];
-                tmp[2] = _map03[i_start + 3];
-                tmp[3] = _map03[i_start + 2];
-                result = BitConverter.ToSingle(tmp, 0);
+                bytes[0] = _map03[i_start + 1];
+                bytes[1] = _map03[i_start];
+                bytes[2] = _map03[i_start + 3];
+                bytes[3] = _map03[i_start + 2];
+                result = BitConverter.ToSingle(bytes, 0);
             }
             else if (reg == e_type_func.READINPUT)
             {
-                tmp[0] = _map04[i_start + 1];
-                tmp[1] = _map04[i_start];
-                tmp[2] = _map04[i_start + 3];
-                tmp[3] = _map04[i_start + 2];
-                result = BitConverter.ToSingle(tmp, 0);
+                bytes[0] = _map04[i_start + 1];
+                bytes[1] = _map04[i_start];
+                bytes[2] = _map04[i_start + 3];
+                bytes[3] = _map04[i_start + 2];
+                result = BitConverter.ToSingle(bytes, 0);
             }
             else
             {
@@ -279,9 +279,9 @@ namespace Integrator.lowLevel
             registerNumber = registerNumber * s_registr.bytesBerRegister;
             for (int i = 0; i < registerCount; i++)
             {
-                byte[] tmp = getRawBytes(registerNumber, 2, reg);
-                result.Enqueue(tmp[1]);
-                result.Enqueue(tmp[0]);
+                byte[] registerBytes = getRawBytes(registerNumber, 2, reg);
+                result.Enqueue(registerBytes[1]);
+                result.Enqueue(registerBytes[0]);
                 registerNumber += 2;
             }
             return result.ToArray();
@@ -291,7 +291,7 @@ namespace Integrator.lowLevel
             // 16.16 fixed point, integer part in the second register: integer 3 with fraction
             // 32768 gives 3.5.
             int intPart = (int)getInt_default(i_start + s_registr.bytesBerRegister, reg);
-            double fractionalPart = (float)(int)getInt_default(i_start, reg) / 65536d;
+            double fractionalPart = (int)getInt_default(i_start, reg) / 65536d;
             return (intPart + fractionalPart);
         }
 
@@ -304,8 +304,8 @@ namespace Integrator.lowLevel
             if (!_graphsMap.ContainsKey(reg[0].i_start * s_registr.bytesBerRegister))//если задалали точки спектра, но ответа не пришло
             {
                 Singleton_Logs log = Singleton_Logs.GetInstance();
-                var lText = Singleton_TextHandler.GetInstance();
-                log.AddEvent(lText.GetText("NoneDataForSpectr") + reg[0].i_start);
+                var textHandler = Singleton_TextHandler.GetInstance();
+                log.AddEvent(textHandler.GetText("NoneDataForSpectr") + reg[0].i_start);
                 // A single zero point stands in when no reply came for this spectrum.
                 return new int[] { 0 };
             }
@@ -325,7 +325,7 @@ namespace Integrator.lowLevel
         /// </summary>
         public object getValue(s_registr reg)
         {
-            Singleton_TextHandler log = Singleton_TextHandler.GetInstance();
+            Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
             if (!isExistedAtMaps(reg.i_start, reg.type, reg.i_quantity))
             {
                 throw new Exception("Значение для элемента отсутствует");
@@ -361,7 +361,7 @@ namespace Integrator.lowLevel
             }
             else
             {
-                return log.GetText("error");
+                return textHandler.GetText("error");
             }
         }
 
@@ -374,20 +374,20 @@ namespace Integrator.lowLevel
 
         private bool isExistedAtMaps(int i_start, e_type_func type, int quantity = 1)
         {
-            var log = Singleton_TextHandler.GetInstance();
+            var textHandler = Singleton_TextHandler.GetInstance();
             // Last byte index of the range: start 10 with quantity 2 gives 23, which needs a map
             // of at least 24 bytes.
-            int byte_quantity = ((i_start + quantity) * s_registr.bytesBerRegister) - 1;
+            int lastByte = ((i_start + quantity) * s_registr.bytesBerRegister) - 1;
             if (type == e_type_func.READHOLD)
             {
-                if (byte_quantity >= map03.Length)
+                if (lastByte >= map03.Length)
                 {
                     return false;
                 }
             }
             else if (type == e_type_func.READINPUT)
             {
-                if (byte_quantity >= map04.Length)
+                if (lastByte >= map04.Length)
                 {
                     return false;
                 }
