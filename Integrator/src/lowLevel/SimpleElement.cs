@@ -142,16 +142,16 @@ namespace Integrator.lowLevel
                 System.Xml.XmlNode xnodeDepends = node[node.Name + ".depends"];
                 for (int i = 0; i < xnodeDepends.ChildNodes.Count; i++)
                 {
-                    string index = "noname" + i.ToString();
+                    string name = "noname" + i.ToString();
                     if (xnodeDepends.ChildNodes[i].Attributes["name"] != null)
                     {
-                        index = xnodeDepends.ChildNodes[i].Attributes["name"].Value;
+                        name = xnodeDepends.ChildNodes[i].Attributes["name"].Value;
                     }
                     // Two depends entries whose names match after lower-casing make Add throw, and
                     // the whole element fails to load.
                     int id = int.Parse(xnodeDepends.ChildNodes[i].Attributes["id"].Value);
                     //ADD TO DEPENDS
-                    depends.Add(index.ToLower(), id);
+                    depends.Add(name.ToLower(), id);
                 }
 
             }
@@ -210,7 +210,7 @@ namespace Integrator.lowLevel
             {
                 if (this.visualComponent is TextBox)
                 {
-                    string s_temp;
+                    string text;
                     // A null reading leaves the text box as it was and logs nothing.
                     object readed_value = updateHandler(po_registr);
 
@@ -222,47 +222,47 @@ namespace Integrator.lowLevel
                     {
 
                         double value = (double)readed_value;
-                        s_temp = FormatFloat((double)readed_value, _numSignAfterPoint);
+                        text = FormatFloat((double)readed_value, _numSignAfterPoint);
                         // Values exactly equal to MinValue or MaxValue count as valid.
                         right_value = value > this.MaxValue || value < this.MinValue ? false : true;
                         MainWindow.WrongValueBox(this.visualComponent as TextBox, right_value);
                     }
                     else if (readed_value is float)
                     {
-                        s_temp = FormatFloat((float)readed_value, _numSignAfterPoint);
+                        text = FormatFloat((float)readed_value, _numSignAfterPoint);
                         float value = (float)readed_value;
                         right_value = value > this.MaxValue || value < this.MinValue ? false : true;
                         MainWindow.WrongValueBox(this.visualComponent as TextBox, right_value);
                     }
                     else
                     {
-                        s_temp = readed_value.ToString();
+                        text = readed_value.ToString();
                     }
 
                     if(!right_value)
                     {
                         Singleton_Logs.GetInstance().AddAlarmEvent("Неверное значение для поля " + this.ps_caption);
                     }
-                    (this.visualComponent as TextBox).Text = s_temp;
+                    (this.visualComponent as TextBox).Text = text;
                 }
                 else
                 {
                     // Every control that is not a TextBox is assumed to be a CheckBox; any other
                     // type makes the cast throw and the error is logged.
                     CheckBox checkBox = (CheckBox)this.visualComponent;
-                    bool b;
+                    bool isChecked;
                     // была проблема. иногда лишний раз приходит флаг. чуть норм проверочку сделаем
                     object value = updateHandler(po_registr);
                     // Integer flags count as true when nonzero; any other type shows the box
                     // unticked.
                     if (value is bool)
-                        b = (bool)value;
+                        isChecked = (bool)value;
                     else if (value is int)
-                        b = ((int)value == 0) ? false : true;
+                        isChecked = ((int)value == 0) ? false : true;
                     else
-                        b = false;
+                        isChecked = false;
 
-                    checkBox.IsChecked = b;
+                    checkBox.IsChecked = isChecked;
 
                 }
             }
@@ -391,8 +391,8 @@ namespace Integrator.lowLevel
         {
             // IsChecked.Value is used directly, so this assumes a two-state check box that never
             // reports null.
-            bool IsTrue = (sender as CheckBox).IsChecked.Value;
-            setValueHandler((this.po_registr), IsTrue);
+            bool isChecked = (sender as CheckBox).IsChecked.Value;
+            setValueHandler((this.po_registr), isChecked);
 
         }
 
@@ -420,24 +420,24 @@ namespace Integrator.lowLevel
                         this.setValueHandler(this.po_registr, (sender as TextBox).Text);
                         return;
                     }
-                    bool changed;
+                    bool isValid;
                     object output;
-                    changed = Card.CheckRightValue((sender as TextBox).Text, typeof(double), out output);
+                    isValid = Card.CheckRightValue((sender as TextBox).Text, typeof(double), out output);
                     // проверка корректного значения (данные от .MinValue до .MaxValue)
-                    changed = (changed && (!CheckMinMaxRange || ((double)output <= this.MaxValue && (double)output >= this.MinValue))) ? true : false;
-                    MainWindow.WrongValueBox(sender as TextBox, changed);
-                    if (changed)
+                    isValid = (isValid && (!CheckMinMaxRange || ((double)output <= this.MaxValue && (double)output >= this.MinValue))) ? true : false;
+                    MainWindow.WrongValueBox(sender as TextBox, isValid);
+                    if (isValid)
                     {
                         this.setValueHandler(this.po_registr, output);
                     }
                     else
                     {
-                        changed = (!changed || (double)output > this.MaxValue || (double)output < this.MinValue)
+                        isValid = (!isValid || (double)output > this.MaxValue || (double)output < this.MinValue)
                             ? false
                             : true;
 
-                        MainWindow.WrongValueBox(sender as TextBox, changed);
-                        if (changed)
+                        MainWindow.WrongValueBox(sender as TextBox, isValid);
+                        if (isValid)
                         {
                             this.setValueHandler(this.po_registr, output);
                         }
@@ -465,38 +465,38 @@ namespace Integrator.lowLevel
         {
             try
             {
-                Object temp = updateHandler(po_registr);
-                if (temp == null)
+                Object value = updateHandler(po_registr);
+                if (value == null)
                 {
                     return "";
                 }
                 // int is widened to double so numbers from ints and doubles come out the same.
-                if (temp is int)
+                if (value is int)
                 {
-                    temp = (double)(int)temp;
+                    value = (double)(int)value;
                 }
-                else if (temp is string)
+                else if (value is string)
                 {
-                    temp = (string)temp;
+                    value = (string)value;
                 }
-                else if (temp is bool)
+                else if (value is bool)
                 {
-                    temp = (bool)temp;
+                    value = (bool)value;
                 }
-                else if (temp is uint)
+                else if (value is uint)
                 {
-                    temp = (uint)temp;
+                    value = (uint)value;
                 }
-                else if (temp is float)
+                else if (value is float)
                 {
-                    temp = (float)temp;
+                    value = (float)value;
                 }
                 else
                 {
-                    temp = (double)temp;
+                    value = (double)value;
                 }
 
-                return temp;
+                return value;
             }
             catch (Exception e)
             {
