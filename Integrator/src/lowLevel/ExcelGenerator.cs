@@ -99,7 +99,7 @@ namespace Integrator.lowLevel
                 {
                     if (IsPeriodical)
                     {
-                        List<Microsoft.Office.Interop.Excel.Range> tmpRanges = new List<Microsoft.Office.Interop.Excel.Range>();
+                        List<Microsoft.Office.Interop.Excel.Range> newTargets = new List<Microsoft.Office.Interop.Excel.Range>();
                         foreach (Microsoft.Office.Interop.Excel.Range range in cellsToWrite)
                         {
                             // In periodic mode each marker cell's current text is copied one row
@@ -107,16 +107,16 @@ namespace Integrator.lowLevel
                             // the sheet keeps a history growing downward. The copy must happen
                             // before fillCells overwrites the marker cells, or the previous
                             // reading would be lost.
-                            Microsoft.Office.Interop.Excel.Range curRange = excelSheet.Cells[range.Row + 1, range.Column];
-                            curRange.NumberFormat = "@";// Text
-                            curRange.Value = range.Text.ToString();
-                            tmpRanges.Add(curRange);
+                            Microsoft.Office.Interop.Excel.Range cellBelow = excelSheet.Cells[range.Row + 1, range.Column];
+                            cellBelow.NumberFormat = "@";// Text
+                            cellBelow.Value = range.Text.ToString();
+                            newTargets.Add(cellBelow);
                         }
                         fillCells(elements);
                         // From here on cellsToWrite holds value cells, not "$id" markers.
                         // fillCells re-parses their text, so the ids only survive because the
                         // copied text is written back into the new row.
-                        cellsToWrite = tmpRanges;
+                        cellsToWrite = newTargets;
                         freezeExported?.Invoke(this, null);
                     }
                     else
@@ -173,8 +173,8 @@ namespace Integrator.lowLevel
         {
             foreach (var data in elements)
             {
-                Microsoft.Office.Interop.Excel.Range curRange = excelSheet.Cells[rowNum, columnToWrite];
-                Microsoft.Office.Interop.Excel.Range range = excelSheet.Cells[rowNum, columnToWrite + 1];
+                Microsoft.Office.Interop.Excel.Range nameCell = excelSheet.Cells[rowNum, columnToWrite];
+                Microsoft.Office.Interop.Excel.Range valueCell = excelSheet.Cells[rowNum, columnToWrite + 1];
                 if (!(data.Value is Graph))
                 {
                     if (data.Value is Table<s_registr> table)
@@ -197,34 +197,34 @@ namespace Integrator.lowLevel
                         {
                             for (int k = 0; k < table.count; k++)
                             {
-                                range = excelSheet.Cells[rowNum, columnToWrite + 1];
-                                curRange = excelSheet.Cells[rowNum, columnToWrite];
-                                s_registr tmpReg = table.po_registr.Length > 1 ? table.po_registr[k] : table.po_registr[0];
-                                int tmpRow = l;
+                                valueCell = excelSheet.Cells[rowNum, columnToWrite + 1];
+                                nameCell = excelSheet.Cells[rowNum, columnToWrite];
+                                s_registr valueReg = table.po_registr.Length > 1 ? table.po_registr[k] : table.po_registr[0];
+                                int rowOffset = l;
                                 if (table.po_registr.Length > 1)
                                 {
-                                    tmpRow = l;
+                                    rowOffset = l;
                                 }
                                 else if (k == 1)
                                 {
-                                    tmpRow = h + 1;
+                                    rowOffset = h + 1;
                                 }
                                 else
                                 {
-                                    tmpRow = h + 0;
+                                    rowOffset = h + 0;
                                 }
 
-                                tmpReg = s_registr.Copy(tmpReg);
-                                tmpReg.i_quantity = tmpReg.getCountBytesForRegs();
+                                valueReg = s_registr.Copy(valueReg);
+                                valueReg.i_quantity = valueReg.getCountBytesForRegs();
                                 // Each value is read from a one-register copy whose start is moved
-                                // by tmpRow register widths, and the shared register definition is
+                                // by rowOffset register widths, and the shared register definition is
                                 // left unchanged.
-                                tmpReg.i_start += (ushort)(tmpReg.i_quantity * tmpRow);
+                                valueReg.i_start += (ushort)(valueReg.i_quantity * rowOffset);
 
-                                range.Value2 = (double)table.updateHandler(new s_registr[] { tmpReg });
+                                valueCell.Value2 = (double)table.updateHandler(new s_registr[] { valueReg });
                                 // The name written is the column name followed by the frame index,
                                 // for example "T" and 0 give "T0".
-                                curRange.Value2 = table.colNames[k] + l;
+                                nameCell.Value2 = table.colNames[k] + l;
 
                                 rowNum++;
                             }
@@ -234,15 +234,15 @@ namespace Integrator.lowLevel
                     }
                     else if (data.Value is SimpleElement<s_registr> simpleElement)
                     {
-                        curRange.Value2 = simpleElement.ps_caption;
-                        range.Value2 = simpleElement.getVisualComponentContent();
+                        nameCell.Value2 = simpleElement.ps_caption;
+                        valueCell.Value2 = simpleElement.getVisualComponentContent();
 
                         rowNum++;
                     }
                     else
                     {
-                        range.Value2 = "'";
-                        curRange.Value2 = data.Value.ps_caption;
+                        valueCell.Value2 = "'";
+                        nameCell.Value2 = data.Value.ps_caption;
 
                         rowNum++;
                     }
@@ -278,8 +278,7 @@ namespace Integrator.lowLevel
                     // Every id found in the template is assumed to map to a SimpleElement; any
                     // other element type throws here, and the catch below stops filling the
                     // remaining cells for this pass.
-                    object val = ((SimpleElement<s_registr>)elements[regID]).getVisualComponentContent();
-                    cell.Value2 = val;
+                    cell.Value2 = ((SimpleElement<s_registr>)elements[regID]).getVisualComponentContent();
 
                     // The timestamp goes in the column right of the last marker cell, so in
                     // periodic mode each history row ends with the time it was written.
@@ -325,19 +324,19 @@ namespace Integrator.lowLevel
 
             if (File.Exists(TemplatePath))
             {
-                string name2;
+                string workbookPath;
                 if (isCompleteExport)
                 {
-                    name2 = SaveTo;
+                    workbookPath = SaveTo;
                 }
                 else
                 {
-                    name2 = createXLSFile();
+                    workbookPath = createXLSFile();
                 }
 
                 excelApp = new Microsoft.Office.Interop.Excel.Application();
                 excelApp.Visible = false;
-                excelBook = excelApp.Workbooks.Open(name2);
+                excelBook = excelApp.Workbooks.Open(workbookPath);
 
                 // Only the first worksheet is scanned.
                 for (int i = 1; i < 2; i++)
@@ -346,11 +345,11 @@ namespace Integrator.lowLevel
                     // of a fresh copy, which lets results add up column by column across runs.
                     excelSheet = excelBook.Worksheets[i];
 
-                    int[] c;
+                    int[] sheetIds;
                     if (!isCompleteExport)
                     {
-                        c = ProceedExcelSheet(excelSheet, MAX_EMPTY_ROWS);
-                        Ids.AddRange(c);
+                        sheetIds = ProceedExcelSheet(excelSheet, MAX_EMPTY_ROWS);
+                        Ids.AddRange(sheetIds);
                     }
                 }
             }
@@ -379,13 +378,13 @@ namespace Integrator.lowLevel
                 bool isFullZerosLine = true;
 
                 int col = 1;
-                int _zerosCounter = 0;
-                while (_zerosCounter < maxEmptyCount)
+                int emptyCellsCounter = 0;
+                while (emptyCellsCounter < maxEmptyCount)
                 {
                     if (sh.Cells[row, col].Value2 != null)
                     {
                         zerosCounter = 0;
-                        _zerosCounter = 0;
+                        emptyCellsCounter = 0;
                         isFullZerosLine = false;
 
                         string cellText = sh.Cells[row, col].Value2.ToString();
@@ -405,7 +404,7 @@ namespace Integrator.lowLevel
                     }
                     else
                     {
-                        _zerosCounter++;
+                        emptyCellsCounter++;
                     }
 
                     col++;
@@ -488,9 +487,9 @@ namespace Integrator.lowLevel
             bool result;
             string id = valueOfString.Substring(1);
 
-            if (int.TryParse(id, out int tmp))
+            if (int.TryParse(id, out int parsed))
             {
-                elId = tmp;
+                elId = parsed;
                 result = true;
             }
             else
