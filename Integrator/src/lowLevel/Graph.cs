@@ -145,7 +145,7 @@ namespace Integrator.lowLevel
         public override void updateVisualComponent()
         {
             SpectrGraph spectr_gr = (SpectrGraph)visualComponent;
-            Point value = (Point)getAxisMaxValues();
+            Point value = getAxisMaxValues();
             // As at creation, max_y is set only when a top is given, so otherwise the axis follows
             // each frame's peak; max_x is not refreshed here.
             if (value.Y > 0)
@@ -212,10 +212,10 @@ namespace Integrator.lowLevel
                     
                     SimpleElement<s_registr> lfrequence = cr.getElementById(pair.Key) as SimpleElement<s_registr>;
                     SimpleElement<s_registr> amplitude = cr.getElementById(pair.Value) as SimpleElement<s_registr>;
-                    double a = (double)lfrequence.updateHandler(lfrequence.po_registr);
-                    double b = (double)amplitude.updateHandler(amplitude.po_registr);
+                    double freqValue = (double)lfrequence.updateHandler(lfrequence.po_registr);
+                    double amplValue = (double)amplitude.updateHandler(amplitude.po_registr);
                     
-                    list.Add(new Point(a,b) );
+                    list.Add(new Point(freqValue,amplValue) );
                 }
 
                 result = list.ToArray();
@@ -232,7 +232,7 @@ namespace Integrator.lowLevel
             Card cr = Card.getInstance();
             // Sized before the null test below, so line must not be null here; the caller checks
             // it.
-            Rect[] Rect = new Rect[line.Length];
+            Rect[] rects = new Rect[line.Length];
 
             SimpleElement<s_registr> activeElement = null;
 
@@ -244,8 +244,8 @@ namespace Integrator.lowLevel
             }
            
 
-            bool[] indicators = activeElement != null ? (bool[])cr.GetLineFilterIndicators(activeElement.po_registr) : null;
-            for (int i = 0; i < Rect.Length; i++)
+            bool[] indicators = activeElement != null ? cr.GetLineFilterIndicators(activeElement.po_registr) : null;
+            for (int i = 0; i < rects.Length; i++)
             {
                 // With no active element, every line filter is drawn. Otherwise only indices
                 // flagged true in the indicator array are drawn, so that array must be at least as
@@ -263,11 +263,11 @@ namespace Integrator.lowLevel
                     // The rectangle spans from the low frequency at the amplitude height down to
                     // the high frequency on the zero line. Skipped filters stay as default empty
                     // Rects in the array.
-                    Rect[i] = new Rect(A, B);
+                    rects[i] = new Rect(A, B);
                 }
             }
 
-            return Rect;
+            return rects;
         }
 
         private double[] GenerateLinesForSqFilter() {
@@ -304,12 +304,12 @@ namespace Integrator.lowLevel
                 }
             }
 
-            Filter_U[] _sq = (Filter_U[])listSqF.ToArray(typeof(Filter_U));
+            Filter_U[] filters = (Filter_U[])listSqF.ToArray(typeof(Filter_U));
 
 
 
             // Only the first remaining filter is ever used: the loop returns on its first pass.
-            foreach (Filter_U filter_u in _sq) {
+            foreach (Filter_U filter_u in filters) {
 
                 // Coefficient order is a, b, c, a1, b1, c1. When the filter is not showing, all
                 // six stay zero.
@@ -411,8 +411,8 @@ namespace Integrator.lowLevel
 
             // The chart spans every column of its parent sheet, so pi_parent_id must refer to a
             // Sheet.
-            var f = (Card.getInstance().getElementById(pi_parent_id) as Sheet).cols;
-            Grid.SetColumnSpan(spectr_gr, f);
+            var columns = (Card.getInstance().getElementById(pi_parent_id) as Sheet).cols;
+            Grid.SetColumnSpan(spectr_gr, columns);
 
             Grid.SetColumn(spectr_gr, 0);
             // The chart is placed one row below this element's own row.
