@@ -100,9 +100,9 @@ namespace Integrator.lowLevel
 
         public bool isEnable { get; set; }
 
-        public void setPort(string portName, int bd)
+        public void setPort(string portName, int baudrate)
         {
-            Singleton_COMport.GetInstance().Setting(portName, bd, StopBits.One, Parity.None);
+            Singleton_COMport.GetInstance().Setting(portName, baudrate, StopBits.One, Parity.None);
         }
 
         public TabItem getTopPanelContent()
@@ -133,18 +133,18 @@ namespace Integrator.lowLevel
          Grid.SetRow(comboBox, 0);
          grid.Children.Add(comboBox);
 
-         var combobox1 = new ComboBox {IsEditable = true, IsReadOnly = true,  
+         var baudRateComboBox = new ComboBox {IsEditable = true, IsReadOnly = true,  
              Name = "bd", Text = Singleton_TextHandler.GetInstance().GetText("BaudRate") };
          // The items hold boxed ints, and StartTransfer unboxes them with (int), so these entries
          // must stay integers.
-         combobox1.Items.Add(new ComboBoxItem { Content = 4800 });
-         combobox1.Items.Add(new ComboBoxItem { Content = 9600 });
-         combobox1.Items.Add(new ComboBoxItem { Content = 19200 });
-         combobox1.Items.Add(new ComboBoxItem { Content = 38400 });
-         combobox1.Items.Add(new ComboBoxItem { Content = 115200 });
-         Grid.SetColumn(combobox1, 0);
-         Grid.SetRow(combobox1, 1);
-         grid.Children.Add(combobox1);
+         baudRateComboBox.Items.Add(new ComboBoxItem { Content = 4800 });
+         baudRateComboBox.Items.Add(new ComboBoxItem { Content = 9600 });
+         baudRateComboBox.Items.Add(new ComboBoxItem { Content = 19200 });
+         baudRateComboBox.Items.Add(new ComboBoxItem { Content = 38400 });
+         baudRateComboBox.Items.Add(new ComboBoxItem { Content = 115200 });
+         Grid.SetColumn(baudRateComboBox, 0);
+         Grid.SetRow(baudRateComboBox, 1);
+         grid.Children.Add(baudRateComboBox);
 
          var startBut = new Button {Content = Singleton_TextHandler.GetInstance().GetText("start")};
          startBut.Click += StartBut_Click;
@@ -174,10 +174,10 @@ namespace Integrator.lowLevel
                 // each device in the new file.
                 var currentDeviceIterator = devices.Keys.GetEnumerator();
                 Grid grid = (Grid)_tabItem.Content;
-                int i = 0;
+                int row = 0;
                 // Column 0 holds the port controls, so the first address box starts in column 1 of
                 // row 0.
-                int j = 1;
+                int column = 1;
                 mapAddressDevices = new Dictionary<Devices, TextBox>();
                 while (currentDeviceIterator.MoveNext())
                 {
@@ -189,20 +189,20 @@ namespace Integrator.lowLevel
                     var textBox = new TextBox { Width = 100 };
                     sp.Children.Add(textBlockAddr);
                     sp.Children.Add(textBox);
-                    Grid.SetColumn(sp, j);
-                    Grid.SetRow(sp, i);
+                    Grid.SetColumn(sp, column);
+                    Grid.SetRow(sp, row);
                     grid.Children.Add(sp);
                     
                     mapAddressDevices.Add( currentDeviceIterator.Current, textBox );
                     
                     // After the last column the layout wraps to column 0 of the next row; with
                     // five columns the first row holds four boxes and later rows hold five.
-                    if (j == (grid.ColumnDefinitions.Count - 1))
+                    if (column == (grid.ColumnDefinitions.Count - 1))
                     {
-                        j = 0;
-                        i++;
+                        column = 0;
+                        row++;
                     }else{
-                        j++;
+                        column++;
                     }
                 }
                 (sender as Button).Background = Brushes.LightGreen;
@@ -218,7 +218,7 @@ namespace Integrator.lowLevel
         {
             foreach (FrameworkElement x in _tabGrid.Children)
             {
-                if (x is TElemType && (x as FrameworkElement).Name == name)
+                if (x is TElemType && x.Name == name)
                 {
                     return (TElemType)x;
                 }
@@ -233,9 +233,9 @@ namespace Integrator.lowLevel
             if (sender != null) (sender as Button).IsEnabled = false;
 
             // Throws if no port or baud rate has been chosen, because SelectedValue is then null.
-            var compPort = (ComboBoxItem)findViewElementByName<ComboBox>("comPort").SelectedValue;
-            var Bd = (ComboBoxItem)findViewElementByName<ComboBox>("bd").SelectedValue;
-            setPort( (string)(compPort).Content, (int)(Bd).Content);
+            var portItem = (ComboBoxItem)findViewElementByName<ComboBox>("comPort").SelectedValue;
+            var baudRateItem = (ComboBoxItem)findViewElementByName<ComboBox>("bd").SelectedValue;
+            setPort( (string)(portItem).Content, (int)(baudRateItem).Content);
 
             var wasEntered = true;
             var deviceCount = 0;
@@ -306,7 +306,7 @@ namespace Integrator.lowLevel
 
         private void CreateVisualElements(object sender, EventArgs e)
         {
-            Sheet start = (Sheet)(sender as Card).getStartSheet();
+            Sheet start = (sender as Card).getStartSheet();
             Element[] el_array = (sender as Card).GetChildrenForContainerId(start.pi_id);
 
             // New cards continue below the last existing row; when the grid first receives its
@@ -345,20 +345,20 @@ namespace Integrator.lowLevel
                 (element as SimpleElement<s_registr>).pi_row = row++;
                 (element as SimpleElement<s_registr>).col = col;
 
-                var name = (element as SimpleElement<s_registr>).CreateLabel();
-                if (name != null)
+                var label = (element as SimpleElement<s_registr>).CreateLabel();
+                if (label != null)
                 {
-                    _wnd.grid_Content.Children.Add(name);
+                    _wnd.grid_Content.Children.Add(label);
                 }
 
                 //Интерфейс параметра
 
-                var c = (element as SimpleElement<s_registr>).createVisualComponent();
+                var control = (element as SimpleElement<s_registr>).createVisualComponent();
                 // Controls are read-only in this multi-device view.
-                c.IsEnabled = false;
-                _wnd.grid_Content.Children.Add(c);
+                control.IsEnabled = false;
+                _wnd.grid_Content.Children.Add(control);
             }
-            (sender as Card).GenerateComandsForSheet((Sheet)start, null);
+            (sender as Card).GenerateComandsForSheet(start, null);
             (sender as Card).stopPlay();
         }
 
@@ -407,12 +407,12 @@ namespace Integrator.lowLevel
                 if (devNode.NodeType != XmlNodeType.Element) continue;
                 // Each device node must have className and caption attributes, or this throws a
                 // NullReferenceException.
-                Card c = Card.CardFactory(devNode.Attributes["className"].Value, devNode, false);
+                Card card = Card.CardFactory(devNode.Attributes["className"].Value, devNode, false);
                 Devices device = new Devices(devNode.Attributes["caption"].Value, 0, null);
 
-                c.letsPlayCard += new EventHandler(CreateVisualElements);
+                card.letsPlayCard += new EventHandler(CreateVisualElements);
                 
-                devices.Add(device, c);
+                devices.Add(device, card);
             }
 
             enumerator = devices.Keys.GetEnumerator();
