@@ -25,7 +25,7 @@ namespace Integrator.lowLevel
         
         private int intervalOfSleep = 300;
         public int IntervalOfSleep { get { return intervalOfSleep; } set { intervalOfSleep = value; } }
-        public int maxAttemptToSend = 80;
+        public int maxAttemptToSend = MAXATTEMPTTOSEND;
         private int counterCommand;
         public int maxLenforInquire;
         private ArrayList allCommands = new ArrayList();
@@ -236,16 +236,16 @@ namespace Integrator.lowLevel
         /// <param name="input_com"></param>
         public void AddCommand(string input_com)
         {
-            byte[] Com = new byte[input_com.Length / 2 + 1];
-            int cnt = 0, k = 1;
-            while (cnt < input_com.Length)
+            byte[] command = new byte[input_com.Length / 2 + 1];
+            int charIndex = 0, k = 1;
+            while (charIndex < input_com.Length)
             {
-                Com[k] = byte.Parse(input_com[cnt].ToString() + input_com[cnt + 1].ToString(), System.Globalization.NumberStyles.HexNumber);
-                cnt += 2;
+                command[k] = byte.Parse(input_com[charIndex].ToString() + input_com[charIndex + 1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                charIndex += 2;
                 k++;
             }
-            Com[0] = Devices.active_addr;
-            allCommands.Add(Com);
+            command[0] = Devices.active_addr;
+            allCommands.Add(command);
         }
 
         public void ClearCommandsQueue()
@@ -268,7 +268,7 @@ namespace Integrator.lowLevel
                 SetTimerInterval(timermode.READSPECTR, regsNum);
             }
             else
-                if (com[1] == 16)
+                if (com[1] == (byte)e_type_func.WRITEMULTI)
                 SetTimerInterval(timermode.WRITEMULTY);
             else
                 SetTimerInterval(timermode.PLAY);
@@ -283,11 +283,11 @@ namespace Integrator.lowLevel
         public void SendCommandToDevice(string input_com)
         {
             byte[] com = new byte[input_com.Length / 2];
-            int cnt = 0, k = 0;
-            while (cnt < input_com.Length - 1)
+            int charIndex = 0, k = 0;
+            while (charIndex < input_com.Length - 1)
             {
-                com[k] = byte.Parse(input_com[cnt].ToString() + input_com[cnt + 1].ToString(), System.Globalization.NumberStyles.HexNumber);
-                cnt += 2;
+                com[k] = byte.Parse(input_com[charIndex].ToString() + input_com[charIndex + 1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                charIndex += 2;
                 k++;
             }
             highPriorityCom.Add(com);
