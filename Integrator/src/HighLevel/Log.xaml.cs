@@ -139,7 +139,7 @@ namespace Integrator.HighLevel
                 this.parcel.IntervalOfSleep = 100;
             }
             // CRC32 appending is turned off so the bytes go out exactly as typed.
-            this.port.IsAddCRC32 = false;
+            this.port.IsAddCRC16 = false;
             // Spaces are removed, so "01 03" is sent as "0103".
             string command = this.txt_command.Text.Replace(" ", "");
             this.parcel.SendCommandToDevice(command);
@@ -148,7 +148,7 @@ namespace Integrator.HighLevel
         private void Window_Closing_1(object sender, CancelEventArgs e)
         {
             // The CRC, switched off for typed sends, is switched back on.
-            this.port.IsAddCRC32 = true;
+            this.port.IsAddCRC16 = true;
             port.OnSendCommandEvent -= port_OnSendCommandEvent;
             port.OnReceiveEvent -= port_OnReceiveEvent;
         }

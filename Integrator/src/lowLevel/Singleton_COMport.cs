@@ -11,13 +11,13 @@ namespace Integrator.lowLevel
     class Singleton_COMport : ICOMport
     {
         private const int TOOLS_BYTES = 5;
-        private const int MIN_LENGHT_ANSW3ER = 2;
+        private const int MIN_LENGHT_ANSWER = 2;
         private receiver _hander = null;
         private SerialPort comport;
         static Singleton_COMport port;
         private byte[] buff;
         private byte[] data;
-        public bool IsAddCRC32
+        public bool IsAddCRC16
         {
             get;
             set;
@@ -75,7 +75,7 @@ namespace Integrator.lowLevel
             if (port == null)
             {
                 port = new Singleton_COMport();
-                port.IsAddCRC32 = true;
+                port.IsAddCRC16 = true;
             }
             return port;
         }
@@ -147,7 +147,7 @@ namespace Integrator.lowLevel
             var _logs = Singleton_Logs.GetInstance();
             if (comport.IsOpen)
             {
-                if (IsAddCRC32)
+                if (IsAddCRC16)
                 {
                     buff = new byte[data.Length + 2];
                     var crc = CRC16(data, 0, data.Length);
@@ -168,10 +168,10 @@ namespace Integrator.lowLevel
                     {
                         data = data
                     };
-                    if (data[1] == 3
-                        || data[1] == 4
+                    if (data[1] == (byte)e_type_func.READHOLD
+                        || data[1] == (byte)e_type_func.READINPUT
                         || data[1] == 10
-                        || data[1] == 1)
+                        || data[1] == (byte)e_type_func.READFLAG)
                     {
                         eventsConversation.ind = ((data[2] << 8 | data[3]) * s_registr.bytesBerRegister);
                     }
@@ -196,9 +196,7 @@ namespace Integrator.lowLevel
         private void comport_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
             var logs = Singleton_Logs.GetInstance();
-            var s1 = "Ошибка порта: ";
-            var s2 = e.EventType.ToString();
-            logs.AddAlarmEvent(s1 + s2);
+            logs.AddAlarmEvent("Ошибка порта: " + e.EventType.ToString());
         }
 
         public void SetHandler(receiver h)
@@ -225,7 +223,7 @@ namespace Integrator.lowLevel
                     int normalAttemp = 0;
                     List<byte> stateBuff = new List<byte>();
 
-                    while ( len + stateBuff.Count <= MIN_LENGHT_ANSW3ER && normalAttemp < 20 && this.isCompleteAnswer() == false)
+                    while ( len + stateBuff.Count <= MIN_LENGHT_ANSWER && normalAttemp < 20 && this.isCompleteAnswer() == false)
                     {
                         System.Threading.Thread.Sleep(30);
                         normalAttemp++;
@@ -263,8 +261,8 @@ namespace Integrator.lowLevel
             else
             {
                 Singleton_Logs _logs = Singleton_Logs.GetInstance();
-                Singleton_TextHandler _i_Th = Singleton_TextHandler.GetInstance();
-                _logs.AddAlarmEvent(_i_Th.GetText("portIsBusy"));
+                Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
+                _logs.AddAlarmEvent(textHandler.GetText("portIsBusy"));
             }
         }
         /// <summary>
@@ -293,9 +291,9 @@ namespace Integrator.lowLevel
                 chsum = (ushort)(chsum ^ buf[i]);
                 for (j = 1; j <= 8; j++)
                 {
-                    ushort rs = (ushort)(chsum & 1);
+                    ushort lowBit = (ushort)(chsum & 1);
                     chsum = (ushort)(chsum >> 1);
-                    if (rs > 0)
+                    if (lowBit > 0)
                         chsum = (ushort)(chsum ^ 0xA001);
                 }
             }
@@ -306,9 +304,9 @@ namespace Integrator.lowLevel
         {
             if (!allPorts)
             {
-                string[] MyPorts = SerialPort.GetPortNames();
+                string[] portNames = SerialPort.GetPortNames();
                 Stack<string> properPorts = new Stack<string>();
-                foreach (var item in MyPorts)
+                foreach (var item in portNames)
                 {
                     SerialPort check = new SerialPort(item);
                     try
@@ -341,9 +339,9 @@ namespace Integrator.lowLevel
             bool isComplete = false;
             if (buff == null)
                 return false;
-            if (buff[1] == 4 | buff[1] == 3)
+            if (buff[1] == (byte)e_type_func.READINPUT | buff[1] == (byte)e_type_func.READHOLD)
             {
-                int lenght = (buff[4] << 8 | buff[5]) * s_registr.bytesBerRegister + 5;
+                int lenght = (buff[4] << 8 | buff[5]) * s_registr.bytesBerRegister + TOOLS_BYTES;
                 if (comport.IsOpen == false)
                 {
                     isComplete = false;
