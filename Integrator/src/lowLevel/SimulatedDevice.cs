@@ -124,10 +124,10 @@ namespace Integrator.lowLevel
 
         private static SimulatedDevice readFromConstsFile(string path)
         {
-            FileStream fs1 = new FileStream(path, FileMode.Open, FileAccess.Read);
-            BinaryFormatter bf1 = new BinaryFormatter { Binder = new SavedFileBinder() };
-            var simulatedFrom = (ToSave)bf1.Deserialize(fs1);
-            fs1.Close();
+            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+            BinaryFormatter bf = new BinaryFormatter { Binder = new SavedFileBinder() };
+            var simulatedFrom = (ToSave)bf.Deserialize(fs);
+            fs.Close();
             Dictionary<int, byte> forBuild = new Dictionary<int, byte>();
 
             // Поподаем в пачку
@@ -174,14 +174,14 @@ namespace Integrator.lowLevel
                 isMap4Byte = true;
             }
 
-            var newState_1 = new SimulatingState(values, isMap4Byte);
+            var state = new SimulatingState(values, isMap4Byte);
 
-            SimulatedDevice newState = new SimulatedDevice(path, sim_note,
+            SimulatedDevice device = new SimulatedDevice(path, sim_note,
                 versionName,
-               (byte)1);
-            newState.SaveState(newState_1);
+               1);
+            device.SaveState(state);
 
-            return newState;
+            return device;
         }
 
         private static SimulatedDevice readFromSimFile(string path)
@@ -351,11 +351,11 @@ namespace Integrator.lowLevel
             }
             else
             {
-                Singleton_TextHandler Sing = Singleton_TextHandler.GetInstance();
-                Singleton_Logs.GetInstance().AddAlarmEvent(Sing.GetText("BufferConsume") + _timeOfPlay.ToString("00:mm:ss"));
+                Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
+                Singleton_Logs.GetInstance().AddAlarmEvent(textHandler.GetText("BufferConsume") + _timeOfPlay.ToString("00:mm:ss"));
                 if (alarm != null)
                 {
-                    alarm(Sing.GetText("BufferConsumeFileSaved") + _path);
+                    alarm(textHandler.GetText("BufferConsumeFileSaved") + _path);
                 }
             }
         }
@@ -373,9 +373,9 @@ namespace Integrator.lowLevel
 
             if (Integrator.HighLevel.SaveLoadConst.SaveToFile(this, _path))
             {
-                Singleton_TextHandler Sing = Singleton_TextHandler.GetInstance();
-                Singleton_Logs.GetInstance().AddAlarmEvent(Sing.GetText("DeviseSaved")
-                    + address.ToString() + Sing.GetText("TimeRec") + _timeOfPlay.ToString());
+                Singleton_TextHandler textHandler = Singleton_TextHandler.GetInstance();
+                Singleton_Logs.GetInstance().AddAlarmEvent(textHandler.GetText("DeviseSaved")
+                    + address.ToString() + textHandler.GetText("TimeRec") + _timeOfPlay.ToString());
             }
         }
 
