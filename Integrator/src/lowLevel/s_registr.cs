@@ -122,12 +122,12 @@ namespace Integrator.lowLevel
         {
             ArrayList startReg = new ArrayList();
             ArrayList result = new ArrayList();
-            foreach (s_registr temp in source)
+            foreach (s_registr reg in source)
             {
-                if (!startReg.Contains(temp.i_start))
+                if (!startReg.Contains(reg.i_start))
                 {
-                    startReg.Add(temp.i_start);
-                    result.Add(temp);
+                    startReg.Add(reg.i_start);
+                    result.Add(reg);
                 }
             }
             return (s_registr[])result.ToArray(typeof(s_registr));
@@ -142,11 +142,11 @@ namespace Integrator.lowLevel
             s_registr[] result = null;
             if (node[node.Name + ".registers"] != null)
             {
-                XmlNode tempDR = node[node.Name + ".registers"];
-                result = new s_registr[tempDR.ChildNodes.Count];
-                for (int i = 0; i < tempDR.ChildNodes.Count; i++)
+                XmlNode registersNode = node[node.Name + ".registers"];
+                result = new s_registr[registersNode.ChildNodes.Count];
+                for (int i = 0; i < registersNode.ChildNodes.Count; i++)
                 {
-                    XmlNode reg = tempDR.ChildNodes[i];
+                    XmlNode reg = registersNode.ChildNodes[i];
                     result[i] = new s_registr();
                     if (reg.Attributes["level"] != null)
                     {
