@@ -861,7 +861,7 @@ namespace Integrator
             
             // The row count is the register quantity divided by the size of one value. A single
             // register block holds two values per row, so its count is halved.
-            int rows = T.po_registr[0].i_quantity / T.po_registr[0].getCountBytesForRegs();
+            int rows = T.po_registr[0].i_quantity / T.po_registr[0].getCountRegsForValue();
             if (T.po_registr.Length  == 1) {
                 rows = rows / 2;
             }
@@ -902,7 +902,7 @@ namespace Integrator
                         // shifted. Each box covers exactly one value at i_start plus its size
                         // times the group index.
                         swf = s_registr.Copy(swf);
-                        swf.i_quantity = swf.getCountBytesForRegs();
+                        swf.i_quantity = swf.getCountRegsForValue();
                         swf.i_start += swf.i_quantity*group_num;
                         TableTextBox txt = this.createTableBox(swf, j, i);
                         txt.KeyDown += new KeyEventHandler(box_KeyDown);

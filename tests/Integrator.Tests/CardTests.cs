@@ -168,7 +168,7 @@ public class CardTests
         doc.LoadXml("<edit><edit.registers><reg start='0' type='3' type_val='INT'/><reg start='1' type='3' type_val='INT32'/>"
             + "<reg start='3' type='3' type_val='FLOAT'/><reg start='5' type='3' type_val='FIXED'/><reg start='7' type='3' type_val='UINT32'/></edit.registers></edit>");
         foreach (s_registr reg in s_registr.RenderRegisters(doc.DocumentElement))
-            Assert.Equal(reg.i_quantity, reg.getCountBytesForRegs());
+            Assert.Equal(reg.i_quantity, reg.getCountRegsForValue());
     }
 
     [Fact]

@@ -150,7 +150,7 @@ namespace Integrator.HighLevel
                     // single-register table interleaves its two columns, so the count is halved.
                     // Example: quantity 8 and 2 bytes per register give 4, halved to 2, and the
                     // loop runs 2 times.
-                    var count = table.po_registr[0].i_quantity / table.po_registr[0].getCountBytesForRegs();
+                    var count = table.po_registr[0].i_quantity / table.po_registr[0].getCountRegsForValue();
                     if (table.po_registr.Length == 1)
                         count = count / 2;
                     int countTable = 0;
@@ -179,7 +179,7 @@ namespace Integrator.HighLevel
                             // The register is copied so that the shifted start and quantity do not
                             // change the table's own register.
                             reg = s_registr.Copy(reg);
-                            reg.i_quantity = reg.getCountBytesForRegs();
+                            reg.i_quantity = reg.getCountRegsForValue();
                             // The register start is moved by one register width per row offset.
                             reg.i_start += (reg.i_quantity * row);
                             forValueInCell.Value2 = (double)table.updateHandler(new s_registr[] { reg });

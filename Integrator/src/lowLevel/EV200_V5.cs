@@ -989,8 +989,8 @@ namespace Integrator.lowLevel
 	    {
 		table[i].X = (double)getTableVal(reg_kor_f);
 		table[i].Y = (double)getTableVal(reg_f);
-		reg_kor_f[0].i_start += reg_kor_f[0].getCountBytesForRegs();
-		reg_f[0].i_start += reg_f[0].getCountBytesForRegs();
+		reg_kor_f[0].i_start += reg_kor_f[0].getCountRegsForValue();
+		reg_f[0].i_start += reg_f[0].getCountRegsForValue();
 	    }
 	    return table;
 	}

@@ -182,7 +182,7 @@ namespace Integrator.lowLevel
                         // Rows per frame are the table's total register bytes divided by the bytes
                         // of one register. With a single register description the count is halved,
                         // because two values, k=0 and k=1, are read for each row.
-                        int countRowInFrame = table.po_registr[0].i_quantity / table.po_registr[0].getCountBytesForRegs();
+                        int countRowInFrame = table.po_registr[0].i_quantity / table.po_registr[0].getCountRegsForValue();
 
                         if (table.po_registr.Length == 1)
                         {
@@ -215,7 +215,7 @@ namespace Integrator.lowLevel
                                 }
 
                                 valueReg = s_registr.Copy(valueReg);
-                                valueReg.i_quantity = valueReg.getCountBytesForRegs();
+                                valueReg.i_quantity = valueReg.getCountRegsForValue();
                                 // Each value is read from a one-register copy whose start is moved
                                 // by rowOffset register widths, and the shared register definition is
                                 // left unchanged.

@@ -95,7 +95,7 @@ namespace Integrator.lowLevel
         /// Returns the register count for the value type, not bytes; -1 for types without a fixed
         /// size.
         /// </summary>
-        public Int16 getCountBytesForRegs()
+        public Int16 getCountRegsForValue()
         {
             switch (this.type_val)
             {
