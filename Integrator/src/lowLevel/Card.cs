@@ -966,14 +966,14 @@ namespace Integrator.lowLevel
             }
         }
 
-        protected int SetBit(int value, bool flag, int index)
+        protected int SetBit(int value, bool isSet, int index)
         {
-            return flag ? value | (1 << index) : value & ~(1 << index);
+            return isSet ? value | (1 << index) : value & ~(1 << index);
         }
 
-        protected uint SetBit(uint value, bool flag, int index)
+        protected uint SetBit(uint value, bool isSet, int index)
         {
-            return flag ? value | (1u << index) : value & ~(1u << index);
+            return isSet ? value | (1u << index) : value & ~(1u << index);
         }
 
         protected bool GetBit(uint value, int index)
