@@ -26,7 +26,7 @@ namespace Integrator.lowLevel
         private int intervalOfSleep = 300;
         public int IntervalOfSleep { get { return intervalOfSleep; } set { intervalOfSleep = value; } }
         public int maxAttemptToSend = MAXATTEMPTTOSEND;
-        private int counterCommand;
+        private int commandIndex;
         public int maxLenforInquire;
         private ArrayList allCommands = new ArrayList();
         private ArrayList highPriorityCom = new ArrayList();
@@ -66,11 +66,11 @@ namespace Integrator.lowLevel
         {
             get
             {
-                return counterCommand;
+                return commandIndex;
             }
             set
             {
-                counterCommand = value;
+                commandIndex = value;
             }
         }
 
@@ -170,14 +170,14 @@ namespace Integrator.lowLevel
                     {
                         if (allCommands.Count > 0)
                         {
-                            SendCommand((byte[])allCommands[counterCommand]);
-                            if (counterCommand + 1 < allCommands.Count)
+                            SendCommand((byte[])allCommands[commandIndex]);
+                            if (commandIndex + 1 < allCommands.Count)
                             {
-                                counterCommand++;
+                                commandIndex++;
                             }
                             else
                             {
-                                counterCommand = 0;
+                                commandIndex = 0;
                                 isAllComandSended = true;
                             }
                         }
@@ -186,7 +186,7 @@ namespace Integrator.lowLevel
                     if (isAllComandSended == true && allSended != null)
                     {
                         allSended(this,
-                            new KeyValuePair<int, int>(counterCommand, allCommands.Count));
+                            new KeyValuePair<int, int>(commandIndex, allCommands.Count));
                     }
                 }
             }
@@ -251,7 +251,7 @@ namespace Integrator.lowLevel
         public void ClearCommandsQueue()
         {
             allCommands.Clear();
-            counterCommand = 0;
+            commandIndex = 0;
             _isPreparedForNextCommand = false;
         }
 
