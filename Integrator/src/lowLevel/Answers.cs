@@ -66,8 +66,7 @@ namespace Integrator.lowLevel
                 // written and the buffer stays as it was.
                 if ((index - graphKey) + data.Length - 5 <= map.Count)//если размер массива точек не выходит за пределы байтмапа
                 {
-                    int ind = ((index - graphKey) + j);
-                    map[ind] = data[i];
+                    map[(index - graphKey) + j] = data[i];
                 }
             }
             _graphsMap[graphKey] = map.ToArray();
