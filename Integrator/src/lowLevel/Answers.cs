@@ -156,19 +156,19 @@ namespace Integrator.lowLevel
                         Array.Copy(data, 3, flags, 0, data.Length - 5);
                         // BitArray takes bits least-significant first from each byte, so flag
                         // firstFlag+8 is bit 0 of the second payload byte.
-                        BitArray array_byte = new BitArray(flags);
+                        BitArray bits = new BitArray(flags);
                         // The request index is a byte offset (register number times two), while
                         // flags are keyed by register number.
                         int firstFlag = index / s_registr.bytesBerRegister;
-                        for (int i = 0; i < array_byte.Length; i++)
+                        for (int i = 0; i < bits.Length; i++)
                         {
                             if (_flags.ContainsKey(firstFlag + i))
                             {
-                                _flags[firstFlag + i] = array_byte[i];
+                                _flags[firstFlag + i] = bits[i];
                             }
                             else
                             {
-                                _flags.Add(firstFlag + i, array_byte[i]);
+                                _flags.Add(firstFlag + i, bits[i]);
                             }
                         }
                         break;
