@@ -107,11 +107,11 @@ namespace Integrator.lowLevel
                 // Setting the selection from the device must not echo a write back, so the handler
                 // is detached around it.
                 component.SelectionChanged -= ComboBoxElementChange;
-                foreach (ComboBoxItem element in component.Items)
+                foreach (ComboBoxItem item in component.Items)
                 {
-                    if (element.Tag is Int32 && (int)element.Tag == value)
+                    if (item.Tag is Int32 && (int)item.Tag == value)
                     {
-                        component.SelectedItem = element;
+                        component.SelectedItem = item;
                         break;
                     }
                 }
