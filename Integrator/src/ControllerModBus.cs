@@ -861,7 +861,7 @@ namespace Integrator
             
             // The row count is the register quantity divided by the size of one value. A single
             // register block holds two values per row, so its count is halved.
-            int rows = table.po_registr[0].i_quantity / table.po_registr[0].getCountBytesForRegs();
+            int rows = table.po_registr[0].i_quantity / table.po_registr[0].getCountRegsForValue();
             if (table.po_registr.Length  == 1) {
                 rows = rows / 2;
             }
@@ -902,7 +902,7 @@ namespace Integrator
                         // shifted. Each box covers exactly one value at i_start plus its size
                         // times the group index.
                         cellReg = s_registr.Copy(cellReg);
-                        cellReg.i_quantity = cellReg.getCountBytesForRegs();
+                        cellReg.i_quantity = cellReg.getCountRegsForValue();
                         cellReg.i_start += cellReg.i_quantity*group_num;
                         TableTextBox txt = this.createTableBox(cellReg, j, i);
                         txt.KeyDown += new KeyEventHandler(box_KeyDown);
