@@ -1442,26 +1442,26 @@ namespace Integrator.lowLevel
 
         public object GetFlowForDip(s_registr[] regs)
         {
-            var reg4 = findRegister(START_OF_FLOWREG, e_type_func.READINPUT);
-            return ((double)getDefaultRegisterValue(reg4) * S);
+            var flowReg = findRegister(START_OF_FLOWREG, e_type_func.READINPUT);
+            return ((double)getDefaultRegisterValue(flowReg) * S);
         }
 
         public object GetMeasuringImpulse(s_registr[] regs)
         {
             double I = 0;
 
-            var reg3 = findRegister(START_MODE, e_type_func.READHOLD);
+            var modeReg = findRegister(START_MODE, e_type_func.READHOLD);
             // Mode codes up to 4 take the impulse from Qmax per hour (divided by 3600); higher
             // codes use the stored impulse weight.
-            if ((int)getDefaultRegisterValue(reg3) <= 4)
+            if ((int)getDefaultRegisterValue(modeReg) <= 4)
             {
-                var reg6 = findRegister(START_QMAX, e_type_func.READHOLD); //Qmax
-                I = (double)getDefaultRegisterValue(reg6) / 3600 * S;
+                var qmaxReg = findRegister(START_QMAX, e_type_func.READHOLD); //Qmax
+                I = (double)getDefaultRegisterValue(qmaxReg) / 3600 * S;
             }
             else
             {
-                var reg5 = findRegister(START_WEIGHT_IMPULSE, e_type_func.READHOLD);//Вес импулса
-                I = (double)getDefaultRegisterValue(reg5) * S;
+                var weightImpulseReg = findRegister(START_WEIGHT_IMPULSE, e_type_func.READHOLD);//Вес импулса
+                I = (double)getDefaultRegisterValue(weightImpulseReg) * S;
             }
             return I;
         }
@@ -2000,15 +2000,15 @@ namespace Integrator.lowLevel
 
         public override double getMinAmplitudeGraph()
         {
-            var reg4 = findRegister(start_min_ampl, e_type_func.READHOLD);
-            return (int)getDefaultRegisterValue(reg4);
+            var minAmplReg = findRegister(start_min_ampl, e_type_func.READHOLD);
+            return (int)getDefaultRegisterValue(minAmplReg);
         }
 
 
         public override double getMinFlowForGraph()
         {
-            s_registr reg4 = findRegister(start_kf, e_type_func.READHOLD);
-            var kf = (double)getDefaultRegisterValue(reg4);
+            s_registr kfReg = findRegister(start_kf, e_type_func.READHOLD);
+            var kf = (double)getDefaultRegisterValue(kfReg);
             // Minimum flow per hour converted to frequency: divide by 3.6 and by kf.
             return (double)(((double)getDefaultRegisterValue(findRegister(start_minFlow, e_type_func.READHOLD))) / 3.6 / kf);
         }
