@@ -1364,9 +1364,9 @@ namespace Integrator.lowLevel
             var bytes = getRegisterBytes(regs);
             // Only the one bit is changed; the other bits and the high byte are written back
             // unchanged.
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
-            var bytes0 = new byte[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
+            var newBytes = new byte[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public object getSwitchOffTemperatureCorr(s_registr[] regs)
@@ -1382,9 +1382,9 @@ namespace Integrator.lowLevel
         public void setSwitchOfTemperatureCorr(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x80) : (byte)(bytes[1] & 0x7f);
-            var bytes0 = new byte[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x80) : (byte)(bytes[1] & 0x7f);
+            var newBytes = new byte[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         /// <summary>
@@ -1571,49 +1571,49 @@ namespace Integrator.lowLevel
         public void SwitchAnalog(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchFreq(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void Switch420mA(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchIntemp(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchCalcDensity(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchSqFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchKolFilter(s_registr[] regs, object val)
@@ -1653,73 +1653,73 @@ namespace Integrator.lowLevel
         public void SwitchFstLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchScndLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchThrdLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public virtual void SwitchFthLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void Switch50HzFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchPhaseDefine(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchUsingTablesviscosity(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchUsingDensity(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchRegulatingK(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SetNumberOfPoints(s_registr[] regs, object val)
