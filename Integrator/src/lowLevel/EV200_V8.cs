@@ -676,9 +676,9 @@ namespace Integrator.lowLevel
                     // Bit i of the 16-bit word in data[4..5] (high byte first) lights indicator i.
                     // The short cast sign-extends, but masking with 1 after the shift keeps only
                     // bit i.
-                    int x = (short)((data[4] << 8) | data[5]) >> i;
-                    int y = x & 1;
-                    diogniseRegValue[i] = y == 1 ? true : false;
+                    int shifted = (short)((data[4] << 8) | data[5]) >> i;
+                    int bit = shifted & 1;
+                    diogniseRegValue[i] = bit == 1 ? true : false;
                 }
                 RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { ColorizeIndicators(); }));
                 Singleton_COMport.GetInstance().SetHandler(_answer.parceIt);
@@ -696,9 +696,9 @@ namespace Integrator.lowLevel
             byte[] bytes = _answer.getRawBytes(0, 2, e_type_func.READINPUT);
             for (int i = 0; i < 16; i++)
             {
-                int x = (short)((bytes[0] << 8) | bytes[1]) >> i;
-                int y = x & 1;
-                diogniseRegValue[i] = y == 1 ? true : false;
+                int shifted = (short)((bytes[0] << 8) | bytes[1]) >> i;
+                int bit = shifted & 1;
+                diogniseRegValue[i] = bit == 1 ? true : false;
             }
             RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { ColorizeIndicators(); }));
         }
