@@ -2010,7 +2010,7 @@ namespace Integrator.lowLevel
             s_registr kfReg = findRegister(start_kf, e_type_func.READHOLD);
             var kf = (double)getDefaultRegisterValue(kfReg);
             // Minimum flow per hour converted to frequency: divide by 3.6 and by kf.
-            return (double)(((double)getDefaultRegisterValue(findRegister(start_minFlow, e_type_func.READHOLD))) / 3.6 / kf);
+            return (((double)getDefaultRegisterValue(findRegister(start_minFlow, e_type_func.READHOLD))) / 3.6 / kf);
         }
 
         #endregion
