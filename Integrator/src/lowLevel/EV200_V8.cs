@@ -1198,7 +1198,7 @@ namespace Integrator.lowLevel
             // clear.
             if (!swtchFlwO)
             {
-                reg = findRegister(50, e_type_func.READHOLD);
+                reg = findRegister(START_KF_SCALE, e_type_func.READHOLD);
                 double kconvert = (double)getDefaultRegisterValue(reg);
                 Q *= kconvert;
             }
