@@ -1046,10 +1046,10 @@ namespace Integrator.lowLevel
         public override bool isMediumLiquid()
         {
             var reg = findRegister(START_REGISTER_MEDIUM, e_type_func.READHOLD);
-            var numb = (int)getDefaultRegisterValue(reg);
+            var medium = (int)getDefaultRegisterValue(reg);
 
             // Medium codes 1 to 4 count as non-liquid; 0 and everything above 4 count as liquid.
-            if (numb == 0 | numb > 4) return true;
+            if (medium == 0 | medium > 4) return true;
 
             return false;
         }
