@@ -778,7 +778,7 @@ namespace Integrator.lowLevel
 	    // limits match in both branches.
 	    if (temper > 8)
 	    {
-		    if (DU == 40 && (int)vers == 0)
+		    if (DU == 40 && vers == version_v5.Fd25)
 		    {
 			    res = "0,8 .. 32";
 		    }
@@ -814,7 +814,7 @@ namespace Integrator.lowLevel
 	    }
 	    else
 	    {
-		if (DU == 40 && (int)vers == 0)
+		if (DU == 40 && vers == version_v5.Fd25)
 		{
 		    res = "0,8 .. 32";
 		}
