@@ -304,7 +304,7 @@ namespace Integrator.lowLevel
 	    {
 		// Only these four hold registers are read first. initCardReceive needs them to find the
 		// variant before normal polling starts.
-		_outparcel.higestRegister = (byte)HIGESTSTARTREG;
+		_outparcel.higestRegister = HIGESTSTARTREG;
 		Card.GenerateReadCommands(new[]
 		{
 		    findRegister(START_QMAX_W, e_type_func.READHOLD),
@@ -663,7 +663,7 @@ namespace Integrator.lowLevel
 		    Singleton_Logs.GetInstance().AddAlarmEvent("Unknown version of v.5");
 		    break;
 	    }
-	    return ((double)resReturn);
+	    return resReturn;
 	}
 
 	public object getFreqOut(s_registr[] regs)
@@ -910,8 +910,8 @@ namespace Integrator.lowLevel
 
 	public object getSpectr(s_registr[] regs)
 	{
-	    double Fs = (double)getFmax(isLiquide());
-	    return getGraph(regs, (double)Fs);
+	    double Fs = getFmax(isLiquide());
+	    return getGraph(regs, Fs);
 	}
 
 	public object getTableVal(s_registr[] regs)
@@ -923,7 +923,7 @@ namespace Integrator.lowLevel
 	    byte temp = bytesVal[0];
 	    bytesVal[0] = bytesVal[1];
 	    bytesVal[1] = temp;
-	    double res = (float)BitConverter.ToInt16(bytesVal, 0) / 327.68;
+	    double res = BitConverter.ToInt16(bytesVal, 0) / 327.68;
 	    if (regs[0].i_start < START_PERCENT_CORR_TABLE)
 	    {
 		res = res / 100;
