@@ -213,23 +213,23 @@ namespace Integrator.lowLevel
 	    UInt16 medium = (UInt16)(double)value;
 	    int DU = (int)getDU(null);
 
-	    int row = 0;
-	    // A nominal size that is not in the list leaves row 0, which is the first column.
+	    int column = 0;
+	    // A nominal size that is not in the list leaves column 0, which is the first column.
 	    switch (DU)
 	    {
-		case 15: row = 0; break;
-		case 25: row = 1; break;
-		case 32: row = 2; break;
-		case 40: row = 3; break;
-		case 50: row = 4; break;
-		case 65: row = 5; break;
-		case 80: row = 6; break;
-		case 100: row = 7; break;
-		case 125: row = 8; break;
-		case 150: row = 9; break;
-		case 200: row = 10; break;
-		case 250: row = 11; break;
-		case 300: row = 12; break;
+		case 15: column = 0; break;
+		case 25: column = 1; break;
+		case 32: column = 2; break;
+		case 40: column = 3; break;
+		case 50: column = 4; break;
+		case 65: column = 5; break;
+		case 80: column = 6; break;
+		case 100: column = 7; break;
+		case 125: column = 8; break;
+		case 150: column = 9; break;
+		case 200: column = 10; break;
+		case 250: column = 11; break;
+		case 300: column = 12; break;
 	    }
 
 	    ushort numberOut = 0;
@@ -238,15 +238,15 @@ namespace Integrator.lowLevel
 	    // picks the liquid row.
 	    if ((medium == 2) && (qMaxMedium2 > qMaxWater * 2))
 	    {
-		numberOut = outPutsForMediums[1, row];
+		numberOut = outPutsForMediums[1, column];
 	    }
 	    else if ((medium == 2) && (qMaxMedium2 <= qMaxWater * 2))
 	    {
-		numberOut = outPutsForMediums[0, row];
+		numberOut = outPutsForMediums[0, column];
 	    }
 	    else
 	    {
-		numberOut = outPutsForMediums[medium, row];
+		numberOut = outPutsForMediums[medium, column];
 	    }
 
 	    RightPanel.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() =>
