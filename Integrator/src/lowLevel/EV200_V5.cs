@@ -515,15 +515,15 @@ namespace Integrator.lowLevel
 
 	public object getVolume(s_registr[] regs)
 	{
-	    s_registr reg = findRegister(89, e_type_func.READINPUT);
+	    s_registr highReg = findRegister(89, e_type_func.READINPUT);
 	    // Volume = reg89 * 10000 + reg80 + reg81 / 1000. For example, 2, 345 and 600 give 20345.6,
 	    // before the variant divisor.
-	    int o = (int)getDefaultRegisterValue(reg) * 10000;
-	    s_registr reg2 = findRegister(80, e_type_func.READINPUT);
-	    int d = (int)getDefaultRegisterValue(reg2);
-	    s_registr reg3 = findRegister(81, e_type_func.READINPUT);
-	    double l = (double)getDefaultRegisterValue(reg3);
-	    double res = (o + d + (l * 0.001));
+	    int high = (int)getDefaultRegisterValue(highReg) * 10000;
+	    s_registr unitsReg = findRegister(80, e_type_func.READINPUT);
+	    int units = (int)getDefaultRegisterValue(unitsReg);
+	    s_registr thousandthsReg = findRegister(81, e_type_func.READINPUT);
+	    double thousandths = (double)getDefaultRegisterValue(thousandthsReg);
+	    double res = (high + units + (thousandths * 0.001));
 	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
 	    {
 		res = res / 4;
