@@ -175,23 +175,23 @@ namespace Integrator.lowLevel
 
 	public object getQminW(s_registr[] regs)
 	{
-	    double temp = (int)getDefaultRegisterValue(regs);
+	    double rawFlow = (int)getDefaultRegisterValue(regs);
 	    double res;
 	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
 	    {
-		res = temp / 4;
+		res = rawFlow / 4;
 	    }
 	    else if ((vers == version_v5.Fd50) | (vers == version_v5.GP80100))
 	    {
-		res = temp / 2;
+		res = rawFlow / 2;
 	    }
 	    else if((vers == version_v5.GP5020) | (vers == version_v5.Fd8020) | (vers == version_v5.Fd5020))
 	    {
-		res = temp / 8;
+		res = rawFlow / 8;
 	    }
 	    else
 	    {
-		res = temp;
+		res = rawFlow;
 	    }
 	    return res;
 	}
@@ -621,10 +621,10 @@ namespace Integrator.lowLevel
 
 	protected override double getWeightImpulse()
 	{
-	    int res = (int)getDefaultRegisterValue(findRegister(start_weight_impulse, e_type_func.READHOLD));
+	    int rawWeight = (int)getDefaultRegisterValue(findRegister(start_weight_impulse, e_type_func.READHOLD));
 	    // Raw 3600 gives 1.0. Every variant except std and Fd200 then scales it by 16, and Fd200
 	    // scales it by 8.
-	    double resReturn = res / 3.6 / 1000;
+	    double resReturn = rawWeight / 3.6 / 1000;
 	    switch (vers)
 	    {
 		case version_v5.Fd25:
@@ -763,10 +763,10 @@ namespace Integrator.lowLevel
 	private double getNormalKf()
 	{
 	    double Kf = (double)getDefaultRegisterValue(findRegister(8, e_type_func.READHOLD));
-	    double s = getFmax(true);
+	    double fs = getFmax(true);
 	    // Kf is normalised by 3.6 * Fs of the liquid channel, so the nominal size does not depend
 	    // on the divider settings.
-	    return Kf / (3.6 * s);
+	    return Kf / (3.6 * fs);
 	}
 
 	public object getDiapWater(s_registr[] regs)
@@ -949,9 +949,9 @@ namespace Integrator.lowLevel
 
 	protected override double getTemperature()
 	{
-	    double temp = (int)getDefaultRegisterValue(findRegister(start_temperature, e_type_func.READHOLD));
+	    double temperatureCode = (int)getDefaultRegisterValue(findRegister(start_temperature, e_type_func.READHOLD));
 	    // The device stores a temperature code 0..11, not degrees. An unknown code returns 0.
-	    switch ((int)temp)
+	    switch ((int)temperatureCode)
 	    {
 		case 0: return -25;
 		case 1: return 0;
