@@ -1007,13 +1007,13 @@ namespace Integrator.lowLevel
 		Int16 k_perc = (Int16)(tableToRec[i].Y * 327.68);
 		arr_percentage.AddRange(ConvertToByteArray(e_type_val.INT, k_perc));
 	    }
-	    s_registr reg_f = findRegister(start_correction_table_liquid, e_type_func.READHOLD);
-	    s_registr reg_kor_f = findRegister(START_PERCENT_CORR_TABLE, e_type_func.READHOLD);
+	    s_registr reg_kor_f = findRegister(start_correction_table_liquid, e_type_func.READHOLD);
+	    s_registr reg_f = findRegister(START_PERCENT_CORR_TABLE, e_type_func.READHOLD);
 
 	    return new Dictionary<s_registr, byte[]>
 		{
-		    { reg_f, (byte[])arr_correction.ToArray(typeof(byte)) },
-		    { reg_kor_f, (byte[])arr_percentage.ToArray(typeof(byte)) }
+		    { reg_kor_f, (byte[])arr_correction.ToArray(typeof(byte)) },
+		    { reg_f, (byte[])arr_percentage.ToArray(typeof(byte)) }
 		};
 	}
 
