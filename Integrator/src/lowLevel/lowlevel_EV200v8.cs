@@ -188,10 +188,10 @@ namespace Integrator.lowLevel
 
     public void setPlunging(s_registr[] regs, object val)
     {
-      int reg = (int)getDefaultRegisterValue(regs);
+      int regValue = (int)getDefaultRegisterValue(regs);
       // Clearing resets only bit 10.
-      reg = ((bool)val ? reg | 0x400 : reg & ~0x400);
-      setValueForSingleRegister(regs, reg);
+      regValue = ((bool)val ? regValue | 0x400 : regValue & ~0x400);
+      setValueForSingleRegister(regs, regValue);
     }
 
     public void setting4ma(s_registr[] regs, object val)
@@ -201,13 +201,13 @@ namespace Integrator.lowLevel
 
     public void hartSetting(s_registr[] regs, object val)
     {
-      ArrayList ar = new ArrayList();
+      ArrayList command = new ArrayList();
       // Command byte 0x45, followed by the 4 mA and then the 20 mA value as FLOAT each; the order
       // matters to the device.
-      ar.Add((byte)0x45);
-      ar.AddRange(ConvertToByteArray(e_type_val.FLOAT, this.set4mA));
-      ar.AddRange(ConvertToByteArray(e_type_val.FLOAT, this.set20mA));
-      _outparcel.SendHighPriorityCommandToDevice((byte[])ar.ToArray(typeof(byte)));
+      command.Add((byte)0x45);
+      command.AddRange(ConvertToByteArray(e_type_val.FLOAT, this.set4mA));
+      command.AddRange(ConvertToByteArray(e_type_val.FLOAT, this.set20mA));
+      _outparcel.SendHighPriorityCommandToDevice((byte[])command.ToArray(typeof(byte)));
     }
   }
 
@@ -238,13 +238,13 @@ namespace Integrator.lowLevel
 
     private object Getmedium(s_registr[] regs)
     {
-      int v = (int)getDefaultRegisterValue(regs);
+      int medium = (int)getDefaultRegisterValue(regs);
       // Medium codes 7, 8 and 9 all show as 7, the same group analyzeParamCalc treats as gas.
-      if (v >= 7 && v <= 9)
+      if (medium >= 7 && medium <= 9)
       {
         return 7;
       }
-      return v;
+      return medium;
     }
 
     public override StackPanel CreateRightPanelContent()
