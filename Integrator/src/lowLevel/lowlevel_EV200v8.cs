@@ -423,10 +423,10 @@ namespace Integrator.lowLevel
       {
         errors.Add(txtManager.GetText("wrongTempSteam"));
       }
-      SimpleElement<s_registr> masterSteamElem = (SimpleElement<s_registr>)this.getElementById(259);
-      double masterSteam = (double)pressureElem.updateHandler(masterSteamElem.po_registr);
+      SimpleElement<s_registr> drynessElem = (SimpleElement<s_registr>)this.getElementById(259);
+      double dryness = (double)pressureElem.updateHandler(drynessElem.po_registr);
       // Dryness must be a fraction from 0 to 1.
-      if (masterSteam < 0 || masterSteam > 1)
+      if (dryness < 0 || dryness > 1)
       {
         errors.Add(txtManager.GetText("wrongDrySteam"));
       }
