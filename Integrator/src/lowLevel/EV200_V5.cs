@@ -423,8 +423,7 @@ namespace Integrator.lowLevel
 	    RfsDivider[0] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_LIQUID, e_type_func.READHOLD));
 	    RfsDivider[1] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_GAS, e_type_func.READHOLD));
 	    SclkDiv = (int)getDefaultRegisterValue(findRegister(START_SCLKDIV, e_type_func.READHOLD));
-	    int numFs = (int)getFmax(true);
-	    switchVers(numFs);
+	    switchVers((int)getFmax(true));
 	    // This runs once. It unsubscribes before raising the event that starts normal work.
 	    _answer.update -= initCardReceive;
 	    RaiseLetsPlayEvent();
@@ -593,8 +592,7 @@ namespace Integrator.lowLevel
 	    // One sample is added per device answer. After numPointsCor samples, the handler
 	    // unsubscribes itself and the average stays shown until the next run resets both counters.
 	    currentPointCor++;
-	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
-	    summFlow += q;
+	    summFlow += (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
 	    if (currentPointCor == numPointsCor)
 	    {
 		_answer.update -= averageFlowCalc;
