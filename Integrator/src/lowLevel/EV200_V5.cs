@@ -287,8 +287,8 @@ namespace Integrator.lowLevel
 	{
 	    // Inverse of getFmax for the liquid divider: divider = 29491200 / (4 * (2 + SclkDiv) * Fs)
 	    // - 1. For example, with SclkDiv 0 and Fs 204800 this gives 17.
-	    double res = 2.94912e+07 / (2 * (2 + SclkDiv) * 2 * ((double)value)) - 1;
-	    setRfsDivider(regs, res);
+	    double divider = 2.94912e+07 / (2 * (2 + SclkDiv) * 2 * ((double)value)) - 1;
+	    setRfsDivider(regs, divider);
 	}
 
 	public object getFmaxS(s_registr[] regs)
