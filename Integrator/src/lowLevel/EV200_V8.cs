@@ -775,8 +775,7 @@ namespace Integrator.lowLevel
                                   Height = 10
                               };
                 button.Content = ellipse;
-                var currColumn = i % 4;
-                Grid.SetColumn(button, currColumn);
+                Grid.SetColumn(button, i % 4);
                 Grid.SetRow(button, grid.RowDefinitions.Count - 1);
                 grid.Children.Add(button);
             }
@@ -1952,8 +1951,7 @@ namespace Integrator.lowLevel
 
         public void setRateOfDryness(s_registr[] regs, object value)
         {
-            var par = 1 / ((double)value / 100);
-            setValueForSingleRegister(regs, par);
+            setValueForSingleRegister(regs, 1 / ((double)value / 100));
         }
 
         public object GetFlowPercent(s_registr[] regs)
