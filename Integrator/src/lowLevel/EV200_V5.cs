@@ -175,23 +175,23 @@ namespace Integrator.lowLevel
 
 	public object getQminW(s_registr[] regs)
 	{
-	    double temp = (int)getDefaultRegisterValue(regs);
+	    double rawFlow = (int)getDefaultRegisterValue(regs);
 	    double res;
 	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
 	    {
-		res = temp / 4;
+		res = rawFlow / 4;
 	    }
 	    else if ((vers == version_v5.Fd50) | (vers == version_v5.GP80100))
 	    {
-		res = temp / 2;
+		res = rawFlow / 2;
 	    }
 	    else if((vers == version_v5.GP5020) | (vers == version_v5.Fd8020) | (vers == version_v5.Fd5020))
 	    {
-		res = temp / 8;
+		res = rawFlow / 8;
 	    }
 	    else
 	    {
-		res = temp;
+		res = rawFlow;
 	    }
 	    return res;
 	}
@@ -213,23 +213,23 @@ namespace Integrator.lowLevel
 	    UInt16 medium = (UInt16)(double)value;
 	    int DU = (int)getDU(null);
 
-	    int row = 0;
-	    // A nominal size that is not in the list leaves row 0, which is the first column.
+	    int column = 0;
+	    // A nominal size that is not in the list leaves column 0, which is the first column.
 	    switch (DU)
 	    {
-		case 15: row = 0; break;
-		case 25: row = 1; break;
-		case 32: row = 2; break;
-		case 40: row = 3; break;
-		case 50: row = 4; break;
-		case 65: row = 5; break;
-		case 80: row = 6; break;
-		case 100: row = 7; break;
-		case 125: row = 8; break;
-		case 150: row = 9; break;
-		case 200: row = 10; break;
-		case 250: row = 11; break;
-		case 300: row = 12; break;
+		case 15: column = 0; break;
+		case 25: column = 1; break;
+		case 32: column = 2; break;
+		case 40: column = 3; break;
+		case 50: column = 4; break;
+		case 65: column = 5; break;
+		case 80: column = 6; break;
+		case 100: column = 7; break;
+		case 125: column = 8; break;
+		case 150: column = 9; break;
+		case 200: column = 10; break;
+		case 250: column = 11; break;
+		case 300: column = 12; break;
 	    }
 
 	    ushort numberOut = 0;
@@ -238,15 +238,15 @@ namespace Integrator.lowLevel
 	    // picks the liquid row.
 	    if ((medium == 2) && (qMaxMedium2 > qMaxWater * 2))
 	    {
-		numberOut = outPutsForMediums[1, row];
+		numberOut = outPutsForMediums[1, column];
 	    }
 	    else if ((medium == 2) && (qMaxMedium2 <= qMaxWater * 2))
 	    {
-		numberOut = outPutsForMediums[0, row];
+		numberOut = outPutsForMediums[0, column];
 	    }
 	    else
 	    {
-		numberOut = outPutsForMediums[medium, row];
+		numberOut = outPutsForMediums[medium, column];
 	    }
 
 	    RightPanel.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() =>
@@ -287,8 +287,8 @@ namespace Integrator.lowLevel
 	{
 	    // Inverse of getFmax for the liquid divider: divider = 29491200 / (4 * (2 + SclkDiv) * Fs)
 	    // - 1. For example, with SclkDiv 0 and Fs 204800 this gives 17.
-	    double res = 2.94912e+07 / (2 * (2 + SclkDiv) * 2 * ((double)value)) - 1;
-	    setRfsDivider(regs, res);
+	    double divider = 2.94912e+07 / (2 * (2 + SclkDiv) * 2 * ((double)value)) - 1;
+	    setRfsDivider(regs, divider);
 	}
 
 	public object getFmaxS(s_registr[] regs)
@@ -304,7 +304,7 @@ namespace Integrator.lowLevel
 	    {
 		// Only these four hold registers are read first. initCardReceive needs them to find the
 		// variant before normal polling starts.
-		_outparcel.higestRegister = (byte)HIGESTSTARTREG;
+		_outparcel.higestRegister = HIGESTSTARTREG;
 		Card.GenerateReadCommands(new[]
 		{
 		    findRegister(START_QMAX_W, e_type_func.READHOLD),
@@ -423,8 +423,7 @@ namespace Integrator.lowLevel
 	    RfsDivider[0] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_LIQUID, e_type_func.READHOLD));
 	    RfsDivider[1] = (int)getDefaultRegisterValue(findRegister(START_RFSDIV_GAS, e_type_func.READHOLD));
 	    SclkDiv = (int)getDefaultRegisterValue(findRegister(START_SCLKDIV, e_type_func.READHOLD));
-	    int numFs = (int)getFmax(true);
-	    switchVers(numFs);
+	    switchVers((int)getFmax(true));
 	    // This runs once. It unsubscribes before raising the event that starts normal work.
 	    _answer.update -= initCardReceive;
 	    RaiseLetsPlayEvent();
@@ -515,15 +514,15 @@ namespace Integrator.lowLevel
 
 	public object getVolume(s_registr[] regs)
 	{
-	    s_registr reg = findRegister(89, e_type_func.READINPUT);
+	    s_registr highReg = findRegister(89, e_type_func.READINPUT);
 	    // Volume = reg89 * 10000 + reg80 + reg81 / 1000. For example, 2, 345 and 600 give 20345.6,
 	    // before the variant divisor.
-	    int o = (int)getDefaultRegisterValue(reg) * 10000;
-	    s_registr reg2 = findRegister(80, e_type_func.READINPUT);
-	    int d = (int)getDefaultRegisterValue(reg2);
-	    s_registr reg3 = findRegister(81, e_type_func.READINPUT);
-	    double l = (double)getDefaultRegisterValue(reg3);
-	    double res = (o + d + (l * 0.001));
+	    int high = (int)getDefaultRegisterValue(highReg) * 10000;
+	    s_registr unitsReg = findRegister(80, e_type_func.READINPUT);
+	    int units = (int)getDefaultRegisterValue(unitsReg);
+	    s_registr thousandthsReg = findRegister(81, e_type_func.READINPUT);
+	    double thousandths = (double)getDefaultRegisterValue(thousandthsReg);
+	    double res = (high + units + (thousandths * 0.001));
 	    if ((vers == version_v5.Fd25) | (vers == version_v5.GP5035) | (vers == version_v5.GP10025) | (vers == version_v5.GP10050))
 	    {
 		res = res / 4;
@@ -593,8 +592,7 @@ namespace Integrator.lowLevel
 	    // One sample is added per device answer. After numPointsCor samples, the handler
 	    // unsubscribes itself and the average stays shown until the next run resets both counters.
 	    currentPointCor++;
-	    double q = (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
-	    summFlow += q;
+	    summFlow += (double)getDefaultRegisterValue(findRegister(START_QCUR, e_type_func.READINPUT));
 	    if (currentPointCor == numPointsCor)
 	    {
 		_answer.update -= averageFlowCalc;
@@ -621,10 +619,10 @@ namespace Integrator.lowLevel
 
 	protected override double getWeightImpulse()
 	{
-	    int res = (int)getDefaultRegisterValue(findRegister(start_weight_impulse, e_type_func.READHOLD));
+	    int rawWeight = (int)getDefaultRegisterValue(findRegister(start_weight_impulse, e_type_func.READHOLD));
 	    // Raw 3600 gives 1.0. Every variant except std and Fd200 then scales it by 16, and Fd200
 	    // scales it by 8.
-	    double resReturn = res / 3.6 / 1000;
+	    double resReturn = rawWeight / 3.6 / 1000;
 	    switch (vers)
 	    {
 		case version_v5.Fd25:
@@ -663,7 +661,7 @@ namespace Integrator.lowLevel
 		    Singleton_Logs.GetInstance().AddAlarmEvent("Unknown version of v.5");
 		    break;
 	    }
-	    return ((double)resReturn);
+	    return resReturn;
 	}
 
 	public object getFreqOut(s_registr[] regs)
@@ -763,10 +761,10 @@ namespace Integrator.lowLevel
 	private double getNormalKf()
 	{
 	    double Kf = (double)getDefaultRegisterValue(findRegister(8, e_type_func.READHOLD));
-	    double s = getFmax(true);
+	    double fs = getFmax(true);
 	    // Kf is normalised by 3.6 * Fs of the liquid channel, so the nominal size does not depend
 	    // on the divider settings.
-	    return Kf / (3.6 * s);
+	    return Kf / (3.6 * fs);
 	}
 
 	public object getDiapWater(s_registr[] regs)
@@ -778,7 +776,7 @@ namespace Integrator.lowLevel
 	    // limits match in both branches.
 	    if (temper > 8)
 	    {
-		    if (DU == 40 && (int)vers == 0)
+		    if (DU == 40 && vers == version_v5.Fd25)
 		    {
 			    res = "0,8 .. 32";
 		    }
@@ -814,7 +812,7 @@ namespace Integrator.lowLevel
 	    }
 	    else
 	    {
-		if (DU == 40 && (int)vers == 0)
+		if (DU == 40 && vers == version_v5.Fd25)
 		{
 		    res = "0,8 .. 32";
 		}
@@ -910,8 +908,8 @@ namespace Integrator.lowLevel
 
 	public object getSpectr(s_registr[] regs)
 	{
-	    double Fs = (double)getFmax(isLiquide());
-	    return getGraph(regs, (double)Fs);
+	    double Fs = getFmax(isLiquide());
+	    return getGraph(regs, Fs);
 	}
 
 	public object getTableVal(s_registr[] regs)
@@ -923,7 +921,7 @@ namespace Integrator.lowLevel
 	    byte temp = bytesVal[0];
 	    bytesVal[0] = bytesVal[1];
 	    bytesVal[1] = temp;
-	    double res = (float)BitConverter.ToInt16(bytesVal, 0) / 327.68;
+	    double res = BitConverter.ToInt16(bytesVal, 0) / 327.68;
 	    if (regs[0].i_start < START_PERCENT_CORR_TABLE)
 	    {
 		res = res / 100;
@@ -949,9 +947,9 @@ namespace Integrator.lowLevel
 
 	protected override double getTemperature()
 	{
-	    double temp = (int)getDefaultRegisterValue(findRegister(start_temperature, e_type_func.READHOLD));
+	    double temperatureCode = (int)getDefaultRegisterValue(findRegister(start_temperature, e_type_func.READHOLD));
 	    // The device stores a temperature code 0..11, not degrees. An unknown code returns 0.
-	    switch ((int)temp)
+	    switch ((int)temperatureCode)
 	    {
 		case 0: return -25;
 		case 1: return 0;
@@ -1007,13 +1005,13 @@ namespace Integrator.lowLevel
 		Int16 k_perc = (Int16)(tableToRec[i].Y * 327.68);
 		arr_percentage.AddRange(ConvertToByteArray(e_type_val.INT, k_perc));
 	    }
-	    s_registr reg_f = findRegister(start_correction_table_liquid, e_type_func.READHOLD);
-	    s_registr reg_kor_f = findRegister(START_PERCENT_CORR_TABLE, e_type_func.READHOLD);
+	    s_registr reg_kor_f = findRegister(start_correction_table_liquid, e_type_func.READHOLD);
+	    s_registr reg_f = findRegister(START_PERCENT_CORR_TABLE, e_type_func.READHOLD);
 
 	    return new Dictionary<s_registr, byte[]>
 		{
-		    { reg_f, (byte[])arr_correction.ToArray(typeof(byte)) },
-		    { reg_kor_f, (byte[])arr_percentage.ToArray(typeof(byte)) }
+		    { reg_kor_f, (byte[])arr_correction.ToArray(typeof(byte)) },
+		    { reg_f, (byte[])arr_percentage.ToArray(typeof(byte)) }
 		};
 	}
 

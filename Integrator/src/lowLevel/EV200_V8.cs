@@ -676,9 +676,9 @@ namespace Integrator.lowLevel
                     // Bit i of the 16-bit word in data[4..5] (high byte first) lights indicator i.
                     // The short cast sign-extends, but masking with 1 after the shift keeps only
                     // bit i.
-                    int x = (short)((data[4] << 8) | data[5]) >> i;
-                    int y = x & 1;
-                    diogniseRegValue[i] = y == 1 ? true : false;
+                    int shifted = (short)((data[4] << 8) | data[5]) >> i;
+                    int bit = shifted & 1;
+                    diogniseRegValue[i] = bit == 1 ? true : false;
                 }
                 RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { ColorizeIndicators(); }));
                 Singleton_COMport.GetInstance().SetHandler(_answer.parceIt);
@@ -696,9 +696,9 @@ namespace Integrator.lowLevel
             byte[] bytes = _answer.getRawBytes(0, 2, e_type_func.READINPUT);
             for (int i = 0; i < 16; i++)
             {
-                int x = (short)((bytes[0] << 8) | bytes[1]) >> i;
-                int y = x & 1;
-                diogniseRegValue[i] = y == 1 ? true : false;
+                int shifted = (short)((bytes[0] << 8) | bytes[1]) >> i;
+                int bit = shifted & 1;
+                diogniseRegValue[i] = bit == 1 ? true : false;
             }
             RightPanel.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { ColorizeIndicators(); }));
         }
@@ -775,8 +775,7 @@ namespace Integrator.lowLevel
                                   Height = 10
                               };
                 button.Content = ellipse;
-                var currColumn = i % 4;
-                Grid.SetColumn(button, currColumn);
+                Grid.SetColumn(button, i % 4);
                 Grid.SetRow(button, grid.RowDefinitions.Count - 1);
                 grid.Children.Add(button);
             }
@@ -1046,10 +1045,10 @@ namespace Integrator.lowLevel
         public override bool isMediumLiquid()
         {
             var reg = findRegister(START_REGISTER_MEDIUM, e_type_func.READHOLD);
-            var numb = (int)getDefaultRegisterValue(reg);
+            var medium = (int)getDefaultRegisterValue(reg);
 
             // Medium codes 1 to 4 count as non-liquid; 0 and everything above 4 count as liquid.
-            if (numb == 0 | numb > 4) return true;
+            if (medium == 0 | medium > 4) return true;
 
             return false;
         }
@@ -1198,7 +1197,7 @@ namespace Integrator.lowLevel
             // clear.
             if (!swtchFlwO)
             {
-                reg = findRegister(50, e_type_func.READHOLD);
+                reg = findRegister(START_KF_SCALE, e_type_func.READHOLD);
                 double kconvert = (double)getDefaultRegisterValue(reg);
                 Q *= kconvert;
             }
@@ -1364,9 +1363,9 @@ namespace Integrator.lowLevel
             var bytes = getRegisterBytes(regs);
             // Only the one bit is changed; the other bits and the high byte are written back
             // unchanged.
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
-            var bytes0 = new byte[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
+            var newBytes = new byte[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public object getSwitchOffTemperatureCorr(s_registr[] regs)
@@ -1382,9 +1381,9 @@ namespace Integrator.lowLevel
         public void setSwitchOfTemperatureCorr(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x80) : (byte)(bytes[1] & 0x7f);
-            var bytes0 = new byte[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x80) : (byte)(bytes[1] & 0x7f);
+            var newBytes = new byte[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         /// <summary>
@@ -1442,26 +1441,26 @@ namespace Integrator.lowLevel
 
         public object GetFlowForDip(s_registr[] regs)
         {
-            var reg4 = findRegister(START_OF_FLOWREG, e_type_func.READINPUT);
-            return ((double)getDefaultRegisterValue(reg4) * S);
+            var flowReg = findRegister(START_OF_FLOWREG, e_type_func.READINPUT);
+            return ((double)getDefaultRegisterValue(flowReg) * S);
         }
 
         public object GetMeasuringImpulse(s_registr[] regs)
         {
             double I = 0;
 
-            var reg3 = findRegister(START_MODE, e_type_func.READHOLD);
+            var modeReg = findRegister(START_MODE, e_type_func.READHOLD);
             // Mode codes up to 4 take the impulse from Qmax per hour (divided by 3600); higher
             // codes use the stored impulse weight.
-            if ((int)getDefaultRegisterValue(reg3) <= 4)
+            if ((int)getDefaultRegisterValue(modeReg) <= 4)
             {
-                var reg6 = findRegister(START_QMAX, e_type_func.READHOLD); //Qmax
-                I = (double)getDefaultRegisterValue(reg6) / 3600 * S;
+                var qmaxReg = findRegister(START_QMAX, e_type_func.READHOLD); //Qmax
+                I = (double)getDefaultRegisterValue(qmaxReg) / 3600 * S;
             }
             else
             {
-                var reg5 = findRegister(START_WEIGHT_IMPULSE, e_type_func.READHOLD);//Вес импулса
-                I = (double)getDefaultRegisterValue(reg5) * S;
+                var weightImpulseReg = findRegister(START_WEIGHT_IMPULSE, e_type_func.READHOLD);//Вес импулса
+                I = (double)getDefaultRegisterValue(weightImpulseReg) * S;
             }
             return I;
         }
@@ -1571,49 +1570,49 @@ namespace Integrator.lowLevel
         public void SwitchAnalog(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchFreq(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void Switch420mA(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchIntemp(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchCalcDensity(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchSqFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchKolFilter(s_registr[] regs, object val)
@@ -1653,73 +1652,73 @@ namespace Integrator.lowLevel
         public void SwitchFstLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x02) : (byte)(bytes[1] & 0xFD);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchScndLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchThrdLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public virtual void SwitchFthLineFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void Switch50HzFilter(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x01) : (byte)(bytes[1] & 0xFE);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchPhaseDefine(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x04) : (byte)(bytes[1] & 0xFB);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchUsingTablesviscosity(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x08) : (byte)(bytes[1] & 0xF7);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchUsingDensity(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x10) : (byte)(bytes[1] & 0xEF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SwitchRegulatingK(s_registr[] regs, object val)
         {
             var bytes = getRegisterBytes(regs);
-            byte temp = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
-            var bytes0 = new[] { bytes[0], temp };
-            setByteValueForRegister(regs, bytes0);
+            byte lowByte = ((bool)val) ? (byte)(bytes[1] | 0x20) : (byte)(bytes[1] & 0xDF);
+            var newBytes = new[] { bytes[0], lowByte };
+            setByteValueForRegister(regs, newBytes);
         }
 
         public void SetNumberOfPoints(s_registr[] regs, object val)
@@ -1952,8 +1951,7 @@ namespace Integrator.lowLevel
 
         public void setRateOfDryness(s_registr[] regs, object value)
         {
-            var par = 1 / ((double)value / 100);
-            setValueForSingleRegister(regs, par);
+            setValueForSingleRegister(regs, 1 / ((double)value / 100));
         }
 
         public object GetFlowPercent(s_registr[] regs)
@@ -2000,17 +1998,17 @@ namespace Integrator.lowLevel
 
         public override double getMinAmplitudeGraph()
         {
-            var reg4 = findRegister(start_min_ampl, e_type_func.READHOLD);
-            return (int)getDefaultRegisterValue(reg4);
+            var minAmplReg = findRegister(start_min_ampl, e_type_func.READHOLD);
+            return (int)getDefaultRegisterValue(minAmplReg);
         }
 
 
         public override double getMinFlowForGraph()
         {
-            s_registr reg4 = findRegister(start_kf, e_type_func.READHOLD);
-            var kf = (double)getDefaultRegisterValue(reg4);
+            s_registr kfReg = findRegister(start_kf, e_type_func.READHOLD);
+            var kf = (double)getDefaultRegisterValue(kfReg);
             // Minimum flow per hour converted to frequency: divide by 3.6 and by kf.
-            return (double)(((double)getDefaultRegisterValue(findRegister(start_minFlow, e_type_func.READHOLD))) / 3.6 / kf);
+            return (((double)getDefaultRegisterValue(findRegister(start_minFlow, e_type_func.READHOLD))) / 3.6 / kf);
         }
 
         #endregion
