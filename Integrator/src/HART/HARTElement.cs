@@ -92,16 +92,16 @@ namespace Integrator.HART
                 Dictionary<HARTNode, HARTNode> refDict = acceptor.Name == "read" ? this.ReadRequestRef : this.SetRequestRef;
                 if (branch.Attributes["data"] != null)
                 {
-                    HARTNode outerNode = HARTImplementation.FindHartNode(cmd, branch.Attributes["name"].Value, true);
-                    byte[] outerData = HARTNode.hexStringToByteArray(branch.Attributes["data"].Value);
+                    HARTNode targetNode = HARTImplementation.FindHartNode(cmd, branch.Attributes["name"].Value, true);
+                    byte[] targetData = HARTNode.hexStringToByteArray(branch.Attributes["data"].Value);
                     // Dictionary.Add throws when the same target node is declared twice.
-                    dataDict.Add(outerNode, outerData);
+                    dataDict.Add(targetNode, targetData);
                 }
                 else if (branch.Attributes["refcmd"] != null)
                 {
-                    int cmdThird = int.Parse(branch.Attributes["refcmd"].Value);
+                    int refCmd = int.Parse(branch.Attributes["refcmd"].Value);
                     HARTNode mainNode = HARTImplementation.FindHartNode(cmd, branch.Attributes["name"].Value, true);
-                    HARTNode node = HARTImplementation.FindHartNode((e_hartCmd)cmdThird, branch.Attributes["node"].Value, false);
+                    HARTNode node = HARTImplementation.FindHartNode((e_hartCmd)refCmd, branch.Attributes["node"].Value, false);
                     refDict.Add(mainNode, node);
                 }
             }
