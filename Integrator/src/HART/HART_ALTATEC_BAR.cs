@@ -404,7 +404,7 @@ namespace Integrator.HART
 
         protected override void AddDeviceSpecificStatuses()
         {
-            StackPanel b = this.findViewElementByName<StackPanel>("botStatusBar");
+            StackPanel botStatusBar = this.findViewElementByName<StackPanel>("botStatusBar");
 
             Button[] buttons = new Button[devSpecStatus.Length];
             int removedCounter = 0;
@@ -413,7 +413,7 @@ namespace Integrator.HART
             {
                 Button btn = CreateStatusIndicator(this.GetType().Name, removedCounter++);
                 buttons[i] = btn;
-                b.Children.Add(btn);
+                botStatusBar.Children.Add(btn);
             }
 
             statusButtonRelation.Add(devSpecStatus, buttons);

@@ -65,14 +65,14 @@ namespace Integrator.HART
 
         protected virtual void AddDeviceSpecificStatuses()
         {
-            StackPanel b = this.findViewElementByName<StackPanel>("botStatusBar");
+            StackPanel botStatusBar = this.findViewElementByName<StackPanel>("botStatusBar");
 
             Button[] buttons = new Button[devSpecStatus.Length];
             for (int i = 0; i < devSpecStatus.Length; i++)
             {
                 Button btn = CreateStatusIndicator(this.GetType().ToString(), i);
                 buttons[i] = btn;
-                b.Children.Add(btn);
+                botStatusBar.Children.Add(btn);
             }
 
             statusButtonRelation.Add(devSpecStatus, buttons);
