@@ -318,9 +318,9 @@ namespace Integrator.HART
 
         private void modeOutCurrentChange(HARTNode[] regs, object value)
         {
-            int result = (int)((double)value);
+            int mode = (int)((double)value);
 
-            if (result == 0 | result == 1)
+            if (mode == 0 | mode == 1)
             {
                 elements[98].visualComponent.IsEnabled = false;
             }
@@ -341,8 +341,8 @@ namespace Integrator.HART
 
         private void ReadErrors(HARTNode[] regs, object value)
         {
-            ReadArchiveErrors cx = new ReadArchiveErrors(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            ReadArchiveErrors calibration = new ReadArchiveErrors(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void SetCalibrationDateDAC(HARTNode[] regs, object value)
@@ -379,14 +379,14 @@ namespace Integrator.HART
 
         private void TempCurrentOut(HARTNode[] regs, object value)
         {
-            TemperatureCurrentOutput cx = new TemperatureCurrentOutput(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            TemperatureCurrentOutput calibration = new TemperatureCurrentOutput(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void CalubrateTemperature2(HARTNode[] regs, object value)
         {
-            TemperatureSecondCalibration cx = new TemperatureSecondCalibration(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            TemperatureSecondCalibration calibration = new TemperatureSecondCalibration(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void ZeroConfigCalibrate(HARTNode[] regs, object value)
@@ -398,8 +398,8 @@ namespace Integrator.HART
             outParcel.TransparentSendCommand(generateCommand(e_hartCmd.READ_STATUS));
             outParcel.TransparentSendCommand(generateCommand(e_hartCmd.READ_PRIM_VAR_TRANSDUCER));
 
-            ZeroConfigCalibration cx = new ZeroConfigCalibration(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            ZeroConfigCalibration calibration = new ZeroConfigCalibration(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         protected override void AddDeviceSpecificStatuses()
@@ -407,11 +407,11 @@ namespace Integrator.HART
             StackPanel botStatusBar = this.findViewElementByName<StackPanel>("botStatusBar");
 
             Button[] buttons = new Button[devSpecStatus.Length];
-            int removedCounter = 0;
+            int statusIndex = 0;
 
             for (int i = 0; i < devSpecStatus.Length; i++)
             {
-                Button btn = CreateStatusIndicator(this.GetType().Name, removedCounter++);
+                Button btn = CreateStatusIndicator(this.GetType().Name, statusIndex++);
                 buttons[i] = btn;
                 botStatusBar.Children.Add(btn);
             }
@@ -421,8 +421,8 @@ namespace Integrator.HART
 
         private void CalibrateCurrent(HARTNode[] regs, object value)
         {
-            CurrentCalibration cx = new CurrentCalibration(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            CurrentCalibration calibration = new CurrentCalibration(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void OpenCalibration(AbstractCalibration calibration)
