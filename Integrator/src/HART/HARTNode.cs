@@ -105,15 +105,15 @@ namespace Integrator.HART
                         // After reversal the three bytes are low to high and the fourth byte stays
                         // 0, so the result is 0..16777215 with no sign.
                         Array.Copy(data, 0, sdata, 0, 3);
-                        res = (Int32)BitConverter.ToInt32(sdata, 0);
+                        res = BitConverter.ToInt32(sdata, 0);
                         break;
                     case e_type_val.INT32:
                         Array.Reverse(data);
-                        res = (Int32)BitConverter.ToInt32(data, 0);
+                        res = BitConverter.ToInt32(data, 0);
                         break;
                     case e_type_val.UINT32:
                         Array.Reverse(data);
-                        res = (UInt32)BitConverter.ToUInt32(data, 0);
+                        res = BitConverter.ToUInt32(data, 0);
                         break;
                     case e_type_val.FLOAT:
                         // Reverses a 4-byte big-endian float: wire 3F 80 00 00 gives 1.0.
@@ -124,7 +124,7 @@ namespace Integrator.HART
                         data[1] = data[2];
                         data[2] = buf[1];
                         data[3] = buf[0];
-                        res = (Single)BitConverter.ToSingle(data, 0);
+                        res = BitConverter.ToSingle(data, 0);
                         break;
                     case e_type_val.ENUM:
                         res = (Int32)data[0];
@@ -276,7 +276,7 @@ namespace Integrator.HART
                     // Text is padded with NULs up to quantity, and longer text is cut to it.
                     if (data.Count < quantity)
                         while (data.Count < quantity)
-                            data.Add((byte)0);
+                            data.Add(0);
                     break;
                 default:
                     data = null;
