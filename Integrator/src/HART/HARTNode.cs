@@ -271,8 +271,8 @@ namespace Integrator.HART
                     data.AddRange(new byte[] { (byte)valueTime.Seconds, (byte)valueTime.Minutes, (byte)valueTime.Hours });
                     break;
                 case e_type_val.LATIN:
-                    char[] u = ((String)value).ToCharArray();
-                    data.AddRange(u.Select(i => (byte)i).Take(quantity));
+                    char[] chars = ((String)value).ToCharArray();
+                    data.AddRange(chars.Select(i => (byte)i).Take(quantity));
                     // Text is padded with NULs up to quantity, and longer text is cut to it.
                     if (data.Count < quantity)
                         while (data.Count < quantity)
@@ -296,15 +296,15 @@ namespace Integrator.HART
         {
             // Left-padding with spaces keeps the text right-aligned, and longer text is cut to the
             // width; the width must be a multiple of 4 or the loop reads past the end.
-            byte[] ARR = ASCIIEncoding.ASCII
+            byte[] asciiBytes = ASCIIEncoding.ASCII
                                       .GetBytes(toBePacked.PadLeft(totalWidth, ' ').Substring(0, totalWidth));
             List<byte> data = new List<byte>();
             int j = 0;
-            for(int i = 0; i < ARR.Length; i+=4)
+            for(int i = 0; i < asciiBytes.Length; i+=4)
             {
                 // Keeps the low 6 bits of four characters in a 24-bit group: char1 in bits 23-18
                 // down to char4 in bits 5-0.
-                byte[] combinedByte = BitConverter.GetBytes(((ARR[j] & 63u) << 18) + ((ARR[j + 1] & 63u) << 12) + ((ARR[j + 2] & 63u) << 6) + (ARR[j + 3] & 63u));
+                byte[] combinedByte = BitConverter.GetBytes(((asciiBytes[j] & 63u) << 18) + ((asciiBytes[j + 1] & 63u) << 12) + ((asciiBytes[j + 2] & 63u) << 6) + (asciiBytes[j + 3] & 63u));
 
                 //!!!ТУТ ФОРМИРУТСЯ ПАКИД АСКИ
                 if (BitConverter.IsLittleEndian)
