@@ -67,18 +67,18 @@ namespace Integrator.HART
                     devDoc.Load(file);
 
                     XmlNode specNode = devDoc.DocumentElement;
-                    int devices;
+                    int devId;
                     // The devid attribute is parsed as hex and compared with address[0] << 8 |
                     // address[1] from CreateInstance. Example: devid "E1A3" becomes 0xE1A3. For a
                     // duplicate id the first file wins, and an unparsable id is skipped.
-                    if (int.TryParse(devDoc.DocumentElement.Attributes["devid"].Value, NumberStyles.HexNumber, NumberFormatInfo.CurrentInfo, out devices)
-                        && !_deviceSpecificCards.ContainsKey(devices))
+                    if (int.TryParse(devDoc.DocumentElement.Attributes["devid"].Value, NumberStyles.HexNumber, NumberFormatInfo.CurrentInfo, out devId)
+                        && !_deviceSpecificCards.ContainsKey(devId))
                     {
                         string className = specNode.Attributes["class"].Value;
                         // An unknown class name gives a null Type that is still stored;
                         // CreateInstance then throws on it when that device id is matched.
                         Type targetType = Type.GetType("Integrator.HART." + className, false);
-                        _deviceSpecificCards.Add(devices, targetType);
+                        _deviceSpecificCards.Add(devId, targetType);
                     }
                 }
             }
@@ -252,15 +252,15 @@ namespace Integrator.HART
             // The key is built from the first two address bytes, the same way the static
             // constructor builds it from devid. fileName uses "X" without padding, so bytes 0x0A
             // and 0x05 give "A5", not "0A05".
-            int devices = address[0] << 8 | address[1];
+            int devId = address[0] << 8 | address[1];
 
-            if (_deviceSpecificCards != null && _deviceSpecificCards.ContainsKey(devices))
+            if (_deviceSpecificCards != null && _deviceSpecificCards.ContainsKey(devId))
             {
                 // The device-specific type must have a public constructor taking exactly these
                 // parameter types. If none exists, GetConstructor returns null, the '?.' leaves
                 // instance null, and the code falls back to Hart7 or Hart6.
                 Type[] ctorArgTypes = new Type[] {typeof(byte[]), typeof(HartDefinerXML), typeof(Parcel), typeof(Grid)};
-                instance = (HARTImplementation)(_deviceSpecificCards[devices].GetConstructor(ctorArgTypes)?.Invoke(new object[] { address, new HartDefinerXML(hartRevision, fileName), parcel, tabGrid }));
+                instance = (HARTImplementation)(_deviceSpecificCards[devId].GetConstructor(ctorArgTypes)?.Invoke(new object[] { address, new HartDefinerXML(hartRevision, fileName), parcel, tabGrid }));
             }
 
             if (instance == null)
