@@ -41,7 +41,7 @@ namespace Integrator.HART
 
         public event EventHandler allSentAndReceived;
 
-        protected bool IsAcrive { get; set; }
+        protected bool IsActive { get; set; }
 
         private static readonly bool[] commStatus = new bool[8];
 
@@ -402,7 +402,7 @@ namespace Integrator.HART
 			// '+=' after each start; stopPlay removes one subscription, so paired calls keep a
 			// single one.
 			allSentAndReceived += updateVisualElements;
-            IsAcrive = true;
+            IsActive = true;
 
             isInstantUpdate = true;
 		}
@@ -539,7 +539,7 @@ namespace Integrator.HART
             outParcel.ClearCommandsQueue();
             outParcel.ClearHighPriorityQueue();
 			allSentAndReceived -= updateVisualElements;
-            IsAcrive = false;
+            IsActive = false;
             isInstantUpdate = false;
 		}
 
