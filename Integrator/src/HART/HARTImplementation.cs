@@ -825,16 +825,16 @@ namespace Integrator.HART
                     new Action(() =>
                     {
                         StackPanel commStatusPanel = findViewElementByName<StackPanel>("commStatus");
-                        int count = 0;
-                        int currI = 1;
-                        while (count < commStatus.Length)
+                        int bit = 0;
+                        int mask = 1;
+                        while (bit < commStatus.Length)
                         {
-                            commStatus[count] = (commStatusError & currI) == currI;
+                            commStatus[bit] = (commStatusError & mask) == mask;
                             // The panel children are laid out left to right, while bit 0 is shown
                             // on the rightmost dot, hence the reversed index.
-                            int index = commStatusPanel.Children.Count - count - 1;
-                            (((commStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (commStatus[count]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
-                            count++; currI *= 2;
+                            int index = commStatusPanel.Children.Count - bit - 1;
+                            (((commStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (commStatus[bit]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
+                            bit++; mask *= 2;
                         }
                     }));
             }
@@ -862,16 +862,16 @@ namespace Integrator.HART
                 new Action(() =>
                 {
                     StackPanel devStatusPanel = findViewElementByName<StackPanel>("devStatus");
-                    int count = 0;
-                    int currI = 1;
-                    while (count < devStatus.Length)
+                    int bit = 0;
+                    int mask = 1;
+                    while (bit < devStatus.Length)
                     {
                         // The second status byte is shown bit for bit on every reply, including a
                         // zero byte, which turns every device light green.
-                        devStatus[count] = (codeError[1] & currI) == currI;
-                        int index = devStatusPanel.Children.Count - count - 1;
-                        (((devStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (devStatus[count]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
-                        count++; currI *= 2;
+                        devStatus[bit] = (codeError[1] & mask) == mask;
+                        int index = devStatusPanel.Children.Count - bit - 1;
+                        (((devStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (devStatus[bit]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
+                        bit++; mask *= 2;
                     }
                 }));
         }
@@ -930,9 +930,9 @@ namespace Integrator.HART
                     // that are not reached keep their previous byteValue.
                     for (; nodePtr < cmdNode.responseNodes.Length && bytePtr + cmdNode[nodePtr].quantity < data.Length; nodePtr++)
                     {
-                        byte[] temp = new byte[cmdNode[nodePtr].quantity];
-                        Array.Copy(data, bytePtr, temp, 0, temp.Length);
-                        cmdNode[nodePtr].byteValue = temp;
+                        byte[] nodeBytes = new byte[cmdNode[nodePtr].quantity];
+                        Array.Copy(data, bytePtr, nodeBytes, 0, nodeBytes.Length);
+                        cmdNode[nodePtr].byteValue = nodeBytes;
                         bytePtr += cmdNode[nodePtr].quantity;
                     }
                 }
@@ -1631,7 +1631,7 @@ namespace Integrator.HART
             return statusPanel;
         }
 
-        protected Button CreateStatusIndicator(string panelName, int nameScnd)
+        protected Button CreateStatusIndicator(string panelName, int bitIndex)
         {
             Button newButt = new Button()
             {
@@ -1643,7 +1643,7 @@ namespace Integrator.HART
             };
             Singleton_TextHandler text = Singleton_TextHandler.GetInstance();
             // Example: panel "devStatus", bit 3 gives the text key "hartStatusdevStatus3".
-            newButt.ToolTip = text.GetText("hartStatus" + panelName + nameScnd.ToString());
+            newButt.ToolTip = text.GetText("hartStatus" + panelName + bitIndex.ToString());
 
             Ellipse ell = new Ellipse()
             {
