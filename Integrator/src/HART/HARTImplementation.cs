@@ -394,7 +394,7 @@ namespace Integrator.HART
             // Requires a READ_UNIQUE_ID node with a preambuleCountms field whose value converts to
             // int, or this throws.
             preambuleCount = (int)commandNodes[e_hartCmd.READ_UNIQUE_ID].findNodeByName("preambuleCountms").value;
-            object selected = Wnd.MainTree.SelectedItem == null ? (object)getStartSheet().visualComponent : (object)Wnd.MainTree.SelectedItem;
+            object selected = Wnd.MainTree.SelectedItem == null ? getStartSheet().visualComponent : Wnd.MainTree.SelectedItem;
 			treeItemReading_Selected(selected, null);
 
 			outParcel.IntervalOfSleep = INTERVAL_OF_SLEP;
@@ -1005,7 +1005,7 @@ namespace Integrator.HART
             //Задание преамбулы
             for (int i = 0; i < preambuleCount; i++)
             {
-                response.Add((byte)0xFF);
+                response.Add(0xFF);
             }
 
             #region Задание адреса
@@ -1013,12 +1013,12 @@ namespace Integrator.HART
             // bytes are appended as given without checking their length.
             if (address.Length == 1)
             {
-                response.Add((byte)0x02);
+                response.Add(0x02);
                 check ^= 0x02; //Первый байт адреса типа
             }
             else
             {
-                response.Add((byte)0x82);
+                response.Add(0x82);
                 check ^= 0x82; //Первый байт адреса типа
             }
             response.AddRange(address);
@@ -1049,7 +1049,7 @@ namespace Integrator.HART
             }
             else
             {
-                response.Add((byte)0);
+                response.Add(0);
                 check ^= 0;
             }
             #endregion
