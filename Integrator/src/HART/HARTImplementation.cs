@@ -916,7 +916,7 @@ namespace Integrator.HART
                 // For command 0 the data pointer is the first 0xFE in the whole buffer, not an
                 // offset from startPtr. If there is no 0xFE, IndexOf returns -1 and the Array.Copy
                 // below throws into the catch.
-                int bytePtr = command == 0 ? Array.IndexOf(data, (byte)0xFE) : startPtr + 10;
+                int bytePtr = command == e_hartCmd.READ_UNIQUE_ID ? Array.IndexOf(data, (byte)0xFE) : startPtr + 10;
                 int nodePtr = 0;
                 if (cmdNode.typeCmd == e_typeCmd.SETTING)
                 {
