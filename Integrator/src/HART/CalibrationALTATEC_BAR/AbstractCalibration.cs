@@ -85,7 +85,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             // Заполнение запрошеных нами данных
             if (inquiredValue.ContainsKey(currentStep))
             {
-                foreach (var curStep in inquiredValue[currentStep])
+                foreach (var field in inquiredValue[currentStep])
                 {
                     // Grid controls belong to the UI thread; Wait blocks this thread until each
                     // update has run.
@@ -93,19 +93,19 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                     {
                         foreach (FrameworkElement f in grid.Children)
                         {
-                            if (f.Name == curStep.Key)
+                            if (f.Name == field.Key)
                             {
                                 // Optional text, such as a unit, is added after the value for this
                                 // step and field.
-                                string postText = (afterInquiredValueText.ContainsKey(currentStep) && afterInquiredValueText[currentStep].ContainsKey(curStep.Key))
-                                    ? afterInquiredValueText[currentStep][curStep.Key] : "";
+                                string postText = (afterInquiredValueText.ContainsKey(currentStep) && afterInquiredValueText[currentStep].ContainsKey(field.Key))
+                                    ? afterInquiredValueText[currentStep][field.Key] : "";
                                 if (f is TextBlock)
                                 {
-                                    (f as TextBlock).Text += " " + curStep.Value.value.ToString() + postText;
+                                    (f as TextBlock).Text += " " + field.Value.value.ToString() + postText;
                                 }
                                 else if (f is TextBox)
                                 {
-                                    (f as TextBox).Text = curStep.Value.value.ToString() + postText;
+                                    (f as TextBox).Text = field.Value.value.ToString() + postText;
                                 }
                             }
                         }
