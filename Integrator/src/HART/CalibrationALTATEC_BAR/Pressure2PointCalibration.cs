@@ -30,25 +30,25 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         private void View1_next(object sender, CalibratorButtonClickArgs e)
         {
             HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-            var mainNode2 = fixedCommandNode.findNodeByName("mode", false);
+            var controlMode = fixedCommandNode.findNodeByName("mode", false);
             // Control mode 3 is used for the pressure wizards; it is cleared back to 0 after the
             // upper point is written.
-            mainNode2.byteValue = new byte[1] { 3 };
+            controlMode.byteValue = new byte[1] { 3 };
             outparcel.TransparentSendCommand(HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend()));
 
             string units = commandNodes[e_hartCmd.READ_PRIM_VAR_TRANSDUCER].findNodeByName("primunits", false).ToString();
-            CalibratorViewGrid RELead1 = new CalibratorViewGrid(new CalibratorButtons[]
+            CalibratorViewGrid lowerPointView = new CalibratorViewGrid(new CalibratorButtons[]
                                 { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 4, 1);
-            RELead1.AddTextBlock(text.GetText("SetPressure0"), 1);
-            RELead1.AddTextBox("pressure", text.GetText("CurrentPressure") + ", " + units, 2, 0, "0");
-            RELead1.next += View2_next;
-            calibratorViews.Add(RELead1);
-            CalibratorViewGrid RELead2 = new CalibratorViewGrid(new CalibratorButtons[]
+            lowerPointView.AddTextBlock(text.GetText("SetPressure0"), 1);
+            lowerPointView.AddTextBox("pressure", text.GetText("CurrentPressure") + ", " + units, 2, 0, "0");
+            lowerPointView.next += View2_next;
+            calibratorViews.Add(lowerPointView);
+            CalibratorViewGrid upperPointView = new CalibratorViewGrid(new CalibratorButtons[]
                                 { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 4, 1);
-            RELead2.AddTextBlock(text.GetText("SetPressure100"), 1);
-            RELead2.AddTextBox("pressure", text.GetText("CurrentPressure") + ", " + units,2, 0, "0");
-            calibratorViews.Add(RELead2);
-            RELead2.next += View3_next;
+            upperPointView.AddTextBlock(text.GetText("SetPressure100"), 1);
+            upperPointView.AddTextBox("pressure", text.GetText("CurrentPressure") + ", " + units,2, 0, "0");
+            calibratorViews.Add(upperPointView);
+            upperPointView.next += View3_next;
 
             CalibratorViewGrid finish = new CalibratorViewGrid(new CalibratorButtons[]
                             { CalibratorButtons.FINISH }, 2, 1);
@@ -78,10 +78,10 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 outparcel.TransparentSendCommand(pressmessage);
 
                 HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-                var mainNode3 = fixedCommandNode.findNodeByName("mode", false);
-                mainNode3.byteValue = new byte[1] { 0 };
-                byte[] fixedcurrentmessage3 = HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend());
-                outparcel.TransparentSendCommand(fixedcurrentmessage3);
+                var controlMode = fixedCommandNode.findNodeByName("mode", false);
+                controlMode.byteValue = new byte[1] { 0 };
+                byte[] fixedCurrentMessage = HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend());
+                outparcel.TransparentSendCommand(fixedCurrentMessage);
             }
             else
             {
