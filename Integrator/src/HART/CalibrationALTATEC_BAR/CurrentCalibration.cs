@@ -72,8 +72,8 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             outparcel.TransparentSendCommand(fixCurrNullData);
 
             HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-            var mainNode2 = fixedCommandNode.findNodeByName("mode", false);
-            mainNode2.byteValue = new byte[1] { 0 };
+            var controlMode = fixedCommandNode.findNodeByName("mode", false);
+            controlMode.byteValue = new byte[1] { 0 };
             outparcel.TransparentSendCommand(HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend()));
         }
         /// <summary>
@@ -83,8 +83,8 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         private void View1_next(object sender, CalibratorButtonClickArgs e)
         {
             HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-            var mainNode2 = fixedCommandNode.findNodeByName("mode", false);
-            mainNode2.byteValue = new byte[1] { 1 };
+            var controlMode = fixedCommandNode.findNodeByName("mode", false);
+            controlMode.byteValue = new byte[1] { 1 };
             outparcel.TransparentSendCommand(HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend()));
 
             HARTCommandNode fixCurrNode4ma = commandNodes[e_hartCmd.FIXED_CURR];
@@ -155,18 +155,18 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 double aCoef = (input20ma - this.input4ma) / (read20ma - read4ma);
                 double bCoef = this.input4ma - (aCoef * read4ma);
                 HARTCommandNode readCurrSetting = commandNodes[e_hartCmd.WRITE_CURR];
-                var calibIndex = readCurrSetting.findNodeByName("mode", false);
-                calibIndex.byteValue = new byte[1] { 1 };
-                var index = readCurrSetting.findNodeByName("num", false);
-                index.byteValue = new byte[1] { 2 };
+                var mode = readCurrSetting.findNodeByName("mode", false);
+                mode.byteValue = new byte[1] { 1 };
+                var num = readCurrSetting.findNodeByName("num", false);
+                num.byteValue = new byte[1] { 2 };
                 // параметр расчета A
-                var a20 = readCurrSetting.findNodeByName("value0", false);
+                var value0 = readCurrSetting.findNodeByName("value0", false);
                 // Offset b goes into value0 and slope a into value1, the reverse of the labels in
                 // the comments around them.
-                a20.value = bCoef;
+                value0.value = bCoef;
                 // параметр расчета B
-                var a21 = readCurrSetting.findNodeByName("value1", false);
-                a21.value = aCoef;
+                var value1 = readCurrSetting.findNodeByName("value1", false);
+                value1.value = aCoef;
 
                 byte[] calibmessage = HARTImplementation.generateCommand(e_hartCmd.WRITE_CURR, Address, readCurrSetting.generateDataToSend());
                 outparcel.TransparentSendCommand(calibmessage);
@@ -180,8 +180,8 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 outparcel.TransparentSendCommand(fixCurrNullData);
 
                 HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-                var mainNode2 = fixedCommandNode.findNodeByName("mode", false);
-                mainNode2.byteValue = new byte[1] { 0 };
+                var controlMode = fixedCommandNode.findNodeByName("mode", false);
+                controlMode.byteValue = new byte[1] { 0 };
                 outparcel.TransparentSendCommand(HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend()));
             }
             else
