@@ -20,10 +20,10 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
         List<DeviceError> errors = new List<DeviceError>();
 
         /// <summary>
-        /// count is the zero-based index of the record last requested and to the last index wanted;
+        /// recordIndex is the zero-based index of the record last requested and to the last index wanted;
         /// negative values mean no range has been chosen yet.
         /// </summary>
-        int count = -1;
+        int recordIndex = -1;
         int to = -2;
 
         public ReadArchiveErrors(MainWindow wnd, Integrator.Interface.IParcel parcel, Dictionary<e_hartCmd, HARTCommandNode> cmdNodes, byte[] address) : base(wnd, parcel, cmdNodes, address)
@@ -51,10 +51,10 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             HARTCommandNode node = commandNodes[e_hartCmd.ERR_PART2];
             var time = node.findNodeByName("time", false).value;
             var date = node.findNodeByName("date", false).value;
-            byte[] errorss = node.findNodeByName("errors", false).byteValue;
-            List<string> toFind = new List<string>();
+            byte[] errorBytes = node.findNodeByName("errors", false).byteValue;
+            List<string> descriptions = new List<string>();
 
-            if (errorss == null)
+            if (errorBytes == null)
             {
                 MessageBox.Show("Error");
                 return;
@@ -62,15 +62,15 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 
             // The three status bytes are decoded as 24 flag bits, so errors holds one row per set
             // bit rather than one row per archive record.
-            toFind.AddRange(generateErrorsDesc(errorss[0], 0));
-            toFind.AddRange(generateErrorsDesc(errorss[1], 1));
-            toFind.AddRange(generateErrorsDesc(errorss[2], 2));
+            descriptions.AddRange(generateErrorsDesc(errorBytes[0], 0));
+            descriptions.AddRange(generateErrorsDesc(errorBytes[1], 1));
+            descriptions.AddRange(generateErrorsDesc(errorBytes[2], 2));
 
-            foreach(string str in toFind)
+            foreach(string str in descriptions)
             {
-                // count + 1 turns the zero-based record index back into the one-based number the
+                // recordIndex + 1 turns the zero-based record index back into the one-based number the
                 // user typed, so every row from one record shares that number and timestamp.
-                DeviceError error = new DeviceError(count + 1, str, (string)time + " " + (string)date);
+                DeviceError error = new DeviceError(recordIndex + 1, str, (string)time + " " + (string)date);
                 errors.Add(error);
             }
 
@@ -92,21 +92,21 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             else
             {
                 // While records remain, the reply just received is decoded and the next index is
-                // requested; this handler fires again on each reply until count reaches to.
-                if(count >= 0 && count < to)
+                // requested; this handler fires again on each reply until recordIndex reaches to.
+                if(recordIndex >= 0 && recordIndex < to)
                 {
                     analyzeErrors();
 
                     HARTCommandNode node = commandNodes[e_hartCmd.ERR_PART2];
-                    count++;
-                    node.findNodeByName("num", true).value = (double)count;
+                    recordIndex++;
+                    node.findNodeByName("num", true).value = (double)recordIndex;
                     outparcel.TransparentSendCommand(HARTImplementation.generateCommand(node.cmd, Address, node.generateDataToSend()));
                 }
                 else
                 {
-                    // to >= 0 keeps the initial and reset states (negative count and to) from
+                    // to >= 0 keeps the initial and reset states (negative recordIndex and to) from
                     // being taken as a finished read.
-                    if (count >= 0 && to >= 0 && count >= to)
+                    if (recordIndex >= 0 && to >= 0 && recordIndex >= to)
                     {
                         analyzeErrors();
 
@@ -125,7 +125,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                                     // to the base handler and shows the range view again; errors
                                     // is cleared so the new read does not append to the old rows.
                                     currentStep = 1;
-                                    count = -1;
+                                    recordIndex = -1;
                                     to = -1;
                                     errors.Clear();
                                     AllSentReceivedHandler(null, null);
@@ -138,20 +138,20 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                                 dataGrid.AutoGeneratingColumn += (o, eve) =>
                                 {
                                     string header = eve.Column.Header.ToString();
-                                    string set = "";
+                                    string caption = "";
                                     switch (header)
                                     {
                                         case "Num":
-                                            set = "№";
+                                            caption = "№";
                                             break;
                                         case "Description":
-                                            set = "Описание";
+                                            caption = "Описание";
                                             break;
                                         case "DatetimeStr":
-                                            set = "Дата";
+                                            caption = "Дата";
                                             break;
                                     }
-                                    if (set != "") eve.Column.Header = set;
+                                    if (caption != "") eve.Column.Header = caption;
 
                                 };
                                 dataGrid.ItemsSource = newlist;
@@ -212,9 +212,9 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 _from > 0 && _from <= _to && _to < all
                 )
             {
-                count = _from - 1;
+                recordIndex = _from - 1;
                 to = _to - 1;
-                commandNodes[e_hartCmd.ERR_PART2].findNodeByName("num", true).value = (double)count;
+                commandNodes[e_hartCmd.ERR_PART2].findNodeByName("num", true).value = (double)recordIndex;
                 outparcel.TransparentSendCommand(HARTImplementation.generateCommand(e_hartCmd.ERR_PART2, Address, commandNodes[e_hartCmd.ERR_PART2].generateDataToSend()));
             }
             else
