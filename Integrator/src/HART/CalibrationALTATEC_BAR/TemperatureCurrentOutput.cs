@@ -55,10 +55,10 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 
             for (int i = 0; i < 5; i++)
             {
-                CalibratorViewGrid temp1 = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.PREVIOUS, CalibratorButtons.NEXT }, 3, 1);
-                temp1.AddTextBlock(_handler.GetText("temperatureHold"), 1, 0, "temp"+i);
-                temp1.AddTextBlock(_handler.GetText("temperatureOk"), 2, 0);
-                temp1.next += (o, e) =>
+                CalibratorViewGrid holdView = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.PREVIOUS, CalibratorButtons.NEXT }, 3, 1);
+                holdView.AddTextBlock(_handler.GetText("temperatureHold"), 1, 0, "temp"+i);
+                holdView.AddTextBlock(_handler.GetText("temperatureOk"), 2, 0);
+                holdView.next += (o, e) =>
                 {
                     // Fields are set to -1 after each point is stored, so a positive check means a
                     // full 4/20 mA pair is waiting to be turned into a coefficient.
@@ -77,21 +77,21 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                     outparcel.TransparentSendCommand(HARTImplementation.generateCommand(node.cmd, Address, node.generateDataToSend()));
                 };
 
-                temp1.cancel += View2_cancel;
-                calibratorViews.Add(temp1);
-                CalibratorViewGrid temp21 = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 3, 1);
-                temp21.AddTextBox("current", _handler.GetText("measCurrentValue"), 0, 0);
+                holdView.cancel += View2_cancel;
+                calibratorViews.Add(holdView);
+                CalibratorViewGrid current4maView = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 3, 1);
+                current4maView.AddTextBox("current", _handler.GetText("measCurrentValue"), 0, 0);
 
-                temp21.next += ViewTemp_next4;
+                current4maView.next += ViewTemp_next4;
      
-                temp21.cancel += View2_cancel;
-                calibratorViews.Add(temp21);
+                current4maView.cancel += View2_cancel;
+                calibratorViews.Add(current4maView);
 
-                CalibratorViewGrid temp22 = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 3, 1);
-                temp22.AddTextBox("current", _handler.GetText("measCurrentValue"), 0, 0);
-                temp22.next += ViewTemp_next20;
-                temp22.cancel += View2_cancel;
-                calibratorViews.Add(temp22);
+                CalibratorViewGrid current20maView = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.CANCEL, CalibratorButtons.NEXT }, 3, 1);
+                current20maView.AddTextBox("current", _handler.GetText("measCurrentValue"), 0, 0);
+                current20maView.next += ViewTemp_next20;
+                current20maView.cancel += View2_cancel;
+                calibratorViews.Add(current20maView);
             }
 
             CalibratorViewGrid ViewTemper = new CalibratorViewGrid(new CalibratorButtons[] { CalibratorButtons.NEXT, CalibratorButtons.CANCEL }, 2, 1);
@@ -116,9 +116,9 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 
                 // Slope and intercept of current against code; for example 4 mA at code 1000 and
                 // 20 mA at code 5000 give a slope of 0.004 and an intercept of 0.
-                double mber = (measCur20 - measCur4) / (DACCodeN2 - DACCodeN1);
-                double Aber = measCur4 - mber * DACCodeN1;
-                Point Acoeff = new Point(Aber, mber);
+                double slope = (measCur20 - measCur4) / (DACCodeN2 - DACCodeN1);
+                double intercept = measCur4 - slope * DACCodeN1;
+                Point Acoeff = new Point(intercept, slope);
                 coeffs.Add(temperDevice, Acoeff);
 
                 DACCodeN1 = DACCodeN2 = measCur20 = measCur4 = temperDevice = -1;
