@@ -255,7 +255,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 
             // The measured current must be within 0.1 of 4, the 3.9 to 4.1 mA range shown in the
             // message.
-            if (Integrator.lowLevel.Card.CheckRightValue((e.getElementByName("current") as TextBox).Text, typeof(double), out value) && Math.Abs((double)4 - (double)value) <= 0.1)
+            if (Integrator.lowLevel.Card.CheckRightValue((e.getElementByName("current") as TextBox).Text, typeof(double), out value) && Math.Abs(4 - (double)value) <= 0.1)
             {
                 HARTCommandNode node3 = commandNodes[e_hartCmd.READ_TEMP_C_T];
                 // The device temperature is captured with the 4 mA reading and becomes the key for
@@ -286,7 +286,7 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
 
             // The measured current must be within 0.1 of 20, the 19.9 to 20.1 mA range shown in
             // the message.
-            if (Integrator.lowLevel.Card.CheckRightValue((e.getElementByName("current") as TextBox).Text, typeof(double), out value) && Math.Abs((double)20 - (double)value) <= 0.1)
+            if (Integrator.lowLevel.Card.CheckRightValue((e.getElementByName("current") as TextBox).Text, typeof(double), out value) && Math.Abs(20 - (double)value) <= 0.1)
             {
                 HARTCommandNode node3 = commandNodes[e_hartCmd.READ_TEMP_C_T];
                 DACCodeN1 = (float)node3.findNodeByName("code", false).value;
