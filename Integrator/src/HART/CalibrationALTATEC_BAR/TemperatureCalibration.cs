@@ -56,15 +56,15 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 double DACCode = (float)commandNodes[e_hartCmd.READ_TEMP_C_T].findNodeByName("code", false).value;
                 // The stored coefficient is the difference between reference and device reading;
                 // for example a reference of 24.0 and a reading of 23.4 write 0.6.
-                double newcurT = (double)value - DACCode;
+                double offset = (double)value - DACCode;
 
-                HARTCommandNode Ashortnode = commandNodes[e_hartCmd.WRITE_COEFF];
-                Ashortnode.findNodeByName("mode", false).byteValue = new byte[] { 3 };
-                Ashortnode.findNodeByName("num", false).byteValue = new byte[] { 1 };
-                Ashortnode.findNodeByName("value0", false).value = newcurT;
-                byte[] newCur = Ashortnode.generateDataToSend();
+                HARTCommandNode coeffNode = commandNodes[e_hartCmd.WRITE_COEFF];
+                coeffNode.findNodeByName("mode", false).byteValue = new byte[] { 3 };
+                coeffNode.findNodeByName("num", false).byteValue = new byte[] { 1 };
+                coeffNode.findNodeByName("value0", false).value = offset;
+                byte[] coeffData = coeffNode.generateDataToSend();
 
-                byte[] shortCommand = HARTImplementation.generateCommand(e_hartCmd.WRITE_COEFF, Address, newCur);
+                byte[] shortCommand = HARTImplementation.generateCommand(e_hartCmd.WRITE_COEFF, Address, coeffData);
 
                 outparcel.TransparentSendCommand(shortCommand);
 
