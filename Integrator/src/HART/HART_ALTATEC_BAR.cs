@@ -211,12 +211,12 @@ namespace Integrator.HART
             DateTime time;
             if (DateTime.TryParse((string)value, out time))
             {
-                HARTCommandNode calcTime = commandNodes[e_hartCmd.SET_CALIBRATION_TIME];
+                HARTCommandNode calibrationTime = commandNodes[e_hartCmd.SET_CALIBRATION_TIME];
 
-                calcTime.findNodeByName("time", false).byteValue = new byte[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour };
-                calcTime.findNodeByName("date", false).byteValue = new byte[] { (byte)time.Day, (byte)time.Month, (byte)(time.Year - 1900) };
+                calibrationTime.findNodeByName("time", false).byteValue = new byte[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour };
+                calibrationTime.findNodeByName("date", false).byteValue = new byte[] { (byte)time.Day, (byte)time.Month, (byte)(time.Year - 1900) };
 
-                byte[] cmd = generateCommand(calcTime.cmd, address, calcTime.generateDataToSend());
+                byte[] cmd = generateCommand(calibrationTime.cmd, address, calibrationTime.generateDataToSend());
 
                 outParcel.TransparentSendCommand(cmd);
             }
