@@ -43,24 +43,24 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             calibratorWelcome.next += View1_next;
             calibratorViews.Add(calibratorWelcome);
 
-            CalibratorViewGrid RELead1 = new CalibratorViewGrid(new CalibratorButtons[]
+            CalibratorViewGrid temperatureInputView = new CalibratorViewGrid(new CalibratorButtons[]
                                 { CalibratorButtons.CANCEL, CalibratorButtons.PREVIOUS, CalibratorButtons.NEXT }, 12, 1);
-            RELead1.AddTextBox("temp0", text.GetText("enterTemperature") + " T0",1, 0, "-40");
-            RELead1.AddTextBox("temp1", text.GetText("enterTemperature") + " T1",3, 0, "-10");
-            RELead1.AddTextBox("temp2", text.GetText("enterTemperature") + " T2",5, 0, "23");
-            RELead1.AddTextBox("temp3", text.GetText("enterTemperature") + " T3",7, 0, "55");
-            RELead1.AddTextBox("temp4", text.GetText("enterTemperature") + " T4",9, 0, "85");
-            RELead1.next += View2_next;
-            calibratorViews.Add(RELead1);
-            CalibratorViewGrid RELead2 = new CalibratorViewGrid(new CalibratorButtons[]
+            temperatureInputView.AddTextBox("temp0", text.GetText("enterTemperature") + " T0",1, 0, "-40");
+            temperatureInputView.AddTextBox("temp1", text.GetText("enterTemperature") + " T1",3, 0, "-10");
+            temperatureInputView.AddTextBox("temp2", text.GetText("enterTemperature") + " T2",5, 0, "23");
+            temperatureInputView.AddTextBox("temp3", text.GetText("enterTemperature") + " T3",7, 0, "55");
+            temperatureInputView.AddTextBox("temp4", text.GetText("enterTemperature") + " T4",9, 0, "85");
+            temperatureInputView.next += View2_next;
+            calibratorViews.Add(temperatureInputView);
+            CalibratorViewGrid pressureInputView = new CalibratorViewGrid(new CalibratorButtons[]
                                 { CalibratorButtons.CANCEL,  CalibratorButtons.PREVIOUS, CalibratorButtons.NEXT }, 12, 1);
-            RELead2.AddTextBox("press0", text.GetText("enterPressure") + " P0",1, 0, "0.005");
-            RELead2.AddTextBox("press1", text.GetText("enterPressure") + " P1",3, 0, "125");
-            RELead2.AddTextBox("press2", text.GetText("enterPressure") + " P2",5, 0, "250");
-            RELead2.AddTextBox("press3", text.GetText("enterPressure") + " P3",7, 0, "375");
-            RELead2.AddTextBox("press4", text.GetText("enterPressure") + " P4",9, 0, "500");
-            RELead2.next += View3_next;
-            calibratorViews.Add(RELead2);
+            pressureInputView.AddTextBox("press0", text.GetText("enterPressure") + " P0",1, 0, "0.005");
+            pressureInputView.AddTextBox("press1", text.GetText("enterPressure") + " P1",3, 0, "125");
+            pressureInputView.AddTextBox("press2", text.GetText("enterPressure") + " P2",5, 0, "250");
+            pressureInputView.AddTextBox("press3", text.GetText("enterPressure") + " P3",7, 0, "375");
+            pressureInputView.AddTextBox("press4", text.GetText("enterPressure") + " P4",9, 0, "500");
+            pressureInputView.next += View3_next;
+            calibratorViews.Add(pressureInputView);
 
             // View order must match the indexing in AllSentReceivedHandler: one temperature-hold
             // view followed by 8 pressure views per temperature.
@@ -99,9 +99,9 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             finish.AddTextBlock(text.GetText("hartcallibrationfinished"), 1);
             finish.finish += (object o, CalibratorButtonClickArgs e)  => { View2_cancel(null, null); Calibrator.DestroyCalibrator(); };
             calibratorViews.Add(finish);
-            // RELead2 is appended after the finish view, so it also sits in the view list after
+            // pressureInputView is appended after the finish view, so it also sits in the view list after
             // finish.
-            calibratorViews.Add(RELead2);
+            calibratorViews.Add(pressureInputView);
         }
 
         private void View2_cancel(object sender, CalibratorButtonClickArgs e)
@@ -113,8 +113,8 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             outparcel.TransparentSendCommand(fixCurrNullData);
 
             HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-            var mainNode2 = fixedCommandNode.findNodeByName("mode", false);
-            mainNode2.byteValue = new byte[1] { 0 };
+            var controlMode = fixedCommandNode.findNodeByName("mode", false);
+            controlMode.byteValue = new byte[1] { 0 };
             outparcel.TransparentSendCommand(HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend()));
         }
 
@@ -182,11 +182,11 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                     // reads them as [pressureIndex, temperatureIndex].
                     double[] CFs = Solve(NMatrix, TMatrix, temperature, pressure);
                     HARTCommandNode press18ma = commandNodes[e_hartCmd.WRITE_PRESS_CURVE];
-                    var calibIndex = press18ma.findNodeByName("mode", false);
-                    calibIndex.byteValue = new byte[1] { 2 };
-                    var index = press18ma.findNodeByName("num", false);
+                    var mode = press18ma.findNodeByName("mode", false);
+                    mode.byteValue = new byte[1] { 2 };
+                    var num = press18ma.findNodeByName("num", false);
                     // 25 coefficients are sent, one for each term T^a·N^b with a and b in 0..4.
-                    index.byteValue = new byte[1] { 25 };
+                    num.byteValue = new byte[1] { 25 };
                     // параметр расчета (_c1)
                     var setPress0 = press18ma.findNodeByName("value0", false);
                     // Each coefficient is scaled by 1e21 before it is written; the device must
@@ -272,10 +272,10 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                     // Releases control mode and stops collection so later events drive the views
                     // normally again.
                     HARTCommandNode fixedCommandNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-                    var mainNode3 = fixedCommandNode.findNodeByName("mode", false);
-                    mainNode3.byteValue = new byte[1] { 0 };
-                    byte[] fixedcurrentmessage3 = HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend());
-                    outparcel.TransparentSendCommand(fixedcurrentmessage3);
+                    var controlMode = fixedCommandNode.findNodeByName("mode", false);
+                    controlMode.byteValue = new byte[1] { 0 };
+                    byte[] fixedCurrentMessage = HARTImplementation.generateCommand(fixedCommandNode.cmd, Address, fixedCommandNode.generateDataToSend());
+                    outparcel.TransparentSendCommand(fixedCurrentMessage);
                     collectData = false;
                     return;
                 }
@@ -334,12 +334,12 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
             if (pressure.Count < 5)
                 return;
             HARTCommandNode fixCurrNode = commandNodes[e_hartCmd.FIXED_CURR_CONTROL];
-            var fixCurrNodeValueNode = fixCurrNode.findNodeByName("mode", false);
+            var controlMode = fixCurrNode.findNodeByName("mode", false);
             // Mode 2 is the value the later reset to 0 undoes.
-            fixCurrNodeValueNode.byteValue = new byte[1] { 2 };
+            controlMode.byteValue = new byte[1] { 2 };
 
-            byte[] fixCurrNullData = HARTImplementation.generateCommand(fixCurrNode.cmd, Address, fixCurrNode.generateDataToSend());
-            outparcel.TransparentSendCommand(fixCurrNullData);
+            byte[] fixedCurrentMessage = HARTImplementation.generateCommand(fixCurrNode.cmd, Address, fixCurrNode.generateDataToSend());
+            outparcel.TransparentSendCommand(fixedCurrentMessage);
         }
 
         private void View2_next(object sender, CalibratorButtonClickArgs e)
