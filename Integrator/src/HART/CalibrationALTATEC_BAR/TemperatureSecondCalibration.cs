@@ -121,16 +121,16 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 {
                     Gauss.LinearSystem systemG = new Gauss.LinearSystem(matrix, vector);
 
-                    HARTCommandNode node2 = commandNodes[e_hartCmd.CALIBRATION_OUTPUT_SCALING];
-                    node2.findNodeByName("mode").byteValue = new byte[] { 0x06 };
+                    HARTCommandNode scalingNode = commandNodes[e_hartCmd.CALIBRATION_OUTPUT_SCALING];
+                    scalingNode.findNodeByName("mode").byteValue = new byte[] { 0x06 };
                     // num = 4 tells the device how many coefficients follow; value0..value3 hold
                     // the cubic term first and the constant last.
-                    node2.findNodeByName("num").byteValue = new byte[] { 4 };
-                    node2.findNodeByName("value0").value = systemG.XVector[0];
-                    node2.findNodeByName("value1").value = systemG.XVector[1];
-                    node2.findNodeByName("value2").value = systemG.XVector[2];
-                    node2.findNodeByName("value3").value = systemG.XVector[3];
-                    outparcel.TransparentSendCommand(HARTImplementation.generateCommand(node2.cmd, Address, node2.generateDataToSend()));
+                    scalingNode.findNodeByName("num").byteValue = new byte[] { 4 };
+                    scalingNode.findNodeByName("value0").value = systemG.XVector[0];
+                    scalingNode.findNodeByName("value1").value = systemG.XVector[1];
+                    scalingNode.findNodeByName("value2").value = systemG.XVector[2];
+                    scalingNode.findNodeByName("value3").value = systemG.XVector[3];
+                    outparcel.TransparentSendCommand(HARTImplementation.generateCommand(scalingNode.cmd, Address, scalingNode.generateDataToSend()));
                 }
                 catch (Exception ex)
                 {
@@ -139,9 +139,9 @@ namespace Integrator.HART.CalibrationALTATEC_BAR
                 finally
                 {
 
-                    HARTCommandNode node3 = commandNodes[e_hartCmd.ENTRY_MODE_OF_CALIBRATION];
-                    node3.findNodeByName("mode").byteValue = new byte[1] { 0x00 };
-                    outparcel.TransparentSendCommand(HARTImplementation.generateCommand(node3.cmd, Address, node3.generateDataToSend()));
+                    HARTCommandNode entryModeNode = commandNodes[e_hartCmd.ENTRY_MODE_OF_CALIBRATION];
+                    entryModeNode.findNodeByName("mode").byteValue = new byte[1] { 0x00 };
+                    outparcel.TransparentSendCommand(HARTImplementation.generateCommand(entryModeNode.cmd, Address, entryModeNode.generateDataToSend()));
 
                     Integrator.HighLevel.Calibrator.DestroyCalibrator();
                 }
