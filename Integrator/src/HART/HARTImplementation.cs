@@ -41,7 +41,7 @@ namespace Integrator.HART
 
         public event EventHandler allSentAndReceived;
 
-        protected bool IsAcrive { get; set; }
+        protected bool IsActive { get; set; }
 
         private static readonly bool[] commStatus = new bool[8];
 
@@ -67,18 +67,18 @@ namespace Integrator.HART
                     devDoc.Load(file);
 
                     XmlNode specNode = devDoc.DocumentElement;
-                    int devices;
+                    int devId;
                     // The devid attribute is parsed as hex and compared with address[0] << 8 |
                     // address[1] from CreateInstance. Example: devid "E1A3" becomes 0xE1A3. For a
                     // duplicate id the first file wins, and an unparsable id is skipped.
-                    if (int.TryParse(devDoc.DocumentElement.Attributes["devid"].Value, NumberStyles.HexNumber, NumberFormatInfo.CurrentInfo, out devices)
-                        && !_deviceSpecificCards.ContainsKey(devices))
+                    if (int.TryParse(devDoc.DocumentElement.Attributes["devid"].Value, NumberStyles.HexNumber, NumberFormatInfo.CurrentInfo, out devId)
+                        && !_deviceSpecificCards.ContainsKey(devId))
                     {
                         string className = specNode.Attributes["class"].Value;
                         // An unknown class name gives a null Type that is still stored;
                         // CreateInstance then throws on it when that device id is matched.
                         Type targetType = Type.GetType("Integrator.HART." + className, false);
-                        _deviceSpecificCards.Add(devices, targetType);
+                        _deviceSpecificCards.Add(devId, targetType);
                     }
                 }
             }
@@ -252,15 +252,15 @@ namespace Integrator.HART
             // The key is built from the first two address bytes, the same way the static
             // constructor builds it from devid. fileName uses "X" without padding, so bytes 0x0A
             // and 0x05 give "A5", not "0A05".
-            int devices = address[0] << 8 | address[1];
+            int devId = address[0] << 8 | address[1];
 
-            if (_deviceSpecificCards != null && _deviceSpecificCards.ContainsKey(devices))
+            if (_deviceSpecificCards != null && _deviceSpecificCards.ContainsKey(devId))
             {
                 // The device-specific type must have a public constructor taking exactly these
                 // parameter types. If none exists, GetConstructor returns null, the '?.' leaves
                 // instance null, and the code falls back to Hart7 or Hart6.
                 Type[] ctorArgTypes = new Type[] {typeof(byte[]), typeof(HartDefinerXML), typeof(Parcel), typeof(Grid)};
-                instance = (HARTImplementation)(_deviceSpecificCards[devices].GetConstructor(ctorArgTypes)?.Invoke(new object[] { address, new HartDefinerXML(hartRevision, fileName), parcel, tabGrid }));
+                instance = (HARTImplementation)(_deviceSpecificCards[devId].GetConstructor(ctorArgTypes)?.Invoke(new object[] { address, new HartDefinerXML(hartRevision, fileName), parcel, tabGrid }));
             }
 
             if (instance == null)
@@ -394,7 +394,7 @@ namespace Integrator.HART
             // Requires a READ_UNIQUE_ID node with a preambuleCountms field whose value converts to
             // int, or this throws.
             preambuleCount = (int)commandNodes[e_hartCmd.READ_UNIQUE_ID].findNodeByName("preambuleCountms").value;
-            object selected = Wnd.MainTree.SelectedItem == null ? (object)getStartSheet().visualComponent : (object)Wnd.MainTree.SelectedItem;
+            object selected = Wnd.MainTree.SelectedItem == null ? getStartSheet().visualComponent : Wnd.MainTree.SelectedItem;
 			treeItemReading_Selected(selected, null);
 
 			outParcel.IntervalOfSleep = INTERVAL_OF_SLEP;
@@ -402,7 +402,7 @@ namespace Integrator.HART
 			// '+=' after each start; stopPlay removes one subscription, so paired calls keep a
 			// single one.
 			allSentAndReceived += updateVisualElements;
-            IsAcrive = true;
+            IsActive = true;
 
             isInstantUpdate = true;
 		}
@@ -539,7 +539,7 @@ namespace Integrator.HART
             outParcel.ClearCommandsQueue();
             outParcel.ClearHighPriorityQueue();
 			allSentAndReceived -= updateVisualElements;
-            IsAcrive = false;
+            IsActive = false;
             isInstantUpdate = false;
 		}
 
@@ -825,16 +825,16 @@ namespace Integrator.HART
                     new Action(() =>
                     {
                         StackPanel commStatusPanel = findViewElementByName<StackPanel>("commStatus");
-                        int count = 0;
-                        int currI = 1;
-                        while (count < commStatus.Length)
+                        int bit = 0;
+                        int mask = 1;
+                        while (bit < commStatus.Length)
                         {
-                            commStatus[count] = (commStatusError & currI) == currI;
+                            commStatus[bit] = (commStatusError & mask) == mask;
                             // The panel children are laid out left to right, while bit 0 is shown
                             // on the rightmost dot, hence the reversed index.
-                            int index = commStatusPanel.Children.Count - count - 1;
-                            (((commStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (commStatus[count]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
-                            count++; currI *= 2;
+                            int index = commStatusPanel.Children.Count - bit - 1;
+                            (((commStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (commStatus[bit]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
+                            bit++; mask *= 2;
                         }
                     }));
             }
@@ -862,16 +862,16 @@ namespace Integrator.HART
                 new Action(() =>
                 {
                     StackPanel devStatusPanel = findViewElementByName<StackPanel>("devStatus");
-                    int count = 0;
-                    int currI = 1;
-                    while (count < devStatus.Length)
+                    int bit = 0;
+                    int mask = 1;
+                    while (bit < devStatus.Length)
                     {
                         // The second status byte is shown bit for bit on every reply, including a
                         // zero byte, which turns every device light green.
-                        devStatus[count] = (codeError[1] & currI) == currI;
-                        int index = devStatusPanel.Children.Count - count - 1;
-                        (((devStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (devStatus[count]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
-                        count++; currI *= 2;
+                        devStatus[bit] = (codeError[1] & mask) == mask;
+                        int index = devStatusPanel.Children.Count - bit - 1;
+                        (((devStatusPanel.Children[index] as Button).Content) as Ellipse).Fill = (devStatus[bit]) ? (Brush)Application.Current.FindResource("ReceiveRed") : (Brush)Application.Current.FindResource("SendGreen");
+                        bit++; mask *= 2;
                     }
                 }));
         }
@@ -916,7 +916,7 @@ namespace Integrator.HART
                 // For command 0 the data pointer is the first 0xFE in the whole buffer, not an
                 // offset from startPtr. If there is no 0xFE, IndexOf returns -1 and the Array.Copy
                 // below throws into the catch.
-                int bytePtr = command == 0 ? Array.IndexOf(data, (byte)0xFE) : startPtr + 10;
+                int bytePtr = command == e_hartCmd.READ_UNIQUE_ID ? Array.IndexOf(data, (byte)0xFE) : startPtr + 10;
                 int nodePtr = 0;
                 if (cmdNode.typeCmd == e_typeCmd.SETTING)
                 {
@@ -930,9 +930,9 @@ namespace Integrator.HART
                     // that are not reached keep their previous byteValue.
                     for (; nodePtr < cmdNode.responseNodes.Length && bytePtr + cmdNode[nodePtr].quantity < data.Length; nodePtr++)
                     {
-                        byte[] temp = new byte[cmdNode[nodePtr].quantity];
-                        Array.Copy(data, bytePtr, temp, 0, temp.Length);
-                        cmdNode[nodePtr].byteValue = temp;
+                        byte[] nodeBytes = new byte[cmdNode[nodePtr].quantity];
+                        Array.Copy(data, bytePtr, nodeBytes, 0, nodeBytes.Length);
+                        cmdNode[nodePtr].byteValue = nodeBytes;
                         bytePtr += cmdNode[nodePtr].quantity;
                     }
                 }
@@ -1005,7 +1005,7 @@ namespace Integrator.HART
             //Задание преамбулы
             for (int i = 0; i < preambuleCount; i++)
             {
-                response.Add((byte)0xFF);
+                response.Add(0xFF);
             }
 
             #region Задание адреса
@@ -1013,12 +1013,12 @@ namespace Integrator.HART
             // bytes are appended as given without checking their length.
             if (address.Length == 1)
             {
-                response.Add((byte)0x02);
+                response.Add(0x02);
                 check ^= 0x02; //Первый байт адреса типа
             }
             else
             {
-                response.Add((byte)0x82);
+                response.Add(0x82);
                 check ^= 0x82; //Первый байт адреса типа
             }
             response.AddRange(address);
@@ -1049,7 +1049,7 @@ namespace Integrator.HART
             }
             else
             {
-                response.Add((byte)0);
+                response.Add(0);
                 check ^= 0;
             }
             #endregion
@@ -1631,7 +1631,7 @@ namespace Integrator.HART
             return statusPanel;
         }
 
-        protected Button CreateStatusIndicator(string panelName, int nameScnd)
+        protected Button CreateStatusIndicator(string panelName, int bitIndex)
         {
             Button newButt = new Button()
             {
@@ -1643,7 +1643,7 @@ namespace Integrator.HART
             };
             Singleton_TextHandler text = Singleton_TextHandler.GetInstance();
             // Example: panel "devStatus", bit 3 gives the text key "hartStatusdevStatus3".
-            newButt.ToolTip = text.GetText("hartStatus" + panelName + nameScnd.ToString());
+            newButt.ToolTip = text.GetText("hartStatus" + panelName + bitIndex.ToString());
 
             Ellipse ell = new Ellipse()
             {

@@ -105,15 +105,15 @@ namespace Integrator.HART
                         // After reversal the three bytes are low to high and the fourth byte stays
                         // 0, so the result is 0..16777215 with no sign.
                         Array.Copy(data, 0, sdata, 0, 3);
-                        res = (Int32)BitConverter.ToInt32(sdata, 0);
+                        res = BitConverter.ToInt32(sdata, 0);
                         break;
                     case e_type_val.INT32:
                         Array.Reverse(data);
-                        res = (Int32)BitConverter.ToInt32(data, 0);
+                        res = BitConverter.ToInt32(data, 0);
                         break;
                     case e_type_val.UINT32:
                         Array.Reverse(data);
-                        res = (UInt32)BitConverter.ToUInt32(data, 0);
+                        res = BitConverter.ToUInt32(data, 0);
                         break;
                     case e_type_val.FLOAT:
                         // Reverses a 4-byte big-endian float: wire 3F 80 00 00 gives 1.0.
@@ -124,7 +124,7 @@ namespace Integrator.HART
                         data[1] = data[2];
                         data[2] = buf[1];
                         data[3] = buf[0];
-                        res = (Single)BitConverter.ToSingle(data, 0);
+                        res = BitConverter.ToSingle(data, 0);
                         break;
                     case e_type_val.ENUM:
                         res = (Int32)data[0];
@@ -271,12 +271,12 @@ namespace Integrator.HART
                     data.AddRange(new byte[] { (byte)valueTime.Seconds, (byte)valueTime.Minutes, (byte)valueTime.Hours });
                     break;
                 case e_type_val.LATIN:
-                    char[] u = ((String)value).ToCharArray();
-                    data.AddRange(u.Select(i => (byte)i).Take(quantity));
+                    char[] chars = ((String)value).ToCharArray();
+                    data.AddRange(chars.Select(i => (byte)i).Take(quantity));
                     // Text is padded with NULs up to quantity, and longer text is cut to it.
                     if (data.Count < quantity)
                         while (data.Count < quantity)
-                            data.Add((byte)0);
+                            data.Add(0);
                     break;
                 default:
                     data = null;
@@ -296,15 +296,15 @@ namespace Integrator.HART
         {
             // Left-padding with spaces keeps the text right-aligned, and longer text is cut to the
             // width; the width must be a multiple of 4 or the loop reads past the end.
-            byte[] ARR = ASCIIEncoding.ASCII
+            byte[] asciiBytes = ASCIIEncoding.ASCII
                                       .GetBytes(toBePacked.PadLeft(totalWidth, ' ').Substring(0, totalWidth));
             List<byte> data = new List<byte>();
             int j = 0;
-            for(int i = 0; i < ARR.Length; i+=4)
+            for(int i = 0; i < asciiBytes.Length; i+=4)
             {
                 // Keeps the low 6 bits of four characters in a 24-bit group: char1 in bits 23-18
                 // down to char4 in bits 5-0.
-                byte[] combinedByte = BitConverter.GetBytes(((ARR[j] & 63u) << 18) + ((ARR[j + 1] & 63u) << 12) + ((ARR[j + 2] & 63u) << 6) + (ARR[j + 3] & 63u));
+                byte[] combinedByte = BitConverter.GetBytes(((asciiBytes[j] & 63u) << 18) + ((asciiBytes[j + 1] & 63u) << 12) + ((asciiBytes[j + 2] & 63u) << 6) + (asciiBytes[j + 3] & 63u));
 
                 //!!!ТУТ ФОРМИРУТСЯ ПАКИД АСКИ
                 if (BitConverter.IsLittleEndian)

@@ -211,12 +211,12 @@ namespace Integrator.HART
             DateTime time;
             if (DateTime.TryParse((string)value, out time))
             {
-                HARTCommandNode calcTime = commandNodes[e_hartCmd.SET_CALIBRATION_TIME];
+                HARTCommandNode calibrationTime = commandNodes[e_hartCmd.SET_CALIBRATION_TIME];
 
-                calcTime.findNodeByName("time", false).byteValue = new byte[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour };
-                calcTime.findNodeByName("date", false).byteValue = new byte[] { (byte)time.Day, (byte)time.Month, (byte)(time.Year - 1900) };
+                calibrationTime.findNodeByName("time", false).byteValue = new byte[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour };
+                calibrationTime.findNodeByName("date", false).byteValue = new byte[] { (byte)time.Day, (byte)time.Month, (byte)(time.Year - 1900) };
 
-                byte[] cmd = generateCommand(calcTime.cmd, address, calcTime.generateDataToSend());
+                byte[] cmd = generateCommand(calibrationTime.cmd, address, calibrationTime.generateDataToSend());
 
                 outParcel.TransparentSendCommand(cmd);
             }
@@ -318,9 +318,9 @@ namespace Integrator.HART
 
         private void modeOutCurrentChange(HARTNode[] regs, object value)
         {
-            int result = (int)((double)value);
+            int mode = (int)((double)value);
 
-            if (result == 0 | result == 1)
+            if (mode == 0 | mode == 1)
             {
                 elements[98].visualComponent.IsEnabled = false;
             }
@@ -341,8 +341,8 @@ namespace Integrator.HART
 
         private void ReadErrors(HARTNode[] regs, object value)
         {
-            ReadArchiveErrors cx = new ReadArchiveErrors(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            ReadArchiveErrors calibration = new ReadArchiveErrors(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void SetCalibrationDateDAC(HARTNode[] regs, object value)
@@ -379,14 +379,14 @@ namespace Integrator.HART
 
         private void TempCurrentOut(HARTNode[] regs, object value)
         {
-            TemperatureCurrentOutput cx = new TemperatureCurrentOutput(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            TemperatureCurrentOutput calibration = new TemperatureCurrentOutput(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void CalubrateTemperature2(HARTNode[] regs, object value)
         {
-            TemperatureSecondCalibration cx = new TemperatureSecondCalibration(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            TemperatureSecondCalibration calibration = new TemperatureSecondCalibration(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void ZeroConfigCalibrate(HARTNode[] regs, object value)
@@ -398,22 +398,22 @@ namespace Integrator.HART
             outParcel.TransparentSendCommand(generateCommand(e_hartCmd.READ_STATUS));
             outParcel.TransparentSendCommand(generateCommand(e_hartCmd.READ_PRIM_VAR_TRANSDUCER));
 
-            ZeroConfigCalibration cx = new ZeroConfigCalibration(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            ZeroConfigCalibration calibration = new ZeroConfigCalibration(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         protected override void AddDeviceSpecificStatuses()
         {
-            StackPanel b = this.findViewElementByName<StackPanel>("botStatusBar");
+            StackPanel botStatusBar = this.findViewElementByName<StackPanel>("botStatusBar");
 
             Button[] buttons = new Button[devSpecStatus.Length];
-            int removedCounter = 0;
+            int statusIndex = 0;
 
             for (int i = 0; i < devSpecStatus.Length; i++)
             {
-                Button btn = CreateStatusIndicator(this.GetType().Name, removedCounter++);
+                Button btn = CreateStatusIndicator(this.GetType().Name, statusIndex++);
                 buttons[i] = btn;
-                b.Children.Add(btn);
+                botStatusBar.Children.Add(btn);
             }
 
             statusButtonRelation.Add(devSpecStatus, buttons);
@@ -421,8 +421,8 @@ namespace Integrator.HART
 
         private void CalibrateCurrent(HARTNode[] regs, object value)
         {
-            CurrentCalibration cx = new CurrentCalibration(Wnd, outParcel, commandNodes, address);
-            OpenCalibration(cx);
+            CurrentCalibration calibration = new CurrentCalibration(Wnd, outParcel, commandNodes, address);
+            OpenCalibration(calibration);
         }
 
         private void OpenCalibration(AbstractCalibration calibration)
