@@ -10,7 +10,7 @@ using ClosedXML.Excel;
 using Integrator.lowLevel;
 using Xunit;
 
-public class SlipTests
+public class DeviceRegisterTests
 {
     static s_registr[] Regs(Card card, int id) { return ((SimpleElement<s_registr>)card.getElementById(id)).po_registr; }
 

@@ -8,7 +8,7 @@ using System.Xml;
 using Integrator.lowLevel;
 using Xunit;
 
-public class DeviceJobTests
+public class DeviceProcedureTests
 {
     static byte[] Frame(params int[] bytes) { return bytes.Select(b => (byte)b).ToArray(); }
 
